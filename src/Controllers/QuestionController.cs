@@ -1,0 +1,16 @@
+using Garmerio.API.Services;
+using Garmerio.API.Models.Content;
+using Garmerio.Core.Models;
+using Microsoft.AspNetCore.Mvc;
+
+namespace Garmerio.API.Controllers
+{
+    [ApiController]
+    public class QuestionController : EntityController<Content, Question>
+    {
+        public QuestionController(IControllerServiceCollection services) : base(0, services.ContentService, services.PublishedContentService, services)
+        {
+
+        }
+    }
+}

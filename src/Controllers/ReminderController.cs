@@ -1,0 +1,15 @@
+using Garmerio.API.Models.Notifications;
+using Garmerio.API.Services;
+using Garmerio.Core.Models;
+using Microsoft.AspNetCore.Mvc;
+
+namespace Garmerio.API.Controllers
+{
+    [ApiController]
+    public class ReminderController : EntityController<DataEntity, Reminder>
+    {
+        public ReminderController(IControllerServiceCollection services) : base(0, services.EntityService, services.EntityService, services)
+        {
+        }
+    }
+}

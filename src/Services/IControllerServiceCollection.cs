@@ -3,7 +3,7 @@ using Garmerio.Core.Services;
 using Garmerio.Shared.Services;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
-using SignatureService = Garmerio.Core.Services.SignatureService;
+using SignatureService = Garmerio.API.Services.SignatureService;
 
 namespace Garmerio.API.Services {
   public interface IControllerServiceCollection {

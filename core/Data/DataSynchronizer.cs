@@ -31,6 +31,7 @@ namespace Garmerio.Core.Data
 			}
 			Execute(connection, "CREATE INDEX IF NOT EXISTS [IX_Status_EntityId] ON [Status] ([EntityId]);");
 			Execute(connection, "CREATE INDEX IF NOT EXISTS [IX_Relationship_Parent] ON [Relationship] ([ParentId], [ParentVersion]);");
+			Execute(connection, "CREATE INDEX IF NOT EXISTS [IX_Relationship_Version] ON [Relationship] ([ParentVersion]);");
 			Execute(connection, "CREATE INDEX IF NOT EXISTS [IX_Relationship_Child] ON [Relationship] ([ChildId]);");
 			Execute(connection, "CREATE INDEX IF NOT EXISTS [IX_ActivityLog_Date] ON [ActivityLog] ([ActivityDate]);");
 			transaction.Commit();

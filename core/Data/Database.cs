@@ -78,7 +78,8 @@ namespace Garmerio.Core.Data
 
 		private static bool IsStored(Type type)
 		{
-			if (IsContainer(type) || typeof(DataEntity).IsAssignableFrom(type) || type == typeof(FieldValues) || type == typeof(Type))
+			if (IsContainer(type) || typeof(DataEntity).IsAssignableFrom(type) || type == typeof(FieldValues) || type == typeof(Type)
+				|| type.IsInterface && !typeof(IEnumerable).IsAssignableFrom(type))
 				return false;
 			Type element = type.IsArray ? type.GetElementType() : type.IsGenericType && typeof(IEnumerable).IsAssignableFrom(type) ? type.GetGenericArguments()[0] : null;
 			return element == null || !typeof(DataEntity).IsAssignableFrom(element);

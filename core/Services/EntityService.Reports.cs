@@ -1,36 +1,134 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Garmerio.Core.Data;
 using Garmerio.Core.Models;
+using Garmerio.Core.Models.System;
+using Microsoft.Data.Sqlite;
+using SqlServer;
 
 namespace Garmerio.Core.Services
 {
 	public partial class EntityService
 	{
-		public Task<ActivityResult> GetActivity(List<int> types, Type entityType, DateTime? dateFrom, DateTime? dateTo, ActivityInterval interval, Guid? userId)
+		// A string literal (left as it is) or a {TypeName} placeholder.
+		private static readonly Regex Placeholder = new Regex(@"'(?:[^']|'')*'|\{(\w+)\}");
+
+		/// <summary>
+		/// Counts ActivityLog rows per interval (a day, a week from Sunday, a month, a year: Date is its first day) and
+		/// activity type. Filters: the types (none: all), from (inclusive), to (exclusive; a date without a time includes
+		/// that day), the acting user, and the subject entity's concrete type (the type or its subtypes).
+		/// </summary>
+		public async Task<ActivityResult> GetActivity(List<int> types, Type entityType, DateTime? dateFrom, DateTime? dateTo, ActivityInterval interval, Guid? userId)
 		{
-			throw new NotImplementedException();
+			string bucket = interval switch
+			{
+				ActivityInterval.Week => "date(a.[ActivityDate], '-' || strftime('%w', a.[ActivityDate]) || ' days')",
+				ActivityInterval.Month => "strftime('%Y-%m-01', a.[ActivityDate])",
+				ActivityInterval.Year => "strftime('%Y-01-01', a.[ActivityDate])",
+				_ => "date(a.[ActivityDate])"
+			};
+			List<string> where = new List<string> { "1 = 1" };
+			List<object> parameters = new List<object>();
+			void Filter(string condition, string name, IEnumerable<object> values)
+			{
+				List<string> names = values.Select((value, i) => { parameters.Add(name + i); parameters.Add(value); return name + i; }).ToList();
+				where.Add(string.Format(condition, string.Join(", ", names)));
+			}
+			if (types?.Count > 0)
+				Filter("a.[ActivityType] IN ({0})", "@type", types.Cast<object>());
+			if (dateFrom != null)
+				Filter("a.[ActivityDate] >= {0}", "@from", new object[] { dateFrom.Value });
+			if (dateTo != null)
+				Filter("a.[ActivityDate] < {0}", "@to", new object[] { dateTo.Value.TimeOfDay == TimeSpan.Zero ? dateTo.Value.AddDays(1) : dateTo.Value });
+			if (userId != null)
+				Filter("a.[UserId] = {0}", "@user", new object[] { userId.Value });
+			string join = "";
+			if (entityType != null)
+			{
+				join = $@"INNER JOIN {Sql.Table(typeof(Status))} s ON s.[EntityId] = a.[EntityId]
+					INNER JOIN {Sql.Table(typeof(EntityType))} t ON t.[EntityTypeId] = s.[EntityTypeId]";
+				Filter("t.[EntityClass] IN ({0})", "@class", Database.Persisted(entityType).Append(entityType).Select(t => t.Name).Distinct());
+			}
+			List<ActivityCount> counts = await Sql.Query($@"SELECT {bucket} [Date], a.[ActivityType], COUNT(*) FROM {Sql.Table(typeof(ActivityLog))} a {join}
+				WHERE {string.Join(" AND ", where)} GROUP BY 1, 2 ORDER BY 1, 2",
+				r => new ActivityCount { Date = Sql.Value<DateTime>(r, 0), ActivityType = Sql.Value<int>(r, 1), Count = Sql.Value<int>(r, 2) }, parameters.ToArray());
+			return new ActivityResult { Interval = interval, Counts = counts };
 		}
 
-		public Task<ListResult<T>> GetData<T>(bool loadAllData, string fields, string joins = null, string filters = null, string groupby = null,
+		/// <summary>
+		/// Runs report SQL (SQL Server dialect, through the SQL Server stand-in) with every {TypeName} replaced by that type's
+		/// rows. loadAllData: SELECT fields FROM the report table of T as main, then joins; otherwise joins is the whole FROM
+		/// clause (none: SELECT fields alone). filters, groupby and sortby are the WHERE, GROUP BY and ORDER BY bodies; start and
+		/// total page the rows. Columns map by alias onto T's properties. TotalResults counts all rows (groups, when grouped); a
+		/// countField without groupby counts its distinct values instead.
+		/// </summary>
+		public async Task<ListResult<T>> GetData<T>(bool loadAllData, string fields, string joins = null, string filters = null, string groupby = null,
 			string countField = null, string sortby = null, int start = 0, int? total = null)
 		{
-			throw new NotImplementedException();
+			start = Math.Max(start, 0);
+			string from = loadAllData ? $" FROM {Database.Source(typeof(T))} main {joins}" : string.IsNullOrWhiteSpace(joins) ? "" : " FROM " + joins;
+			string where = string.IsNullOrWhiteSpace(filters) ? "" : " WHERE " + filters;
+			string query = "SELECT " + fields + from + where + (string.IsNullOrWhiteSpace(groupby) ? "" : " GROUP BY " + groupby);
+			string sql = query + (string.IsNullOrWhiteSpace(sortby) ? "" : " ORDER BY " + sortby) + (total != null || start > 0 ? $" LIMIT {total ?? -1} OFFSET {start}" : "");
+			List<T> rows = await Sql.Query(Prepare(sql), r => (T)Database.Read(r, typeof(T)));
+			int count = (start == 0 || rows.Count > 0) && (total == null || rows.Count < total) ? start + rows.Count
+				: (await Sql.Query(Prepare(!string.IsNullOrWhiteSpace(countField) && string.IsNullOrWhiteSpace(groupby)
+					? "SELECT COUNT(DISTINCT " + countField + ")" + from + where : "SELECT COUNT(*) FROM (" + query + ")"), r => Sql.Value<int>(r, 0))).First();
+			return new ListResult<T> { Content = new EntityList<T>(rows), TotalResults = count };
 		}
 
-		public Task UpdateReport<T>(List<T> rows)
+		/// <summary>Replaces all stored rows of T's report table with the given rows, in one transaction.</summary>
+		public async Task UpdateReport<T>(List<T> rows)
 		{
-			throw new NotImplementedException();
+			PropertyInfo[] columns = Database.Columns(typeof(T));
+			using (SqliteConnection connection = Database.Open())
+			using (SqliteTransaction transaction = connection.BeginTransaction())
+			{
+				using (SqliteCommand delete = Sql.Command(connection, "DELETE FROM " + Sql.Table(typeof(T))))
+				{
+					delete.Transaction = transaction;
+					await delete.ExecuteNonQueryAsync();
+				}
+				using (SqliteCommand insert = Sql.Command(connection, $"INSERT INTO {Sql.Table(typeof(T))} ({string.Join(", ", columns.Select(c => "[" + c.Name + "]"))}) "
+					+ $"VALUES ({string.Join(", ", columns.Select((c, i) => "@p" + i))})"))
+				{
+					insert.Transaction = transaction;
+					foreach (T row in rows ?? new List<T>())
+					{
+						insert.Parameters.Clear();
+						for (int i = 0; i < columns.Length; i++)
+						{
+							insert.Parameter("@p" + i, columns[i].GetValue(row));
+						}
+						await insert.ExecuteNonQueryAsync();
+					}
+				}
+				transaction.Commit();
+			}
 		}
 
+		/// <summary>Records now (UTC) as the last refresh of a report type (by short name).</summary>
 		public Task UpdateLastReportTime(Type reportType)
 		{
-			throw new NotImplementedException();
+			string table = Sql.Table(typeof(ReportTime));
+			return Sql.Execute($"BEGIN IMMEDIATE; DELETE FROM {table} WHERE [ReportType] = @type; INSERT INTO {table} ([ReportType], [LastRefresh]) VALUES (@type, @now); COMMIT;",
+				"@type", reportType.Name, "@now", DateTime.UtcNow);
 		}
 
-		public Task<EntityList<ReportTime>> GetReportGenerationTimes()
+		public async Task<EntityList<ReportTime>> GetReportGenerationTimes()
 		{
-			throw new NotImplementedException();
+			return new EntityList<ReportTime>(await Sql.Query($"SELECT [ReportType], MAX([LastRefresh]) FROM {Sql.Table(typeof(ReportTime))} GROUP BY [ReportType]",
+				r => new ReportTime { ReportType = Sql.Value<string>(r, 0), LastRefresh = Sql.Value<DateTime?>(r, 1) }));
+		}
+
+		/// <summary>The given SQL Server SQL made runnable: known placeholders outside string literals replaced, then translated.</summary>
+		private static string Prepare(string sql)
+		{
+			return SqlServerConnection.Translate(Placeholder.Replace(sql, m => m.Groups[1].Success ? Database.Source(m.Groups[1].Value) ?? m.Value : m.Value));
 		}
 	}
 }

@@ -80,7 +80,7 @@ namespace Garmerio.Core.Services
 				search, searchFields, includeSearchResults, loadRelated);
 			foreach (object item in (result?.Content ?? Enumerable.Empty<T>()).Cast<object>().Concat((result?.SearchResults ?? Enumerable.Empty<SearchResult>()).Select(r => r.Entity)))
 			{
-				HidePasswords(item, new HashSet<object>());
+				HidePasswords(item, new HashSet<object>(ReferenceEqualityComparer.Instance));
 			}
 			return result;
 		}
@@ -89,7 +89,7 @@ namespace Garmerio.Core.Services
 			Type[] includeTypes = null, Type[] excludeTypes = null, bool ignoreDeleted = false)
 		{
 			T item = await base.GetById<T>(id, version, levels, relationshipType, includeTypes, excludeTypes, ignoreDeleted);
-			HidePasswords(item, new HashSet<object>());
+			HidePasswords(item, new HashSet<object>(ReferenceEqualityComparer.Instance));
 			return item;
 		}
 
@@ -160,7 +160,7 @@ namespace Garmerio.Core.Services
 		/// <summary>Whether a stored concrete class name is the given type or one of its subtypes.</summary>
 		private static bool IsA(string entityClass, Type type)
 		{
-			return entityClass == type.Name || Assemblies.GetDataTypes(Assemblies.GetAssemblies()).Any(t => t.Name == entityClass && type.IsAssignableFrom(t));
+			return entityClass == type.Name || Database.DataTypes.Any(t => t.Name == entityClass && type.IsAssignableFrom(t));
 		}
 
 		/// <summary>Clears Password on a loaded user and on the users related to it.</summary>

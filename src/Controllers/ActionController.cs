@@ -27,6 +27,7 @@ using Garmerio.Core;
 using Garmerio.Core.Models;
 using Garmerio.Core.Models.Attributes;
 using Halide;
+using User = Garmerio.Core.Models.User;
 
 namespace Garmerio.API.Controllers
 {
@@ -796,7 +797,7 @@ namespace Garmerio.API.Controllers
                         NumCourses = await services.ContentService.GetCount<Course>(),
                         NumPublishedCourses = await services.PublishedContentService.GetCount<Course>(),
                         NumMembers = await services.UserService.GetCount<Member>(),
-                        NumUsers = await services.UserService.GetCount<User>(),
+                        NumUsers = await services.UserService.GetCount<Models.User.User>(),
                     };
 
                     services.CacheService.AddPermanent(cacheKey, stats);
@@ -867,7 +868,7 @@ namespace Garmerio.API.Controllers
                                 await services.EntityService.Delete(post);
                             }
                         }
-                        await services.ContentCacheService.RemoveCacheItem(id: item.Id.Value.ToString(), version: item.Version);
+                        await services.ContentCacheService.RemoveCacheItem(key: item.Id.Value.ToString(), version: item.Version);
                         return await services.ResponseService.CreateResponse();
                     }
                 }

@@ -5,7 +5,7 @@ using CMS = Garmerio.Core.Models;
 namespace Garmerio.API.Controllers
 {
     [ApiController]
-    public class ArticleController : EntityController<CMS.Content, API.Content.Article>
+    public class ArticleController : EntityController<CMS.Content, API.Models.Content.Article>
     {
 
         /// <summary>

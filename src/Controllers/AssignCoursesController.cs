@@ -24,7 +24,7 @@ namespace Garmerio.API.Controllers
             // other than User.
             var accessAllowed = await Authorized("Post");
             // An exact type match, so a subclass of User is refused as well.
-            if (!accessAllowed || CurrentUser.GetType() != typeof(User))
+            if (!accessAllowed || CurrentUser.GetType() != typeof(Models.User.User))
                 return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
             try
             {

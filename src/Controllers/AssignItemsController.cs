@@ -25,7 +25,7 @@ namespace Garmerio.API.Controllers
         {
             // Only an authenticated user of the concrete API user type may assign items;
             // subclasses of that type are refused too.
-            if (!await Authorized("Post") || CurrentUser.GetType() != typeof(User.User)) return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
+            if (!await Authorized("Post") || CurrentUser.GetType() != typeof(Models.User.User)) return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
 
             try
             {

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace Garmerio.API.Controllers
 {
     [ApiController]
-    public class AssignmentController : EntityController<CMS.DataEntity, API.Assignment>
+    public class AssignmentController : EntityController<CMS.DataEntity, API.Models.Content.Assignment>
     {
         /// <summary>
         /// Assignments are stored as generic data entities and use the entity service for both

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace Garmerio.API.Controllers
 {
     [ApiController]
-    public class AutoAssignmentController : EntityController<CMS.DataEntity, API.AutoAssignment>
+    public class AutoAssignmentController : EntityController<CMS.DataEntity, API.Models.Content.AutoAssignment>
     {
         /// <summary>
         /// Auto-assignments are stored as generic data entities and served through the entity

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace Garmerio.API.Controllers
 {
     [ApiController]
-    public class CollectionController : EntityController<CMS.DataEntity, API.Collection>
+    public class CollectionController : EntityController<CMS.DataEntity, API.Models.Content.Collection>
     {
         /// <summary>
         /// Collections are stored as generic data entities and use the entity service for both

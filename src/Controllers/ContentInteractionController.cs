@@ -8,7 +8,7 @@ namespace Garmerio.API.Controllers
 {
     [Route("api/[controller]")]
     [ApiController]
-    public class ContentInteractionController : EntityController<CMS.DataEntity, API.ContentInteraction>
+    public class ContentInteractionController : EntityController<CMS.DataEntity, API.Models.Content.ContentInteraction>
     {
         /// <summary>
         /// Content interactions are plain data entities kept by the entity service.

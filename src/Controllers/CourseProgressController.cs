@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace Garmerio.API.Controllers
 {
     [ApiController]
-    public class CourseProgressController : EntityController<CMS.DataEntity, API.CourseProgress>
+    public class CourseProgressController : EntityController<CMS.DataEntity, API.Models.Content.CourseProgress>
     {
         /// <summary>
         /// Course progress records are exposed as plain data entities through the entity service.

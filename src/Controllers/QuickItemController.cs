@@ -46,7 +46,7 @@ namespace Garmerio.API.Controllers
                             Instructor = item.Instructor,
                             Thumbnail = item.Thumbnail,
                             CardThumbnail = item.CardThumbnail,
-                            Children = new EntityList<Lesson>
+                            Children = new EntityList<CourseContent>
                             {
                                 new Lesson
                                 {

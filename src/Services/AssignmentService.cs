@@ -175,6 +175,40 @@ namespace Garmerio.API.Services
         }
 
         /// <summary>
+        /// Like ProcessAssignments for courses only: one assignment per course and member.
+        /// </summary>
+        public async Task<bool> ProcessCourseAssignments(AssignCourses assign, Garmerio.Core.Models.User user)
+        {
+            var dueDate = assign.DaysToComplete.HasValue ? assign.StartDate.Value.AddDays(assign.DaysToComplete.Value) : (DateTime?)null;
+            var members = await GetMembers(assign.MemberRoles, assign.Members);
+            foreach (var course in assign.Courses)
+            {
+                foreach (var member in members)
+                {
+                    await Assign(member.Id.Value, null, course.Id.Value, null, assign.StartDate, dueDate, assign.DaysToComplete, user.Id);
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Like ProcessAssignments for articles only: one assignment per article and member.
+        /// </summary>
+        public async Task<bool> ProcessArticleAssignments(AssignArticles assign, Garmerio.Core.Models.User user)
+        {
+            var dueDate = assign.DaysToComplete.HasValue ? assign.StartDate.Value.AddDays(assign.DaysToComplete.Value) : (DateTime?)null;
+            var members = await GetMembers(assign.MemberRoles, assign.Members);
+            foreach (var article in assign.Articles)
+            {
+                foreach (var member in members)
+                {
+                    await Assign(member.Id.Value, null, null, article.Id.Value, assign.StartDate, dueDate, assign.DaysToComplete, user.Id);
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Gives a member the collections from auto-assignments linked to any of their roles.
         /// Collections the member already has an assignment for are excluded in the query, so
         /// running it again does not repeat them. A member with no roles gets nothing.

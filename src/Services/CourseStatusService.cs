@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using User = Garmerio.Core.Models.User;
 
 namespace Garmerio.API.Services
 {

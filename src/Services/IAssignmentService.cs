@@ -29,6 +29,10 @@ namespace Garmerio.API.Services {
   public interface IAssignmentService {
     Task<bool> ProcessAssignments(AssignItems assign, Core.Models.User user);
 
+    Task<bool> ProcessCourseAssignments(AssignCourses assign, Core.Models.User user);
+
+    Task<bool> ProcessArticleAssignments(AssignArticles assign, Core.Models.User user);
+
     Task ProcessAutoAssignments(Member member);
 
     Task Assign(Guid memberId, Guid? collectionId = null, Guid? courseId = null, Guid? articleId = null,

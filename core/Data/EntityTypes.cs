@@ -12,6 +12,7 @@ namespace Garmerio.Core.Data
 	public static class EntityTypes
 	{
 		private static readonly ConcurrentDictionary<(string, string), int> ids = new ConcurrentDictionary<(string, string), int>();
+		private static readonly ConcurrentDictionary<(string, int), string> names = new ConcurrentDictionary<(string, int), string>();
 
 		/// <summary>The EntityTypeId of a persisted type; the row is added when missing.</summary>
 		public static int Id(SqliteConnection connection, Type type)
@@ -25,14 +26,14 @@ namespace Garmerio.Core.Data
 			command.Parameter("@c", name);
 			id = Convert.ToInt32(command.ExecuteScalar());
 			ids[(Database.ConnectionString, name)] = id;
+			names[(Database.ConnectionString, id)] = name;
 			return id;
 		}
 
 		/// <summary>The persisted class of an EntityTypeId, or null.</summary>
 		public static Type Type(SqliteConnection connection, int id)
 		{
-			string name = ids.FirstOrDefault(p => p.Key.Item1 == Database.ConnectionString && p.Value == id).Key.Item2;
-			if (name == null)
+			if (!names.TryGetValue((Database.ConnectionString, id), out string name))
 			{
 				using SqliteCommand command = connection.CreateCommand();
 				command.CommandText = "SELECT [EntityClass] FROM [EntityType] WHERE [EntityTypeId] = @id;";
@@ -40,6 +41,7 @@ namespace Garmerio.Core.Data
 				name = command.ExecuteScalar() as string;
 				if (name == null)
 					return null;
+				names[(Database.ConnectionString, id)] = name;
 				ids[(Database.ConnectionString, name)] = id;
 			}
 			return Database.DataTypes.FirstOrDefault(t => Database.Table(t) == name);

@@ -14,8 +14,9 @@ namespace Garmerio.Core.Services
 {
 	public partial class EntityService
 	{
-		// A string literal (left as it is) or a {TypeName} placeholder.
-		private static readonly Regex Placeholder = new Regex(@"'(?:[^']|'')*'|\{(\w+)\}");
+		// A string literal or [identifier] (left as they are), a {TypeName} placeholder, or a number run into a word ("1=1AND",
+		// which SQL Server reads as "1=1 AND").
+		private static readonly Regex Placeholder = new Regex(@"'(?:[^']|'')*'|\[[^\]]*\]|\{(\w+)\}|(?<![\w.@$])\d+(?:\.\d+)?(?=[A-Za-z_])(?![eE][+-]?\d)");
 
 		/// <summary>
 		/// Counts ActivityLog rows per interval (a day, a week from Sunday, a month, a year: Date is its first day) and
@@ -39,13 +40,21 @@ namespace Garmerio.Core.Services
 				where.Add(string.Format(condition, string.Join(", ", names)));
 			}
 			if (types?.Count > 0)
+			{
 				Filter("a.[ActivityType] IN ({0})", "@type", types.Cast<object>());
+			}
 			if (dateFrom != null)
+			{
 				Filter("a.[ActivityDate] >= {0}", "@from", new object[] { dateFrom.Value });
+			}
 			if (dateTo != null)
+			{
 				Filter("a.[ActivityDate] < {0}", "@to", new object[] { dateTo.Value.TimeOfDay == TimeSpan.Zero ? dateTo.Value.AddDays(1) : dateTo.Value });
+			}
 			if (userId != null)
+			{
 				Filter("a.[UserId] = {0}", "@user", new object[] { userId.Value });
+			}
 			string join = "";
 			if (entityType != null)
 			{
@@ -125,10 +134,11 @@ namespace Garmerio.Core.Services
 				r => new ReportTime { ReportType = Sql.Value<string>(r, 0), LastRefresh = Sql.Value<DateTime?>(r, 1) }));
 		}
 
-		/// <summary>The given SQL Server SQL made runnable: known placeholders outside string literals replaced, then translated.</summary>
+		/// <summary>The given SQL Server SQL made runnable: known placeholders outside string literals replaced, numbers parted from words, then translated.</summary>
 		private static string Prepare(string sql)
 		{
-			return SqlServerConnection.Translate(Placeholder.Replace(sql, m => m.Groups[1].Success ? Database.Source(m.Groups[1].Value) ?? m.Value : m.Value));
+			return SqlServerConnection.Translate(Placeholder.Replace(sql, m => m.Groups[1].Success ? Database.Source(m.Groups[1].Value) ?? m.Value
+				: char.IsDigit(m.Value[0]) ? m.Value + " " : m.Value));
 		}
 	}
 }

@@ -80,7 +80,7 @@ namespace Garmerio.Core.Services
 				search, searchFields, includeSearchResults, loadRelated);
 			foreach (object item in (result?.Content ?? Enumerable.Empty<T>()).Cast<object>().Concat((result?.SearchResults ?? Enumerable.Empty<SearchResult>()).Select(r => r.Entity)))
 			{
-				HidePasswords(item, new HashSet<object>(ReferenceEqualityComparer.Instance));
+				HidePasswords(item as DataEntity, new HashSet<object>(ReferenceEqualityComparer.Instance));
 			}
 			return result;
 		}
@@ -94,27 +94,20 @@ namespace Garmerio.Core.Services
 		}
 
 		/// <summary>
-		/// Saves a user with its password hashed: a new password is hashed, an empty one keeps the stored hash. The caller's
-		/// object keeps the password it was given.
+		/// Saves with passwords hashed, for the entity and the users saved with it (to the given depth): a new password is
+		/// hashed, an empty one keeps the stored hash. The caller's objects keep the passwords they were given.
 		/// </summary>
 		public override async Task Save<T>(T entity, int depth = 1, Guid? modifiedBy = null, Guid? parentId = null, string parentProperty = null,
 			RelationshipType parentRelationship = RelationshipType.OneToMany)
 		{
-			if (entity is not User user)
+			List<(User User, string Given)> saved = new List<(User, string)>();
+			Collect(entity, depth, saved, new HashSet<object>(ReferenceEqualityComparer.Instance));
+			foreach ((User user, string given) in saved)
 			{
-				await base.Save(entity, depth, modifiedBy, parentId, parentProperty, parentRelationship);
-				return;
-			}
-			string given = user.Password;
-			if (string.IsNullOrEmpty(given))
-			{
-				user.Password = user.Id == null ? null : (await Sql.Query($@"SELECT u.[Password] FROM {Database.Source(typeof(User))} u
-					INNER JOIN {Sql.Table(typeof(Status))} s ON s.[EntityId] = u.[Id] AND s.[LatestVersion] = u.[Version] WHERE u.[Id] = @id",
-					r => Sql.Value<string>(r, 0), "@id", user.Id.Value)).FirstOrDefault();
-			}
-			else if (!Passwords.IsHash(given))
-			{
-				user.Password = Passwords.Hash(given);
+				user.Password = !string.IsNullOrEmpty(given) ? (Passwords.IsHash(given) ? given : Passwords.Hash(given))
+					: user.Id == null ? null : (await Sql.Query($@"SELECT u.[Password] FROM {Database.Source(typeof(User))} u
+						INNER JOIN {Sql.Table(typeof(Status))} s ON s.[EntityId] = u.[Id] AND s.[LatestVersion] = u.[Version] WHERE u.[Id] = @id",
+						r => Sql.Value<string>(r, 0), "@id", user.Id.Value)).FirstOrDefault();
 			}
 			try
 			{
@@ -122,7 +115,10 @@ namespace Garmerio.Core.Services
 			}
 			finally
 			{
-				user.Password = given;
+				foreach ((User user, string given) in saved)
+				{
+					user.Password = given;
+				}
 			}
 		}
 
@@ -163,10 +159,27 @@ namespace Garmerio.Core.Services
 			return entityClass == type.Name || Database.DataTypes.Any(t => t.Name == entityClass && type.IsAssignableFrom(t));
 		}
 
-		/// <summary>Clears Password on a loaded user and on the users related to it.</summary>
-		private static void HidePasswords(object item, HashSet<object> seen)
+		/// <summary>The users among an entity and its related entities to the given depth, with their passwords.</summary>
+		private static void Collect(DataEntity entity, int depth, List<(User, string)> users, HashSet<object> seen)
 		{
-			if (item is not DataEntity entity || !seen.Add(entity))
+			if (entity == null || !seen.Add(entity))
+			{
+				return;
+			}
+			if (entity is User user)
+			{
+				users.Add((user, user.Password));
+			}
+			foreach (DataEntity child in depth > 0 ? Related(entity) : Enumerable.Empty<DataEntity>())
+			{
+				Collect(child, depth - 1, users, seen);
+			}
+		}
+
+		/// <summary>Clears Password on a loaded user and on the users related to it.</summary>
+		private static void HidePasswords(DataEntity entity, HashSet<object> seen)
+		{
+			if (entity == null || !seen.Add(entity))
 			{
 				return;
 			}
@@ -174,13 +187,22 @@ namespace Garmerio.Core.Services
 			{
 				user.Password = null;
 			}
-			foreach (var property in Database.Relationships(entity.GetType()))
+			foreach (DataEntity child in Related(entity))
+			{
+				HidePasswords(child, seen);
+			}
+		}
+
+		/// <summary>The entities in an entity's relationship containers.</summary>
+		private static IEnumerable<DataEntity> Related(DataEntity entity)
+		{
+			foreach (System.Reflection.PropertyInfo property in Database.Relationships(entity.GetType()))
 			{
 				object value = property.GetValue(entity);
-				IEnumerable<object> related = value is System.Collections.IEnumerable list ? list.Cast<object>() : new[] { value?.GetType().GetProperty("Entity")?.GetValue(value) };
-				foreach (object child in related)
+				IEnumerable<object> items = value is System.Collections.IEnumerable list ? list.Cast<object>() : new[] { value?.GetType().GetProperty("Entity")?.GetValue(value) };
+				foreach (DataEntity child in items.OfType<DataEntity>())
 				{
-					HidePasswords(child, seen);
+					yield return child;
 				}
 			}
 		}

@@ -43,9 +43,10 @@ namespace Garmerio.API.Controllers
                 foreach (var member in csv.GetRecords<IngestMember>())
                 {
                     Member addedMember = await services.IngestService.AddMember(member, usernames);
-                    usernames.Add(addedMember.Username);
+                    usernames.Add(addedMember?.Username ?? "");
                 }
             }
+            services.ContentCacheService.ClearCacheItems();
 
             return new StatusCodeResult(200);
         }

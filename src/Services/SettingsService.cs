@@ -68,6 +68,7 @@ namespace Garmerio.API.Services
 			// Sets the process-wide Stripe key; StripeService builds its client from this value on
 			// first use, so this must run before any payment call.
 			StripeConfiguration.ApiKey = configuration.GetSection("API").GetValue<string>("StripeAPIKey");
+			StripeService.ApiBase = configuration.GetSection("API").GetValue<string>("StripeApiBase");
 			// The configured string is turned into bytes here; HMAC128ByteKeyString turns the
 			// bytes back into Base64Url text.
 			HMAC128ByteKey = Secrets.ByteArrayFromString(configuration.GetSection("Security").GetValue<string>("HMAC128ByteKey"));

@@ -20,6 +20,7 @@ namespace Garmerio.API.Services
 		int MAX_STATEMENT_LENGTH = 22;
 
 		StripeClient client;
+		public static string ApiBase; // API:StripeApiBase, set in SettingsService.Configure; null is Stripe's own host
 		/// <summary>
 		/// Built once on first use from StripeConfiguration.ApiKey, so a key set later is not
 		/// picked up.
@@ -30,7 +31,7 @@ namespace Garmerio.API.Services
 			{
 				if(client == null)
 				{
-					client = new StripeClient(StripeConfiguration.ApiKey);
+					client = new StripeClient(StripeConfiguration.ApiKey, apiBase: ApiBase);
 				}
 
 				return client;

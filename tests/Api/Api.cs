@@ -22,6 +22,7 @@ namespace Garmerio.Tests.Api
 		{
 			TestStore.Init();
 			builder.UseSetting("Core:ConnectionString", "Data Source=" + TestStore.Path);
+			builder.UseSetting("API:StripeApiBase", StandIns.Url);
 		}
 
 		/// <summary>A client, signed in with the token when one is given.</summary>

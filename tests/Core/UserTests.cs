@@ -10,6 +10,7 @@ namespace Garmerio.Tests.Core
 	public class SampleLearner : User
 	{
 		public string FirstName { get; set; }
+		public EntityItem<SampleLearner> ReportsTo { get; set; } = new EntityItem<SampleLearner>();
 	}
 
 	public class SampleTeam : Role
@@ -80,6 +81,7 @@ namespace Garmerio.Tests.Core
 			Assert.Null(loaded.Password);
 			loaded.FirstName = "Bea";
 			await users.Save(loaded);
+			await users.Save(new SampleLearner { Username = "report" + Guid.NewGuid().ToString("N"), ReportsTo = { Entity = loaded } });
 			Assert.NotNull((await users.Authenticate<User>(learner.Username, "right-1")).AccessToken);
 
 			loaded.Password = "new-2";
@@ -142,13 +144,13 @@ namespace Garmerio.Tests.Core
 			Assert.True(await users.UsernameInUse(learner.Username.ToUpper()));
 			Assert.False(await users.UsernameInUse("nobody" + Guid.NewGuid().ToString("N")));
 			Assert.True(await users.EmailInUse(learner.Email.ToUpper(), typeof(SampleLearner)));
-			Assert.False(await users.EmailInUse(learner.Email, typeof(SampleOther)));
+			Assert.False(await users.EmailInUse(learner.Email, typeof(SampleGuest)));
 			Assert.Equal(learner.Id, (await users.GetByEmail<SampleLearner>(learner.Email.ToUpper())).Id);
-			Assert.Null(await users.GetByEmail<SampleOther>(learner.Email));
+			Assert.Null(await users.GetByEmail<SampleGuest>(learner.Email));
 		}
 	}
 
-	public class SampleOther : User
+	public class SampleGuest : User
 	{
 	}
 }

@@ -5,7 +5,8 @@ var builder = WebApplication.CreateBuilder(args);
 
 // Registers the Core services (and the cache), then the API's own services and background jobs.
 Garmerio.API.Services.SettingsService.ConfigureServices(builder.Services);
-builder.Services.AddControllers().AddNewtonsoftJson();
+// Entities are equal by Id, so the loop check must compare references: a course read holds a copy of itself as its root.
+builder.Services.AddControllers().AddNewtonsoftJson(o => o.SerializerSettings.EqualityComparer = System.Collections.Generic.ReferenceEqualityComparer.Instance);
 
 var app = builder.Build();
 

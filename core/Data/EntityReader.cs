@@ -177,11 +177,12 @@ namespace Garmerio.Core.Data
 
 		/// <summary>
 		/// Fills the relationship containers of the entities from the links of their versions, level by level. Owned
-		/// containers (PropertyList/PropertyItem) are part of their entity: they load at every level, even level 0.
+		/// containers (PropertyList/PropertyItem) are part of their entity: they load at every level, even level 0. Pointers
+		/// (PointerList/PointerItem) are references: at level 0 they load as plain entities.
 		/// </summary>
 		public void LoadRelations(List<DataEntity> parents, int levels)
 		{
-			parents = parents.Where(p => p.Version.HasValue && Database.Relationships(p.GetType()).Any(r => levels > 0 || IsOwned(r.PropertyType))).ToList();
+			parents = parents.Where(p => p.Version.HasValue && Database.Relationships(p.GetType()).Any(r => levels > 0 || IsOwned(r.PropertyType) || levels == 0 && IsPointer(r.PropertyType))).ToList();
 			if (parents.Count == 0 || nesting > 64)
 				return;
 			Dictionary<Guid, List<DataEntity>> byVersion = parents.GroupBy(p => p.Version.Value).ToDictionary(g => g.Key, g => g.ToList());
@@ -223,7 +224,7 @@ namespace Garmerio.Core.Data
 							owned.Add((parent, property));
 							ownedKeys.Add(key);
 						}
-						else if (levels > 0 && (IncludeTypes == null || IncludeTypes.Any(t => t.IsAssignableFrom(childType)))
+						else if ((levels > 0 || levels == 0 && IsPointer(property.PropertyType)) && (IncludeTypes == null || IncludeTypes.Any(t => t.IsAssignableFrom(childType)))
 							&& (ExcludeTypes == null || !ExcludeTypes.Any(t => t.IsAssignableFrom(childType))))
 						{
 							related.Add((parent, property));

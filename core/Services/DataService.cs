@@ -50,7 +50,7 @@ namespace Garmerio.Core.Services
 		/// published service), at the given version or the current one, with relationships to the given depth. includeTypes
 		/// and excludeTypes choose which children load into EntityList/EntityItem/Pointer containers; owned ones always load.
 		/// </summary>
-		public virtual async Task<T> GetById<T>(Guid id, Guid? version = null, int levels = 1, RelationshipType relationshipType = RelationshipType.None,
+		public virtual async Task<T> GetById<T>(Guid id, Guid? version = null, int levels = 2, RelationshipType relationshipType = RelationshipType.None,
 			Type[] includeTypes = null, Type[] excludeTypes = null, bool ignoreDeleted = false) where T : DataEntity
 		{
 			using SqliteConnection connection = Database.Open();

@@ -137,8 +137,20 @@ namespace Garmerio.Core.Services
 		/// <summary>The given SQL Server SQL made runnable: known placeholders outside string literals replaced, numbers parted from words, then translated.</summary>
 		private static string Prepare(string sql)
 		{
-			return SqlServerConnection.Translate(Placeholder.Replace(sql, m => m.Groups[1].Success ? Database.Source(m.Groups[1].Value) ?? m.Value
+			return SqlServerConnection.Translate(Placeholder.Replace(sql, m => m.Groups[1].Success ? Rows(m.Groups[1].Value) ?? m.Value
 				: char.IsDigit(m.Value[0]) ? m.Value + " " : m.Value));
+		}
+
+		/// <summary>
+		/// The rows a {TypeName} placeholder stands for. A data type keeps a row per saved version, and the given SQL joins some types
+		/// (progress, assignments, signatures, responses) without pinning a version: so only the rows of a current (latest or
+		/// published) version are given, one per entity for the types that are not published separately.
+		/// </summary>
+		private static string Rows(string shortName)
+		{
+			Type type = Database.TypeByName(shortName);
+			return type == null || !typeof(DataEntity).IsAssignableFrom(type) ? Database.Source(shortName)
+				: $"(SELECT * FROM {Database.Source(type)} WHERE [Version] IN (SELECT [LatestVersion] FROM [Status] UNION SELECT [PublishedVersion] FROM [Status]))";
 		}
 	}
 }

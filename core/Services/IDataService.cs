@@ -15,7 +15,7 @@ namespace Garmerio.Core.Services
 			Guid? parentId = null, Guid? parentVersion = null, string parentProperty = null, Type childType = null,
 			string search = null, List<SearchField> searchFields = null, bool includeSearchResults = true, bool loadRelated = false) where T : DataEntity;
 
-		Task<T> GetById<T>(Guid id, Guid? version = null, int levels = 1, RelationshipType relationshipType = RelationshipType.None,
+		Task<T> GetById<T>(Guid id, Guid? version = null, int levels = 2, RelationshipType relationshipType = RelationshipType.None,
 			Type[] includeTypes = null, Type[] excludeTypes = null, bool ignoreDeleted = false) where T : DataEntity;
 
 		Task<T> GetById<T>(Guid id, int hierarchyDepth, Type[] includes = null) where T : DataEntity;

@@ -85,7 +85,7 @@ namespace Garmerio.Core.Services
 			return result;
 		}
 
-		public override async Task<T> GetById<T>(Guid id, Guid? version = null, int levels = 1, RelationshipType relationshipType = RelationshipType.None,
+		public override async Task<T> GetById<T>(Guid id, Guid? version = null, int levels = 2, RelationshipType relationshipType = RelationshipType.None,
 			Type[] includeTypes = null, Type[] excludeTypes = null, bool ignoreDeleted = false)
 		{
 			T item = await base.GetById<T>(id, version, levels, relationshipType, includeTypes, excludeTypes, ignoreDeleted);
@@ -96,6 +96,7 @@ namespace Garmerio.Core.Services
 		/// <summary>
 		/// Saves with passwords hashed, for the entity and the users saved with it (to the given depth): a new password is
 		/// hashed, an empty one keeps the stored hash. The caller's objects keep the passwords they were given.
+		/// A username that another live user has throws UniqueFieldConflictException.
 		/// </summary>
 		public override async Task Save<T>(T entity, int depth = 1, Guid? modifiedBy = null, Guid? parentId = null, string parentProperty = null,
 			RelationshipType parentRelationship = RelationshipType.OneToMany)
@@ -104,6 +105,10 @@ namespace Garmerio.Core.Services
 			Collect(entity, depth, saved, new HashSet<object>(ReferenceEqualityComparer.Instance));
 			foreach ((User user, string given) in saved)
 			{
+				if ((await Find(user.Username)).Any(a => a.ByUsername && !a.Deleted && a.Id != user.Id))
+				{
+					throw new Models.Exceptions.UniqueFieldConflictException("Username");
+				}
 				user.Password = !string.IsNullOrEmpty(given) ? (Passwords.IsHash(given) ? given : Passwords.Hash(given))
 					: user.Id == null ? null : (await Sql.Query($@"SELECT u.[Password] FROM {Database.Source(typeof(User))} u
 						INNER JOIN {Sql.Table(typeof(Status))} s ON s.[EntityId] = u.[Id] AND s.[LatestVersion] = u.[Version] WHERE u.[Id] = @id",

@@ -868,7 +868,7 @@ namespace Garmerio.API.Controllers
                                 await services.EntityService.Delete(post);
                             }
                         }
-                        await services.ContentCacheService.RemoveCacheItem(key: item.Id.Value.ToString(), version: item.Version);
+                        services.ContentCacheService.ClearCacheItems();
                         return await services.ResponseService.CreateResponse();
                     }
                 }

@@ -469,11 +469,11 @@ namespace Garmerio.API.Controllers
                     if (externalCourse.File.Entity != null)
                     {
                         string dir = await services.MediaService.GetDirectory(externalCourse.File.Entity.Id.Value);
-                        if (System.IO.File.Exists(dir + @"\imsmanifest.xml"))
+                        if (System.IO.File.Exists(dir + @"/imsmanifest.xml"))
                         {
                             externalCourse.Type = ExternalCourseType.AiccScorm;
                         }
-                        else if (System.IO.File.Exists(dir + @"\tincan.xml"))
+                        else if (System.IO.File.Exists(dir + @"/tincan.xml"))
                         {
                             externalCourse.Type = ExternalCourseType.TinCan;
                         }

@@ -35,7 +35,10 @@ namespace Garmerio.API.Models.Content
         public bool NextContentAccessible { get; set; }
         public CourseProgress CourseProgress { get; set; }
         public bool Accessible { get; set; }
-        public double PercentComplete { get; set; }
+        /// <summary>
+        /// CompletedUnits over TotalUnits, the counts the reads fill in per member (0 without units).
+        /// </summary>
+        public double PercentComplete => TotalUnits > 0 ? (double)CompletedUnits / TotalUnits : 0;
         public int TotalUnits { get; set; }
         public int CompletedUnits { get; set; }
 

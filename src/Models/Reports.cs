@@ -164,10 +164,6 @@ namespace Garmerio.API.Models.Reports
         public int NumLikes { get; set; }
         [Export(Header = "Dislikes", SortOrder = 7)]
         public int NumDislikes { get; set; }
-
-        // The refresher computes LikedCount/DislikedCount; the retriever reads NumLikes/NumDislikes.
-        public int LikedCount { get { return NumLikes; } set { NumLikes = value; } }
-        public int DislikedCount { get { return NumDislikes; } set { NumDislikes = value; } }
         [Export(Header = "Created", SortOrder = 8)]
         public DateTime DateCreated { get; set; }
         [Export(Header = "Last Activity", SortOrder = 9)]
@@ -268,11 +264,6 @@ namespace Garmerio.API.Models.Reports
         public int NumLikes { get; set; }
         [Export(Header = "Dislikes", SortOrder = 5)]
         public int NumDislikes { get; set; }
-
-        // The refresher computes LikedCount/DislikedCount (null without posts); the retriever reads
-        // NumLikes/NumDislikes.
-        public int? LikedCount { get { return NumLikes; } set { NumLikes = value ?? 0; } }
-        public int? DislikedCount { get { return NumDislikes; } set { NumDislikes = value ?? 0; } }
         [Export(Header = "Published", SortOrder = 6)]
         public DateTime? DatePublished { get; set; }
         [Export(Header = "Last Updated", SortOrder = 7)]

@@ -35,6 +35,7 @@ namespace Garmerio.API.Models.User
         public PointerItem<Member> ReportsTo { get; set; } = new PointerItem<Member>();
         public string MerchantCustomerId { get; set; }
         public PropertyList<CreditCard> CreditCards { get; set; } = new PropertyList<CreditCard>();
+        public PropertyList<PurchasedCourse> PurchasedCourses { get; set; } = new PropertyList<PurchasedCourse>();
     }
 }
 

@@ -201,6 +201,7 @@ namespace Garmerio.API.Services
                             RelatedOperator = RelatedOperator.Join,
                             Field = "MemberId",
                             RelatedField = "Id",
+                            SelectFields = new Dictionary<string, string> { { "Email", "UserEmail" }, { "FirstName", "UserFirstName" }, { "LastName", "UserLastName" }, { "EmailNotifications", "UserEmailNotifications" } },
                             RelatedParameters = new List<QueryParameter>
                             {
                                 new QueryParameter
@@ -295,6 +296,7 @@ namespace Garmerio.API.Services
                             RelatedOperator = RelatedOperator.Join,
                             Field = "MemberId",
                             RelatedField = "Id",
+                            SelectFields = new Dictionary<string, string> { { "Email", "UserEmail" }, { "FirstName", "UserFirstName" }, { "LastName", "UserLastName" }, { "EmailNotifications", "UserEmailNotifications" } },
                             RelatedParameters = new List<QueryParameter>
                             {
                                 new QueryParameter

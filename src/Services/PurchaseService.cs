@@ -71,7 +71,7 @@ namespace Garmerio.API.Services
                 };
                 p.Course.Entity = course;
 
-                course.Purchase = p;
+                member.PurchasedCourses.Add(p);
                 member.MerchantCustomerId = charge.CustomerId;
                 if (charge.PaymentMethodDetails.Type == "card" && !member.CreditCards.Any(c => c.MerchantCardId == charge.Source.Id))
                 {

@@ -71,7 +71,7 @@ namespace Garmerio.Tests.Api
 		}
 
 		[Fact]
-		public async Task PaidPurchaseStoresTheCustomerAndTheCardOnTheMember()
+		public async Task PaidPurchaseStoresTheCourseTheCustomerAndTheCardOnTheMember()
 		{
 			string course = await SaveCourse(true);
 			(string member, string _, string token) = await SignedInMember();
@@ -95,10 +95,12 @@ namespace Garmerio.Tests.Api
 			Assert.StartsWith("card_", (string)card["merchantCardId"]);
 			Assert.Equal("4242", (string)card["last4"]);
 			Assert.Equal(12, (int)card["expirationMonth"]);
+			Assert.Equal(course, (string)body.SelectToken("result.purchasedCourses[0].course.entity.id"));
 
 			JObject stored = await Api.Get($"api/member/{member}?levels=1", await Api.Admin()); // the cards are read one level down
 			Assert.Equal((string)body.SelectToken("result.merchantCustomerId"), (string)stored.SelectToken("result.merchantCustomerId"));
 			Assert.Equal((string)card["merchantCardId"], (string)stored.SelectToken("result.creditCards[0].merchantCardId"));
+			Assert.Equal(course, (string)stored.SelectToken("result.purchasedCourses[0].course.entity.id"));
 		}
 
 		[Fact]

@@ -24,7 +24,7 @@ namespace Garmerio.API.Services.Reports.Refreshers {
         public async Task Refresh(IControllerServiceCollection services) {
 
             // NumHiddenReplies counts replies whose status is Deleted = 1; the other subqueries
-            // use only live replies. LikedCount and DislikedCount add the post's own count to the
+            // use only live replies. NumLikes and NumDislikes add the post's own count to the
             // sum over its replies. When there are no replies, SUM returns null, so COALESCE falls
             // back to the post's count alone. For example, 3 likes plus replies with 2 and 4 gives
             // 9. LastActivity is the newest reply's LastUpdated, or the post's own when it has no
@@ -48,7 +48,7 @@ namespace Garmerio.API.Services.Reports.Refreshers {
                             INNER JOIN {services.ReportService.TableFromType(typeof(Relationship))} postrelation ON postrelation.[ChildId] = post2.[Id] AND postrelation.[ParentProperty] = 'Posts'
                                 AND postrelation.[ChildVersion] = post2.[Version] AND postrelation.[ParentVersion] = post.[Version]
                             WHERE postrelation.[ParentId] = post.[Id] AND post2.[Version] = poststatus2.[LatestVersion]
-                        ) + post.[Likes], post.[Likes]) [LikedCount],
+                        ) + post.[Likes], post.[Likes]) [NumLikes],
                         COALESCE((
                             SELECT SUM(post2.[Dislikes])
                             FROM {services.ReportService.TableFromType(typeof(Post))} post2
@@ -56,7 +56,7 @@ namespace Garmerio.API.Services.Reports.Refreshers {
                             INNER JOIN {services.ReportService.TableFromType(typeof(Relationship))} postrelation ON postrelation.[ChildId] = post2.[Id] AND postrelation.[ParentProperty] = 'Posts'
                                 AND postrelation.[ChildVersion] = post2.[Version] AND postrelation.[ParentVersion] = post.[Version]
                             WHERE postrelation.[ParentId] = post.[Id] AND post2.[Version] = poststatus2.[LatestVersion]
-                        ) + post.[Dislikes], post.[Dislikes]) [DislikedCount],
+                        ) + post.[Dislikes], post.[Dislikes]) [NumDislikes],
                         COALESCE((
                             SELECT TOP 1 post2.[LastUpdated]
                             FROM {services.ReportService.TableFromType(typeof(Post))} post2

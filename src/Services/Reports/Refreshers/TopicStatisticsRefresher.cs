@@ -35,7 +35,7 @@ namespace Garmerio.API.Services.Reports.Refreshers
                             INNER JOIN {services.ReportService.TableFromType(typeof(Relationship))} topicrelation ON topicrelation.[ChildId] = post.[Id] AND topicrelation.[ParentProperty] = 'Posts'
                                 AND topicrelation.[ChildVersion] = post.[Version] AND topicrelation.[ParentVersion] = topic.[Version]
                             WHERE topicrelation.[ParentId] = topic.[Id] AND post.[Version] = poststatus.[LatestVersion]
-                        ) [LikedCount],
+                        ) [NumLikes],
                         (
                             SELECT SUM(post.[Dislikes])
                             FROM {services.ReportService.TableFromType(typeof(Post))} post
@@ -43,7 +43,7 @@ namespace Garmerio.API.Services.Reports.Refreshers
                             INNER JOIN {services.ReportService.TableFromType(typeof(Relationship))} topicrelation ON topicrelation.[ChildId] = post.[Id] AND topicrelation.[ParentProperty] = 'Posts'
                                 AND topicrelation.[ChildVersion] = post.[Version] AND topicrelation.[ParentVersion] = topic.[Version]
                             WHERE topicrelation.[ParentId] = topic.[Id] AND post.[Version] = poststatus.[LatestVersion]
-                        ) [DislikedCount],
+                        ) [NumDislikes],
                         (
                             SELECT TOP 1 publishedtopic.[LastUpdated]
                             FROM {services.ReportService.TableFromType(typeof(Topic))} publishedtopic

@@ -1,0 +1,152 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using Garmerio.API.Models.Content;
+using Garmerio.API.Models.Settings;
+using Garmerio.Core.Models;
+using Garmerio.Core.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Garmerio.Tests.Api
+{
+	/// <summary>
+	/// GET api/media/{id}, images embedded in rich text, and entities posted in several parts. A media item is a Media
+	/// entity saved through api/data; its file is put where the running API's MediaService looks for it.
+	/// </summary>
+	public class MediaTests
+	{
+		private static IMediaService Media => Api.Instance.Services.GetRequiredService<IMediaService>();
+
+		/// <summary>An admin client that reads back the working copy of what it saves.</summary>
+		private static async Task<HttpClient> Admin()
+		{
+			HttpClient admin = Api.Client(await Api.Admin());
+			admin.DefaultRequestHeaders.Add("unpublished", "true");
+			return admin;
+		}
+
+		private static MultipartFormDataContent Form(byte[] data, Dictionary<string, string> fields = null)
+		{
+			MultipartFormDataContent form = new MultipartFormDataContent();
+			form.Add(new ByteArrayContent(data), "Data", "data.json");
+			foreach (KeyValuePair<string, string> field in fields ?? new Dictionary<string, string>())
+				form.Add(new StringContent(field.Value), field.Key);
+			return form;
+		}
+
+		/// <summary>A Media item saved through api/data with its file in its folder; its id.</summary>
+		private static async Task<string> SaveMedia(string filename, string mimeType, byte[] contents)
+		{
+			JObject saved = await Api.Json(await (await Admin()).PostAsync("api/data", Form(Objects.Package(new Media { Name = filename, Filename = filename, MimeType = mimeType }))));
+			string id = (string)saved.SelectToken("result.id") ?? throw new Exception("media not saved: " + saved);
+			string directory = await Media.GetDirectory(Guid.Parse(id));
+			Directory.CreateDirectory(directory);
+			await File.WriteAllBytesAsync(Path.Combine(directory, filename), contents);
+			return id;
+		}
+
+		private static byte[] Png(int width, int height)
+		{
+			using Bitmap bitmap = new Bitmap(width, height);
+			using (Graphics graphics = Graphics.FromImage(bitmap))
+				graphics.Clear(Color.SteelBlue);
+			using MemoryStream stream = new MemoryStream();
+			bitmap.Save(stream, ImageFormat.Png);
+			return stream.ToArray();
+		}
+
+		private static Image Decode(byte[] bytes)
+		{
+			return Image.FromStream(new MemoryStream(bytes));
+		}
+
+		[Fact]
+		public async Task MediaServesAnImageResizedToTheAskedSizeAndQuality()
+		{
+			MediaImageSettings settings = await Media.GetSetting<MediaImageSettings>();
+			string id = await SaveMedia("photo.png", "image/png", Png(settings.SizeMedium + 100, 50));
+			HttpClient client = Api.Client();
+
+			HttpResponseMessage small = await client.GetAsync($"api/media/{id}?size=small");
+			Assert.Equal(200, (int)small.StatusCode);
+			Assert.Equal("image/png", small.Content.Headers.ContentType.MediaType);
+			using (Image image = Decode(await small.Content.ReadAsByteArrayAsync()))
+			{
+				Assert.Equal(settings.SizeSmall, image.Width);
+				Assert.Equal(ImageFormat.Png.Guid, image.RawFormat.Guid);
+			}
+
+			using (Image image = Decode(await client.GetByteArrayAsync($"api/media/{id}?size=original&quality=low")))
+			{
+				Assert.Equal(settings.SizeMedium + 100, image.Width);
+				Assert.Equal(ImageFormat.Jpeg.Guid, image.RawFormat.Guid);
+			}
+		}
+
+		[Fact]
+		public async Task MediaSendsAFileThatIsNoImageAsADownloadUnlessOpened()
+		{
+			byte[] contents = System.Text.Encoding.UTF8.GetBytes("notes " + Guid.NewGuid());
+			string id = await SaveMedia("notes.txt", "text/plain", contents);
+			HttpClient client = Api.Client();
+
+			HttpResponseMessage download = await client.GetAsync($"api/media/{id}?open=false");
+			Assert.Equal("text/plain", download.Content.Headers.ContentType.MediaType);
+			Assert.Equal("attachment", download.Content.Headers.ContentDisposition.DispositionType);
+			Assert.Equal("notes.txt", download.Content.Headers.ContentDisposition.FileName);
+			Assert.Equal(contents, await download.Content.ReadAsByteArrayAsync());
+
+			HttpResponseMessage opened = await client.GetAsync($"api/media/{id}?open=true");
+			Assert.Null(opened.Content.Headers.ContentDisposition);
+			Assert.Equal(contents, await opened.Content.ReadAsByteArrayAsync());
+		}
+
+		[Fact]
+		public async Task MediaIsNotFoundForAnUnknownId()
+		{
+			HttpResponseMessage response = await Api.Client().GetAsync($"api/media/{Guid.NewGuid()}");
+
+			Assert.Equal(404, (int)response.StatusCode);
+		}
+
+		[Fact]
+		public async Task ImagesInRichTextAreSavedToTheMediaFolderAndServed()
+		{
+			MediaImageSettings settings = await Media.GetSetting<MediaImageSettings>();
+			string markup = $"<p><img src=\"data:image/png;base64,{Convert.ToBase64String(Png(settings.SizeLarge + 200, 40))}\"></p>"
+						  + $"<p><img src=\"data:image/png;base64,{Convert.ToBase64String(Png(30, 20))}\"></p>";
+			Lesson lesson = new Lesson { Name = "Lesson " + Guid.NewGuid().ToString("N") };
+			lesson.Units.Add(new RichTextUnit { Name = "Pictures", Markup = markup });
+
+			JObject saved = await Api.Json(await (await Admin()).PostAsync("api/lesson", Form(Objects.Package(lesson))));
+
+			string stored = (string)saved.SelectToken("result.units[0].markup") ?? throw new Exception("lesson not saved: " + saved);
+			string[] urls = System.Text.RegularExpressions.Regex.Matches(stored, "src=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToArray();
+			Assert.Equal(2, urls.Length);
+			Assert.All(urls, url => Assert.Matches("^/media/[0-9a-f]{32}-[01]\\.png$", url));
+			HttpClient client = Api.Client();
+			using (Image wide = Decode(await client.GetByteArrayAsync(urls[0])))
+				Assert.Equal(settings.SizeLarge, wide.Width);
+			using (Image narrow = Decode(await client.GetByteArrayAsync(urls[1])))
+				Assert.Equal(30, narrow.Width);
+		}
+
+		[Fact]
+		public async Task AnEntityPostedInPartsIsSavedWhenTheLastPartArrives()
+		{
+			string name = "parts-" + Guid.NewGuid().ToString("N");
+			byte[] package = Objects.Package(new Media { Name = name, Filename = name + ".txt", MimeType = "text/plain" });
+			int half = package.Length / 2;
+			string uploadId = Guid.NewGuid().ToString();
+			HttpClient admin = await Admin();
+
+			JObject first = await Api.Json(await admin.PostAsync("api/data", Form(package[..half], new Dictionary<string, string> { ["UploadId"] = uploadId, ["TotalParts"] = "2", ["PartNum"] = "1" })));
+			Assert.Null((string)first.SelectToken("result.id"));
+			JObject last = await Api.Json(await admin.PostAsync("api/data", Form(package[half..], new Dictionary<string, string> { ["UploadId"] = uploadId, ["TotalParts"] = "2", ["PartNum"] = "2" })));
+
+			string id = (string)last.SelectToken("result.id") ?? throw new Exception("not saved: " + last);
+			Assert.Equal(name, (string)(await Api.Json(await admin.GetAsync("api/data/" + id))).SelectToken("result.name"));
+		}
+	}
+}

@@ -119,6 +119,9 @@ namespace Garmerio.Core.Data
 					// A stored value that no longer fits the property keeps the property's default.
 				}
 			}
+			// Password hashes never leave the store; a save that carries no password keeps the stored hash.
+			if (entity is User user)
+				user.Password = null;
 			PropertyInfo deleted = type.GetProperty("Deleted", BindingFlags.Public | BindingFlags.Instance);
 			if (deleted != null && deleted.CanWrite && deleted.PropertyType == typeof(bool))
 				deleted.SetValue(entity, key.Deleted);

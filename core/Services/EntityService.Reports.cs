@@ -142,15 +142,17 @@ namespace Garmerio.Core.Services
 		}
 
 		/// <summary>
-		/// The rows a {TypeName} placeholder stands for. A data type keeps a row per saved version, and the given SQL joins some types
-		/// (progress, assignments, signatures, responses) without pinning a version: so only the rows of a current (latest or
-		/// published) version are given, one per entity for the types that are not published separately.
+		/// The rows a {TypeName} placeholder stands for. A data type keeps a row per saved version, and relationships a row per
+		/// saved parent version, while the given SQL joins some of them (progress, assignments, signatures, responses, a member's
+		/// roles and manager) without pinning a version: so only the rows of a current (latest or published) version are given,
+		/// one per entity or link for the types that are not published separately.
 		/// </summary>
 		private static string Rows(string shortName)
 		{
 			Type type = Database.TypeByName(shortName);
-			return type == null || !typeof(DataEntity).IsAssignableFrom(type) ? Database.Source(shortName)
-				: $"(SELECT * FROM {Database.Source(type)} WHERE [Version] IN (SELECT [LatestVersion] FROM [Status] UNION SELECT [PublishedVersion] FROM [Status]))";
+			string version = type == typeof(Relationship) ? "ParentVersion" : typeof(DataEntity).IsAssignableFrom(type) ? "Version" : null;
+			return version == null ? Database.Source(shortName)
+				: $"(SELECT * FROM {Database.Source(type)} WHERE [{version}] IN (SELECT [LatestVersion] FROM [Status] UNION SELECT [PublishedVersion] FROM [Status]))";
 		}
 	}
 }

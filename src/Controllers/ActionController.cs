@@ -1195,7 +1195,7 @@ namespace Garmerio.API.Controllers
                 return await services.ResponseService.CreateResponse(HttpContext, csv);
             }
 
-            return await services.ResponseService.CreateResponse(HttpContext, new BadRequestException());
+            return await services.ResponseService.CreateErrorResponse(HttpContext, new BadRequestException());
         }
 
         [Authorize]

@@ -903,7 +903,7 @@ namespace Garmerio.API.Controllers
                             }
                         }
                     }
-                    else if (entity is Post post1)
+                    else if (entity is Post post1 && isNew)
                     {
                         EntityList<DataEntity> ancestors = await service.GetAncestors(entity.Id.Value);
                         if (ancestors.Count() > 0)

@@ -61,7 +61,7 @@ namespace Garmerio.API.Models.Content
         public PointerList<MemberRole> MemberRoles { get; set; } = new PointerList<MemberRole>();
 
         /// <summary>
-        /// Set when the current member has bought the course.
+        /// PurchaseService refuses a course that has one; reads do not fill it: a purchase is stored in the member's PurchasedCourses.
         /// </summary>
         public PurchasedCourse Purchase { get; set; }
 

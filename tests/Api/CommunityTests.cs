@@ -163,12 +163,12 @@ namespace Garmerio.Tests.Api
 				Assert.Equal(new[] { post }, await Posts(topic, readerToken));
 
 				await Api.Get($"api/incdislikes/{post}", authorToken);
-			});
 
-			Assert.Empty(await Posts(topic, readerToken));
-			Assert.Equal(404, (int)(await Api.Get($"api/post/{post}", readerToken)).SelectToken("status.code"));
-			JToken own = (await Api.Get($"api/post/{post}", authorToken))["result"];
-			Assert.True((bool)own["deleted"] && (bool)own["dislikeThresholdReached"]);
+				Assert.Empty(await Posts(topic, readerToken));
+				Assert.Equal(404, (int)(await Api.Get($"api/post/{post}", readerToken)).SelectToken("status.code"));
+				JToken own = (await Api.Get($"api/post/{post}", authorToken))["result"];
+				Assert.True((bool)own["deleted"] && (bool)own["dislikeThresholdReached"]);
+			});
 		}
 
 		[Fact]
@@ -236,7 +236,7 @@ namespace Garmerio.Tests.Api
 
 			Assert.Contains("<p>Please start your course.</p>", Assert.Single(Mails(memberEmail, reminder.Title)));
 			Assert.Single(Mails(managerEmail, reminder.Title));
-			Assert.Single((await Api.Get("api/usernotification?levels=1", memberToken)).SelectToken("result").Where(n => (string)n.SelectToken("notification.entity.title") == reminder.Title));
+			Assert.Single((await Api.Get("api/usernotification?levels=1", memberToken)).SelectToken("result"), n => (string)n.SelectToken("notification.entity.title") == reminder.Title);
 		}
 	}
 }

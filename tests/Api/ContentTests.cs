@@ -416,7 +416,7 @@ namespace Garmerio.Tests.Api
 			JObject read = await Get($"api/article/{article}");
 			Assert.Equal(1, (int)read.SelectToken("result.likes"));
 			Assert.Equal(1, (int)read.SelectToken("result.dislikes"));
-			await Get($"api/decdislikes/{article}");
+			Assert.Equal(200, Code(await Get($"api/decdislikes/{article}")));
 			Assert.Equal(0, (int)(await Get($"api/article/{article}")).SelectToken("result.dislikes"));
 
 			(string author, string _) = await Member();
@@ -470,7 +470,7 @@ namespace Garmerio.Tests.Api
 			string id = (string)(await SaveCourse()).SelectToken("result.id");
 			string copy = Unique("Copy");
 			Assert.Equal(200, Code(await Get($"api/clone/{id}?name={Uri.EscapeDataString(copy)}")));
-			JToken clone = Assert.Single((await Get("api/course?total=100000")).SelectToken("result").Where(c => (string)c["name"] == copy));
+			JToken clone = Assert.Single((await Get("api/course?total=100000")).SelectToken("result"), c => (string)c["name"] == copy);
 			Assert.NotEqual(id, (string)clone["id"]);
 			Assert.Single((await Get($"api/course/{(string)clone["id"]}/outline")).SelectToken("result"));
 			Assert.Equal(400, Code(await Get($"api/clone/{Guid.NewGuid()}")));
@@ -480,8 +480,9 @@ namespace Garmerio.Tests.Api
 			JToken notice = null;
 			for (int i = 0; i < 100 && notice == null; i++)
 			{
+				// Each poll asks for another page size, so it is not answered from a list cached before the notification came.
 				await Task.Delay(100);
-				notice = (await Get($"api/usernotification?levels=1&total={100000 + i}")).SelectToken("result").FirstOrDefault(n => ((string)n.SelectToken("notification.entity.message") ?? "").Contains(background));
+				notice = (await Get($"api/usernotification?total={100000 + i}")).SelectToken("result").FirstOrDefault(n => ((string)n.SelectToken("notification.entity.message") ?? "").Contains(background));
 			}
 			Assert.NotNull(notice);
 			Assert.Equal("Your duplicated item is ready", (string)notice.SelectToken("notification.entity.title"));

@@ -32,25 +32,19 @@ namespace Garmerio.Tests.Api
 			return name + " " + Guid.NewGuid().ToString("N");
 		}
 
-		/// <summary>Saves an entity as the admin through its entity route; the saved entity.</summary>
-		private static async Task<JObject> Save(string type, object entity, string parentId = null, int levels = -1, bool publish = false)
+		/// <summary>Saves an entity as the admin through its entity route (as the back office does: reading back what it saved); its id.</summary>
+		private static async Task<string> Id(string type, object entity, string parentId = null, int levels = -1, bool publish = false)
 		{
-			Dictionary<string, string> fields = new Dictionary<string, string> { ["Levels"] = levels.ToString(), ["Publish"] = publish.ToString() };
-			if (parentId != null)
-				fields["ParentId"] = parentId;
 			MultipartFormDataContent form = new MultipartFormDataContent();
 			form.Add(new ByteArrayContent(Objects.Package(entity)), "Data", "data.json");
-			foreach (KeyValuePair<string, string> field in fields)
-				form.Add(new StringContent(field.Value), field.Key);
+			form.Add(new StringContent(levels.ToString()), "Levels");
+			form.Add(new StringContent(publish.ToString()), "Publish");
+			if (parentId != null)
+				form.Add(new StringContent(parentId), "ParentId");
 			HttpClient admin = Api.Client(await Api.Admin());
 			admin.DefaultRequestHeaders.Add("unpublished", "true");
 			JObject saved = await Api.Json(await admin.PostAsync("api/" + type, form));
-			return (JObject)saved["result"] ?? throw new Exception(type + " not saved: " + saved);
-		}
-
-		private static async Task<string> Id(string type, object entity, string parentId = null, int levels = -1, bool publish = false)
-		{
-			return (string)(await Save(type, entity, parentId, levels, publish))["id"];
+			return (string)saved.SelectToken("result.id") ?? throw new Exception(type + " not saved: " + saved);
 		}
 
 		private static async Task<Built> BuildCourse()
@@ -70,7 +64,7 @@ namespace Garmerio.Tests.Api
 			Lesson lesson2 = new Lesson { Name = "Lesson 2", CompletionTime = 5 };
 			lesson2.Units.Add(new RichTextUnit { Id = c.Unit3, Name = "More", Markup = "<p>More</p>" });
 			c.Lesson2 = await Id("lesson", lesson2, c.Course, 2);
-			Assert.Equal(200, (int)(await Api.Get($"api/publish/{c.Course}?includeDescendants=true", await Api.Admin())).SelectToken("status.code"));
+			Assert.Equal(200, Code(await Api.Get($"api/publish/{c.Course}?includeDescendants=true", await Api.Admin())));
 			return c;
 		}
 
@@ -230,8 +224,7 @@ namespace Garmerio.Tests.Api
 		[Fact]
 		public async Task AMemberSignsAnArticle()
 		{
-			string name = Unique("Article");
-			string article = await Id("article", new Article { Name = name, Slug = name.Replace(' ', '-') }, publish: true);
+			string article = await Published("article", new Article());
 			(string member, string token) = await NewMember();
 
 			Assert.Equal(404, Code(await Api.Get($"api/signature/{article}", token)));
@@ -378,7 +371,13 @@ namespace Garmerio.Tests.Api
 			auto.Collections.Add(new Collection { Id = Guid.Parse(collection) });
 			await Id("autoassignment", auto);
 
-			(string member, string token) = await NewMember(role);
+			string name = "learner" + Guid.NewGuid().ToString("N")[..10];
+			Member saved = new Member { Username = name, Email = name + "@example.com", Password = "Learn-Pass-1" };
+			saved.Roles.Add(new MemberRole { Id = Guid.Parse(role) });
+			string member = await Id("member", saved);
+			saved.Id = Guid.Parse(member);
+			await Id("member", saved); // saved again: the collection is assigned already
+			string token = await Api.SignIn(name, "Learn-Pass-1");
 
 			JToken assignment = Assert.Single(await Assignments(member));
 			Assert.Equal(collection, (string)assignment["collectionId"]);
@@ -414,6 +413,8 @@ namespace Garmerio.Tests.Api
 			Assert.Equal(new[] { c.Course, article, unassigned }.OrderBy(i => i), history.Select(a => (string)a.SelectToken("item.id")).OrderBy(i => i));
 			Assert.True((bool)Assert.Single(history, a => (string)a.SelectToken("item.id") == c.Course).SelectToken("progress.completed"));
 			Assert.NotNull((string)Assert.Single(history, a => (string)a.SelectToken("item.id") == unassigned).SelectToken("signature.dateSigned"));
+			// any other type lists the finished assigned items only
+			Assert.Equal(new[] { c.Course, article }.OrderBy(i => i), (await Journey("completed", token)).Select(a => (string)a.SelectToken("item.id")).OrderBy(i => i));
 		}
 	}
 }

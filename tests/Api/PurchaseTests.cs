@@ -71,7 +71,7 @@ namespace Garmerio.Tests.Api
 		}
 
 		[Fact]
-		public async Task PaidPurchaseStoresTheCourseTheCustomerAndTheCardOnTheMember()
+		public async Task PaidPurchaseStoresTheCustomerAndTheCardOnTheMember()
 		{
 			string course = await SaveCourse(true);
 			(string member, string _, string token) = await SignedInMember();

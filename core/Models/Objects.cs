@@ -20,7 +20,7 @@ namespace Garmerio.Core.Models
 				TypeNameHandling = TypeNameHandling.Auto,
 				ReferenceLoopHandling = ReferenceLoopHandling.Ignore
 			};
-			return (T)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(item, typeof(object), settings), typeof(object) == typeof(T) ? item.GetType() : typeof(T), settings);
+			return (T)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(item, typeof(object), settings), typeof(T), settings);
 		}
 
 		public static byte[] Package(object item)

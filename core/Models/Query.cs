@@ -112,6 +112,5 @@ namespace Garmerio.Core.Models
 
 	public enum IsolationLevel
 	{
-		ReadCommitted, ReadUncommitted
 	}
 }

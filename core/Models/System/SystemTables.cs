@@ -41,19 +41,14 @@ namespace Garmerio.Core.Models.System
 		public DateTime ActivityDate { get; set; }
 	}
 
-	/// <summary>Codes of ActivityLog.ActivityType.</summary>
+	/// <summary>Codes of ActivityLog.ActivityType: 3 a view, 5 a sign-up, 6 a sign-in.</summary>
 	public enum ActivityLogType
 	{
-		View = 3,
-		SignUp = 5,
 		UserLogin = 6
 	}
 
 	public enum ActivityType
 	{
-		View = 3,
-		SignUp = 5,
-		UserLogin = 6,
 		CompleteArticle = 7
 	}
 }

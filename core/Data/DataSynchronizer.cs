@@ -15,25 +15,22 @@ namespace Garmerio.Core.Data
 		public void Run()
 		{
 			using SqliteConnection connection = Database.Open();
-			Execute(connection, "PRAGMA journal_mode = WAL;");
+			connection.Execute("PRAGMA journal_mode = WAL;");
 			using SqliteTransaction transaction = connection.BeginTransaction();
 			foreach (Type type in Database.SystemTypes.Concat(Assemblies.GetReportTypes(Assemblies.GetAssemblies())))
 				Sync(connection, type);
 			foreach (Type type in Database.DataTypes)
 			{
 				Sync(connection, type);
-				Execute(connection, "CREATE INDEX IF NOT EXISTS [IX_" + type.Name + "_Id] ON [" + type.Name + "] ([Id], [Version]);");
-				Execute(connection, "CREATE INDEX IF NOT EXISTS [IX_" + type.Name + "_Version] ON [" + type.Name + "] ([Version]);");
-				using SqliteCommand command = connection.CreateCommand();
-				command.CommandText = "INSERT INTO [EntityType] ([EntityClass]) SELECT @c WHERE NOT EXISTS (SELECT 1 FROM [EntityType] WHERE [EntityClass] = @c);";
-				command.Parameter("@c", type.Name);
-				command.ExecuteNonQuery();
+				connection.Execute("CREATE INDEX IF NOT EXISTS [IX_" + type.Name + "_Id] ON [" + type.Name + "] ([Id], [Version]);");
+				connection.Execute("CREATE INDEX IF NOT EXISTS [IX_" + type.Name + "_Version] ON [" + type.Name + "] ([Version]);");
+				connection.Execute("INSERT INTO [EntityType] ([EntityClass]) SELECT @c WHERE NOT EXISTS (SELECT 1 FROM [EntityType] WHERE [EntityClass] = @c);", ("@c", type.Name));
 			}
-			Execute(connection, "CREATE INDEX IF NOT EXISTS [IX_Status_EntityId] ON [Status] ([EntityId]);");
-			Execute(connection, "CREATE INDEX IF NOT EXISTS [IX_Relationship_Parent] ON [Relationship] ([ParentId], [ParentVersion]);");
-			Execute(connection, "CREATE INDEX IF NOT EXISTS [IX_Relationship_Version] ON [Relationship] ([ParentVersion]);");
-			Execute(connection, "CREATE INDEX IF NOT EXISTS [IX_Relationship_Child] ON [Relationship] ([ChildId]);");
-			Execute(connection, "CREATE INDEX IF NOT EXISTS [IX_ActivityLog_Date] ON [ActivityLog] ([ActivityDate]);");
+			connection.Execute("CREATE INDEX IF NOT EXISTS [IX_Status_EntityId] ON [Status] ([EntityId]);");
+			connection.Execute("CREATE INDEX IF NOT EXISTS [IX_Relationship_Parent] ON [Relationship] ([ParentId], [ParentVersion]);");
+			connection.Execute("CREATE INDEX IF NOT EXISTS [IX_Relationship_Version] ON [Relationship] ([ParentVersion]);");
+			connection.Execute("CREATE INDEX IF NOT EXISTS [IX_Relationship_Child] ON [Relationship] ([ChildId]);");
+			connection.Execute("CREATE INDEX IF NOT EXISTS [IX_ActivityLog_Date] ON [ActivityLog] ([ActivityDate]);");
 			transaction.Commit();
 		}
 
@@ -46,35 +43,24 @@ namespace Garmerio.Core.Data
 			{
 				IEnumerable<string> definitions = columns.Select(p => type == typeof(Models.System.EntityType) && p.Name == "EntityTypeId"
 					? "[EntityTypeId] INTEGER PRIMARY KEY" : "[" + p.Name + "] " + Database.SqlType(p.PropertyType));
-				Execute(connection, "CREATE TABLE [" + table + "] (" + string.Join(", ", definitions) + ");");
+				connection.Execute("CREATE TABLE [" + table + "] (" + string.Join(", ", definitions) + ");");
 				return;
 			}
 			HashSet<string> existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-			using (SqliteCommand command = connection.CreateCommand())
+			using (SqliteCommand command = connection.Command("SELECT [name] FROM pragma_table_info(@t);", ("@t", table)))
 			{
-				command.CommandText = "SELECT [name] FROM pragma_table_info(@t);";
-				command.Parameter("@t", table);
 				using SqliteDataReader reader = command.ExecuteReader();
 				while (reader.Read())
 					existing.Add(reader.GetString(0));
 			}
 			foreach (PropertyInfo column in columns.Where(p => !existing.Contains(p.Name)))
-				Execute(connection, "ALTER TABLE [" + table + "] ADD COLUMN [" + column.Name + "] " + Database.SqlType(column.PropertyType) + ";");
+				connection.Execute("ALTER TABLE [" + table + "] ADD COLUMN [" + column.Name + "] " + Database.SqlType(column.PropertyType) + ";");
 		}
 
 		private static bool TableExists(SqliteConnection connection, string table)
 		{
-			using SqliteCommand command = connection.CreateCommand();
-			command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE [type] = 'table' AND [name] = @t COLLATE NOCASE;";
-			command.Parameter("@t", table);
+			using SqliteCommand command = connection.Command("SELECT COUNT(*) FROM sqlite_master WHERE [type] = 'table' AND [name] = @t COLLATE NOCASE;", ("@t", table));
 			return Convert.ToInt64(command.ExecuteScalar()) > 0;
-		}
-
-		private static void Execute(SqliteConnection connection, string sql)
-		{
-			using SqliteCommand command = connection.CreateCommand();
-			command.CommandText = sql;
-			command.ExecuteNonQuery();
 		}
 	}
 }

@@ -19,21 +19,41 @@ namespace Garmerio.Core.Data
 	/// </summary>
 	public static class Database
 	{
-		public const string DateFormat = "yyyy-MM-dd HH:mm:ss.fffffff";
+		public const string DateFormat = SqlServerConnection.DateFormat;
 
 		public static string ConnectionString { get; set; } = "Data Source=garmerio.db";
 
 		private static readonly ConcurrentDictionary<Type, PropertyInfo[]> columns = new ConcurrentDictionary<Type, PropertyInfo[]>();
+		private static readonly ConcurrentDictionary<Type, PropertyInfo[]> relationships = new ConcurrentDictionary<Type, PropertyInfo[]>();
 
 		public static SqliteConnection Open()
 		{
 			SqliteConnection connection = SqlServerConnection.Open(ConnectionString);
-			using (SqliteCommand pragma = connection.CreateCommand())
-			{
-				pragma.CommandText = "PRAGMA busy_timeout = 30000;";
-				pragma.ExecuteNonQuery();
-			}
+			connection.Execute("PRAGMA busy_timeout = 30000;");
 			return connection;
+		}
+
+		/// <summary>A command on the connection, the values given as parameters (as they are stored).</summary>
+		public static SqliteCommand Command(this SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)
+		{
+			SqliteCommand command = connection.CreateCommand();
+			command.CommandText = sql;
+			foreach ((string name, object value) in parameters)
+				command.Parameter(name, value);
+			return command;
+		}
+
+		/// <summary>Runs a statement on the connection (see Command) and returns the number of rows it changed.</summary>
+		public static int Execute(this SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)
+		{
+			using SqliteCommand command = connection.Command(sql, parameters);
+			return command.ExecuteNonQuery();
+		}
+
+		/// <summary>The Status column that gives the version a read sees: PublishedVersion for published reads, else LatestVersion.</summary>
+		public static string VersionColumn(bool published)
+		{
+			return published ? "PublishedVersion" : "LatestVersion";
 		}
 
 		/// <summary>The table of a type: its short class name.</summary>
@@ -55,8 +75,8 @@ namespace Garmerio.Core.Data
 		/// <summary>The relationship properties of a type.</summary>
 		public static PropertyInfo[] Relationships(Type type)
 		{
-			return type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-				.Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && IsContainer(p.PropertyType)).ToArray();
+			return relationships.GetOrAdd(type, t => t.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+				.Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && IsContainer(p.PropertyType)).ToArray());
 		}
 
 		/// <summary>
@@ -74,6 +94,12 @@ namespace Garmerio.Core.Data
 					.OrderBy(p => Array.IndexOf(first, p.Name) is int i && i >= 0 ? i : first.Length)
 					.ToArray();
 			});
+		}
+
+		/// <summary>The stored column of a type for a field name, case-insensitive; null when it has none.</summary>
+		public static PropertyInfo Column(Type type, string field)
+		{
+			return Columns(type).FirstOrDefault(p => string.Equals(p.Name, field, StringComparison.OrdinalIgnoreCase));
 		}
 
 		private static bool IsStored(Type type)
@@ -223,23 +249,14 @@ namespace Garmerio.Core.Data
 			return "(" + string.Join(" UNION ALL ", tables.Select(t => "SELECT " + columnList + " FROM [" + Table(t) + "]")) + ")";
 		}
 
-		/// <summary>Source(type) for a short class name; null when the name is unknown.</summary>
-		public static string Source(string shortName)
-		{
-			Type type = TypeByName(shortName);
-			return type == null ? null : Source(type);
-		}
-
-		/// <summary>Maps the columns of the current row by name onto a new object of the given type.</summary>
+		/// <summary>Maps the columns of the current row by name (case-insensitive) onto the stored properties of a new object of the given type.</summary>
 		public static object Read(IDataRecord record, Type type)
 		{
 			object item = Activator.CreateInstance(type);
-			Dictionary<string, PropertyInfo> properties = type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-				.Where(p => p.CanWrite && p.GetIndexParameters().Length == 0)
-				.GroupBy(p => p.Name.ToLower()).ToDictionary(g => g.Key, g => g.First());
 			for (int i = 0; i < record.FieldCount; i++)
 			{
-				if (properties.TryGetValue(record.GetName(i).ToLower(), out PropertyInfo property) && IsStored(property.PropertyType))
+				PropertyInfo property = Column(type, record.GetName(i));
+				if (property != null)
 					property.SetValue(item, FromDb(record.GetValue(i), property.PropertyType));
 			}
 			return item;

@@ -15,10 +15,9 @@ namespace Garmerio.Core.Data
 	/// </summary>
 	public class EntityReader
 	{
-		/// <summary>A row to load: the entity, the version, its EntityTypeId and, when read through a link, the link's SortOrder.</summary>
+		/// <summary>A row to load: the version, its entity's EntityTypeId and Deleted flag and, when read through a link, the link's SortOrder.</summary>
 		public struct Key
 		{
-			public Guid Id;
 			public Guid Version;
 			public int TypeId;
 			public bool Deleted;
@@ -46,7 +45,7 @@ namespace Garmerio.Core.Data
 
 		public Type[] ExcludeTypes { get; set; }
 
-		public string VersionColumn => published ? "PublishedVersion" : "LatestVersion";
+		private string VersionColumn => Database.VersionColumn(published);
 
 		/// <summary>The Status row of an entity: its type, deleted flag and the version this reader sees (null when none).</summary>
 		public Key? Status(Guid id)
@@ -59,7 +58,6 @@ namespace Garmerio.Core.Data
 				return null;
 			return new Key
 			{
-				Id = id,
 				TypeId = reader.GetInt32(0),
 				Deleted = !reader.IsDBNull(1) && reader.GetInt64(1) != 0,
 				Version = reader.IsDBNull(2) ? Guid.Empty : Guid.Parse(reader.GetString(2))
@@ -196,7 +194,7 @@ namespace Garmerio.Core.Data
 			foreach (Guid[] chunk in byVersion.Keys.Chunk(500))
 			{
 				using SqliteCommand command = connection.CreateCommand();
-				command.CommandText = "SELECT r.[ParentVersion], r.[ParentProperty], r.[SortOrder], r.[ChildId], s.[" + VersionColumn + "], s.[EntityTypeId], s.[Deleted] "
+				command.CommandText = "SELECT r.[ParentVersion], r.[ParentProperty], r.[SortOrder], s.[" + VersionColumn + "], s.[EntityTypeId], s.[Deleted] "
 					+ "FROM [Relationship] r JOIN [Status] s ON s.[EntityId] = r.[ChildId] WHERE r.[ParentVersion] IN (" + string.Join(", ", chunk.Select((v, i) => "@v" + i)) + ") "
 					+ "AND s.[" + VersionColumn + "] IS NOT NULL" + (IgnoreDeleted ? string.Empty : " AND s.[Deleted] = 0")
 					+ (RelationshipType == RelationshipType.None ? string.Empty : " AND r.[RelationshipType] = @type") + " ORDER BY r.[SortOrder], r.rowid;";
@@ -208,10 +206,9 @@ namespace Garmerio.Core.Data
 				{
 					Key key = new Key
 					{
-						Id = Guid.Parse(reader.GetString(3)),
-						Version = Guid.Parse(reader.GetString(4)),
-						TypeId = reader.GetInt32(5),
-						Deleted = reader.GetInt64(6) != 0,
+						Version = Guid.Parse(reader.GetString(3)),
+						TypeId = reader.GetInt32(4),
+						Deleted = reader.GetInt64(5) != 0,
 						SortOrder = reader.IsDBNull(2) ? 0 : reader.GetInt32(2)
 					};
 					Type childType = EntityTypes.Type(connection, key.TypeId);
@@ -281,7 +278,7 @@ namespace Garmerio.Core.Data
 			string score = null;
 			if (!string.IsNullOrWhiteSpace(search) && searchFields != null)
 			{
-				string pattern = query.Param("%" + search.Trim().Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%");
+				string pattern = query.Param("%" + QueryBuilder.Escape(search.Trim()) + "%");
 				List<string> matches = new List<string>();
 				List<string> weights = new List<string>();
 				foreach (SearchField field in searchFields.Where(f => f?.Field != null))
@@ -314,7 +311,7 @@ namespace Garmerio.Core.Data
 			order.AddRange(new[] { "t.[SortOrder]", "t.[DateCreated]", "t.[Id]" });
 			int offset = (settings?.Start ?? 0) + (settings?.Skip ?? 0);
 			int limit = settings?.Take ?? (settings != null && settings.PageSize > 0 ? settings.PageSize : -1);
-			command.CommandText = "SELECT t.[Id], t.[Version], s.[EntityTypeId], s.[Deleted], " + (score ?? "0") + " AS [__score], " + (link ?? "NULL") + " AS [__link] FROM "
+			command.CommandText = "SELECT t.[Version], s.[EntityTypeId], s.[Deleted], " + (score ?? "0") + " AS [__score], " + (link ?? "NULL") + " AS [__link] FROM "
 				+ query.RootFrom + " WHERE " + filter + " ORDER BY " + string.Join(", ", order) + " LIMIT " + query.Param(limit) + " OFFSET " + query.Param(offset) + ";";
 			List<Key> keys = new List<Key>();
 			List<int> scores = new List<int>();
@@ -324,13 +321,12 @@ namespace Garmerio.Core.Data
 				{
 					keys.Add(new Key
 					{
-						Id = Guid.Parse(reader.GetString(0)),
-						Version = Guid.Parse(reader.GetString(1)),
-						TypeId = reader.GetInt32(2),
-						Deleted = reader.GetInt64(3) != 0,
-						SortOrder = reader.IsDBNull(5) ? null : reader.GetInt32(5)
+						Version = Guid.Parse(reader.GetString(0)),
+						TypeId = reader.GetInt32(1),
+						Deleted = reader.GetInt64(2) != 0,
+						SortOrder = reader.IsDBNull(4) ? null : reader.GetInt32(4)
 					});
-					scores.Add(reader.IsDBNull(4) ? 0 : reader.GetInt32(4));
+					scores.Add(reader.IsDBNull(3) ? 0 : reader.GetInt32(3));
 				}
 			}
 			DataEntity[] entities = Load(keys, levels);
@@ -388,7 +384,7 @@ namespace Garmerio.Core.Data
 				{
 					object value = row?[i];
 					entity.AdditionalFields[fields[i].Alias] = value;
-					PropertyInfo property = QueryBuilder.Find(entity.GetType(), fields[i].Alias);
+					PropertyInfo property = Database.Column(entity.GetType(), fields[i].Alias);
 					if (property != null && value != null)
 					{
 						try

@@ -40,7 +40,7 @@ namespace Garmerio.Core.Data
 		public QueryBuilder(SqliteCommand command, bool published, Type rootType)
 		{
 			this.command = command;
-			VersionColumn = published ? "PublishedVersion" : "LatestVersion";
+			VersionColumn = Database.VersionColumn(published);
 			Root = IsEntity(rootType) ? new Scope { Alias = "t", Type = rootType, Deleted = "s.[Deleted]", TypeId = "s.[EntityTypeId]" } : new Scope { Alias = "t", Type = rootType };
 		}
 
@@ -62,7 +62,7 @@ namespace Garmerio.Core.Data
 		public string Param(object value)
 		{
 			string name = "@p" + command.Parameters.Count;
-			command.Parameters.AddWithValue(name, Database.ToDb(value));
+			command.Parameter(name, value);
 			return name;
 		}
 
@@ -83,12 +83,6 @@ namespace Garmerio.Core.Data
 				+ statusAlias + ".[" + VersionColumn + "] = " + alias + ".[Version]";
 		}
 
-		/// <summary>The stored column of a type for a field name, case-insensitive.</summary>
-		public static PropertyInfo Find(Type type, string field)
-		{
-			return Database.Columns(type).FirstOrDefault(p => string.Equals(p.Name, field, StringComparison.OrdinalIgnoreCase));
-		}
-
 		/// <summary>
 		/// The SQL of a field in a scope: its column, Status.Deleted for "Deleted", the column of the persisted subtypes that
 		/// have it (by version) when the scope's type lacks it, or NULL.
@@ -97,16 +91,16 @@ namespace Garmerio.Core.Data
 		{
 			if (scope.Deleted != null && string.Equals(field, "Deleted", StringComparison.OrdinalIgnoreCase))
 				return (scope.Deleted, typeof(bool));
-			PropertyInfo property = Find(scope.Type, field);
+			PropertyInfo property = Database.Column(scope.Type, field);
 			if (property != null)
 				return (scope.Alias + ".[" + property.Name + "]", property.PropertyType);
 			if (IsEntity(scope.Type))
 			{
-				Type[] owners = Database.Persisted(scope.Type).Where(t => Find(t, field) != null).ToArray();
+				Type[] owners = Database.Persisted(scope.Type).Where(t => Database.Column(t, field) != null).ToArray();
 				if (owners.Length > 0)
 				{
-					string union = string.Join(" UNION ALL ", owners.Select(t => "SELECT [Version], [" + Find(t, field).Name + "] AS [Value] FROM [" + Database.Table(t) + "]"));
-					return ("(SELECT x.[Value] FROM (" + union + ") x WHERE x.[Version] = " + scope.Alias + ".[Version])", Find(owners[0], field).PropertyType);
+					string union = string.Join(" UNION ALL ", owners.Select(t => "SELECT [Version], [" + Database.Column(t, field).Name + "] AS [Value] FROM [" + Database.Table(t) + "]"));
+					return ("(SELECT x.[Value] FROM (" + union + ") x WHERE x.[Version] = " + scope.Alias + ".[Version])", Database.Column(owners[0], field).PropertyType);
 				}
 			}
 			return ("NULL", typeof(object));
@@ -158,7 +152,8 @@ namespace Garmerio.Core.Data
 			return value is IEnumerable && !(value is string) && !(value is byte[]);
 		}
 
-		private static string Escape(string text)
+		/// <summary>The text with LIKE's wildcards (% and _) and the backslash escaped by a backslash, for LIKE ... ESCAPE '\'.</summary>
+		public static string Escape(string text)
 		{
 			return text.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
 		}
@@ -239,7 +234,7 @@ namespace Garmerio.Core.Data
 			property = p.RelatedField;
 			if (p.RelatedField == null)
 				return p.Field != null ? Direction.Column : Direction.None;
-			if (p.Field != null && Find(p.RelatedObject, p.RelatedField) != null)
+			if (p.Field != null && Database.Column(p.RelatedObject, p.RelatedField) != null)
 				return Direction.Column;
 			PropertyInfo onRelated = Relationship(p.RelatedObject, p.RelatedField);
 			PropertyInfo onCurrent = Relationship(current, p.RelatedField);

@@ -1,7 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Garmerio.Core.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
@@ -43,14 +43,10 @@ namespace Garmerio.Core.Models
 		/// <summary>Names the program's own data types by short class name and accepts no other type.</summary>
 		private class DataTypeBinder : ISerializationBinder
 		{
-			private static Dictionary<string, Type> types;
-
 			public Type BindToType(string assemblyName, string typeName)
 			{
-				types ??= Assemblies.GetDataTypes(Assemblies.GetAssemblies()).GroupBy(t => t.Name.ToLower()).ToDictionary(g => g.Key, g => g.First());
-				if (types.TryGetValue(typeName.ToLower(), out Type type))
-					return type;
-				throw new JsonSerializationException("Unknown type: " + typeName);
+				return Database.DataTypes.FirstOrDefault(t => string.Equals(t.Name, typeName, StringComparison.OrdinalIgnoreCase))
+					?? throw new JsonSerializationException("Unknown type: " + typeName);
 			}
 
 			public void BindToName(Type serializedType, out string assemblyName, out string typeName)

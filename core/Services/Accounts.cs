@@ -73,7 +73,7 @@ namespace Garmerio.Core.Services
 			AccessToken token = new AccessToken { Token = Guid.NewGuid(), UserId = userId, Expiration = DateTime.UtcNow.Add(Lifetime) };
 			await Sql.Execute($"DELETE FROM {Sql.Table(typeof(AccessToken))} WHERE [Expiration] < @now; "
 				+ $"INSERT INTO {Sql.Table(typeof(AccessToken))} ([Token], [UserId], [Expiration]) VALUES (@token, @user, @expiration);",
-				"@now", DateTime.UtcNow, "@token", token.Token, "@user", userId, "@expiration", token.Expiration);
+				("@now", DateTime.UtcNow), ("@token", token.Token), ("@user", userId), ("@expiration", token.Expiration));
 			return token;
 		}
 
@@ -82,12 +82,12 @@ namespace Garmerio.Core.Services
 		{
 			AccessToken found = (await Sql.Query($"SELECT [UserId], [Expiration] FROM {Sql.Table(typeof(AccessToken))} WHERE [Token] = @token AND [Expiration] > @now",
 				r => new AccessToken { Token = token, UserId = Sql.Value<Guid>(r, 0), Expiration = Sql.Value<DateTime>(r, 1) },
-				"@token", token, "@now", DateTime.UtcNow)).FirstOrDefault();
+				("@token", token), ("@now", DateTime.UtcNow))).FirstOrDefault();
 			if (found != null && extend)
 			{
 				found.Expiration = DateTime.UtcNow.Add(Lifetime);
 				await Sql.Execute($"UPDATE {Sql.Table(typeof(AccessToken))} SET [Expiration] = @expiration WHERE [Token] = @token",
-					"@expiration", found.Expiration, "@token", token);
+					("@expiration", found.Expiration), ("@token", token));
 			}
 			return found;
 		}

@@ -10,7 +10,7 @@ namespace Garmerio.Core.Services
 		public Task SaveActivity(int activityType, Guid? entityId, Guid? userId)
 		{
 			return Sql.Execute($"INSERT INTO {Sql.Table(typeof(ActivityLog))} ([Id], [EntityId], [UserId], [ActivityType], [ActivityDate]) VALUES (@id, @entity, @user, @type, @date)",
-				"@id", Guid.NewGuid(), "@entity", entityId, "@user", userId, "@type", activityType, "@date", DateTime.UtcNow);
+				("@id", Guid.NewGuid()), ("@entity", entityId), ("@user", userId), ("@type", activityType), ("@date", DateTime.UtcNow));
 		}
 	}
 }

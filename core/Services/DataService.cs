@@ -27,9 +27,6 @@ namespace Garmerio.Core.Services
 			this.published = published;
 		}
 
-		/// <summary>The Status column this service reads.</summary>
-		protected string VersionColumn => published ? "PublishedVersion" : "LatestVersion";
-
 		/// <summary>
 		/// Entities of T (or of childType, when it is a T) and subtypes, as their concrete types with their relationships one
 		/// level deep (two with loadRelated). ignoreDeleted = true includes soft-deleted ones. With parentId: the children of
@@ -93,13 +90,12 @@ namespace Garmerio.Core.Services
 		public virtual async Task Save<T>(T entity, int depth = 1, Guid? modifiedBy = null, Guid? parentId = null, string parentProperty = null,
 			RelationshipType parentRelationship = RelationshipType.OneToMany) where T : DataEntity
 		{
-			using SqliteConnection connection = Database.Open();
-			using SqliteTransaction transaction = connection.BeginTransaction();
-			EntityWriter writer = new EntityWriter(connection);
-			writer.Save(entity, depth);
-			if (parentId.HasValue)
-				writer.Link(parentId.Value, entity.Id.Value, parentProperty ?? "Children", parentRelationship);
-			transaction.Commit();
+			Write(w =>
+			{
+				w.Save(entity, depth);
+				if (parentId.HasValue)
+					w.Link(parentId.Value, entity.Id.Value, parentProperty ?? "Children", parentRelationship);
+			});
 		}
 
 		/// <summary>Runs writes on one connection in one transaction.</summary>
@@ -145,7 +141,7 @@ namespace Garmerio.Core.Services
 			using SqliteTransaction transaction = connection.BeginTransaction();
 			EntityReader.Key status = new EntityReader(connection, published).Status(id) ?? throw new KeyNotFoundException("No entity " + id);
 			Type type = EntityTypes.Type(connection, status.TypeId);
-			PropertyInfo column = QueryBuilder.Find(type, field) ?? throw new ArgumentException("No field " + field + " on " + type.Name);
+			PropertyInfo column = Database.Column(type, field) ?? throw new ArgumentException("No field " + field + " on " + type.Name);
 			using SqliteCommand command = connection.CreateCommand();
 			command.CommandText = "UPDATE [" + Database.Table(type) + "] SET [" + column.Name + "] = " + string.Format(assignment, "[" + column.Name + "]") + ", [LastUpdated] = @now "
 				+ "WHERE [Id] = @id AND [Version] IN (SELECT [LatestVersion] FROM [Status] WHERE [EntityId] = @id UNION SELECT [PublishedVersion] FROM [Status] WHERE [EntityId] = @id);";
@@ -175,8 +171,8 @@ namespace Garmerio.Core.Services
 		}
 
 		/// <summary>
-		/// The parent of an entity, nearest first: links to it from the current version of a parent, through list containers
-		/// (EntityList/PropertyList) only, so references (items, pointers) are not parents. ParentChild links win.
+		/// The ancestors of an entity, nearest first. Each one's parent is the entity that links to it from its current version
+		/// through a list container (EntityList/PropertyList) only, so references (items, pointers) are not parents. ParentChild links win.
 		/// </summary>
 		private List<Guid> Ancestors(SqliteConnection connection, Guid id)
 		{
@@ -188,7 +184,7 @@ namespace Garmerio.Core.Services
 				Guid? parent = null;
 				using (SqliteCommand command = connection.CreateCommand())
 				{
-					command.CommandText = "SELECT r.[ParentId], r.[ParentProperty], s.[EntityTypeId] FROM [Relationship] r JOIN [Status] s ON s.[EntityId] = r.[ParentId] AND s.[" + VersionColumn
+					command.CommandText = "SELECT r.[ParentId], r.[ParentProperty], s.[EntityTypeId] FROM [Relationship] r JOIN [Status] s ON s.[EntityId] = r.[ParentId] AND s.[" + Database.VersionColumn(published)
 						+ "] = r.[ParentVersion] WHERE r.[ChildId] = @id AND s.[Deleted] = 0 ORDER BY r.[RelationshipType] = @parentChild DESC, r.rowid;";
 					command.Parameter("@id", current);
 					command.Parameter("@parentChild", RelationshipType.ParentChild);
@@ -259,7 +255,7 @@ namespace Garmerio.Core.Services
 			if (string.IsNullOrEmpty(slug))
 				return null;
 			using SqliteConnection connection = Database.Open();
-			foreach (Type type in Database.DataTypes.Where(t => typeof(Content).IsAssignableFrom(t) && QueryBuilder.Find(t, "Slug") != null))
+			foreach (Type type in Database.DataTypes.Where(t => typeof(Content).IsAssignableFrom(t) && Database.Column(t, "Slug") != null))
 			{
 				using SqliteCommand command = connection.CreateCommand();
 				command.CommandText = "SELECT t.[Id] FROM " + new QueryBuilder(command, published, type).RootFrom + " WHERE s.[Deleted] = 0 AND lower(t.[Slug]) = @slug LIMIT 1;";
@@ -408,7 +404,7 @@ namespace Garmerio.Core.Services
 				command.Parameter("@id", id);
 				using SqliteDataReader rows = command.ExecuteReader();
 				while (rows.Read())
-					keys.Add(new EntityReader.Key { Id = id, Version = Guid.Parse(rows.GetString(0)), TypeId = status.Value.TypeId, Deleted = status.Value.Deleted });
+					keys.Add(new EntityReader.Key { Version = Guid.Parse(rows.GetString(0)), TypeId = status.Value.TypeId, Deleted = status.Value.Deleted });
 			}
 			return new EntityList<DataEntity>(reader.Load(keys, 0).Where(e => e != null));
 		}

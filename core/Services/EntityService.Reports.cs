@@ -33,10 +33,10 @@ namespace Garmerio.Core.Services
 				_ => "date(a.[ActivityDate])"
 			};
 			List<string> where = new List<string> { "1 = 1" };
-			List<object> parameters = new List<object>();
+			List<(string Name, object Value)> parameters = new List<(string, object)>();
 			void Filter(string condition, string name, IEnumerable<object> values)
 			{
-				List<string> names = values.Select((value, i) => { parameters.Add(name + i); parameters.Add(value); return name + i; }).ToList();
+				List<string> names = values.Select((value, i) => { parameters.Add((name + i, value)); return name + i; }).ToList();
 				where.Add(string.Format(condition, string.Join(", ", names)));
 			}
 			if (types?.Count > 0)
@@ -97,15 +97,13 @@ namespace Garmerio.Core.Services
 			using (SqliteConnection connection = Database.Open())
 			using (SqliteTransaction transaction = connection.BeginTransaction())
 			{
-				using (SqliteCommand delete = Sql.Command(connection, "DELETE FROM " + Sql.Table(typeof(T))))
+				using (SqliteCommand delete = connection.Command("DELETE FROM " + Sql.Table(typeof(T))))
 				{
-					delete.Transaction = transaction;
 					await delete.ExecuteNonQueryAsync();
 				}
-				using (SqliteCommand insert = Sql.Command(connection, $"INSERT INTO {Sql.Table(typeof(T))} ({string.Join(", ", columns.Select(c => "[" + c.Name + "]"))}) "
+				using (SqliteCommand insert = connection.Command($"INSERT INTO {Sql.Table(typeof(T))} ({string.Join(", ", columns.Select(c => "[" + c.Name + "]"))}) "
 					+ $"VALUES ({string.Join(", ", columns.Select((c, i) => "@p" + i))})"))
 				{
-					insert.Transaction = transaction;
 					foreach (T row in rows ?? new List<T>())
 					{
 						insert.Parameters.Clear();
@@ -125,7 +123,7 @@ namespace Garmerio.Core.Services
 		{
 			string table = Sql.Table(typeof(ReportTime));
 			return Sql.Execute($"BEGIN IMMEDIATE; DELETE FROM {table} WHERE [ReportType] = @type; INSERT INTO {table} ([ReportType], [LastRefresh]) VALUES (@type, @now); COMMIT;",
-				"@type", reportType.Name, "@now", DateTime.UtcNow);
+				("@type", reportType.Name), ("@now", DateTime.UtcNow));
 		}
 
 		public async Task<EntityList<ReportTime>> GetReportGenerationTimes()
@@ -150,8 +148,10 @@ namespace Garmerio.Core.Services
 		private static string Rows(string shortName)
 		{
 			Type type = Database.TypeByName(shortName);
+			if (type == null)
+				return null;
 			string version = type == typeof(Relationship) ? "ParentVersion" : typeof(DataEntity).IsAssignableFrom(type) ? "Version" : null;
-			return version == null ? Database.Source(shortName)
+			return version == null ? Database.Source(type)
 				: $"(SELECT * FROM {Database.Source(type)} WHERE [{version}] IN (SELECT [LatestVersion] FROM [Status] UNION SELECT [PublishedVersion] FROM [Status]))";
 		}
 	}

@@ -31,14 +31,14 @@ namespace Garmerio.Core.Services
 		public void Configure(IApplicationBuilder app, IConfiguration configuration)
 		{
 			IConfigurationSection section = configuration.GetSection("Core");
-			ConnectionString = section.GetValue<string>("ConnectionString") ?? ConnectionString;
+			Database.ConnectionString = section.GetValue<string>("ConnectionString") ?? Database.ConnectionString;
 			MediaDirectory = section.GetValue<string>("MediaDirectory") ?? MediaDirectory;
 			RichtextMediaUrlTemplate = section.GetValue<string>("RichtextMediaUrlTemplate") ?? RichtextMediaUrlTemplate;
-			Database.ConnectionString = ConnectionString;
 			Directory.CreateDirectory(Path.Combine(MediaService.GetApplicationRoot().Result, MediaDirectory));
 		}
 
-		public string ConnectionString { get; set; } = Database.ConnectionString;
+		/// <summary>The store's connection string: Database.ConnectionString.</summary>
+		public string ConnectionString => Database.ConnectionString;
 
 		public string MediaDirectory { get; set; } = "media";
 

@@ -7,7 +7,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Garmerio.Core.Services
 {
-	/// <summary>Runs Core's own SQL (SQLite, values as parameters: name, value, name, value, …).</summary>
+	/// <summary>Runs Core's own SQL (SQLite, values as (name, value) parameters), each call on a connection of its own.</summary>
 	internal static class Sql
 	{
 		public static string Table(Type type)
@@ -15,11 +15,11 @@ namespace Garmerio.Core.Services
 			return "[" + Database.Table(type) + "]";
 		}
 
-		public static async Task<List<T>> Query<T>(string sql, Func<IDataRecord, T> read, params object[] parameters)
+		public static async Task<List<T>> Query<T>(string sql, Func<IDataRecord, T> read, params (string Name, object Value)[] parameters)
 		{
 			List<T> rows = new List<T>();
 			using (SqliteConnection connection = Database.Open())
-			using (SqliteCommand command = Command(connection, sql, parameters))
+			using (SqliteCommand command = connection.Command(sql, parameters))
 			using (SqliteDataReader reader = await command.ExecuteReaderAsync())
 			{
 				while (await reader.ReadAsync())
@@ -30,24 +30,13 @@ namespace Garmerio.Core.Services
 			return rows;
 		}
 
-		public static async Task<int> Execute(string sql, params object[] parameters)
+		public static async Task<int> Execute(string sql, params (string Name, object Value)[] parameters)
 		{
 			using (SqliteConnection connection = Database.Open())
-			using (SqliteCommand command = Command(connection, sql, parameters))
+			using (SqliteCommand command = connection.Command(sql, parameters))
 			{
 				return await command.ExecuteNonQueryAsync();
 			}
-		}
-
-		public static SqliteCommand Command(SqliteConnection connection, string sql, params object[] parameters)
-		{
-			SqliteCommand command = connection.CreateCommand();
-			command.CommandText = sql;
-			for (int i = 0; i + 1 < parameters.Length; i += 2)
-			{
-				command.Parameter((string)parameters[i], parameters[i + 1]);
-			}
-			return command;
 		}
 
 		public static T Value<T>(IDataRecord record, int i)

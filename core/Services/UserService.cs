@@ -72,6 +72,10 @@ namespace Garmerio.Core.Services
 			return null;
 		}
 
+		/// <summary>
+		/// As DataService.GetAll, with passwords cleared again after the query: every loaded user already has none, but a
+		/// SelectFields alias named like a column ("Password") is copied into that property.
+		/// </summary>
 		public override async Task<ListResult<T>> GetAll<T>(List<QueryParameter> queryParameters = null, ListSettings listSettings = null, bool ignoreDeleted = false,
 			Guid? parentId = null, Guid? parentVersion = null, string parentProperty = null, Type childType = null,
 			string search = null, List<SearchField> searchFields = null, bool includeSearchResults = true, bool loadRelated = false)
@@ -83,14 +87,6 @@ namespace Garmerio.Core.Services
 				HidePasswords(item as DataEntity, new HashSet<object>(ReferenceEqualityComparer.Instance));
 			}
 			return result;
-		}
-
-		public override async Task<T> GetById<T>(Guid id, Guid? version = null, int levels = 2, RelationshipType relationshipType = RelationshipType.None,
-			Type[] includeTypes = null, Type[] excludeTypes = null, bool ignoreDeleted = false)
-		{
-			T item = await base.GetById<T>(id, version, levels, relationshipType, includeTypes, excludeTypes, ignoreDeleted);
-			HidePasswords(item, new HashSet<object>(ReferenceEqualityComparer.Instance));
-			return item;
 		}
 
 		/// <summary>
@@ -109,10 +105,8 @@ namespace Garmerio.Core.Services
 				{
 					throw new Models.Exceptions.UniqueFieldConflictException("Username");
 				}
-				user.Password = !string.IsNullOrEmpty(given) ? (Passwords.IsHash(given) ? given : Passwords.Hash(given))
-					: user.Id == null ? null : (await Sql.Query($@"SELECT u.[Password] FROM {Database.Source(typeof(User))} u
-						INNER JOIN {Sql.Table(typeof(Status))} s ON s.[EntityId] = u.[Id] AND s.[LatestVersion] = u.[Version] WHERE u.[Id] = @id",
-						r => Sql.Value<string>(r, 0), "@id", user.Id.Value)).FirstOrDefault();
+				// An empty password is saved as null: EntityWriter.Save then keeps the stored hash.
+				user.Password = string.IsNullOrEmpty(given) ? null : Passwords.IsHash(given) ? given : Passwords.Hash(given);
 			}
 			try
 			{
@@ -155,7 +149,7 @@ namespace Garmerio.Core.Services
 					Id = Sql.Value<Guid>(r, 0), EntityClass = Sql.Value<string>(r, 1), Deleted = Sql.Value<bool>(r, 2), Password = Sql.Value<string>(r, 3),
 					ByUsername = Sql.Value<bool>(r, 4), ByEmail = Sql.Value<bool>(r, 5)
 				},
-				"@login", login.Trim());
+				("@login", login.Trim()));
 		}
 
 		/// <summary>Whether a stored concrete class name is the given type or one of its subtypes.</summary>
@@ -201,15 +195,7 @@ namespace Garmerio.Core.Services
 		/// <summary>The entities in an entity's relationship containers.</summary>
 		private static IEnumerable<DataEntity> Related(DataEntity entity)
 		{
-			foreach (System.Reflection.PropertyInfo property in Database.Relationships(entity.GetType()))
-			{
-				object value = property.GetValue(entity);
-				IEnumerable<object> items = value is System.Collections.IEnumerable list ? list.Cast<object>() : new[] { value?.GetType().GetProperty("Entity")?.GetValue(value) };
-				foreach (DataEntity child in items.OfType<DataEntity>())
-				{
-					yield return child;
-				}
-			}
+			return Database.Relationships(entity.GetType()).SelectMany(property => EntityReader.Children(entity, property));
 		}
 	}
 }

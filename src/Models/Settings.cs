@@ -95,10 +95,8 @@ namespace Garmerio.API.Models.Settings
         public string Article { get; set; } = "Article";
         public string Articles { get; set; } = "Articles";
         public string Collection { get; set; } = "Collection";
-        public string Collections { get; set; } = "Collections";
         public string Topic { get; set; } = "Topic";
         public string Topics { get; set; } = "Topics";
-        public string Member { get; set; } = "Member";
         public string Members { get; set; } = "Members";
     }
 }

@@ -9,9 +9,9 @@ namespace Garmerio.Shared.Services
     public interface IClientRoutes
     {
         /// <summary>
-        /// The back-office editor of an item, optionally of a given type, under a parent, on a tab.
+        /// The back-office editor of an item. The caller passes no type, parent or tab; they add nothing.
         /// </summary>
-        string EditUrl(Guid id, string type = null, Guid? parentId = null, string tab = null);
+        string EditUrl(Guid id, string type, Guid? parentId, string tab);
 
         /// <summary>
         /// Where a moderator reviews a post that awaits approval.
@@ -31,12 +31,9 @@ namespace Garmerio.Shared.Services
             baseUrl = (configuration.GetSection("API").GetValue<string>("ClientBaseUrl") ?? string.Empty).TrimEnd('/');
         }
 
-        public string EditUrl(Guid id, string type = null, Guid? parentId = null, string tab = null)
+        public string EditUrl(Guid id, string type, Guid? parentId, string tab)
         {
-            string query = (type != null ? "&type=" + Uri.EscapeDataString(type) : string.Empty)
-                + (parentId.HasValue ? "&parentid=" + parentId.Value : string.Empty)
-                + (tab != null ? "&tab=" + Uri.EscapeDataString(tab) : string.Empty);
-            return $"{baseUrl}/edit/{id}" + (query.Length > 0 ? "?" + query.Substring(1) : string.Empty);
+            return $"{baseUrl}/edit/{id}";
         }
 
         public string ApprovePostUrl(Guid? postId)

@@ -21,6 +21,9 @@ namespace Hosts
 		static readonly Dictionary<string, JsonObject> cards = new();
 		static readonly Dictionary<string, JsonObject> charges = new();
 
+		/// <summary>The card's holder and address fields a request may set.</summary>
+		static readonly string[] CardFields = { "name", "address_line1", "address_line2", "address_city", "address_state", "address_zip", "address_country" };
+
 		public static void Map(WebApplication app)
 		{
 			var v1 = app.MapGroup("/v1").AddEndpointFilter(async (context, next) =>
@@ -90,7 +93,7 @@ namespace Hosts
 					["last4"] = number[^4..], ["exp_month"] = month, ["exp_year"] = year, ["funding"] = "credit", ["country"] = "US",
 					["cvc_check"] = form.ContainsKey("source[cvc]") ? "pass" : null, ["metadata"] = new JsonObject()
 				};
-				foreach (string field in new[] { "name", "address_line1", "address_line2", "address_city", "address_state", "address_zip", "address_country" })
+				foreach (string field in CardFields)
 					card[field] = form[$"source[{field}]"].FirstOrDefault();
 				lock (gate)
 				{
@@ -106,7 +109,7 @@ namespace Hosts
 				lock (gate)
 				{
 					if (!cards.TryGetValue(cardId, out var card) || (string)card["customer"] != id) return Missing("source", cardId);
-					foreach (string field in new[] { "name", "address_line1", "address_line2", "address_city", "address_state", "address_zip", "address_country" })
+					foreach (string field in CardFields)
 						if (form.ContainsKey(field)) card[field] = form[field].ToString();
 					foreach (string field in new[] { "exp_month", "exp_year" })
 						if (long.TryParse(form[field], out long value)) card[field] = value;

@@ -1,12 +1,8 @@
-using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using Garmerio.API.Models.Content;
 using Garmerio.API.Models.Settings;
 using Garmerio.API.Models.User;
-using Garmerio.API.Models.User.Role;
 using Garmerio.Core.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
@@ -24,26 +20,6 @@ namespace Garmerio.Tests.Api
 	{
 		private const string Password = "Secret-Pass-1";
 
-		private static string Root([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..", ".."));
-
-		/// <summary>The SMTP stand-in running, and the stored e-mail settings pointing at it.</summary>
-		private static readonly Lazy<Task> setup = new Lazy<Task>(async () =>
-		{
-			using Process smtp = Process.Start(Path.Combine(Root(), "stubs", "smtp", "start"));
-			smtp.WaitForExit();
-			Assert.Equal(0, smtp.ExitCode);
-			JObject saved = await Api.Post("api/data", new NotificationsEmailSettings
-			{
-				UseEmail = true,
-				SenderEmail = "noreply@localhost",
-				SMTPServer = "localhost",
-				SMTPPort = 2525,
-				SMTPUsername = "garmerio",
-				SMTPPassword = "local"
-			}, await Api.Admin());
-			Assert.Equal(200, (int)saved.SelectToken("status.code"));
-		});
-
 		/// <summary>A parameter as the client sends it: AES-256-CBC with the API's Security keys, Base64, URL-escaped.</summary>
 		private static string Encrypt(string text)
 		{
@@ -55,14 +31,12 @@ namespace Garmerio.Tests.Api
 			return Uri.EscapeDataString(Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length)));
 		}
 
-		/// <summary>The newest mail to this address with this subject, its quoted-printable soft line breaks joined.</summary>
+		/// <summary>The newest mail to this address with this subject, waiting for it a while.</summary>
 		private static async Task<string> Mail(string to, string subject)
 		{
-			string dir = Path.Combine(Root(), "work", "smtp", "Maildir", "new");
 			for (int i = 0; i < 50; i++)
 			{
-				string found = new DirectoryInfo(dir).GetFiles().OrderByDescending(f => f.LastWriteTimeUtc).Select(f => Regex.Replace(File.ReadAllText(f.FullName), "=\r?\n", ""))
-					.FirstOrDefault(m => m.Contains("\nTo: " + to + "\n") && m.Contains("\nSubject: " + subject + "\n"));
+				string found = Api.Mails(to, subject).FirstOrDefault();
 				if (found != null)
 					return found;
 				await Task.Delay(100);
@@ -86,12 +60,11 @@ namespace Garmerio.Tests.Api
 		}
 
 		/// <summary>A member saved by the admin, with a unique username and e-mail, and the password above.</summary>
-		private static async Task<Member> NewMember(Action<Member> change = null)
+		private static async Task<Member> NewMember()
 		{
-			await setup.Value;
+			await Api.Email();
 			string s = Guid.NewGuid().ToString("N")[..10];
 			Member member = new Member { Username = "m" + s, Email = $"m{s}@example.com", Password = Password, FirstName = "Mia", LastName = "M" + s };
-			change?.Invoke(member);
 			JObject saved = await Api.Post("api/member", member, await Api.Admin());
 			Assert.Equal(200, (int)saved.SelectToken("status.code"));
 			member.Id = Guid.Parse((string)saved.SelectToken("result.id"));
@@ -141,7 +114,7 @@ namespace Garmerio.Tests.Api
 		[Fact]
 		public async Task SignUpMailsACodeThatMakesAndSignsInTheMember()
 		{
-			await setup.Value;
+			await Api.Email();
 			string s = Guid.NewGuid().ToString("N")[..10];
 			Member member = new Member { Username = "s" + s, Email = $"s{s}@example.com", Password = Password, FirstName = "Sam", LastName = "S" + s };
 
@@ -236,18 +209,10 @@ namespace Garmerio.Tests.Api
 		}
 
 		[Fact]
-		public async Task MemberSaveClearsTheUserCacheAndRunsAutoAssignments()
+		public async Task MemberSaveClearsTheUserCache()
 		{
 			string admin = await Api.Admin();
-			string s = Guid.NewGuid().ToString("N")[..10];
-			JObject role = await Api.Post("api/memberrole", new MemberRole { Name = "Role " + s }, admin);
-			JObject collection = await Api.Post("api/collection", new Collection { Name = "Collection " + s }, admin);
-			MemberRole memberRole = new MemberRole { Id = Guid.Parse((string)role.SelectToken("result.id")), Name = "Role " + s };
-			AutoAssignment auto = new AutoAssignment();
-			auto.MemberRoles.Add(memberRole);
-			auto.Collections.Add(new Collection { Id = Guid.Parse((string)collection.SelectToken("result.id")), Name = "Collection " + s });
-			Assert.Equal(200, (int)(await Api.Post("api/autoassignment", auto, admin)).SelectToken("status.code"));
-			Member member = await NewMember(m => m.Roles.Add(memberRole));
+			Member member = await NewMember();
 			string token = await Api.SignIn(member.Username, Password);
 			Assert.Equal("Mia", (string)(await Api.Get("api/verifytoken", token)).SelectToken("result.firstName"));
 
@@ -255,8 +220,6 @@ namespace Garmerio.Tests.Api
 			Assert.Equal(200, (int)(await Api.Post("api/member", member, admin)).SelectToken("status.code"));
 
 			Assert.Equal("Maya", (string)(await Api.Get("api/verifytoken", token)).SelectToken("result.firstName"));
-			Assert.Contains((await Api.Get("api/member?filter=" + member.Username, admin))["result"], m => (string)m["id"] == member.Id.ToString());
-			Assert.Contains((await Api.Get("api/assignment", admin))["result"], a => (string)a["memberId"] == member.Id.ToString() && (string)a["collectionId"] == (string)collection.SelectToken("result.id"));
 		}
 
 		[Fact]

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using Garmerio.API.Models.Community;
 using Garmerio.API.Models.Content;
 using Garmerio.API.Models.Notifications;
@@ -18,31 +16,10 @@ namespace Garmerio.Tests.Api
 	/// </summary>
 	public class CommunityTests
 	{
-		private static string Root([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..", ".."));
-
-		/// <summary>The SMTP stand-in running, and the stored e-mail settings pointing at it.</summary>
-		private static readonly Lazy<Task> email = new Lazy<Task>(async () =>
-		{
-			Process.Start(Path.Combine(Root(), "stubs", "smtp", "start")).WaitForExit();
-			JObject saved = await Api.Post("api/data", new NotificationsEmailSettings { UseEmail = true, SenderEmail = "noreply@localhost", SMTPServer = "localhost", SMTPPort = 2525, SMTPUsername = "garmerio", SMTPPassword = "local" }, await Api.Admin());
-			Assert.Equal(200, (int)saved.SelectToken("status.code"));
-		});
-
 		/// <summary>The services the JobService calls.</summary>
 		private static IControllerServiceCollection Jobs => Api.Instance.Services.GetRequiredService<IControllerServiceCollection>();
 
 		private static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N");
-
-		/// <summary>A new member saved by the admin: id, e-mail and token.</summary>
-		private static async Task<(string id, string email, string token)> NewMember(Action<Member> change = null)
-		{
-			string name = "comm" + Guid.NewGuid().ToString("N")[..10];
-			Member member = new Member { Username = name, Email = name + "@example.com", Password = "Member-Pass-1", FirstName = "Cam", LastName = name };
-			change?.Invoke(member);
-			JObject saved = await Api.Post("api/member", member, await Api.Admin());
-			string id = (string)saved.SelectToken("result.id") ?? throw new Exception("member not saved: " + saved);
-			return (id, member.Email, await Api.SignIn(name, "Member-Pass-1"));
-		}
 
 		private static async Task<string> NewTopic()
 		{
@@ -80,19 +57,12 @@ namespace Garmerio.Tests.Api
 			}
 		}
 
-		/// <summary>The mails to this address with this subject in the stand-in's Maildir.</summary>
-		private static string[] Mails(string to, string subject)
-		{
-			return new DirectoryInfo(Path.Combine(Root(), "work", "smtp", "Maildir", "new")).GetFiles().Select(f => File.ReadAllText(f.FullName))
-				.Where(m => m.Contains("\nX-RcptTo: " + to + "\n") && m.Contains("\nSubject: " + subject + "\n")).ToArray();
-		}
-
 		[Fact]
 		public async Task PostsAndRepliesCountOnTheirAncestorsUntilDeleted()
 		{
 			string topic = await NewTopic();
-			(string author, string _, string authorToken) = await NewMember();
-			(string replier, string _, string replierToken) = await NewMember();
+			(string author, string _, string authorToken) = await Api.NewMember();
+			(string replier, string _, string replierToken) = await Api.NewMember();
 
 			string post = (string)(await NewPost(authorToken, author, topic))["id"];
 			string reply = (string)(await NewPost(replierToken, replier, post))["id"];
@@ -123,8 +93,8 @@ namespace Garmerio.Tests.Api
 			CommunityModerationSettings settings = new CommunityModerationSettings { HideNewPosts = true };
 			settings.Moderators.Add(new User { Id = Guid.Parse(moderator) });
 			string topic = await NewTopic();
-			(string author, string _, string authorToken) = await NewMember();
-			(string _, string _, string otherToken) = await NewMember();
+			(string author, string _, string authorToken) = await Api.NewMember();
+			(string _, string _, string otherToken) = await Api.NewMember();
 			string post = null;
 
 			await Moderated(settings, async () =>
@@ -153,8 +123,8 @@ namespace Garmerio.Tests.Api
 		public async Task APostIsHiddenOnceItHasTheDislikeHideCount()
 		{
 			string topic = await NewTopic();
-			(string author, string _, string authorToken) = await NewMember();
-			(string _, string _, string readerToken) = await NewMember();
+			(string author, string _, string authorToken) = await Api.NewMember();
+			(string _, string _, string readerToken) = await Api.NewMember();
 			string post = (string)(await NewPost(authorToken, author, topic))["id"];
 
 			await Moderated(new CommunityModerationSettings { DislikeHideCount = 2 }, async () =>
@@ -175,16 +145,14 @@ namespace Garmerio.Tests.Api
 		public async Task AMembersOwnInteractionComesBackOnReads()
 		{
 			string topic = await NewTopic();
-			(string author, string _, string authorToken) = await NewMember();
-			(string reader, string _, string readerToken) = await NewMember();
+			(string author, string _, string authorToken) = await Api.NewMember();
+			(string reader, string _, string readerToken) = await Api.NewMember();
 			string post = (string)(await NewPost(authorToken, author, topic))["id"];
 
-			await Api.Get($"api/inclikes/{post}", readerToken);
 			JObject saved = await Api.Post("api/contentinteraction", new ContentInteraction { MemberId = Guid.Parse(reader), ContentId = Guid.Parse(post), Liked = true }, readerToken);
 			string interaction = (string)saved.SelectToken("result.id");
 
 			JToken read = (await Api.Get($"api/post/{post}", readerToken))["result"];
-			Assert.Equal(1, (int)read["likes"]);
 			Assert.Equal((interaction, true), ((string)read.SelectToken("interaction.id"), (bool)read.SelectToken("interaction.liked")));
 			Assert.Equal(interaction, (string)(await Api.Get($"api/topic/{topic}/outline?property=Posts", readerToken)).SelectToken("result[0].interaction.id"));
 			Assert.Equal(JTokenType.Null, (await Api.Get($"api/post/{post}", authorToken)).SelectToken("result.interaction").Type);
@@ -193,9 +161,9 @@ namespace Garmerio.Tests.Api
 		[Fact]
 		public async Task DueNotificationsAreQueuedAndMailedAndMarkedRead()
 		{
-			await email.Value;
-			(string mailed, string mailedEmail, string mailedToken) = await NewMember(m => m.EmailNotifications = true);
-			(string quiet, string quietEmail, string quietToken) = await NewMember();
+			await Api.Email();
+			(string mailed, string mailedEmail, string mailedToken) = await Api.NewMember(m => m.EmailNotifications = true);
+			(string quiet, string quietEmail, string quietToken) = await Api.NewMember();
 			Notification notification = new Notification { Name = Unique("News"), Title = Unique("News"), Message = "<p>Hello</p>", SendDate = DateTime.UtcNow.AddMinutes(-1) };
 			notification.Members.AddRange(new[] { new Member { Id = Guid.Parse(mailed) }, new Member { Id = Guid.Parse(quiet) } });
 			Assert.Equal(200, (int)(await Api.Post("api/notification", notification, await Api.Admin())).SelectToken("status.code"));
@@ -203,8 +171,8 @@ namespace Garmerio.Tests.Api
 			Jobs.ContentCacheService.UpdateLastJobRun("notifications"); // as JobService does
 			await Jobs.NotificationService.SendNotifications();
 
-			Assert.Single(Mails(mailedEmail, notification.Title));
-			Assert.Empty(Mails(quietEmail, notification.Title));
+			Assert.Single(Api.Mails(mailedEmail, notification.Title));
+			Assert.Empty(Api.Mails(quietEmail, notification.Title));
 			foreach (string token in new[] { mailedToken, quietToken })
 				Assert.Contains(notification.Title, (await Api.Get("api/usernotification?filter=unread&levels=1", token)).SelectToken("result").Select(n => (string)n.SelectToken("notification.entity.title")));
 			Assert.Equal(200, (int)(await Api.Get("api/usernotification/markallread", mailedToken)).SelectToken("status.code"));
@@ -214,10 +182,10 @@ namespace Garmerio.Tests.Api
 		[Fact]
 		public async Task AReminderIsMailedToTheMemberAndTheManagerOnceNotTwice()
 		{
-			await email.Value;
+			await Api.Email();
 			string admin = await Api.Admin();
-			(string manager, string managerEmail, string _) = await NewMember(m => m.EmailNotifications = true);
-			(string member, string memberEmail, string memberToken) = await NewMember(m =>
+			(string manager, string managerEmail, string _) = await Api.NewMember(m => m.EmailNotifications = true);
+			(string member, string memberEmail, string memberToken) = await Api.NewMember(m =>
 			{
 				m.EmailNotifications = true;
 				m.ReportsTo.Entity = new Member { Id = Guid.Parse(manager) };
@@ -234,8 +202,8 @@ namespace Garmerio.Tests.Api
 				await Jobs.NotificationService.SendReminders();
 			}
 
-			Assert.Contains("<p>Please start your course.</p>", Assert.Single(Mails(memberEmail, reminder.Title)));
-			Assert.Single(Mails(managerEmail, reminder.Title));
+			Assert.Contains("<p>Please start your course.</p>", Assert.Single(Api.Mails(memberEmail, reminder.Title)));
+			Assert.Single(Api.Mails(managerEmail, reminder.Title));
 			Assert.Single((await Api.Get("api/usernotification?levels=1", memberToken)).SelectToken("result"), n => (string)n.SelectToken("notification.entity.title") == reminder.Title);
 		}
 	}

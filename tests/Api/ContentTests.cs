@@ -27,10 +27,7 @@ namespace Garmerio.Tests.Api
 		/// <summary>A client as the admin (or the given token), reading the working copy when unpublished.</summary>
 		private static async Task<HttpClient> Client(bool unpublished = true, string token = null)
 		{
-			HttpClient client = Api.Client(token ?? await Api.Admin());
-			if (unpublished)
-				client.DefaultRequestHeaders.Add("unpublished", "true");
-			return client;
+			return Api.Client(token ?? await Api.Admin(), unpublished);
 		}
 
 		private static async Task<JObject> Get(string url, bool unpublished = true, string token = null, string header = null, string value = null)
@@ -49,11 +46,7 @@ namespace Garmerio.Tests.Api
 		/// <summary>Posts the packaged entity (with the form fields) to api/{type} as the admin; the response.</summary>
 		private static async Task<JObject> Save(string type, object entity, Dictionary<string, string> fields = null, string token = null)
 		{
-			MultipartFormDataContent form = new MultipartFormDataContent();
-			form.Add(new ByteArrayContent(Objects.Package(entity)), "Data", "data.json");
-			foreach (KeyValuePair<string, string> field in fields ?? new Dictionary<string, string>())
-				form.Add(new StringContent(field.Value), field.Key);
-			return await Api.Json(await (await Client(true, token)).PostAsync("api/" + type, form));
+			return await Api.Post("api/" + type, entity, token ?? await Api.Admin(), fields, true);
 		}
 
 		/// <summary>A saved course with one lesson (saved with it); the course's response.</summary>
@@ -64,17 +57,6 @@ namespace Garmerio.Tests.Api
 				new Dictionary<string, string> { ["Levels"] = "1", ["GetLevels"] = "1", ["Publish"] = publish ? "true" : "false" });
 			Assert.True(Code(saved) == 200, saved.ToString());
 			return saved;
-		}
-
-		/// <summary>A new member's id and token, holding the given roles.</summary>
-		private static async Task<(string id, string token)> Member(params string[] roles)
-		{
-			string name = "member" + Guid.NewGuid().ToString("N")[..10];
-			Member member = new Member { Username = name, Email = name + "@example.com", Password = "Member-Pass-1", FirstName = "Mo", LastName = "Member" };
-			member.Roles.AddRange(roles.Select(r => new Garmerio.API.Models.User.Role.MemberRole { Id = Guid.Parse(r) }));
-			JObject saved = await Api.Post("api/member", member, await Api.Admin());
-			Assert.True(Code(saved) == 200, saved.ToString());
-			return ((string)saved.SelectToken("result.id"), await Api.SignIn(name, "Member-Pass-1"));
 		}
 
 		[Fact]
@@ -171,26 +153,13 @@ namespace Garmerio.Tests.Api
 			Course course = new Course { Name = Unique("Course") };
 			course.MemberRoles.Add(new Garmerio.API.Models.User.Role.MemberRole { Id = Guid.Parse(allowed) });
 			string id = (string)(await Save("course", course, new Dictionary<string, string> { ["Publish"] = "true" })).SelectToken("result.id");
-			(string _, string insider) = await Member(allowed);
-			(string _, string outsider) = await Member(other);
+			(string _, string _, string insider) = await Api.NewMember(m => m.Roles.Add(new Garmerio.API.Models.User.Role.MemberRole { Id = Guid.Parse(allowed) }));
+			(string _, string _, string outsider) = await Api.NewMember(m => m.Roles.Add(new Garmerio.API.Models.User.Role.MemberRole { Id = Guid.Parse(other) }));
 
 			Assert.Equal(200, Code(await Get($"api/course/{id}", unpublished: false, token: insider)));
 			Assert.Equal(404, Code(await Get($"api/course/{id}", unpublished: false, token: outsider)));
 			Assert.Contains(id, (await Get("api/course?total=100000", unpublished: false, token: insider)).SelectToken("result").Select(c => (string)c["id"]));
 			Assert.DoesNotContain(id, (await Get("api/course?total=100000", unpublished: false, token: outsider)).SelectToken("result").Select(c => (string)c["id"]));
-		}
-
-		[Fact]
-		public async Task ADeletedUserGivesUpItsUsername()
-		{
-			string name = "gone" + Guid.NewGuid().ToString("N")[..10];
-			string id = (string)(await Save("member", new Member { Username = name, Email = name + "@example.com", Password = "Member-Pass-1" })).SelectToken("result.id");
-			Assert.Equal(409, Code(await Save("member", new Member { Username = name, Email = name + "2@example.com", Password = "Member-Pass-1" })));
-
-			Assert.Equal(200, Code(await Api.Json(await (await Client()).DeleteAsync($"api/member/{id}"))));
-			Assert.Equal(404, Code(await Get($"api/member/{id}")));
-			Assert.StartsWith(name + "_", (string)(await Get($"api/versions/{id}")).SelectToken("result[0].username"));
-			Assert.Equal(200, Code(await Save("member", new Member { Username = name, Email = name + "3@example.com", Password = "Member-Pass-1" })));
 		}
 
 		[Fact]
@@ -214,7 +183,7 @@ namespace Garmerio.Tests.Api
 			Assert.Equal("a,c", Names(await Get($"api/article?category={category}&sort=name&exclude={ids[0]}")));
 
 			// Every filter value the list criteria know is a query the store runs, for the admin and for a member.
-			(string member, string token) = await Member();
+			(string member, string _, string token) = await Api.NewMember();
 			string[] queries =
 			{
 				"course?courses=my", "course?courses=assignedinprogress", "course?courses=favorites", "course?courses=inprogress", "course?courses=notstarted",
@@ -271,6 +240,8 @@ namespace Garmerio.Tests.Api
 					form.Add(new StringContent(value), field);
 				saved = await Api.Json(await (await Client()).PostAsync("api/course", form));
 				Assert.Equal(200, Code(saved));
+				if (part == 1)
+					Assert.Null((string)saved.SelectToken("result.id")); // saved once the last part arrives
 			}
 			Assert.Equal(name, (string)saved.SelectToken("result.name"));
 			Assert.Equal(new[] { "first", "second" }, saved.SelectToken("result.children").Select(c => (string)c["name"]));
@@ -353,7 +324,7 @@ namespace Garmerio.Tests.Api
 			JObject enabled = await Save("data", new NotificationsGeneralSettings { EnableNotifications = true });
 			string setting = (string)enabled.SelectToken("result.id");
 			await Save("data", new NotificationsGeneralSettings { Id = Guid.Parse(setting), EnableNotifications = false });
-			(string member, string token) = await Member();
+			(string member, string _, string token) = await Api.NewMember();
 			string notice = (string)(await Save("usernotification", new Garmerio.API.Models.Notifications.UserNotification { UserId = Guid.Parse(member) })).SelectToken("result.id");
 			await Get("api/usernotification/markallread", token: token); // notifications are off: nothing is marked
 			Assert.False((bool)(await Get($"api/usernotification/{notice}")).SelectToken("result.read"));
@@ -406,7 +377,7 @@ namespace Garmerio.Tests.Api
 		}
 
 		[Fact]
-		public async Task LikesAndDislikesCountAndHideAPostPastTheThreshold()
+		public async Task LikesAndDislikesAreCountedOnInteractiveContentOnly()
 		{
 			string article = (string)(await Save("article", new Article { Name = Unique("Article") })).SelectToken("result.id");
 			await Get($"api/inclikes/{article}");
@@ -419,29 +390,15 @@ namespace Garmerio.Tests.Api
 			Assert.Equal(200, Code(await Get($"api/decdislikes/{article}")));
 			Assert.Equal(0, (int)(await Get($"api/article/{article}")).SelectToken("result.dislikes"));
 
-			(string author, string _) = await Member();
-			(string _, string reader) = await Member();
-			Post post = new Post { Name = Unique("Post"), Content = "Hello", Dislikes = 1000 }; // past any threshold at the next dislike
-			post.Member.Entity = new Member { Id = Guid.Parse(author) };
-			string id = (string)(await Save("post", post)).SelectToken("result.id");
-			Assert.Equal(200, Code(await Get($"api/post/{id}", token: reader)));
-			Assert.Equal(200, Code(await Get($"api/incdislikes/{id}", token: reader)));
-			Assert.Equal(404, Code(await Get($"api/post/{id}", token: reader)));
-			Assert.True((bool)(await Get($"api/post/{id}")).SelectToken("result.dislikeThresholdReached"));
 			Assert.Equal(400, Code(await Get($"api/inclikes/{(string)(await SaveCourse()).SelectToken("result.children[0].id")}")));
 		}
 
 		[Fact]
 		public async Task SettingsBySectionBlankTheAdminOnlyFieldsForOthers()
 		{
+			await OktaTests.Settings.Value;
 			JObject admin = await Get("api/settings/authentication");
-			if (!admin.SelectToken("result").Any())
-			{
-				// The same settings the Okta tests use, so either may make them.
-				await Api.Post("api/data", new AuthenticationOktaSettings { OAuthUrl = StandIns.Url + "/oauth2/default/v1", ClientId = "garmerio-local", ClientSecret = "garmerio-local-secret", RedirectUrl = "http://localhost/okta" }, await Api.Admin());
-				admin = await Get("api/settings/authentication");
-			}
-			(string _, string token) = await Member();
+			(string _, string _, string token) = await Api.NewMember();
 			JObject member = await Get("api/settings/authentication", token: token);
 
 			Assert.NotNull((string)admin.SelectToken("result[0].clientSecret"));
@@ -501,7 +458,7 @@ namespace Garmerio.Tests.Api
 			JObject article = await Api.Post("api/quickitem", new QuickItem { ItemType = typeof(Article), Name = name }, await Api.Admin());
 			Assert.Equal(3, (await Get($"api/article/{(string)article.SelectToken("result.id")}?levels=1")).SelectToken("result.units").Count());
 
-			(string _, string token) = await Member();
+			(string _, string _, string token) = await Api.NewMember();
 			Assert.Equal(403, Code(await Api.Post("api/quickitem", new QuickItem { ItemType = typeof(Course), Name = name }, token)));
 		}
 

@@ -35,15 +35,10 @@ namespace Garmerio.Tests.Api
 		/// <summary>Saves an entity as the admin through its entity route (as the back office does: reading back what it saved); its id.</summary>
 		private static async Task<string> Id(string type, object entity, string parentId = null, int levels = -1, bool publish = false)
 		{
-			MultipartFormDataContent form = new MultipartFormDataContent();
-			form.Add(new ByteArrayContent(Objects.Package(entity)), "Data", "data.json");
-			form.Add(new StringContent(levels.ToString()), "Levels");
-			form.Add(new StringContent(publish.ToString()), "Publish");
+			Dictionary<string, string> fields = new Dictionary<string, string> { ["Levels"] = levels.ToString(), ["Publish"] = publish.ToString() };
 			if (parentId != null)
-				form.Add(new StringContent(parentId), "ParentId");
-			HttpClient admin = Api.Client(await Api.Admin());
-			admin.DefaultRequestHeaders.Add("unpublished", "true");
-			JObject saved = await Api.Json(await admin.PostAsync("api/" + type, form));
+				fields["ParentId"] = parentId;
+			JObject saved = await Api.Post("api/" + type, entity, await Api.Admin(), fields, true);
 			return (string)saved.SelectToken("result.id") ?? throw new Exception(type + " not saved: " + saved);
 		}
 
@@ -68,16 +63,6 @@ namespace Garmerio.Tests.Api
 			return c;
 		}
 
-		/// <summary>A new member (with the roles given) saved by the admin and signed in: id and token.</summary>
-		private static async Task<(string Id, string Token)> NewMember(params string[] roles)
-		{
-			string name = "learner" + Guid.NewGuid().ToString("N")[..10];
-			Member member = new Member { Username = name, Email = name + "@example.com", Password = "Learn-Pass-1", FirstName = "Lea", LastName = "Learner" };
-			member.Roles.AddRange(roles.Select(r => new MemberRole { Id = Guid.Parse(r) }));
-			string id = await Id("member", member);
-			return (id, await Api.SignIn(name, "Learn-Pass-1"));
-		}
-
 		private static Task<JObject> Track(Built c, string lesson, Guid unit, string token)
 		{
 			return Api.Get($"api/course/{c.Course}/trackprogress/{lesson}/{unit}", token);
@@ -92,7 +77,7 @@ namespace Garmerio.Tests.Api
 		public async Task CourseProgressTracksUnitsToCompletionWithTheQuizScore()
 		{
 			Built c = await BuildCourse();
-			(string member, string token) = await NewMember();
+			(string member, string _, string token) = await Api.NewMember();
 
 			// progress starts the course once
 			JObject started = await Api.Get($"api/course/{c.Course}/progress", token);
@@ -138,7 +123,7 @@ namespace Garmerio.Tests.Api
 		public async Task AGatedLessonIsNotAccessibleBeforeThePreviousOneIsDone()
 		{
 			Built c = await BuildCourse();
-			(string _, string token) = await NewMember();
+			(string _, string _, string token) = await Api.NewMember();
 
 			JObject outline = await Api.Get($"api/course/{c.Course}/outline?courseid={c.Course}", token);
 			Assert.True((bool)outline.SelectToken("result[0].accessible"));
@@ -160,7 +145,7 @@ namespace Garmerio.Tests.Api
 		public async Task ARepeatedUnitIsRefused()
 		{
 			Built c = await BuildCourse();
-			(string _, string token) = await NewMember();
+			(string _, string _, string token) = await Api.NewMember();
 
 			Assert.Equal(200, Code(await Track(c, c.Lesson1, c.Unit1, token)));
 			Assert.Equal(409, Code(await Track(c, c.Lesson1, c.Unit1, token)));
@@ -171,7 +156,7 @@ namespace Garmerio.Tests.Api
 		public async Task AQuizIsGeneratedAnsweredCompletedAndAveraged()
 		{
 			Built c = await BuildCourse();
-			(string member, string token) = await NewMember();
+			(string member, string _, string token) = await Api.NewMember();
 
 			JObject quiz = await Api.Get($"api/quiz/generate/{c.Lesson1}", token);
 			string id = (string)quiz.SelectToken("result.id");
@@ -193,7 +178,7 @@ namespace Garmerio.Tests.Api
 		public async Task ARepeatedQuizAnswerIsRefused()
 		{
 			Built c = await BuildCourse();
-			(string _, string token) = await NewMember();
+			(string _, string _, string token) = await Api.NewMember();
 			string id = (string)(await Api.Get($"api/quiz/generate/{c.Lesson1}", token)).SelectToken("result.id");
 
 			await Api.Get($"api/quiz/{id}/respondmultiplechoice?question={c.Choice}&answer={c.Wrong}", token);
@@ -207,11 +192,11 @@ namespace Garmerio.Tests.Api
 		public async Task ASessionIsCreatedThenExtended()
 		{
 			Built c = await BuildCourse();
-			(string member, string token) = await NewMember();
+			(string member, string _, string token) = await Api.NewMember();
 			Guid session = Guid.NewGuid();
 
 			Assert.Equal(200, Code(await Api.Get($"api/tracksession/{session}/{c.Lesson1}/{c.Course}", token)));
-			await Task.Delay(100);
+			await Task.Delay(150);
 			Assert.Equal(200, Code(await Api.Get($"api/tracksession/{session}/{c.Lesson1}/{c.Course}", token)));
 
 			JObject stored = await Api.Get($"api/data/{session}", await Api.Admin());
@@ -225,7 +210,7 @@ namespace Garmerio.Tests.Api
 		public async Task AMemberSignsAnArticle()
 		{
 			string article = await Published("article", new Article());
-			(string member, string token) = await NewMember();
+			(string member, string _, string token) = await Api.NewMember();
 
 			Assert.Equal(404, Code(await Api.Get($"api/signature/{article}", token)));
 			Assert.Equal(200, Code(await Api.Get($"api/sign/{article}", token)));
@@ -258,7 +243,7 @@ namespace Garmerio.Tests.Api
 		{
 			string scorm = await ExternalCourse("imsmanifest.xml");
 			string tincan = await ExternalCourse("tincan.xml");
-			(string _, string token) = await NewMember();
+			(string _, string _, string token) = await Api.NewMember();
 
 			Assert.Equal((int)ExternalCourseType.AiccScorm, (int)(await Api.Get($"api/course/{scorm}", token)).SelectToken("result.type"));
 			Assert.Equal((int)ExternalCourseType.TinCan, (int)(await Api.Get($"api/course/{tincan}", token)).SelectToken("result.type"));
@@ -268,7 +253,7 @@ namespace Garmerio.Tests.Api
 		public async Task TinCanStatementsAndStateUpdateTheMembersProgress()
 		{
 			string course = await ExternalCourse("tincan.xml");
-			(string _, string token) = await NewMember();
+			(string _, string _, string token) = await Api.NewMember();
 			await Api.Get($"api/course/{course}/progress", token);
 
 			string statement = "{\"verb\":{\"id\":\"http://adlnet.gov/expapi/verbs/completed\"},\"result\":{\"completion\":true,\"extensions\":{\"http://w3id.org/xapi/cmi5/result/extensions/progress\":50}}}";
@@ -322,7 +307,7 @@ namespace Garmerio.Tests.Api
 		public async Task AssignmentsAreMadeForMembersRolesAndCollections()
 		{
 			string role = await Id("memberrole", new MemberRole { Name = Unique("Team") });
-			(string member, string token) = await NewMember(role);
+			(string member, string _, string token) = await Api.NewMember(m => m.Roles.Add(new MemberRole { Id = Guid.Parse(role) }));
 			string course = await Published("course", new Course()), roleCourse = await Published("course", new Course()), collected = await Published("course", new Course());
 			string article = await Published("article", new Article()), memberArticle = await Published("article", new Article());
 			string collection = await NewCollection(collected);
@@ -393,7 +378,7 @@ namespace Garmerio.Tests.Api
 			Built c = await BuildCourse();
 			string article = await Published("article", new Article());
 			string unassigned = await Published("article", new Article());
-			(string member, string token) = await NewMember();
+			(string member, string _, string token) = await Api.NewMember();
 			AssignItems items = new AssignItems { StartDate = DateTime.UtcNow.AddDays(-1), DaysToComplete = 7 };
 			items.Members.Add(new Member { Id = Guid.Parse(member) });
 			items.Courses.Add(new Course { Id = Guid.Parse(c.Course) });

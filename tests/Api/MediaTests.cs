@@ -11,34 +11,17 @@ using Xunit;
 namespace Garmerio.Tests.Api
 {
 	/// <summary>
-	/// GET api/media/{id}, images embedded in rich text, and entities posted in several parts. A media item is a Media
-	/// entity saved through api/data; its file is put where the running API's MediaService looks for it.
+	/// GET api/media/{id} and images embedded in rich text. A media item is a Media entity saved through api/data;
+	/// its file is put where the running API's MediaService looks for it.
 	/// </summary>
 	public class MediaTests
 	{
 		private static IMediaService Media => Api.Instance.Services.GetRequiredService<IMediaService>();
 
-		/// <summary>An admin client that reads back the working copy of what it saves.</summary>
-		private static async Task<HttpClient> Admin()
-		{
-			HttpClient admin = Api.Client(await Api.Admin());
-			admin.DefaultRequestHeaders.Add("unpublished", "true");
-			return admin;
-		}
-
-		private static MultipartFormDataContent Form(byte[] data, Dictionary<string, string> fields = null)
-		{
-			MultipartFormDataContent form = new MultipartFormDataContent();
-			form.Add(new ByteArrayContent(data), "Data", "data.json");
-			foreach (KeyValuePair<string, string> field in fields ?? new Dictionary<string, string>())
-				form.Add(new StringContent(field.Value), field.Key);
-			return form;
-		}
-
 		/// <summary>A Media item saved through api/data with its file in its folder; its id.</summary>
 		private static async Task<string> SaveMedia(string filename, string mimeType, byte[] contents)
 		{
-			JObject saved = await Api.Json(await (await Admin()).PostAsync("api/data", Form(Objects.Package(new Media { Name = filename, Filename = filename, MimeType = mimeType }))));
+			JObject saved = await Api.Post("api/data", new Media { Name = filename, Filename = filename, MimeType = mimeType }, await Api.Admin(), unpublished: true);
 			string id = (string)saved.SelectToken("result.id") ?? throw new Exception("media not saved: " + saved);
 			string directory = await Media.GetDirectory(Guid.Parse(id));
 			Directory.CreateDirectory(directory);
@@ -119,7 +102,7 @@ namespace Garmerio.Tests.Api
 			Lesson lesson = new Lesson { Name = "Lesson " + Guid.NewGuid().ToString("N") };
 			lesson.Units.Add(new RichTextUnit { Name = "Pictures", Markup = markup });
 
-			JObject saved = await Api.Json(await (await Admin()).PostAsync("api/lesson", Form(Objects.Package(lesson))));
+			JObject saved = await Api.Post("api/lesson", lesson, await Api.Admin(), unpublished: true);
 
 			string stored = (string)saved.SelectToken("result.units[0].markup") ?? throw new Exception("lesson not saved: " + saved);
 			string[] urls = System.Text.RegularExpressions.Regex.Matches(stored, "src=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToArray();
@@ -130,23 +113,6 @@ namespace Garmerio.Tests.Api
 				Assert.Equal(settings.SizeLarge, wide.Width);
 			using (Image narrow = Decode(await client.GetByteArrayAsync(urls[1])))
 				Assert.Equal(30, narrow.Width);
-		}
-
-		[Fact]
-		public async Task AnEntityPostedInPartsIsSavedWhenTheLastPartArrives()
-		{
-			string name = "parts-" + Guid.NewGuid().ToString("N");
-			byte[] package = Objects.Package(new Media { Name = name, Filename = name + ".txt", MimeType = "text/plain" });
-			int half = package.Length / 2;
-			string uploadId = Guid.NewGuid().ToString();
-			HttpClient admin = await Admin();
-
-			JObject first = await Api.Json(await admin.PostAsync("api/data", Form(package[..half], new Dictionary<string, string> { ["UploadId"] = uploadId, ["TotalParts"] = "2", ["PartNum"] = "1" })));
-			Assert.Null((string)first.SelectToken("result.id"));
-			JObject last = await Api.Json(await admin.PostAsync("api/data", Form(package[half..], new Dictionary<string, string> { ["UploadId"] = uploadId, ["TotalParts"] = "2", ["PartNum"] = "2" })));
-
-			string id = (string)last.SelectToken("result.id") ?? throw new Exception("not saved: " + last);
-			Assert.Equal(name, (string)(await Api.Json(await admin.GetAsync("api/data/" + id))).SelectToken("result.name"));
 		}
 	}
 }

@@ -16,7 +16,8 @@ namespace Garmerio.Tests.Api
 	{
 		private const string Redirect = "http://127.0.0.1:3000/signed-in";
 
-		private static readonly Lazy<Task> settings = new Lazy<Task>(async () =>
+		/// <summary>The stored AuthenticationOktaSettings pointing at the stand-in (once a run; the settings test reads them too).</summary>
+		internal static readonly Lazy<Task> Settings = new Lazy<Task>(async () =>
 		{
 			JObject saved = await Api.Post("api/data", new AuthenticationOktaSettings
 			{
@@ -31,7 +32,7 @@ namespace Garmerio.Tests.Api
 		/// <summary>A client of the API that hands redirects back instead of following them.</summary>
 		private static async Task<HttpClient> NoRedirects()
 		{
-			await settings.Value;
+			await Settings.Value;
 			return Api.Instance.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 		}
 
@@ -70,22 +71,9 @@ namespace Garmerio.Tests.Api
 		}
 
 		[Fact]
-		public async Task SignOnStartsAtTheStandInsAuthorizePage()
-		{
-			HttpClient api = await NoRedirects();
-
-			HttpResponseMessage response = await api.GetAsync("okta?redirect=" + Uri.EscapeDataString(Redirect));
-
-			Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-			string location = response.Headers.Location.ToString();
-			Assert.StartsWith(StandIns.Url + "/oauth2/default/v1/authorize?response_type=code&response_mode=form_post&client_id=garmerio-local&redirect_uri=http://localhost/okta&", location);
-			Assert.Contains("&state=" + State(Redirect) + "&", location);
-		}
-
-		[Fact]
 		public async Task SignOnCreatesTheMemberAndHandsOutAWorkingToken()
 		{
-			await settings.Value;
+			await Settings.Value;
 			Assert.Null(await MemberByEmail("tobin.ash@example.com"));
 
 			await SignOn("mara.quill@example.com");

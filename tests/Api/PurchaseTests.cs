@@ -1,5 +1,4 @@
 using Garmerio.API.Models.Content;
-using Garmerio.API.Models.User;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -15,22 +14,8 @@ namespace Garmerio.Tests.Api
 		private static async Task<string> SaveCourse(bool publish)
 		{
 			string name = "Course " + Guid.NewGuid().ToString("N");
-			MultipartFormDataContent form = new MultipartFormDataContent();
-			form.Add(new ByteArrayContent(Garmerio.Core.Models.Objects.Package(new Course { Name = name, Slug = name.Replace(' ', '-') })), "Data", "data.json");
-			form.Add(new StringContent(publish ? "true" : "false"), "Publish");
-			HttpClient admin = Api.Client(await Api.Admin());
-			admin.DefaultRequestHeaders.Add("unpublished", "true"); // the back office reads back what it saved
-			JObject saved = await Api.Json(await admin.PostAsync("api/course", form));
+			JObject saved = await Api.Post("api/course", new Course { Name = name, Slug = name.Replace(' ', '-') }, await Api.Admin(), new Dictionary<string, string> { ["Publish"] = publish ? "true" : "false" }, true);
 			return (string)saved.SelectToken("result.id") ?? throw new Exception("course not saved: " + saved);
-		}
-
-		/// <summary>A new member's id, e-mail and token.</summary>
-		private static async Task<(string id, string email, string token)> SignedInMember()
-		{
-			string name = "buyer" + Guid.NewGuid().ToString("N")[..10];
-			JObject saved = await Api.Post("api/member", new Member { Username = name, Email = name + "@example.com", Password = "Buyer-Pass-1", FirstName = "Bea", LastName = "Buyer" }, await Api.Admin());
-			string id = (string)saved.SelectToken("result.id") ?? throw new Exception("member not saved: " + saved);
-			return (id, name + "@example.com", await Api.SignIn(name, "Buyer-Pass-1"));
 		}
 
 		private static async Task<HttpResponseMessage> Purchase(string courseId, string token)
@@ -54,7 +39,7 @@ namespace Garmerio.Tests.Api
 		public async Task PurchaseAnswersThePaymentErrorWhenTheChargeIsDeclined()
 		{
 			string course = await SaveCourse(true);
-			(string _, string email, string token) = await SignedInMember();
+			(string _, string email, string token) = await Api.NewMember();
 
 			HttpResponseMessage response = await Purchase(course, token);
 
@@ -74,7 +59,7 @@ namespace Garmerio.Tests.Api
 		public async Task PaidPurchaseStoresTheCustomerAndTheCardOnTheMember()
 		{
 			string course = await SaveCourse(true);
-			(string member, string _, string token) = await SignedInMember();
+			(string member, string _, string token) = await Api.NewMember();
 
 			HttpResponseMessage response;
 			Hosts.Billing.Paid = true;
@@ -107,18 +92,10 @@ namespace Garmerio.Tests.Api
 		public async Task PurchaseOfAnUnpublishedCourseIsRefused()
 		{
 			string course = await SaveCourse(false);
-			(string _, string _, string token) = await SignedInMember();
+			(string _, string _, string token) = await Api.NewMember();
 
-			HttpResponseMessage response;
-			Hosts.Billing.Paid = true;
-			try
-			{
-				response = await Purchase(course, token);
-			}
-			finally
-			{
-				Hosts.Billing.Paid = false;
-			}
+			// Refused before any charge: the unpaid stand-in's decline would answer 402.
+			HttpResponseMessage response = await Purchase(course, token);
 
 			Assert.Equal(400, (int)response.StatusCode);
 			Assert.Equal(400, (int)(await Api.Json(response)).SelectToken("status.code"));

@@ -5,7 +5,6 @@ using Garmerio.API.Models.Content;
 using Garmerio.API.Models.User;
 using Garmerio.API.Models.User.Role;
 using Garmerio.Core.Data;
-using Garmerio.Core.Models;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.Sqlite;
@@ -41,18 +40,13 @@ namespace Garmerio.Tests.Api
 		/// <summary>Saves an entity through its entity route (as the admin unless a token is given); its id.</summary>
 		private static async Task<string> Save(string type, object entity, string parentId = null, string parentProperty = null, bool publish = false, string token = null, int levels = -1)
 		{
-			MultipartFormDataContent form = new MultipartFormDataContent();
-			form.Add(new ByteArrayContent(Objects.Package(entity)), "Data", "data.json");
-			form.Add(new StringContent(levels.ToString()), "Levels");
-			form.Add(new StringContent(publish.ToString()), "Publish");
+			Dictionary<string, string> fields = new Dictionary<string, string> { ["Levels"] = levels.ToString(), ["Publish"] = publish.ToString() };
 			if (parentId != null)
 			{
-				form.Add(new StringContent(parentId), "ParentId");
-				form.Add(new StringContent(parentProperty), "ParentProperty");
+				fields["ParentId"] = parentId;
+				fields["ParentProperty"] = parentProperty;
 			}
-			HttpClient client = Api.Client(token ?? await Api.Admin());
-			client.DefaultRequestHeaders.Add("unpublished", "true");
-			JObject saved = await Api.Json(await client.PostAsync("api/" + type, form));
+			JObject saved = await Api.Post("api/" + type, entity, token ?? await Api.Admin(), fields, true);
 			return (string)saved.SelectToken("result.id") ?? throw new Exception(type + " not saved: " + saved);
 		}
 

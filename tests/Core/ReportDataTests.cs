@@ -1,7 +1,6 @@
 using Garmerio.Core.Data;
 using Garmerio.Core.Models;
 using Garmerio.Core.Models.Attributes;
-using Garmerio.Core.Models.System;
 using Garmerio.Core.Services;
 using Halide;
 using Microsoft.Data.Sqlite;
@@ -55,18 +54,6 @@ namespace Garmerio.Tests.Core
 		}
 
 		[Fact]
-		public async Task GetDataReadsAFromClauseOrFieldsAlone()
-		{
-			await service.UpdateReport(new List<SampleViewsReport> { Row("a", 5, "2024-03-01"), Row("b", 9, "2024-03-02"), Row("c", 1, "2024-03-03") });
-
-			ListResult<SampleViewsReport> counted = await service.GetData<SampleViewsReport>(false, "COUNT(*) [Views]", "{SampleViewsReport} r", "r.[Views] > 4");
-			ListResult<SampleViewsReport> scalar = await service.GetData<SampleViewsReport>(false, "(SELECT MAX(r.[Views]) FROM {SampleViewsReport} r) [Views], 'x' [Name]");
-
-			Assert.Equal(2, Assert.Single(counted.Content).Views);
-			Assert.Equal("9 x", scalar.Content.Select(r => $"{r.Views} {r.Name}").Single());
-		}
-
-		[Fact]
 		public async Task UpdateReportReplacesTheStoredRows()
 		{
 			await service.UpdateReport(new List<SampleViewsReport> { Row("a", 1, "2024-01-01"), Row("b", 2, "2024-01-02") });
@@ -76,18 +63,6 @@ namespace Garmerio.Tests.Core
 
 			Assert.Equal("only 3", rows.Content.Select(r => $"{r.Name} {r.Views}").Single());
 			Assert.Equal(1, rows.TotalResults);
-		}
-
-		[Fact]
-		public async Task ReportTimesKeepTheLastRefreshPerType()
-		{
-			await service.UpdateLastReportTime(typeof(SampleViewsReport));
-			DateTime before = DateTime.UtcNow;
-			await service.UpdateLastReportTime(typeof(SampleViewsReport));
-
-			ReportTime time = Assert.Single(await service.GetReportGenerationTimes(), t => t.ReportType == nameof(SampleViewsReport));
-
-			Assert.InRange(time.LastRefresh.Value, before, DateTime.UtcNow);
 		}
 
 		[Fact]

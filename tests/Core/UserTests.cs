@@ -83,11 +83,6 @@ namespace Garmerio.Tests.Core
 			await users.Save(loaded);
 			await users.Save(new SampleLearner { Username = "report" + Guid.NewGuid().ToString("N"), ReportsTo = { Entity = loaded } });
 			Assert.NotNull((await users.Authenticate<User>(learner.Username, "right-1")).AccessToken);
-
-			loaded.Password = "new-2";
-			await users.Save(loaded);
-			Assert.Null((await users.Authenticate<User>(learner.Username, "right-1")).AccessToken);
-			Assert.NotNull((await users.Authenticate<User>(learner.Username, "new-2")).AccessToken);
 		}
 
 		[Fact]

@@ -41,7 +41,7 @@ namespace Garmerio.API.Services
         {
             var settings = await entity.GetSetting<AuthenticationOktaSettings>();
             return string.Format("{0}/authorize?response_type=code&response_mode=form_post&client_id={1}&redirect_uri={2}&scope=openid%20profile%20email%20address&state={3}&nonce={4}",
-                settings.OAuthUrl, settings.ClientId, settings.RedirectUrl, Convert.ToBase64String(Encoding.ASCII.GetBytes(redirect)), Guid.NewGuid());
+                settings.OAuthUrl, settings.ClientId, settings.RedirectUrl, Uri.EscapeDataString(Convert.ToBase64String(Encoding.ASCII.GetBytes(redirect))), Guid.NewGuid());
         }
 
         public async Task<OktaTokens> GetTokensFromCode(string code)

@@ -14,7 +14,7 @@ namespace Garmerio.Tests.Api
 	/// </summary>
 	public class OktaTests
 	{
-		private const string Redirect = "http://127.0.0.1:3000/signed-in";
+		private const string Redirect = "http://127.0.0.1:3000/signed-in/~"; // its state in Base64 holds a "+"
 
 		/// <summary>The stored AuthenticationOktaSettings pointing at the stand-in (once a run; the settings test reads them too).</summary>
 		internal static readonly Lazy<Task> Settings = new Lazy<Task>(async () =>

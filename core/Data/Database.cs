@@ -160,7 +160,12 @@ namespace Garmerio.Core.Data
 			if (target == typeof(string))
 				return value.ToString();
 			if (target.IsPrimitive || target == typeof(decimal))
+			{
+				// A real read into an integer is truncated, as SQL Server's integer AVG is.
+				if (value is double real && target != typeof(float) && target != typeof(decimal))
+					value = Math.Truncate(real);
 				return Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
+			}
 			if (target == typeof(object))
 				return value;
 			return JsonConvert.DeserializeObject(value.ToString(), target);

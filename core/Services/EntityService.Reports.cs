@@ -82,8 +82,8 @@ namespace Garmerio.Core.Services
 			string from = loadAllData ? $" FROM {Database.Source(typeof(T))} main {joins}" : string.IsNullOrWhiteSpace(joins) ? "" : " FROM " + joins;
 			string where = string.IsNullOrWhiteSpace(filters) ? "" : " WHERE " + filters;
 			string query = "SELECT " + fields + from + where + (string.IsNullOrWhiteSpace(groupby) ? "" : " GROUP BY " + groupby);
-			string sql = query + (string.IsNullOrWhiteSpace(sortby) ? "" : " ORDER BY " + sortby) + (total != null || start > 0 ? $" LIMIT {total ?? -1} OFFSET {start}" : "");
-			List<T> rows = await Sql.Query(Prepare(sql), r => (T)Database.Read(r, typeof(T)));
+			string sql = query + (string.IsNullOrWhiteSpace(sortby) ? "" : " ORDER BY " + sortby) + (total != null || start > 0 ? " LIMIT @total OFFSET @start" : "");
+			List<T> rows = await Sql.Query(Prepare(sql), r => (T)Database.Read(r, typeof(T)), ("@total", total ?? -1), ("@start", start));
 			int count = (start == 0 || rows.Count > 0) && (total == null || rows.Count < total) ? start + rows.Count
 				: (await Sql.Query(Prepare(!string.IsNullOrWhiteSpace(countField) && string.IsNullOrWhiteSpace(groupby)
 					? "SELECT COUNT(DISTINCT " + countField + ")" + from + where : "SELECT COUNT(*) FROM (" + query + ")"), r => Sql.Value<int>(r, 0))).First();

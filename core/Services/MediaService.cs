@@ -42,7 +42,7 @@ namespace Garmerio.Core.Services
 		/// <summary>The stored bytes of a media item; null for a missing item or file.</summary>
 		public async Task<byte[]> GetFileContents(Media media)
 		{
-			if (media?.Id == null || string.IsNullOrEmpty(media.Filename) || Path.GetFileName(media.Filename) != media.Filename)
+			if (media?.Id == null || string.IsNullOrEmpty(media.Filename))
 			{
 				return null;
 			}
@@ -56,8 +56,8 @@ namespace Garmerio.Core.Services
 		}
 
 		/// <summary>
-		/// An image scaled down to a width of size pixels, keeping its aspect (0 or a larger size: original width), encoded as
-		/// JPEG at the given quality (0-100) or, without a quality, in its own format. With neither: the bytes as stored.
+		/// An image scaled down to a width of size pixels, keeping its aspect (0 or a larger size: original width), in its own
+		/// format; a JPEG is encoded at the given quality (0-100) when one is given. With neither: the bytes as stored.
 		/// </summary>
 		public async Task<byte[]> GetImageContents(Media media, int? size, int? quality)
 		{
@@ -71,7 +71,8 @@ namespace Garmerio.Core.Services
 			using (Image image = size > 0 && size < original.Width ? Images.ResizeImage(original, size.Value, 0) : (Image)original.Clone())
 			using (MemoryStream output = new MemoryStream())
 			{
-				if (quality != null)
+				ImageFormat format = ImageCodecInfo.GetImageEncoders().Any(c => c.FormatID == original.RawFormat.Guid) ? original.RawFormat : ImageFormat.Png;
+				if (quality != null && format.Guid == ImageFormat.Jpeg.Guid)
 				{
 					ImageCodecInfo jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
 					using (EncoderParameters parameters = new EncoderParameters(1))
@@ -82,7 +83,6 @@ namespace Garmerio.Core.Services
 				}
 				else
 				{
-					ImageFormat format = ImageCodecInfo.GetImageEncoders().Any(c => c.FormatID == original.RawFormat.Guid) ? original.RawFormat : ImageFormat.Png;
 					image.Save(output, format);
 				}
 				return output.ToArray();

@@ -73,23 +73,6 @@ namespace Garmerio.Core.Services
 		}
 
 		/// <summary>
-		/// As DataService.GetAll, with passwords cleared again after the query: every loaded user already has none, but a
-		/// SelectFields alias named like a column ("Password") is copied into that property.
-		/// </summary>
-		public override async Task<ListResult<T>> GetAll<T>(List<QueryParameter> queryParameters = null, ListSettings listSettings = null, bool ignoreDeleted = false,
-			Guid? parentId = null, Guid? parentVersion = null, string parentProperty = null, Type childType = null,
-			string search = null, List<SearchField> searchFields = null, bool includeSearchResults = true, bool loadRelated = false)
-		{
-			ListResult<T> result = await base.GetAll<T>(queryParameters, listSettings, ignoreDeleted, parentId, parentVersion, parentProperty, childType,
-				search, searchFields, includeSearchResults, loadRelated);
-			foreach (object item in (result?.Content ?? Enumerable.Empty<T>()).Cast<object>().Concat((result?.SearchResults ?? Enumerable.Empty<SearchResult>()).Select(r => r.Entity)))
-			{
-				HidePasswords(item as DataEntity, new HashSet<object>(ReferenceEqualityComparer.Instance));
-			}
-			return result;
-		}
-
-		/// <summary>
 		/// Saves with passwords hashed, for the entity and the users saved with it (to the given depth): a new password is
 		/// hashed, an empty one keeps the stored hash. The caller's objects keep the passwords they were given.
 		/// A username that another live user has throws UniqueFieldConflictException.
@@ -172,23 +155,6 @@ namespace Garmerio.Core.Services
 			foreach (DataEntity child in depth > 0 ? Related(entity) : Enumerable.Empty<DataEntity>())
 			{
 				Collect(child, depth - 1, users, seen);
-			}
-		}
-
-		/// <summary>Clears Password on a loaded user and on the users related to it.</summary>
-		private static void HidePasswords(DataEntity entity, HashSet<object> seen)
-		{
-			if (entity == null || !seen.Add(entity))
-			{
-				return;
-			}
-			if (entity is User user)
-			{
-				user.Password = null;
-			}
-			foreach (DataEntity child in Related(entity))
-			{
-				HidePasswords(child, seen);
 			}
 		}
 

@@ -863,6 +863,7 @@ namespace Garmerio.API.Controllers
 
                             if (((IInteractive)item).Dislikes + inc >= commSettings.DislikeHideCount)
                             {
+                                post.Dislikes += inc;
                                 post.DislikeThresholdReached = true;
                                 await services.EntityService.Save(post);
                                 await services.EntityService.Delete(post);

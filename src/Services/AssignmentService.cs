@@ -175,37 +175,33 @@ namespace Garmerio.API.Services
         }
 
         /// <summary>
-        /// Like ProcessAssignments for courses only: one assignment per course and member.
+        /// ProcessAssignments for the courses of an AssignCourses.
         /// </summary>
-        public async Task<bool> ProcessCourseAssignments(AssignCourses assign, Garmerio.Core.Models.User user)
+        public Task<bool> ProcessCourseAssignments(AssignCourses assign, Garmerio.Core.Models.User user)
         {
-            var dueDate = assign.DaysToComplete.HasValue ? assign.StartDate.Value.AddDays(assign.DaysToComplete.Value) : (DateTime?)null;
-            var members = await GetMembers(assign.MemberRoles, assign.Members);
-            foreach (var course in assign.Courses)
+            return ProcessAssignments(new AssignItems
             {
-                foreach (var member in members)
-                {
-                    await Assign(member.Id.Value, null, course.Id.Value, null, assign.StartDate, dueDate, assign.DaysToComplete, user.Id);
-                }
-            }
-            return true;
+                MemberRoles = assign.MemberRoles,
+                Members = assign.Members,
+                Courses = assign.Courses,
+                StartDate = assign.StartDate,
+                DaysToComplete = assign.DaysToComplete
+            }, user);
         }
 
         /// <summary>
-        /// Like ProcessAssignments for articles only: one assignment per article and member.
+        /// ProcessAssignments for the articles of an AssignArticles.
         /// </summary>
-        public async Task<bool> ProcessArticleAssignments(AssignArticles assign, Garmerio.Core.Models.User user)
+        public Task<bool> ProcessArticleAssignments(AssignArticles assign, Garmerio.Core.Models.User user)
         {
-            var dueDate = assign.DaysToComplete.HasValue ? assign.StartDate.Value.AddDays(assign.DaysToComplete.Value) : (DateTime?)null;
-            var members = await GetMembers(assign.MemberRoles, assign.Members);
-            foreach (var article in assign.Articles)
+            return ProcessAssignments(new AssignItems
             {
-                foreach (var member in members)
-                {
-                    await Assign(member.Id.Value, null, null, article.Id.Value, assign.StartDate, dueDate, assign.DaysToComplete, user.Id);
-                }
-            }
-            return true;
+                MemberRoles = assign.MemberRoles,
+                Members = assign.Members,
+                Articles = assign.Articles,
+                StartDate = assign.StartDate,
+                DaysToComplete = assign.DaysToComplete
+            }, user);
         }
 
         /// <summary>

@@ -126,9 +126,12 @@ namespace Garmerio.Tests.Api
 			(string author, string _, string authorToken) = await Api.NewMember();
 			(string _, string _, string readerToken) = await Api.NewMember();
 			string post = (string)(await NewPost(authorToken, author, topic))["id"];
+			await Api.Post("api/data", new CommunityModerationSettings(), await Api.Admin());
 
 			await Moderated(new CommunityModerationSettings { DislikeHideCount = 2 }, async () =>
 			{
+				// A settings type is one stored object: the settings page shows the one that is in force.
+				Assert.Equal(2, (int)(await Api.Get("api/settings/community", await Api.Admin())).SelectToken("result[0].dislikeHideCount"));
 				await Api.Get($"api/incdislikes/{post}", readerToken);
 				Assert.Equal(new[] { post }, await Posts(topic, readerToken));
 
@@ -138,6 +141,7 @@ namespace Garmerio.Tests.Api
 				Assert.Equal(404, (int)(await Api.Get($"api/post/{post}", readerToken)).SelectToken("status.code"));
 				JToken own = (await Api.Get($"api/post/{post}", authorToken))["result"];
 				Assert.True((bool)own["deleted"] && (bool)own["dislikeThresholdReached"]);
+				Assert.Equal(2, (int)own["dislikes"]);
 			});
 		}
 

@@ -522,6 +522,11 @@ namespace Garmerio.Tests.Api
 			Assert.Equal(404, Code(await Get($"api/course/{Guid.NewGuid()}")));
 			Assert.Equal(404, Code(await Get($"api/course/{Guid.NewGuid()}/outline")));
 			Assert.Equal(404, Code(await Get($"api/article/{id}"))); // a course is not an article
+			Guid unknown = Guid.NewGuid();
+			foreach (string url in new[] { $"api/publish/{unknown}", $"api/unpublish/{unknown}" })
+				Assert.True(Code(await Get(url)) == 404, url);
+			Assert.Equal(404, Code(await Api.Json(await (await Client()).DeleteAsync($"api/course/{unknown}"))));
+			Assert.Equal(500, Code(await Get($"api/undelete/{unknown}"))); // the controller answers any failure as an error
 		}
 	}
 }

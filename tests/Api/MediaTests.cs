@@ -29,13 +29,16 @@ namespace Garmerio.Tests.Api
 			return id;
 		}
 
-		private static byte[] Png(int width, int height)
+		private static byte[] Picture(int width, int height, ImageFormat format = null)
 		{
 			using Bitmap bitmap = new Bitmap(width, height);
 			using (Graphics graphics = Graphics.FromImage(bitmap))
+			{
 				graphics.Clear(Color.SteelBlue);
+				graphics.DrawEllipse(Pens.Orange, 5, 5, width - 10, height - 10);
+			}
 			using MemoryStream stream = new MemoryStream();
-			bitmap.Save(stream, ImageFormat.Png);
+			bitmap.Save(stream, format ?? ImageFormat.Png);
 			return stream.ToArray();
 		}
 
@@ -48,7 +51,7 @@ namespace Garmerio.Tests.Api
 		public async Task MediaServesAnImageResizedToTheAskedSizeAndQuality()
 		{
 			MediaImageSettings settings = await Media.GetSetting<MediaImageSettings>();
-			string id = await SaveMedia("photo.png", "image/png", Png(settings.SizeMedium + 100, 50));
+			string id = await SaveMedia("photo.png", "image/png", Picture(settings.SizeMedium + 100, 50));
 			HttpClient client = Api.Client();
 
 			HttpResponseMessage small = await client.GetAsync($"api/media/{id}?size=small");
@@ -63,8 +66,16 @@ namespace Garmerio.Tests.Api
 			using (Image image = Decode(await client.GetByteArrayAsync($"api/media/{id}?size=original&quality=low")))
 			{
 				Assert.Equal(settings.SizeMedium + 100, image.Width);
-				Assert.Equal(ImageFormat.Jpeg.Guid, image.RawFormat.Guid);
+				Assert.Equal(ImageFormat.Png.Guid, image.RawFormat.Guid);
 			}
+
+			// The quality applies to a JPEG, which stays a JPEG.
+			string jpeg = await SaveMedia("photo.jpg", "image/jpeg", Picture(400, 300, ImageFormat.Jpeg));
+			byte[] low = await client.GetByteArrayAsync($"api/media/{jpeg}?quality=low");
+			byte[] max = await client.GetByteArrayAsync($"api/media/{jpeg}?quality=max");
+			using (Image image = Decode(low))
+				Assert.Equal(ImageFormat.Jpeg.Guid, image.RawFormat.Guid);
+			Assert.True(low.Length < max.Length, $"{low.Length} < {max.Length}");
 		}
 
 		[Fact]
@@ -97,8 +108,8 @@ namespace Garmerio.Tests.Api
 		public async Task ImagesInRichTextAreSavedToTheMediaFolderAndServed()
 		{
 			MediaImageSettings settings = await Media.GetSetting<MediaImageSettings>();
-			string markup = $"<p><img src=\"data:image/png;base64,{Convert.ToBase64String(Png(settings.SizeLarge + 200, 40))}\"></p>"
-						  + $"<p><img src=\"data:image/png;base64,{Convert.ToBase64String(Png(30, 20))}\"></p>";
+			string markup = $"<p><img src=\"data:image/png;base64,{Convert.ToBase64String(Picture(settings.SizeLarge + 200, 40))}\"></p>"
+						  + $"<p><img src=\"data:image/png;base64,{Convert.ToBase64String(Picture(30, 20))}\"></p>";
 			Lesson lesson = new Lesson { Name = "Lesson " + Guid.NewGuid().ToString("N") };
 			lesson.Units.Add(new RichTextUnit { Name = "Pictures", Markup = markup });
 

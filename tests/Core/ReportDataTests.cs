@@ -57,6 +57,8 @@ namespace Garmerio.Tests.Core
 		public async Task UpdateReportReplacesTheStoredRows()
 		{
 			await service.UpdateReport(new List<SampleViewsReport> { Row("a", 1, "2024-01-01"), Row("b", 2, "2024-01-02") });
+			// An average read into an integer is truncated, as SQL Server's integer AVG is.
+			Assert.Equal(1, (await service.GetData<SampleViewsReport>(true, "AVG(main.[Views]) [Views]")).Content.Single().Views);
 			await service.UpdateReport(new List<SampleViewsReport> { Row("only", 3, "2024-01-03") });
 
 			ListResult<SampleViewsReport> rows = await service.GetData<SampleViewsReport>(true, "main.[Name], main.[Views]");

@@ -19,8 +19,7 @@ namespace Halide
                 aes.IV = Encoding.UTF8.GetBytes(iv);
                 aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
-                // A "+" sent unencoded in a query string arrives as a space; Base64 never holds spaces.
-                byte[] cipher = Convert.FromBase64String(text.Replace(' ', '+'));
+                byte[] cipher = Convert.FromBase64String(text);
                 using (ICryptoTransform decryptor = aes.CreateDecryptor())
                 {
                     return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(cipher, 0, cipher.Length));

@@ -40,8 +40,6 @@ namespace Hosts
 					return Results.BadRequest(new JsonObject { ["error"] = "access_denied", ["error_description"] = "No such user: " + hint });
 				string code = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 				lock (gate) codes[code] = new Grant(user, redirectUri, req.Query["nonce"], DateTime.UtcNow.AddMinutes(5));
-				if (req.Query["response_mode"] == "query")
-					return Results.Redirect(redirectUri + (redirectUri.Contains('?') ? "&" : "?") + "code=" + code + "&state=" + Uri.EscapeDataString(state ?? ""));
 				string html = $"""
 					<!DOCTYPE html>
 					<html><head><title>Signing in</title></head>

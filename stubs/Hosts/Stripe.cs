@@ -51,24 +51,6 @@ namespace Hosts
 				lock (gate) customers[(string)customer["id"]] = customer;
 				return Results.Json(customer.DeepClone());
 			});
-			v1.MapGet("/customers/{id}", (string id) => Find(customers, id, "customer"));
-			v1.MapPost("/customers/{id}", async (string id, HttpRequest req) =>
-			{
-				var form = await req.ReadFormAsync();
-				lock (gate)
-				{
-					if (!customers.TryGetValue(id, out var customer)) return Missing("customer", id);
-					foreach (string field in new[] { "email", "description", "name" })
-						if (form.ContainsKey(field)) customer[field] = form[field].ToString();
-					foreach (var (key, value) in Metadata(form)) customer["metadata"][key] = value?.DeepClone();
-					return Results.Json(customer.DeepClone());
-				}
-			});
-			v1.MapDelete("/customers/{id}", (string id) =>
-			{
-				lock (gate)
-					return customers.Remove(id) ? Results.Json(new JsonObject { ["id"] = id, ["object"] = "customer", ["deleted"] = true }) : Missing("customer", id);
-			});
 
 			v1.MapGet("/customers/{id}/sources", (string id, HttpRequest req) =>
 			{
@@ -78,13 +60,12 @@ namespace Hosts
 			v1.MapPost("/customers/{id}/sources", async (string id, HttpRequest req) =>
 			{
 				var form = await req.ReadFormAsync();
-				string token = form["source"];
-				string number = token == "tok_visa" ? "4242424242424242" : form["source[number]"].ToString();
+				string number = form["source[number]"].ToString();
 				if (string.IsNullOrEmpty(number) || number.Length < 12 || !number.All(char.IsDigit))
 					return Error(402, "card_error", "invalid_number", "Your card number is incorrect.", "number");
-				if (!long.TryParse(token == "tok_visa" ? "12" : form["source[exp_month]"], out long month) || month < 1 || month > 12)
+				if (!long.TryParse(form["source[exp_month]"], out long month) || month < 1 || month > 12)
 					return Error(402, "card_error", "invalid_expiry_month", "Your card's expiration month is invalid.", "exp_month");
-				if (!long.TryParse(token == "tok_visa" ? (DateTime.UtcNow.Year + 1).ToString() : form["source[exp_year]"], out long year) || year < DateTime.UtcNow.Year)
+				if (!long.TryParse(form["source[exp_year]"], out long year) || year < DateTime.UtcNow.Year)
 					return Error(402, "card_error", "invalid_expiry_year", "Your card's expiration year is invalid.", "exp_year");
 				var card = new JsonObject
 				{

@@ -24,9 +24,9 @@ namespace SqlServer
         private static readonly Regex BareFirstArgument = new Regex(
             @"\b(?:DATEADD|DATEDIFF|DATEPART|CONVERT)\s*\(\s*([A-Za-z_]\w*)\s*,", RegexOptions.IgnoreCase);
 
-        // SELECT [DISTINCT] TOP n / TOP (n).
+        // SELECT TOP n.
         private static readonly Regex SelectTop = new Regex(
-            @"\bSELECT\s+(?:DISTINCT\s+)?(?<top>TOP\s*(?:\(\s*(?<n>\d+)\s*\)|(?<n>\d+)\b)\s*)", RegexOptions.IgnoreCase);
+            @"\bSELECT\s+(?<top>TOP\s*(?<n>\d+)\b\s*)", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// Creates and opens a connection, with the SQL Server functions the given SQL uses registered on it.
@@ -146,13 +146,7 @@ namespace SqlServer
             int n = (int)Math.Truncate(number.Value);
             switch (part?.ToLowerInvariant())
             {
-                case "year": return Format(value.AddYears(n));
-                case "month": return Format(value.AddMonths(n));
-                case "week": return Format(value.AddDays(7 * n));
                 case "day": return Format(value.AddDays(n));
-                case "hour": return Format(value.AddHours(n));
-                case "minute": return Format(value.AddMinutes(n));
-                case "second": return Format(value.AddSeconds(n));
                 default: throw new NotSupportedException("DATEADD(" + part + ", ...) is not supported.");
             }
         }
@@ -166,14 +160,7 @@ namespace SqlServer
             }
             switch (part?.ToLowerInvariant())
             {
-                case "year": return b.Year - a.Year;
-                case "month": return (b.Year * 12 + b.Month) - (a.Year * 12 + a.Month);
-                // Weeks start on Sunday; 0001-01-01 was a Monday.
-                case "week": return ((b.Date - DateTime.MinValue).Days + 1) / 7 - ((a.Date - DateTime.MinValue).Days + 1) / 7;
-                case "day": return b.Ticks / TimeSpan.TicksPerDay - a.Ticks / TimeSpan.TicksPerDay;
-                case "hour": return b.Ticks / TimeSpan.TicksPerHour - a.Ticks / TimeSpan.TicksPerHour;
                 case "minute": return b.Ticks / TimeSpan.TicksPerMinute - a.Ticks / TimeSpan.TicksPerMinute;
-                case "second": return b.Ticks / TimeSpan.TicksPerSecond - a.Ticks / TimeSpan.TicksPerSecond;
                 default: throw new NotSupportedException("DATEDIFF(" + part + ", ...) is not supported.");
             }
         }
@@ -186,20 +173,15 @@ namespace SqlServer
             }
             switch (part?.ToLowerInvariant())
             {
-                case "year": return value.Year;
-                case "month": return value.Month;
                 case "dayofyear": return value.DayOfYear;
                 case "day": return value.Day;
                 // Sunday is 1, as with SQL Server's default DATEFIRST 7.
                 case "weekday": return (int)value.DayOfWeek + 1;
-                case "hour": return value.Hour;
-                case "minute": return value.Minute;
-                case "second": return value.Second;
                 default: throw new NotSupportedException("DATEPART(" + part + ", ...) is not supported.");
             }
         }
 
-        /// <summary>CONVERT(date, d): the day of d at midnight; CONVERT(datetime, d): d in the stored format.</summary>
+        /// <summary>CONVERT(date, d): the day of d at midnight.</summary>
         private static string Convert(string type, string value)
         {
             if (!TryParse(value, out DateTime date))
@@ -209,7 +191,6 @@ namespace SqlServer
             switch (type?.ToLowerInvariant())
             {
                 case "date": return Format(date.Date);
-                case "datetime": case "datetime2": return Format(date);
                 default: throw new NotSupportedException("CONVERT(" + type + ", ...) is not supported.");
             }
         }

@@ -1,7 +1,7 @@
 namespace Garmerio.Core.Models.Logging
 {
-	public enum Activity
-	{
-		View = 3
-	}
+    public enum Activity
+    {
+        View = 3
+    }
 }

@@ -201,7 +201,13 @@ namespace Garmerio.API.Services
                             RelatedOperator = RelatedOperator.Join,
                             Field = "MemberId",
                             RelatedField = "Id",
-                            SelectFields = new Dictionary<string, string> { { "Email", "UserEmail" }, { "FirstName", "UserFirstName" }, { "LastName", "UserLastName" }, { "EmailNotifications", "UserEmailNotifications" } },
+                            SelectFields = new Dictionary<string, string>
+                            {
+                                { "Email", "UserEmail" },
+                                { "FirstName", "UserFirstName" },
+                                { "LastName", "UserLastName" },
+                                { "EmailNotifications", "UserEmailNotifications" }
+                            },
                             RelatedParameters = new List<QueryParameter>
                             {
                                 new QueryParameter
@@ -296,7 +302,13 @@ namespace Garmerio.API.Services
                             RelatedOperator = RelatedOperator.Join,
                             Field = "MemberId",
                             RelatedField = "Id",
-                            SelectFields = new Dictionary<string, string> { { "Email", "UserEmail" }, { "FirstName", "UserFirstName" }, { "LastName", "UserLastName" }, { "EmailNotifications", "UserEmailNotifications" } },
+                            SelectFields = new Dictionary<string, string>
+                            {
+                                { "Email", "UserEmail" },
+                                { "FirstName", "UserFirstName" },
+                                { "LastName", "UserLastName" },
+                                { "EmailNotifications", "UserEmailNotifications" }
+                            },
                             RelatedParameters = new List<QueryParameter>
                             {
                                 new QueryParameter

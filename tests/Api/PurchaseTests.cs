@@ -4,101 +4,101 @@ using Xunit;
 
 namespace Garmerio.Tests.Api
 {
-	/// <summary>
-	/// POST api/course/{id}/purchase?id= as a member, against the Stripe stand-in, which declines every
-	/// charge unless the test itself sets Hosts.Billing.Paid.
-	/// </summary>
-	public class PurchaseTests
-	{
-		/// <summary>A saved course, published when asked; its id.</summary>
-		private static async Task<string> SaveCourse(bool publish)
-		{
-			string name = "Course " + Guid.NewGuid().ToString("N");
-			JObject saved = await Api.Post("api/course", new Course { Name = name, Slug = name.Replace(' ', '-') }, await Api.Admin(), new Dictionary<string, string> { ["Publish"] = publish ? "true" : "false" }, true);
-			return (string)saved.SelectToken("result.id") ?? throw new Exception("course not saved: " + saved);
-		}
+    /// <summary>
+    /// POST api/course/{id}/purchase?id= as a member, against the Stripe stand-in, which declines every
+    /// charge unless the test itself sets Hosts.Billing.Paid.
+    /// </summary>
+    public class PurchaseTests
+    {
+        /// <summary>A saved course, published when asked; its id.</summary>
+        private static async Task<string> SaveCourse(bool publish)
+        {
+            string name = "Course " + Guid.NewGuid().ToString("N");
+            JObject saved = await Api.Post("api/course", new Course { Name = name, Slug = name.Replace(' ', '-') }, await Api.Admin(), new Dictionary<string, string> { ["Publish"] = publish ? "true" : "false" }, true);
+            return (string)saved.SelectToken("result.id") ?? throw new Exception("course not saved: " + saved);
+        }
 
-		private static async Task<HttpResponseMessage> Purchase(string courseId, string token)
-		{
-			FormUrlEncodedContent form = new FormUrlEncodedContent(new Dictionary<string, string>
-			{
-				["BillingName"] = "Bea Buyer",
-				["BillingAddress1"] = "1 High Street",
-				["BillingCity"] = "Leeds",
-				["BillingZip"] = "LS1 1AA",
-				["BillingCountry"] = "GB",
-				["CardNumber"] = "4242424242424242",
-				["CardExpMonth"] = "12",
-				["CardExpYear"] = (DateTime.UtcNow.Year + 2).ToString(),
-				["CardCVC"] = "123"
-			});
-			return await Api.Client(token).PostAsync($"api/course/{courseId}/purchase?id={courseId}", form);
-		}
+        private static async Task<HttpResponseMessage> Purchase(string courseId, string token)
+        {
+            FormUrlEncodedContent form = new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["BillingName"] = "Bea Buyer",
+                ["BillingAddress1"] = "1 High Street",
+                ["BillingCity"] = "Leeds",
+                ["BillingZip"] = "LS1 1AA",
+                ["BillingCountry"] = "GB",
+                ["CardNumber"] = "4242424242424242",
+                ["CardExpMonth"] = "12",
+                ["CardExpYear"] = (DateTime.UtcNow.Year + 2).ToString(),
+                ["CardCVC"] = "123"
+            });
+            return await Api.Client(token).PostAsync($"api/course/{courseId}/purchase?id={courseId}", form);
+        }
 
-		[Fact]
-		public async Task PurchaseAnswersThePaymentErrorWhenTheChargeIsDeclined()
-		{
-			string course = await SaveCourse(true);
-			(string _, string email, string token) = await Api.NewMember();
+        [Fact]
+        public async Task PurchaseAnswersThePaymentErrorWhenTheChargeIsDeclined()
+        {
+            string course = await SaveCourse(true);
+            (string _, string email, string token) = await Api.NewMember();
 
-			HttpResponseMessage response = await Purchase(course, token);
+            HttpResponseMessage response = await Purchase(course, token);
 
-			JObject body = await Api.Json(response);
-			Assert.Equal(402, (int)response.StatusCode);
-			Assert.Equal(402, (int)body.SelectToken("status.code"));
-			// The decline came from the stand-in, which was asked for the member's customer and card.
-			using HttpClient stripe = new HttpClient();
-			stripe.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "sk_test_local");
-			JObject customers = JObject.Parse(await stripe.GetStringAsync(StandIns.Url + "/v1/customers?email=" + Uri.EscapeDataString(email)));
-			string customer = (string)Assert.Single(customers["data"])["id"];
-			JObject cards = JObject.Parse(await stripe.GetStringAsync(StandIns.Url + $"/v1/customers/{customer}/sources?object=card"));
-			Assert.Equal("4242", (string)Assert.Single(cards["data"])["last4"]);
-		}
+            JObject body = await Api.Json(response);
+            Assert.Equal(402, (int)response.StatusCode);
+            Assert.Equal(402, (int)body.SelectToken("status.code"));
+            // The decline came from the stand-in, which was asked for the member's customer and card.
+            using HttpClient stripe = new HttpClient();
+            stripe.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "sk_test_local");
+            JObject customers = JObject.Parse(await stripe.GetStringAsync(StandIns.Url + "/v1/customers?email=" + Uri.EscapeDataString(email)));
+            string customer = (string)Assert.Single(customers["data"])["id"];
+            JObject cards = JObject.Parse(await stripe.GetStringAsync(StandIns.Url + $"/v1/customers/{customer}/sources?object=card"));
+            Assert.Equal("4242", (string)Assert.Single(cards["data"])["last4"]);
+        }
 
-		[Fact]
-		public async Task PaidPurchaseStoresTheCustomerAndTheCardOnTheMember()
-		{
-			string course = await SaveCourse(true);
-			(string member, string _, string token) = await Api.NewMember();
+        [Fact]
+        public async Task PaidPurchaseStoresTheCustomerAndTheCardOnTheMember()
+        {
+            string course = await SaveCourse(true);
+            (string member, string _, string token) = await Api.NewMember();
 
-			HttpResponseMessage response;
-			Hosts.Billing.Paid = true;
-			try
-			{
-				response = await Purchase(course, token);
-			}
-			finally
-			{
-				Hosts.Billing.Paid = false;
-			}
+            HttpResponseMessage response;
+            Hosts.Billing.Paid = true;
+            try
+            {
+                response = await Purchase(course, token);
+            }
+            finally
+            {
+                Hosts.Billing.Paid = false;
+            }
 
-			JObject body = await Api.Json(response);
-			Assert.True(response.IsSuccessStatusCode, body.ToString());
-			Assert.Equal(member, (string)body.SelectToken("result.id"));
-			Assert.StartsWith("cus_", (string)body.SelectToken("result.merchantCustomerId"));
-			JToken card = Assert.Single(body.SelectToken("result.creditCards"));
-			Assert.StartsWith("card_", (string)card["merchantCardId"]);
-			Assert.Equal("4242", (string)card["last4"]);
-			Assert.Equal(12, (int)card["expirationMonth"]);
-			Assert.Equal(course, (string)body.SelectToken("result.purchasedCourses[0].course.entity.id"));
+            JObject body = await Api.Json(response);
+            Assert.True(response.IsSuccessStatusCode, body.ToString());
+            Assert.Equal(member, (string)body.SelectToken("result.id"));
+            Assert.StartsWith("cus_", (string)body.SelectToken("result.merchantCustomerId"));
+            JToken card = Assert.Single(body.SelectToken("result.creditCards"));
+            Assert.StartsWith("card_", (string)card["merchantCardId"]);
+            Assert.Equal("4242", (string)card["last4"]);
+            Assert.Equal(12, (int)card["expirationMonth"]);
+            Assert.Equal(course, (string)body.SelectToken("result.purchasedCourses[0].course.entity.id"));
 
-			JObject stored = await Api.Get($"api/member/{member}?levels=1", await Api.Admin()); // the cards are read one level down
-			Assert.Equal((string)body.SelectToken("result.merchantCustomerId"), (string)stored.SelectToken("result.merchantCustomerId"));
-			Assert.Equal((string)card["merchantCardId"], (string)stored.SelectToken("result.creditCards[0].merchantCardId"));
-			Assert.Equal(course, (string)stored.SelectToken("result.purchasedCourses[0].course.entity.id"));
-		}
+            JObject stored = await Api.Get($"api/member/{member}?levels=1", await Api.Admin()); // the cards are read one level down
+            Assert.Equal((string)body.SelectToken("result.merchantCustomerId"), (string)stored.SelectToken("result.merchantCustomerId"));
+            Assert.Equal((string)card["merchantCardId"], (string)stored.SelectToken("result.creditCards[0].merchantCardId"));
+            Assert.Equal(course, (string)stored.SelectToken("result.purchasedCourses[0].course.entity.id"));
+        }
 
-		[Fact]
-		public async Task PurchaseOfAnUnpublishedCourseIsRefused()
-		{
-			string course = await SaveCourse(false);
-			(string _, string _, string token) = await Api.NewMember();
+        [Fact]
+        public async Task PurchaseOfAnUnpublishedCourseIsRefused()
+        {
+            string course = await SaveCourse(false);
+            (string _, string _, string token) = await Api.NewMember();
 
-			// Refused before any charge: the unpaid stand-in's decline would answer 402.
-			HttpResponseMessage response = await Purchase(course, token);
+            // Refused before any charge: the unpaid stand-in's decline would answer 402.
+            HttpResponseMessage response = await Purchase(course, token);
 
-			Assert.Equal(400, (int)response.StatusCode);
-			Assert.Equal(400, (int)(await Api.Json(response)).SelectToken("status.code"));
-		}
-	}
+            Assert.Equal(400, (int)response.StatusCode);
+            Assert.Equal(400, (int)(await Api.Json(response)).SelectToken("status.code"));
+        }
+    }
 }

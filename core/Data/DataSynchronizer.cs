@@ -27,7 +27,9 @@ namespace Garmerio.Core.Data
                 Sync(connection, type);
                 connection.Execute("CREATE INDEX IF NOT EXISTS [IX_" + type.Name + "_Id] ON [" + type.Name + "] ([Id], [Version]);");
                 connection.Execute("CREATE INDEX IF NOT EXISTS [IX_" + type.Name + "_Version] ON [" + type.Name + "] ([Version]);");
-                connection.Execute("INSERT INTO [EntityType] ([EntityClass]) SELECT @c WHERE NOT EXISTS (SELECT 1 FROM [EntityType] WHERE [EntityClass] = @c);", ("@c", type.Name));
+                connection.Execute("INSERT INTO [EntityType] ([EntityClass]) SELECT @c "
+                    + "WHERE NOT EXISTS (SELECT 1 FROM [EntityType] WHERE [EntityClass] = @c);",
+                    ("@c", type.Name));
             }
             connection.Execute("CREATE INDEX IF NOT EXISTS [IX_Status_EntityId] ON [Status] ([EntityId]);");
             connection.Execute("CREATE INDEX IF NOT EXISTS [IX_Relationship_Parent] ON [Relationship] ([ParentId], [ParentVersion]);");
@@ -66,7 +68,9 @@ namespace Garmerio.Core.Data
 
         private static bool TableExists(SqliteConnection connection, string table)
         {
-            using SqliteCommand command = connection.Command("SELECT COUNT(*) FROM sqlite_master WHERE [type] = 'table' AND [name] = @t COLLATE NOCASE;", ("@t", table));
+            using SqliteCommand command = connection.Command("SELECT COUNT(*) FROM sqlite_master "
+                + "WHERE [type] = 'table' AND [name] = @t COLLATE NOCASE;",
+                ("@t", table));
             return Convert.ToInt64(command.ExecuteScalar()) > 0;
         }
     }

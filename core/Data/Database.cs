@@ -116,7 +116,9 @@ namespace Garmerio.Core.Data
                 return false;
             }
 
-            Type element = type.IsArray ? type.GetElementType() : type.IsGenericType && typeof(IEnumerable).IsAssignableFrom(type) ? type.GetGenericArguments()[0] : null;
+            Type element = type.IsArray
+                ? type.GetElementType()
+                : type.IsGenericType && typeof(IEnumerable).IsAssignableFrom(type) ? type.GetGenericArguments()[0] : null;
             return element == null || !typeof(DataEntity).IsAssignableFrom(element);
         }
 

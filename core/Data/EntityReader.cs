@@ -84,7 +84,8 @@ namespace Garmerio.Core.Data
                 foreach (Guid[] chunk in group.Select(k => k.Version).Distinct().Chunk(500))
                 {
                     using SqliteCommand command = connection.CreateCommand();
-                    command.CommandText = "SELECT * FROM [" + Database.Table(type) + "] WHERE [Version] IN (" + string.Join(", ", chunk.Select((v, i) => "@v" + i)) + ");";
+                    command.CommandText = "SELECT * FROM [" + Database.Table(type) + "] WHERE [Version] IN ("
+                        + string.Join(", ", chunk.Select((v, i) => "@v" + i)) + ");";
                     for (int i = 0; i < chunk.Length; i++)
                     {
                         command.Parameter("@v" + i, chunk[i]);
@@ -221,7 +222,9 @@ namespace Garmerio.Core.Data
         /// </summary>
         public void LoadRelations(List<DataEntity> parents, int levels)
         {
-            parents = parents.Where(p => p.Version.HasValue && Database.Relationships(p.GetType()).Any(r => levels > 0 || IsOwned(r.PropertyType) || levels == 0 && IsPointer(r.PropertyType))).ToList();
+            parents = parents.Where(p => p.Version.HasValue
+                && Database.Relationships(p.GetType()).Any(r => levels > 0 || IsOwned(r.PropertyType) || levels == 0 && IsPointer(r.PropertyType)))
+                .ToList();
             if (parents.Count == 0 || nesting > 64)
             {
                 return;
@@ -236,7 +239,8 @@ namespace Garmerio.Core.Data
             {
                 using SqliteCommand command = connection.CreateCommand();
                 command.CommandText = "SELECT r.[ParentVersion], r.[ParentProperty], r.[SortOrder], s.[" + VersionColumn + "], s.[EntityTypeId], s.[Deleted] "
-                    + "FROM [Relationship] r JOIN [Status] s ON s.[EntityId] = r.[ChildId] WHERE r.[ParentVersion] IN (" + string.Join(", ", chunk.Select((v, i) => "@v" + i)) + ") "
+                    + "FROM [Relationship] r JOIN [Status] s ON s.[EntityId] = r.[ChildId] WHERE r.[ParentVersion] IN ("
+                    + string.Join(", ", chunk.Select((v, i) => "@v" + i)) + ") "
                     + "AND s.[" + VersionColumn + "] IS NOT NULL" + (IgnoreDeleted ? string.Empty : " AND s.[Deleted] = 0")
                     + (RelationshipType == RelationshipType.None ? string.Empty : " AND r.[RelationshipType] = @type") + " ORDER BY r.[SortOrder], r.rowid;";
                 for (int i = 0; i < chunk.Length; i++)
@@ -274,7 +278,8 @@ namespace Garmerio.Core.Data
                             owned.Add((parent, property));
                             ownedKeys.Add(key);
                         }
-                        else if ((levels > 0 || levels == 0 && IsPointer(property.PropertyType)) && (IncludeTypes == null || IncludeTypes.Any(t => t.IsAssignableFrom(childType)))
+                        else if ((levels > 0 || levels == 0 && IsPointer(property.PropertyType))
+                            && (IncludeTypes == null || IncludeTypes.Any(t => t.IsAssignableFrom(childType)))
                             && (ExcludeTypes == null || !ExcludeTypes.Any(t => t.IsAssignableFrom(childType))))
                         {
                             related.Add((parent, property));
@@ -321,7 +326,9 @@ namespace Garmerio.Core.Data
             if (parentId.HasValue)
             {
                 string id = query.Param(parentId.Value);
-                string version = parentVersion.HasValue ? query.Param(parentVersion.Value) : "(SELECT ps.[" + VersionColumn + "] FROM [Status] ps WHERE ps.[EntityId] = " + id + ")";
+                string version = parentVersion.HasValue
+                    ? query.Param(parentVersion.Value)
+                    : "(SELECT ps.[" + VersionColumn + "] FROM [Status] ps WHERE ps.[EntityId] = " + id + ")";
                 string links = "FROM [Relationship] pr WHERE pr.[ChildId] = t.[Id] AND pr.[ParentId] = " + id + " AND pr.[ParentVersion] = " + version
                     + (parentProperty != null ? " AND pr.[ParentProperty] = " + query.Param(parentProperty) : string.Empty);
                 where.Add("EXISTS (SELECT 1 " + links + ")");
@@ -374,8 +381,9 @@ namespace Garmerio.Core.Data
             order.AddRange(new[] { "t.[SortOrder]", "t.[DateCreated]", "t.[Id]" });
             int offset = (settings?.Start ?? 0) + (settings?.Skip ?? 0);
             int limit = settings?.Take ?? (settings != null && settings.PageSize > 0 ? settings.PageSize : -1);
-            command.CommandText = "SELECT t.[Version], s.[EntityTypeId], s.[Deleted], " + (score ?? "0") + " AS [__score], " + (link ?? "NULL") + " AS [__link] FROM "
-                + query.RootFrom + " WHERE " + filter + " ORDER BY " + string.Join(", ", order) + " LIMIT " + query.Param(limit) + " OFFSET " + query.Param(offset) + ";";
+            command.CommandText = "SELECT t.[Version], s.[EntityTypeId], s.[Deleted], " + (score ?? "0") + " AS [__score], "
+                + (link ?? "NULL") + " AS [__link] FROM " + query.RootFrom + " WHERE " + filter
+                + " ORDER BY " + string.Join(", ", order) + " LIMIT " + query.Param(limit) + " OFFSET " + query.Param(offset) + ";";
             List<Key> keys = new List<Key>();
             List<int> scores = new List<int>();
             using (SqliteDataReader reader = command.ExecuteReader())
@@ -434,7 +442,8 @@ namespace Garmerio.Core.Data
                 }
 
                 string versions = string.Join(", ", chunk.Select(e => query.Param(e.Version.Value)));
-                command.CommandText = "SELECT t.[Id]" + string.Concat(fields.Select(f => ", " + f.Sql)) + ", " + string.Join(" + ", keys.Select(k => "(" + k + " IS NULL)"))
+                command.CommandText = "SELECT t.[Id]" + string.Concat(fields.Select(f => ", " + f.Sql))
+                    + ", " + string.Join(" + ", keys.Select(k => "(" + k + " IS NULL)"))
                     + " AS [__missing] FROM " + query.RootFrom + joins + " WHERE t.[Version] IN (" + versions + ") ORDER BY t.[Id], [__missing];";
                 using SqliteDataReader reader = command.ExecuteReader();
                 while (reader.Read())

@@ -41,7 +41,9 @@ namespace Garmerio.Core.Data
         {
             this.command = command;
             VersionColumn = Database.VersionColumn(published);
-            Root = IsEntity(rootType) ? new Scope { Alias = "t", Type = rootType, Deleted = "s.[Deleted]", TypeId = "s.[EntityTypeId]" } : new Scope { Alias = "t", Type = rootType };
+            Root = IsEntity(rootType)
+                ? new Scope { Alias = "t", Type = rootType, Deleted = "s.[Deleted]", TypeId = "s.[EntityTypeId]" }
+                : new Scope { Alias = "t", Type = rootType };
         }
 
         /// <summary>The Status column that gives the version a read sees.</summary>
@@ -108,8 +110,10 @@ namespace Garmerio.Core.Data
                 Type[] owners = Database.Persisted(scope.Type).Where(t => Database.Column(t, field) != null).ToArray();
                 if (owners.Length > 0)
                 {
-                    string union = string.Join(" UNION ALL ", owners.Select(t => "SELECT [Version], [" + Database.Column(t, field).Name + "] AS [Value] FROM [" + Database.Table(t) + "]"));
-                    return ("(SELECT x.[Value] FROM (" + union + ") x WHERE x.[Version] = " + scope.Alias + ".[Version])", Database.Column(owners[0], field).PropertyType);
+                    string union = string.Join(" UNION ALL ",
+                        owners.Select(t => "SELECT [Version], [" + Database.Column(t, field).Name + "] AS [Value] FROM [" + Database.Table(t) + "]"));
+                    return ("(SELECT x.[Value] FROM (" + union + ") x WHERE x.[Version] = " + scope.Alias + ".[Version])",
+                        Database.Column(owners[0], field).PropertyType);
                 }
             }
             return ("NULL", typeof(object));
@@ -224,7 +228,9 @@ namespace Garmerio.Core.Data
                 case QueryOperator.Contains:
                     return IsList(value) ? In(column, value, false) : column + " LIKE " + Param(value?.ToString() ?? string.Empty);
                 case QueryOperator.NotContains:
-                    return IsList(value) ? In(column, value, true) : "(" + column + " IS NULL OR " + column + " NOT LIKE " + Param(value?.ToString() ?? string.Empty) + ")";
+                    return IsList(value)
+                        ? In(column, value, true)
+                        : "(" + column + " IS NULL OR " + column + " NOT LIKE " + Param(value?.ToString() ?? string.Empty) + ")";
                 case QueryOperator.StartsWith:
                     return column + " LIKE " + Param(Escape(value?.ToString() ?? string.Empty) + "%") + " ESCAPE '\\'";
                 case QueryOperator.LessThanOrEqualTo:
@@ -307,7 +313,9 @@ namespace Garmerio.Core.Data
         {
             string alias = "a" + (++counter);
             from = From(type, alias, alias + "s");
-            return IsEntity(type) ? new Scope { Alias = alias, Type = type, Deleted = alias + "s.[Deleted]", TypeId = alias + "s.[EntityTypeId]" } : new Scope { Alias = alias, Type = type };
+            return IsEntity(type)
+                ? new Scope { Alias = alias, Type = type, Deleted = alias + "s.[Deleted]", TypeId = alias + "s.[EntityTypeId]" }
+                : new Scope { Alias = alias, Type = type };
         }
 
         /// <summary>Related rows that are soft-deleted are left out, unless the criteria themselves ask about Deleted.</summary>
@@ -345,15 +353,18 @@ namespace Garmerio.Core.Data
                     link = Column(scope, p.Field).Sql + " = " + (p.RelatedField == null ? related.Alias + ".[Id]" : Column(related, p.RelatedField).Sql);
                     break;
                 case Direction.RelatedParent:
-                    join = " JOIN [Relationship] " + l + " ON " + l + ".[ParentId] = " + related.Alias + ".[Id] AND " + l + ".[ParentVersion] = " + related.Alias + ".[Version]";
+                    join = " JOIN [Relationship] " + l + " ON " + l + ".[ParentId] = " + related.Alias + ".[Id] AND "
+                        + l + ".[ParentVersion] = " + related.Alias + ".[Version]";
                     link = l + ".[ChildId] = " + scope.Alias + ".[Id] AND " + l + ".[ParentProperty] = " + Param(property);
                     break;
                 case Direction.CurrentParent:
                     join = " JOIN [Relationship] " + l + " ON " + l + ".[ChildId] = " + related.Alias + ".[Id]";
-                    link = l + ".[ParentId] = " + scope.Alias + ".[Id] AND " + l + ".[ParentVersion] = " + scope.Alias + ".[Version] AND " + l + ".[ParentProperty] = " + Param(property);
+                    link = l + ".[ParentId] = " + scope.Alias + ".[Id] AND " + l + ".[ParentVersion] = " + scope.Alias + ".[Version] AND "
+                        + l + ".[ParentProperty] = " + Param(property);
                     break;
             }
-            bool negate = op == RelatedOperator.DoesNotHave || op == RelatedOperator.NoneOf || op == RelatedOperator.NOT || op == RelatedOperator.IsNot || op == RelatedOperator.IsEmpty;
+            bool negate = op == RelatedOperator.DoesNotHave || op == RelatedOperator.NoneOf || op == RelatedOperator.NOT
+                || op == RelatedOperator.IsNot || op == RelatedOperator.IsEmpty;
             string conditions = And(link, NotDeleted(related, p.RelatedParameters), op == RelatedOperator.IsEmpty ? null : Where(p.RelatedParameters, related));
             return (negate ? "NOT " : string.Empty) + "EXISTS (SELECT 1 FROM " + from + join + " WHERE " + conditions + ")";
         }
@@ -368,23 +379,28 @@ namespace Garmerio.Core.Data
             string chain = "c" + n;
             string lineage = Param(p.LineageField ?? "Posts");
             string property = Param(p.RelatedField);
-            string up = "[Status] us{0} ON us{0}.[EntityId] = u{0}.[ParentId] AND us{0}.[" + VersionColumn + "] = u{0}.[ParentVersion] WHERE u{0}.[ParentProperty] = " + lineage;
-            string top = "NOT EXISTS (SELECT 1 FROM [Relationship] u" + n + "t JOIN " + string.Format(up, n + "t") + " AND u" + n + "t.[ChildId] = " + chain + ".[x])";
+            string up = "[Status] us{0} ON us{0}.[EntityId] = u{0}.[ParentId] AND us{0}.[" + VersionColumn
+                + "] = u{0}.[ParentVersion] WHERE u{0}.[ParentProperty] = " + lineage;
+            string top = "NOT EXISTS (SELECT 1 FROM [Relationship] u" + n + "t JOIN " + string.Format(up, n + "t")
+                + " AND u" + n + "t.[ChildId] = " + chain + ".[x])";
             string roles;
             if (p.RelatedOperator == RelatedOperator.TopicIsRole)
             {
-                roles = "NOT EXISTS (SELECT 1 FROM [Relationship] m" + n + " WHERE m" + n + ".[ParentId] = " + chain + ".[x] AND m" + n + ".[ParentVersion] = cs" + n + ".[" + VersionColumn
-                    + "] AND m" + n + ".[ParentProperty] = " + property + ")";
+                roles = "NOT EXISTS (SELECT 1 FROM [Relationship] m" + n + " WHERE m" + n + ".[ParentId] = " + chain + ".[x] AND m"
+                    + n + ".[ParentVersion] = cs" + n + ".[" + VersionColumn + "] AND m" + n + ".[ParentProperty] = " + property + ")";
             }
             else
             {
                 Scope related = NewScope(p.RelatedObject, out string from);
                 roles = "EXISTS (SELECT 1 FROM " + from + " JOIN [Relationship] m" + n + " ON m" + n + ".[ChildId] = " + related.Alias + ".[Id] WHERE "
-                    + And("m" + n + ".[ParentId] = " + chain + ".[x] AND m" + n + ".[ParentVersion] = cs" + n + ".[" + VersionColumn + "] AND m" + n + ".[ParentProperty] = " + property,
+                    + And("m" + n + ".[ParentId] = " + chain + ".[x] AND m" + n + ".[ParentVersion] = cs" + n + ".[" + VersionColumn
+                            + "] AND m" + n + ".[ParentProperty] = " + property,
                         NotDeleted(related, p.RelatedParameters), Where(p.RelatedParameters, related)) + ")";
             }
-            return "EXISTS (WITH RECURSIVE " + chain + "([x]) AS (SELECT " + scope.Alias + ".[Id] UNION SELECT u" + n + ".[ParentId] FROM [Relationship] u" + n + " JOIN " + chain
-                + " ON u" + n + ".[ChildId] = " + chain + ".[x] JOIN " + string.Format(up, n) + ") SELECT 1 FROM " + chain + " JOIN [Status] cs" + n + " ON cs" + n + ".[EntityId] = " + chain + ".[x] WHERE "
+            return "EXISTS (WITH RECURSIVE " + chain + "([x]) AS (SELECT " + scope.Alias
+                + ".[Id] UNION SELECT u" + n + ".[ParentId] FROM [Relationship] u" + n + " JOIN " + chain
+                + " ON u" + n + ".[ChildId] = " + chain + ".[x] JOIN " + string.Format(up, n)
+                + ") SELECT 1 FROM " + chain + " JOIN [Status] cs" + n + " ON cs" + n + ".[EntityId] = " + chain + ".[x] WHERE "
                 + top + " AND " + roles + ")";
         }
 
@@ -410,10 +426,12 @@ namespace Garmerio.Core.Data
 
                 Type type = p.RelatedObject;
                 string alias = "j" + (++counter);
-                Scope related = IsEntity(type) ? new Scope { Alias = alias, Type = type, Deleted = alias + ".[__Deleted]", TypeId = alias + ".[__EntityTypeId]" } : new Scope { Alias = alias, Type = type };
+                Scope related = IsEntity(type)
+                    ? new Scope { Alias = alias, Type = type, Deleted = alias + ".[__Deleted]", TypeId = alias + ".[__EntityTypeId]" }
+                    : new Scope { Alias = alias, Type = type };
                 string source = IsEntity(type)
-                    ? "(SELECT x.*, xs.[EntityTypeId] AS [__EntityTypeId], xs.[Deleted] AS [__Deleted] FROM " + Database.Source(type) + " x JOIN [Status] xs ON xs.[EntityId] = x.[Id] AND xs.["
-                        + VersionColumn + "] = x.[Version])"
+                    ? "(SELECT x.*, xs.[EntityTypeId] AS [__EntityTypeId], xs.[Deleted] AS [__Deleted] FROM " + Database.Source(type)
+                        + " x JOIN [Status] xs ON xs.[EntityId] = x.[Id] AND xs.[" + VersionColumn + "] = x.[Version])"
                     : Database.Source(type);
                 string conditions = And(NotDeleted(related, p.RelatedParameters), Where(p.RelatedParameters, related));
                 string l = alias + "l";
@@ -421,16 +439,20 @@ namespace Garmerio.Core.Data
                 switch (Link(p, scope.Type, out string property))
                 {
                     case Direction.Column:
-                        joins.Append(" LEFT JOIN " + source + " " + alias + " ON " + And(Column(scope, p.Field).Sql + " = " + (p.RelatedField == null ? alias + ".[Id]" : Column(related, p.RelatedField).Sql), conditions));
+                        joins.Append(" LEFT JOIN " + source + " " + alias + " ON " + And(Column(scope, p.Field).Sql + " = "
+                            + (p.RelatedField == null ? alias + ".[Id]" : Column(related, p.RelatedField).Sql), conditions));
                         break;
                     case Direction.RelatedParent:
-                        joins.Append(" LEFT JOIN [Relationship] " + l + " ON " + l + ".[ChildId] = " + scope.Alias + ".[Id] AND " + l + ".[ParentProperty] = " + Param(property)
-                            + " LEFT JOIN " + source + " " + alias + " ON " + And(alias + ".[Id] = " + l + ".[ParentId] AND " + alias + ".[Version] = " + l + ".[ParentVersion]", conditions));
+                        joins.Append(" LEFT JOIN [Relationship] " + l + " ON " + l + ".[ChildId] = " + scope.Alias + ".[Id] AND "
+                            + l + ".[ParentProperty] = " + Param(property)
+                            + " LEFT JOIN " + source + " " + alias + " ON "
+                            + And(alias + ".[Id] = " + l + ".[ParentId] AND " + alias + ".[Version] = " + l + ".[ParentVersion]", conditions));
                         sort = l + ".[SortOrder]";
                         break;
                     case Direction.CurrentParent:
-                        joins.Append(" LEFT JOIN [Relationship] " + l + " ON " + l + ".[ParentId] = " + scope.Alias + ".[Id] AND " + l + ".[ParentVersion] = " + scope.Alias + ".[Version] AND "
-                            + l + ".[ParentProperty] = " + Param(property) + " LEFT JOIN " + source + " " + alias + " ON " + And(alias + ".[Id] = " + l + ".[ChildId]", conditions));
+                        joins.Append(" LEFT JOIN [Relationship] " + l + " ON " + l + ".[ParentId] = " + scope.Alias + ".[Id] AND "
+                            + l + ".[ParentVersion] = " + scope.Alias + ".[Version] AND " + l + ".[ParentProperty] = " + Param(property)
+                            + " LEFT JOIN " + source + " " + alias + " ON " + And(alias + ".[Id] = " + l + ".[ChildId]", conditions));
                         sort = l + ".[SortOrder]";
                         break;
                     default:
@@ -448,7 +470,12 @@ namespace Garmerio.Core.Data
                     string sortAlias = type.Name + "SortOrder";
                     if (sort != null && !p.SelectFields.ContainsValue(sortAlias))
                     {
-                        fields.Add(new Selected { Sql = "CASE WHEN " + alias + ".[Id] IS NULL THEN NULL ELSE " + sort + " END", Alias = sortAlias, Type = typeof(int?) });
+                        fields.Add(new Selected
+                        {
+                            Sql = "CASE WHEN " + alias + ".[Id] IS NULL THEN NULL ELSE " + sort + " END",
+                            Alias = sortAlias,
+                            Type = typeof(int?)
+                        });
                     }
                 }
                 Selection(p.RelatedParameters, related, joins, fields, keys);
@@ -457,7 +484,9 @@ namespace Garmerio.Core.Data
 
         private static bool Selects(QueryParameter p)
         {
-            return p.SelectFields != null && p.SelectFields.Count > 0 || p.RelatedParameters != null && p.RelatedParameters.Any(q => q != null && (Selects(q) || q.AndGroup != null && q.AndGroup.Any(a => a != null && Selects(a))));
+            return p.SelectFields != null && p.SelectFields.Count > 0
+                || p.RelatedParameters != null && p.RelatedParameters.Any(q => q != null
+                    && (Selects(q) || q.AndGroup != null && q.AndGroup.Any(a => a != null && Selects(a))));
         }
     }
 }

@@ -80,7 +80,8 @@ namespace Garmerio.Core.Services
         /// <summary>The unexpired token, its expiry moved to Lifetime from now when extend is set; null if unknown or expired.</summary>
         public static async Task<AccessToken> Find(Guid token, bool extend)
         {
-            AccessToken found = (await Sql.Query($"SELECT [UserId], [Expiration] FROM {Sql.Table(typeof(AccessToken))} WHERE [Token] = @token AND [Expiration] > @now",
+            AccessToken found = (await Sql.Query(
+                $"SELECT [UserId], [Expiration] FROM {Sql.Table(typeof(AccessToken))} WHERE [Token] = @token AND [Expiration] > @now",
                 r => new AccessToken { Token = token, UserId = Sql.Value<Guid>(r, 0), Expiration = Sql.Value<DateTime>(r, 1) },
                 ("@token", token), ("@now", DateTime.UtcNow))).FirstOrDefault();
             if (found != null && extend)

@@ -33,13 +33,14 @@ namespace Garmerio.Core.Services
         /// that parent's current version (or parentVersion) under parentProperty (any property when null), in link order.
         /// With search: rows whose searchFields contain the text, by summed weight, also listed in SearchResults.
         /// </summary>
-        public virtual async Task<ListResult<T>> GetAll<T>(List<QueryParameter> queryParameters = null, ListSettings listSettings = null, bool ignoreDeleted = false,
-            Guid? parentId = null, Guid? parentVersion = null, string parentProperty = null, Type childType = null,
+        public virtual async Task<ListResult<T>> GetAll<T>(List<QueryParameter> queryParameters = null, ListSettings listSettings = null,
+            bool ignoreDeleted = false, Guid? parentId = null, Guid? parentVersion = null, string parentProperty = null, Type childType = null,
             string search = null, List<SearchField> searchFields = null, bool includeSearchResults = true, bool loadRelated = false) where T : DataEntity
         {
             using SqliteConnection connection = Database.Open();
             EntityReader reader = new EntityReader(connection, published) { IgnoreDeleted = ignoreDeleted };
-            return reader.Query<T>(queryParameters, listSettings, parentId, parentVersion, parentProperty, childType, search, searchFields, includeSearchResults, loadRelated ? 2 : 1);
+            return reader.Query<T>(queryParameters, listSettings, parentId, parentVersion, parentProperty, childType,
+                search, searchFields, includeSearchResults, loadRelated ? 2 : 1);
         }
 
         /// <summary>
@@ -156,8 +157,10 @@ namespace Garmerio.Core.Services
             Type type = EntityTypes.Type(connection, status.TypeId);
             PropertyInfo column = Database.Column(type, field) ?? throw new ArgumentException("No field " + field + " on " + type.Name);
             using SqliteCommand command = connection.CreateCommand();
-            command.CommandText = "UPDATE [" + Database.Table(type) + "] SET [" + column.Name + "] = " + string.Format(assignment, "[" + column.Name + "]") + ", [LastUpdated] = @now "
-                + "WHERE [Id] = @id AND [Version] IN (SELECT [LatestVersion] FROM [Status] WHERE [EntityId] = @id UNION SELECT [PublishedVersion] FROM [Status] WHERE [EntityId] = @id);";
+            command.CommandText = "UPDATE [" + Database.Table(type) + "] SET [" + column.Name + "] = "
+                + string.Format(assignment, "[" + column.Name + "]") + ", [LastUpdated] = @now "
+                + "WHERE [Id] = @id AND [Version] IN (SELECT [LatestVersion] FROM [Status] WHERE [EntityId] = @id "
+                + "UNION SELECT [PublishedVersion] FROM [Status] WHERE [EntityId] = @id);";
             command.Parameter("@value", value);
             command.Parameter("@now", DateTime.UtcNow);
             command.Parameter("@id", id);
@@ -197,7 +200,8 @@ namespace Garmerio.Core.Services
                 Guid? parent = null;
                 using (SqliteCommand command = connection.CreateCommand())
                 {
-                    command.CommandText = "SELECT r.[ParentId], r.[ParentProperty], s.[EntityTypeId] FROM [Relationship] r JOIN [Status] s ON s.[EntityId] = r.[ParentId] AND s.[" + Database.VersionColumn(published)
+                    command.CommandText = "SELECT r.[ParentId], r.[ParentProperty], s.[EntityTypeId] FROM [Relationship] r "
+                        + "JOIN [Status] s ON s.[EntityId] = r.[ParentId] AND s.[" + Database.VersionColumn(published)
                         + "] = r.[ParentVersion] WHERE r.[ChildId] = @id AND s.[Deleted] = 0 ORDER BY r.[RelationshipType] = @parentChild DESC, r.rowid;";
                     command.Parameter("@id", current);
                     command.Parameter("@parentChild", RelationshipType.ParentChild);
@@ -285,7 +289,8 @@ namespace Garmerio.Core.Services
             foreach (Type type in Database.DataTypes.Where(t => typeof(Content).IsAssignableFrom(t) && Database.Column(t, "Slug") != null))
             {
                 using SqliteCommand command = connection.CreateCommand();
-                command.CommandText = "SELECT t.[Id] FROM " + new QueryBuilder(command, published, type).RootFrom + " WHERE s.[Deleted] = 0 AND lower(t.[Slug]) = @slug LIMIT 1;";
+                command.CommandText = "SELECT t.[Id] FROM " + new QueryBuilder(command, published, type).RootFrom
+                    + " WHERE s.[Deleted] = 0 AND lower(t.[Slug]) = @slug LIMIT 1;";
                 command.Parameter("@slug", slug);
                 if (command.ExecuteScalar() is string id)
                 {
@@ -330,7 +335,8 @@ namespace Garmerio.Core.Services
             using SqliteCommand command = connection.CreateCommand();
             QueryBuilder query = new QueryBuilder(command, published, type);
             (string column, Type columnType) = query.Column(query.Root, field);
-            command.CommandText = "SELECT " + column + " AS [Value], COUNT(*) FROM " + query.RootFrom + " WHERE " + column + " IS NOT NULL GROUP BY " + column + ";";
+            command.CommandText = "SELECT " + column + " AS [Value], COUNT(*) FROM " + query.RootFrom
+                + " WHERE " + column + " IS NOT NULL GROUP BY " + column + ";";
             Dictionary<object, int> counts = new Dictionary<object, int>();
             using (SqliteDataReader reader = command.ExecuteReader())
             {
@@ -363,7 +369,8 @@ namespace Garmerio.Core.Services
             {
                 using SqliteCommand command = connection.CreateCommand();
                 string ids = "(SELECT [Id] FROM [" + Database.Table(table) + "])";
-                command.CommandText = "DELETE FROM [Relationship] WHERE [ParentId] IN " + ids + " OR [ChildId] IN " + ids + "; DELETE FROM [Status] WHERE [EntityId] IN " + ids
+                command.CommandText = "DELETE FROM [Relationship] WHERE [ParentId] IN " + ids + " OR [ChildId] IN " + ids
+                    + "; DELETE FROM [Status] WHERE [EntityId] IN " + ids
                     + "; DELETE FROM [" + Database.Table(table) + "];";
                 command.ExecuteNonQuery();
             }
@@ -425,7 +432,8 @@ namespace Garmerio.Core.Services
         }
 
         /// <summary>Links the child under the parent's latest (and published) version.</summary>
-        public async Task AddRelationship(DataEntity parent, DataEntity child, string property = "Children", RelationshipType type = RelationshipType.ParentChild, int sortOrder = 9999)
+        public async Task AddRelationship(DataEntity parent, DataEntity child, string property = "Children",
+            RelationshipType type = RelationshipType.ParentChild, int sortOrder = 9999)
         {
             Write(w => w.Link(parent.Id.Value, child.Id.Value, property ?? "Children", type, sortOrder));
         }

@@ -23,7 +23,8 @@ namespace Garmerio.Core.Services
         /// activity type. Filters: the types (none: all), from (inclusive), to (exclusive; a date without a time includes
         /// that day), the acting user, and the subject entity's concrete type (the type or its subtypes).
         /// </summary>
-        public async Task<ActivityResult> GetActivity(List<int> types, Type entityType, DateTime? dateFrom, DateTime? dateTo, ActivityInterval interval, Guid? userId)
+        public async Task<ActivityResult> GetActivity(List<int> types, Type entityType, DateTime? dateFrom, DateTime? dateTo,
+            ActivityInterval interval, Guid? userId)
         {
             string bucket = interval switch
             {
@@ -64,7 +65,8 @@ namespace Garmerio.Core.Services
             }
             List<ActivityCount> counts = await Sql.Query($@"SELECT {bucket} [Date], a.[ActivityType], COUNT(*) FROM {Sql.Table(typeof(ActivityLog))} a {join}
                 WHERE {string.Join(" AND ", where)} GROUP BY 1, 2 ORDER BY 1, 2",
-                r => new ActivityCount { Date = Sql.Value<DateTime>(r, 0), ActivityType = Sql.Value<int>(r, 1), Count = Sql.Value<int>(r, 2) }, parameters.ToArray());
+                r => new ActivityCount { Date = Sql.Value<DateTime>(r, 0), ActivityType = Sql.Value<int>(r, 1), Count = Sql.Value<int>(r, 2) },
+                parameters.ToArray());
             return new ActivityResult { Interval = interval, Counts = counts };
         }
 
@@ -82,7 +84,8 @@ namespace Garmerio.Core.Services
             string from = loadAllData ? $" FROM {Database.Source(typeof(T))} main {joins}" : string.IsNullOrWhiteSpace(joins) ? "" : " FROM " + joins;
             string where = string.IsNullOrWhiteSpace(filters) ? "" : " WHERE " + filters;
             string query = "SELECT " + fields + from + where + (string.IsNullOrWhiteSpace(groupby) ? "" : " GROUP BY " + groupby);
-            string sql = query + (string.IsNullOrWhiteSpace(sortby) ? "" : " ORDER BY " + sortby) + (total != null || start > 0 ? " LIMIT @total OFFSET @start" : "");
+            string sql = query + (string.IsNullOrWhiteSpace(sortby) ? "" : " ORDER BY " + sortby)
+                + (total != null || start > 0 ? " LIMIT @total OFFSET @start" : "");
             List<T> rows = await Sql.Query(Prepare(sql), r => (T)Database.Read(r, typeof(T)), ("@total", total ?? -1), ("@start", start));
             int count = (start == 0 || rows.Count > 0) && (total == null || rows.Count < total) ? start + rows.Count
                 : (await Sql.Query(Prepare(!string.IsNullOrWhiteSpace(countField) && string.IsNullOrWhiteSpace(groupby)
@@ -101,7 +104,8 @@ namespace Garmerio.Core.Services
                 {
                     await delete.ExecuteNonQueryAsync();
                 }
-                using (SqliteCommand insert = connection.Command($"INSERT INTO {Sql.Table(typeof(T))} ({string.Join(", ", columns.Select(c => "[" + c.Name + "]"))}) "
+                using (SqliteCommand insert = connection.Command($"INSERT INTO {Sql.Table(typeof(T))} "
+                    + $"({string.Join(", ", columns.Select(c => "[" + c.Name + "]"))}) "
                     + $"VALUES ({string.Join(", ", columns.Select((c, i) => "@p" + i))})"))
                 {
                     foreach (T row in rows ?? new List<T>())
@@ -122,13 +126,15 @@ namespace Garmerio.Core.Services
         public Task UpdateLastReportTime(Type reportType)
         {
             string table = Sql.Table(typeof(ReportTime));
-            return Sql.Execute($"BEGIN IMMEDIATE; DELETE FROM {table} WHERE [ReportType] = @type; INSERT INTO {table} ([ReportType], [LastRefresh]) VALUES (@type, @now); COMMIT;",
+            return Sql.Execute($"BEGIN IMMEDIATE; DELETE FROM {table} WHERE [ReportType] = @type; "
+                + $"INSERT INTO {table} ([ReportType], [LastRefresh]) VALUES (@type, @now); COMMIT;",
                 ("@type", reportType.Name), ("@now", DateTime.UtcNow));
         }
 
         public async Task<EntityList<ReportTime>> GetReportGenerationTimes()
         {
-            return new EntityList<ReportTime>(await Sql.Query($"SELECT [ReportType], MAX([LastRefresh]) FROM {Sql.Table(typeof(ReportTime))} GROUP BY [ReportType]",
+            return new EntityList<ReportTime>(await Sql.Query(
+                $"SELECT [ReportType], MAX([LastRefresh]) FROM {Sql.Table(typeof(ReportTime))} GROUP BY [ReportType]",
                 r => new ReportTime { ReportType = Sql.Value<string>(r, 0), LastRefresh = Sql.Value<DateTime?>(r, 1) }));
         }
 
@@ -155,7 +161,8 @@ namespace Garmerio.Core.Services
 
             string version = type == typeof(Relationship) ? "ParentVersion" : typeof(DataEntity).IsAssignableFrom(type) ? "Version" : null;
             return version == null ? Database.Source(type)
-                : $"(SELECT * FROM {Database.Source(type)} WHERE [{version}] IN (SELECT [LatestVersion] FROM [Status] UNION SELECT [PublishedVersion] FROM [Status]))";
+                : $"(SELECT * FROM {Database.Source(type)} WHERE [{version}] IN (SELECT [LatestVersion] FROM [Status] "
+                    + "UNION SELECT [PublishedVersion] FROM [Status]))";
         }
     }
 }

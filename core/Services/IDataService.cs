@@ -69,7 +69,8 @@ namespace Garmerio.Core.Services
 
         Task<DataEntity> CloneEntity(Guid id, string name, Guid? parentId, string parentProperty, RelationshipType parentRelationship);
 
-        Task AddRelationship(DataEntity parent, DataEntity child, string property = "Children", RelationshipType type = RelationshipType.ParentChild, int sortOrder = 9999);
+        Task AddRelationship(DataEntity parent, DataEntity child, string property = "Children",
+            RelationshipType type = RelationshipType.ParentChild, int sortOrder = 9999);
 
         Task RemoveRelationship(DataEntity parent, DataEntity child);
 

@@ -33,12 +33,20 @@ namespace Hosts
                 string redirectUri = req.Query["redirect_uri"], state = req.Query["state"], hint = req.Query["login_hint"];
                 if (req.Query["client_id"] != clientId || string.IsNullOrEmpty(redirectUri))
                 {
-                    return Results.BadRequest(new JsonObject { ["error"] = "invalid_client", ["error_description"] = "Unknown client_id or missing redirect_uri." });
+                    return Results.BadRequest(new JsonObject
+                    {
+                        ["error"] = "invalid_client",
+                        ["error_description"] = "Unknown client_id or missing redirect_uri."
+                    });
                 }
 
                 if (req.Query["response_type"] != "code")
                 {
-                    return Results.BadRequest(new JsonObject { ["error"] = "unsupported_response_type", ["error_description"] = "Only response_type=code is served." });
+                    return Results.BadRequest(new JsonObject
+                    {
+                        ["error"] = "unsupported_response_type",
+                        ["error_description"] = "Only response_type=code is served."
+                    });
                 }
 
                 var user = hint == null ? users.FirstOrDefault() : users.FirstOrDefault(u => (string)u["email"] == hint || (string)u["id"] == hint);
@@ -72,13 +80,21 @@ namespace Hosts
                 string basic = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(clientId + ":" + clientSecret));
                 if (auth != basic)
                 {
-                    return Results.Json(new JsonObject { ["error"] = "invalid_client", ["error_description"] = "Client authentication failed." }, statusCode: 401);
+                    return Results.Json(new JsonObject
+                    {
+                        ["error"] = "invalid_client",
+                        ["error_description"] = "Client authentication failed."
+                    }, statusCode: 401);
                 }
 
                 var form = await req.ReadFormAsync();
                 if (form["grant_type"] != "authorization_code")
                 {
-                    return Results.BadRequest(new JsonObject { ["error"] = "unsupported_grant_type", ["error_description"] = "Only authorization_code is served." });
+                    return Results.BadRequest(new JsonObject
+                    {
+                        ["error"] = "unsupported_grant_type",
+                        ["error_description"] = "Only authorization_code is served."
+                    });
                 }
 
                 Grant grant;
@@ -91,7 +107,11 @@ namespace Hosts
                 }
                 if (grant == null || grant.RedirectUri != form["redirect_uri"])
                 {
-                    return Results.BadRequest(new JsonObject { ["error"] = "invalid_grant", ["error_description"] = "The authorization code is invalid or has expired." });
+                    return Results.BadRequest(new JsonObject
+                    {
+                        ["error"] = "invalid_grant",
+                        ["error_description"] = "The authorization code is invalid or has expired."
+                    });
                 }
 
                 string accessToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();

@@ -71,7 +71,9 @@ namespace Hosts
             {
                 lock (gate)
                 {
-                    return customers.ContainsKey(id) ? List(cards.Values.Where(c => (string)c["customer"] == id), $"/v1/customers/{id}/sources", req) : Missing("customer", id);
+                    return customers.ContainsKey(id)
+                        ? List(cards.Values.Where(c => (string)c["customer"] == id), $"/v1/customers/{id}/sources", req)
+                        : Missing("customer", id);
                 }
             });
             v1.MapPost("/customers/{id}/sources", async (string id, HttpRequest req) =>
@@ -98,7 +100,10 @@ namespace Hosts
                     ["id"] = NewId("card"),
                     ["object"] = "card",
                     ["customer"] = id,
-                    ["brand"] = number[0] == '4' ? "Visa" : number[0] == '5' ? "MasterCard" : number.StartsWith("34") || number.StartsWith("37") ? "American Express" : "Unknown",
+                    ["brand"] = number[0] == '4' ? "Visa"
+                        : number[0] == '5' ? "MasterCard"
+                        : number.StartsWith("34") || number.StartsWith("37") ? "American Express"
+                        : "Unknown",
                     ["last4"] = number[^4..],
                     ["exp_month"] = month,
                     ["exp_year"] = year,
@@ -270,7 +275,8 @@ namespace Hosts
                     long amount = long.TryParse(form["amount"], out long asked) ? asked : left;
                     if (amount <= 0 || amount > left)
                     {
-                        return Error(400, "invalid_request_error", "amount_too_large", $"Refund amount ({amount}) is greater than unrefunded amount on charge ({left})", "amount");
+                        return Error(400, "invalid_request_error", "amount_too_large",
+                            $"Refund amount ({amount}) is greater than unrefunded amount on charge ({left})", "amount");
                     }
 
                     charge["amount_refunded"] = (long)charge["amount_refunded"] + amount;

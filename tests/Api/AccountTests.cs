@@ -91,7 +91,12 @@ namespace Garmerio.Tests.Api
                 Database.ConnectionString = store;
             }
 
-            JObject again = await Api.Post("api/user/superuser", new User { Username = "second" + Guid.NewGuid().ToString("N"), Password = Password, SuperAdmin = true });
+            JObject again = await Api.Post("api/user/superuser", new User
+            {
+                Username = "second" + Guid.NewGuid().ToString("N"),
+                Password = Password,
+                SuperAdmin = true
+            });
             Assert.Equal(409, (int)again.SelectToken("status.code"));
         }
 
@@ -143,7 +148,12 @@ namespace Garmerio.Tests.Api
             await Api.Get($"api/signup-step-1?email={Encrypt(member.Email)}&type=member");
             string code = await Code(member.Email, "Your sign-up code");
             JObject wrongCode = await Api.Post("api/member/signup-step-2?code=" + (code == "000000" ? "000001" : "000000"), member);
-            JObject usernameTaken = await Api.Post("api/member/signup-step-2?code=" + code, new Member { Username = taken.Username.ToUpper(), Email = member.Email, Password = Password });
+            JObject usernameTaken = await Api.Post("api/member/signup-step-2?code=" + code, new Member
+            {
+                Username = taken.Username.ToUpper(),
+                Email = member.Email,
+                Password = Password
+            });
 
             Assert.Equal("Invalid email address format.", (string)badEmail.SelectToken("status.message"));
             Assert.Equal("Code is invalid", (string)wrongCode.SelectToken("status.message"));
@@ -156,7 +166,12 @@ namespace Garmerio.Tests.Api
                 Assert.Equal(200, (int)zero.SelectToken("status.code"));
                 await Api.Get($"api/signup-step-1?email={Encrypt(other)}&type=member");
                 string expired = await Code(other, "Your sign-up code");
-                JObject late = await Api.Post("api/member/signup-step-2?code=" + expired, new Member { Username = "x" + s, Email = other, Password = Password });
+                JObject late = await Api.Post("api/member/signup-step-2?code=" + expired, new Member
+                {
+                    Username = "x" + s,
+                    Email = other,
+                    Password = Password
+                });
                 Assert.Equal("Code has expired", (string)late.SelectToken("status.message"));
             }
             finally

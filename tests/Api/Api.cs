@@ -63,7 +63,8 @@ namespace Garmerio.Tests.Api
         /// Posts an entity as the multipart form a client sends: its package in the file field "Data". With unpublished,
         /// the response is the working copy, as the back office reads back what it saved.
         /// </summary>
-        public static async Task<JObject> Post(string url, object entity, string token = null, Dictionary<string, string> fields = null, bool unpublished = false)
+        public static async Task<JObject> Post(string url, object entity, string token = null, Dictionary<string, string> fields = null,
+            bool unpublished = false)
         {
             MultipartFormDataContent form = new MultipartFormDataContent();
             form.Add(new ByteArrayContent(Objects.Package(entity)), "Data", "data.json");
@@ -87,7 +88,15 @@ namespace Garmerio.Tests.Api
         {
             if (adminToken == null)
             {
-                await Post("api/user/superuser", new Garmerio.API.Models.User.User { Username = AdminName, Email = "admin@localhost", Password = AdminPassword, FirstName = "Ada", LastName = "Admin", SuperAdmin = true });
+                await Post("api/user/superuser", new Garmerio.API.Models.User.User
+                {
+                    Username = AdminName,
+                    Email = "admin@localhost",
+                    Password = AdminPassword,
+                    FirstName = "Ada",
+                    LastName = "Admin",
+                    SuperAdmin = true
+                });
                 adminToken = await SignIn(AdminName, AdminPassword);
             }
             return adminToken;
@@ -111,7 +120,15 @@ namespace Garmerio.Tests.Api
             using Process smtp = Process.Start(Path.Combine(Root(), "stubs", "smtp", "start"));
             smtp.WaitForExit();
             Assert.Equal(0, smtp.ExitCode);
-            JObject saved = await Post("api/data", new NotificationsEmailSettings { UseEmail = true, SenderEmail = "noreply@localhost", SMTPServer = "localhost", SMTPPort = 2525, SMTPUsername = "garmerio", SMTPPassword = "local" }, await Admin());
+            JObject saved = await Post("api/data", new NotificationsEmailSettings
+            {
+                UseEmail = true,
+                SenderEmail = "noreply@localhost",
+                SMTPServer = "localhost",
+                SMTPPort = 2525,
+                SMTPUsername = "garmerio",
+                SMTPPassword = "local"
+            }, await Admin());
             Assert.Equal(200, (int)saved.SelectToken("status.code"));
         });
 
@@ -121,7 +138,9 @@ namespace Garmerio.Tests.Api
         /// <summary>The mails to this address with this subject in the stand-in's Maildir, newest first, their quoted-printable soft line breaks joined.</summary>
         public static string[] Mails(string to, string subject)
         {
-            return new DirectoryInfo(Path.Combine(Root(), "work", "smtp", "Maildir", "new")).GetFiles().OrderByDescending(f => f.LastWriteTimeUtc).Select(f => Regex.Replace(File.ReadAllText(f.FullName), "=\r?\n", ""))
+            return new DirectoryInfo(Path.Combine(Root(), "work", "smtp", "Maildir", "new")).GetFiles()
+                .OrderByDescending(f => f.LastWriteTimeUtc)
+                .Select(f => Regex.Replace(File.ReadAllText(f.FullName), "=\r?\n", ""))
                 .Where(m => m.Contains("\nX-RcptTo: " + to + "\n") && m.Contains("\nSubject: " + subject + "\n")).ToArray();
         }
     }

@@ -24,7 +24,8 @@ namespace Garmerio.Tests.Api
         private static async Task<string> NewTopic()
         {
             string name = Unique("Topic");
-            JObject saved = await Api.Post("api/topic", new Topic { Name = name, Slug = name.Replace(' ', '-').ToLower() }, await Api.Admin(), new Dictionary<string, string> { ["Publish"] = "true" });
+            JObject saved = await Api.Post("api/topic", new Topic { Name = name, Slug = name.Replace(' ', '-').ToLower() }, await Api.Admin(),
+                new Dictionary<string, string> { ["Publish"] = "true" });
             return (string)saved.SelectToken("result.id") ?? throw new Exception("topic not saved: " + saved);
         }
 
@@ -107,7 +108,8 @@ namespace Garmerio.Tests.Api
             Assert.Empty(await Posts(topic, otherToken));
             Assert.DoesNotContain(post, (await Api.Get("api/post?total=1000", otherToken)).SelectToken("result").Select(p => (string)p["id"]));
             Assert.Equal(new[] { post }, await Posts(topic, authorToken));
-            JToken notice = (await Api.Get("api/usernotification?levels=1&total=1000", admin)).SelectToken("result").Single(n => (string)n.SelectToken("relatedItem.entity.id") == post);
+            JToken notice = (await Api.Get("api/usernotification?levels=1&total=1000", admin)).SelectToken("result")
+                .Single(n => (string)n.SelectToken("relatedItem.entity.id") == post);
             Assert.Contains($"/community/approve/{post}\"", (string)notice.SelectToken("notification.entity.message"));
 
             Post approved = new Post { Id = Guid.Parse(post), Name = "Approved", Content = "<p>Hello</p>" };
@@ -153,12 +155,18 @@ namespace Garmerio.Tests.Api
             (string reader, string _, string readerToken) = await Api.NewMember();
             string post = (string)(await NewPost(authorToken, author, topic))["id"];
 
-            JObject saved = await Api.Post("api/contentinteraction", new ContentInteraction { MemberId = Guid.Parse(reader), ContentId = Guid.Parse(post), Liked = true }, readerToken);
+            JObject saved = await Api.Post("api/contentinteraction", new ContentInteraction
+            {
+                MemberId = Guid.Parse(reader),
+                ContentId = Guid.Parse(post),
+                Liked = true
+            }, readerToken);
             string interaction = (string)saved.SelectToken("result.id");
 
             JToken read = (await Api.Get($"api/post/{post}", readerToken))["result"];
             Assert.Equal((interaction, true), ((string)read.SelectToken("interaction.id"), (bool)read.SelectToken("interaction.liked")));
-            Assert.Equal(interaction, (string)(await Api.Get($"api/topic/{topic}/outline?property=Posts", readerToken)).SelectToken("result[0].interaction.id"));
+            Assert.Equal(interaction,
+                (string)(await Api.Get($"api/topic/{topic}/outline?property=Posts", readerToken)).SelectToken("result[0].interaction.id"));
             Assert.Equal(JTokenType.Null, (await Api.Get($"api/post/{post}", authorToken)).SelectToken("result.interaction").Type);
         }
 
@@ -168,7 +176,13 @@ namespace Garmerio.Tests.Api
             await Api.Email();
             (string mailed, string mailedEmail, string mailedToken) = await Api.NewMember(m => m.EmailNotifications = true);
             (string quiet, string quietEmail, string quietToken) = await Api.NewMember();
-            Notification notification = new Notification { Name = Unique("News"), Title = Unique("News"), Message = "<p>Hello</p>", SendDate = DateTime.UtcNow.AddMinutes(-1) };
+            Notification notification = new Notification
+            {
+                Name = Unique("News"),
+                Title = Unique("News"),
+                Message = "<p>Hello</p>",
+                SendDate = DateTime.UtcNow.AddMinutes(-1)
+            };
             notification.Members.AddRange(new[] { new Member { Id = Guid.Parse(mailed) }, new Member { Id = Guid.Parse(quiet) } });
             Assert.Equal(200, (int)(await Api.Post("api/notification", notification, await Api.Admin())).SelectToken("status.code"));
 
@@ -179,7 +193,8 @@ namespace Garmerio.Tests.Api
             Assert.Empty(Api.Mails(quietEmail, notification.Title));
             foreach (string token in new[] { mailedToken, quietToken })
             {
-                Assert.Contains(notification.Title, (await Api.Get("api/usernotification?filter=unread&levels=1", token)).SelectToken("result").Select(n => (string)n.SelectToken("notification.entity.title")));
+                Assert.Contains(notification.Title, (await Api.Get("api/usernotification?filter=unread&levels=1", token)).SelectToken("result")
+                    .Select(n => (string)n.SelectToken("notification.entity.title")));
             }
 
             Assert.Equal(200, (int)(await Api.Get("api/usernotification/markallread", mailedToken)).SelectToken("status.code"));
@@ -197,10 +212,26 @@ namespace Garmerio.Tests.Api
                 m.EmailNotifications = true;
                 m.ReportsTo.Entity = new Member { Id = Guid.Parse(manager) };
             });
-            string course = (string)(await Api.Post("api/course", new Course { Name = Unique("Course") }, admin, new Dictionary<string, string> { ["Publish"] = "true" })).SelectToken("result.id");
+            string course = (string)(await Api.Post("api/course", new Course { Name = Unique("Course") }, admin,
+                new Dictionary<string, string> { ["Publish"] = "true" })).SelectToken("result.id");
             // Assigned two days ago and not started since.
-            await Api.Post("api/assignment", new Assignment { MemberId = Guid.Parse(member), CourseId = Guid.Parse(course), StartDate = DateTime.UtcNow.AddDays(-2), DateCreated = DateTime.UtcNow.AddDays(-2) }, admin);
-            Reminder reminder = new Reminder { Name = Unique("Reminder"), Title = Unique("Not started"), Message = "<p>Please start your course.</p>", CourseAssigments = true, Action = "notstarted", Days = 1, NotifyManager = true };
+            await Api.Post("api/assignment", new Assignment
+            {
+                MemberId = Guid.Parse(member),
+                CourseId = Guid.Parse(course),
+                StartDate = DateTime.UtcNow.AddDays(-2),
+                DateCreated = DateTime.UtcNow.AddDays(-2)
+            }, admin);
+            Reminder reminder = new Reminder
+            {
+                Name = Unique("Reminder"),
+                Title = Unique("Not started"),
+                Message = "<p>Please start your course.</p>",
+                CourseAssigments = true,
+                Action = "notstarted",
+                Days = 1,
+                NotifyManager = true
+            };
             Assert.Equal(200, (int)(await Api.Post("api/reminder", reminder, admin)).SelectToken("status.code"));
 
             for (int run = 0; run < 2; run++)
@@ -211,7 +242,8 @@ namespace Garmerio.Tests.Api
 
             Assert.Contains("<p>Please start your course.</p>", Assert.Single(Api.Mails(memberEmail, reminder.Title)));
             Assert.Single(Api.Mails(managerEmail, reminder.Title));
-            Assert.Single((await Api.Get("api/usernotification?levels=1", memberToken)).SelectToken("result"), n => (string)n.SelectToken("notification.entity.title") == reminder.Title);
+            Assert.Single((await Api.Get("api/usernotification?levels=1", memberToken)).SelectToken("result"),
+                n => (string)n.SelectToken("notification.entity.title") == reminder.Title);
         }
     }
 }

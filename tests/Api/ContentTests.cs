@@ -56,8 +56,12 @@ namespace Garmerio.Tests.Api
         private static async Task<JObject> SaveCourse(string name = null, bool publish = false)
         {
             name ??= Unique("Course");
-            JObject saved = await Save("course", new Course { Name = name, Slug = name.Replace(' ', '-'), Children = new EntityList<CourseContent> { new Lesson { Name = "Lesson of " + name } } },
-                new Dictionary<string, string> { ["Levels"] = "1", ["GetLevels"] = "1", ["Publish"] = publish ? "true" : "false" });
+            JObject saved = await Save("course", new Course
+            {
+                Name = name,
+                Slug = name.Replace(' ', '-'),
+                Children = new EntityList<CourseContent> { new Lesson { Name = "Lesson of " + name } }
+            }, new Dictionary<string, string> { ["Levels"] = "1", ["GetLevels"] = "1", ["Publish"] = publish ? "true" : "false" });
             Assert.True(Code(saved) == 200, saved.ToString());
             return saved;
         }
@@ -161,13 +165,16 @@ namespace Garmerio.Tests.Api
             Course course = new Course { Name = Unique("Course") };
             course.MemberRoles.Add(new Garmerio.API.Models.User.Role.MemberRole { Id = Guid.Parse(allowed) });
             string id = (string)(await Save("course", course, new Dictionary<string, string> { ["Publish"] = "true" })).SelectToken("result.id");
-            (string _, string _, string insider) = await Api.NewMember(m => m.Roles.Add(new Garmerio.API.Models.User.Role.MemberRole { Id = Guid.Parse(allowed) }));
-            (string _, string _, string outsider) = await Api.NewMember(m => m.Roles.Add(new Garmerio.API.Models.User.Role.MemberRole { Id = Guid.Parse(other) }));
+            (string _, string _, string insider) = await Api.NewMember(
+                m => m.Roles.Add(new Garmerio.API.Models.User.Role.MemberRole { Id = Guid.Parse(allowed) }));
+            (string _, string _, string outsider) = await Api.NewMember(
+                m => m.Roles.Add(new Garmerio.API.Models.User.Role.MemberRole { Id = Guid.Parse(other) }));
 
             Assert.Equal(200, Code(await Get($"api/course/{id}", unpublished: false, token: insider)));
             Assert.Equal(404, Code(await Get($"api/course/{id}", unpublished: false, token: outsider)));
             Assert.Contains(id, (await Get("api/course?total=100000", unpublished: false, token: insider)).SelectToken("result").Select(c => (string)c["id"]));
-            Assert.DoesNotContain(id, (await Get("api/course?total=100000", unpublished: false, token: outsider)).SelectToken("result").Select(c => (string)c["id"]));
+            Assert.DoesNotContain(id, (await Get("api/course?total=100000", unpublished: false, token: outsider)).SelectToken("result")
+                .Select(c => (string)c["id"]));
         }
 
         [Fact]
@@ -178,7 +185,12 @@ namespace Garmerio.Tests.Api
             List<string> ids = new List<string>();
             foreach (string letter in new[] { "b", "c", "a" })
             {
-                ids.Add((string)(await Save("article", new Article { Name = letter + " " + category, Category = category, Tags = letter == "c" ? "x," + tag : "x" })).SelectToken("result.id"));
+                ids.Add((string)(await Save("article", new Article
+                {
+                    Name = letter + " " + category,
+                    Category = category,
+                    Tags = letter == "c" ? "x," + tag : "x"
+                })).SelectToken("result.id"));
             }
 
             string Names(JObject list) => string.Join(",", list.SelectToken("result").Select(a => ((string)a["name"])[..1]));
@@ -198,7 +210,8 @@ namespace Garmerio.Tests.Api
             string[] queries =
             {
                 "course?courses=my", "course?courses=assignedinprogress", "course?courses=favorites", "course?courses=inprogress", "course?courses=notstarted",
-                "course?courses=completed", "course?courses=external", "course?courses=linked", "course?courses=unpublished", "course?courses=new", "course?category=x",
+                "course?courses=completed", "course?courses=external", "course?courses=linked", "course?courses=unpublished", "course?courses=new",
+                "course?category=x",
                 "article?filter=my", "article?filter=assignedinprogress", "article?filter=favorites", "article?filter=completed", "article?filter=unpublished",
                 "post?filter=all", "post?filter=private", "post?filter=pending", "post?posts=my", "post", "courseprogress?filter=completed",
                 "member?filter=community", $"assignment?memberid={member}", "collection", "notification", "usernotification?filter=unread", "memberrole", "user"
@@ -224,7 +237,8 @@ namespace Garmerio.Tests.Api
             Assert.Equal(200, Code(await Get($"api/course/{id}", header: "publishdates", value: updated.AddHours(-1).ToString("o"))));
 
             string category = Unique("Category").Replace(" ", "");
-            DateTime article = (DateTime)(await Save("article", new Article { Name = Unique("Article"), Category = category })).SelectToken("result.lastUpdated");
+            DateTime article = (DateTime)(await Save("article", new Article { Name = Unique("Article"), Category = category }))
+                .SelectToken("result.lastUpdated");
             string query = $"api/article?category={category}";
             Assert.Equal(412, Code(await Get(query, header: "publishcount", value: "1")));
             Assert.Equal(200, Code(await Get(query, header: "publishcount", value: "2")));
@@ -240,14 +254,25 @@ namespace Garmerio.Tests.Api
         public async Task AnEntityIsSavedInChunkedPartsAndItsChildrenSorted()
         {
             string name = Unique("Course");
-            byte[] package = Objects.Package(new Course { Name = name, Children = new EntityList<CourseContent> { new Lesson { Name = "first" }, new Lesson { Name = "second" } } });
+            byte[] package = Objects.Package(new Course
+            {
+                Name = name,
+                Children = new EntityList<CourseContent> { new Lesson { Name = "first" }, new Lesson { Name = "second" } }
+            });
             string upload = Guid.NewGuid().ToString();
             JObject saved = null;
             for (int part = 1; part <= 2; part++)
             {
                 MultipartFormDataContent form = new MultipartFormDataContent();
                 form.Add(new ByteArrayContent(part == 1 ? package[..10] : package[10..]), "Data", "data.json");
-                foreach ((string field, string value) in new[] { ("UploadId", upload), ("TotalParts", "2"), ("PartNum", part.ToString()), ("Levels", "1"), ("GetLevels", "1") })
+                foreach ((string field, string value) in new[]
+                {
+                    ("UploadId", upload),
+                    ("TotalParts", "2"),
+                    ("PartNum", part.ToString()),
+                    ("Levels", "1"),
+                    ("GetLevels", "1")
+                })
                 {
                     form.Add(new StringContent(value), field);
                 }
@@ -262,7 +287,13 @@ namespace Garmerio.Tests.Api
             Assert.Equal(name, (string)saved.SelectToken("result.name"));
             Assert.Equal(new[] { "first", "second" }, saved.SelectToken("result.children").Select(c => (string)c["name"]));
 
-            Course course = new Course { Id = Guid.Parse((string)saved.SelectToken("result.id")), Name = name, Children = new EntityList<CourseContent>(saved.SelectToken("result.children").Reverse().Select(c => new Lesson { Id = Guid.Parse((string)c["id"]) })) };
+            Course course = new Course
+            {
+                Id = Guid.Parse((string)saved.SelectToken("result.id")),
+                Name = name,
+                Children = new EntityList<CourseContent>(saved.SelectToken("result.children").Reverse()
+                    .Select(c => new Lesson { Id = Guid.Parse((string)c["id"]) }))
+            };
             JObject sorted = await Save("course", course, new Dictionary<string, string> { ["PostType"] = "Sort", ["GetLevels"] = "1" });
             Assert.Equal(new[] { "second", "first" }, sorted.SelectToken("result.children").Select(c => (string)c["name"]));
             Assert.Equal(new[] { "second", "first" }, (await Get($"api/course/{course.Id}/outline")).SelectToken("result").Select(c => (string)c["name"]));
@@ -341,7 +372,8 @@ namespace Garmerio.Tests.Api
             string setting = (string)enabled.SelectToken("result.id");
             await Save("data", new NotificationsGeneralSettings { Id = Guid.Parse(setting), EnableNotifications = false });
             (string member, string _, string token) = await Api.NewMember();
-            string notice = (string)(await Save("usernotification", new Garmerio.API.Models.Notifications.UserNotification { UserId = Guid.Parse(member) })).SelectToken("result.id");
+            string notice = (string)(await Save("usernotification", new Garmerio.API.Models.Notifications.UserNotification { UserId = Guid.Parse(member) }))
+                .SelectToken("result.id");
             await Get("api/usernotification/markallread", token: token); // notifications are off: nothing is marked
             Assert.False((bool)(await Get($"api/usernotification/{notice}")).SelectToken("result.read"));
             Assert.Equal(200, Code(await Get($"api/versions/{setting}/restore/{(string)enabled.SelectToken("result.version")}")));
@@ -355,7 +387,8 @@ namespace Garmerio.Tests.Api
             JObject saved = await SaveCourse();
             string course = (string)saved.SelectToken("result.id");
             string lesson = (string)saved.SelectToken("result.children[0].id");
-            string sub = (string)(await Save("lesson", new Lesson { Name = Unique("Sub") }, new Dictionary<string, string> { ["ParentId"] = lesson })).SelectToken("result.id");
+            string sub = (string)(await Save("lesson", new Lesson { Name = Unique("Sub") }, new Dictionary<string, string> { ["ParentId"] = lesson }))
+                .SelectToken("result.id");
 
             Assert.Equal(new[] { course, lesson, sub }, (await Get($"api/lineage/{sub}/{course}")).SelectToken("result").Select(c => (string)c["id"]));
             Assert.Equal(404, Code(await Get($"api/lineage/{sub}/{Guid.NewGuid()}")));
@@ -366,7 +399,8 @@ namespace Garmerio.Tests.Api
         {
             string word = "w" + Guid.NewGuid().ToString("N")[..12];
             string inName = (string)(await Save("article", new Article { Name = "About " + word, Excerpt = "x" })).SelectToken("result.id");
-            string inExcerpt = (string)(await Save("article", new Article { Name = "Other", Excerpt = "mentions " + word, Category = word })).SelectToken("result.id");
+            string inExcerpt = (string)(await Save("article", new Article { Name = "Other", Excerpt = "mentions " + word, Category = word }))
+                .SelectToken("result.id");
             IEnumerable<string> Ids(JObject o) => o.SelectToken("result").Select(r => (string)r.SelectToken("entity.id"));
 
             Assert.Equal(new[] { inName, inExcerpt }, Ids(await Get($"api/search/article?fields=name:5,excerpt:1&query={word}")));
@@ -455,7 +489,8 @@ namespace Garmerio.Tests.Api
             {
                 // Each poll asks for another page size, so it is not answered from a list cached before the notification came.
                 await Task.Delay(100);
-                notice = (await Get($"api/usernotification?total={100000 + i}")).SelectToken("result").FirstOrDefault(n => ((string)n.SelectToken("notification.entity.message") ?? "").Contains(background));
+                notice = (await Get($"api/usernotification?total={100000 + i}")).SelectToken("result")
+                    .FirstOrDefault(n => ((string)n.SelectToken("notification.entity.message") ?? "").Contains(background));
             }
             Assert.NotNull(notice);
             Assert.Equal("Your duplicated item is ready", (string)notice.SelectToken("notification.entity.title"));
@@ -465,7 +500,12 @@ namespace Garmerio.Tests.Api
         public async Task QuickItemsMakeACourseOrAnArticleForBackOfficeUsers()
         {
             string name = Unique("Quick");
-            JObject course = await Api.Post("api/quickitem", new QuickItem { ItemType = typeof(Course), Name = name, IntroText = "<p>Hi</p>" }, await Api.Admin());
+            JObject course = await Api.Post("api/quickitem", new QuickItem
+            {
+                ItemType = typeof(Course),
+                Name = name,
+                IntroText = "<p>Hi</p>"
+            }, await Api.Admin());
             Assert.True(name == (string)course.SelectToken("result.name"), course.ToString());
             string id = (string)course.SelectToken("result.id");
             string lesson = (string)Assert.Single((await Get($"api/course/{id}/outline")).SelectToken("result"))["id"];
@@ -530,7 +570,16 @@ namespace Garmerio.Tests.Api
         {
             string id = (string)(await SaveCourse()).SelectToken("result.id");
             using HttpClient anonymous = Api.Client();
-            foreach (string url in new[] { "api/course", $"api/course/{id}", $"api/course/{id}/outline", $"api/publish/{id}", $"api/versions/{id}", "api/statistics", $"api/clone/{id}" })
+            foreach (string url in new[]
+            {
+                "api/course",
+                $"api/course/{id}",
+                $"api/course/{id}/outline",
+                $"api/publish/{id}",
+                $"api/versions/{id}",
+                "api/statistics",
+                $"api/clone/{id}"
+            })
             {
                 Assert.True(Code(await Api.Json(await anonymous.GetAsync(url))) == 403, url);
             }

@@ -86,7 +86,8 @@ namespace Garmerio.Tests.Api
             JObject started = await Api.Get($"api/course/{c.Course}/progress", token);
             Assert.Equal(member, (string)started.SelectToken("result.memberId"));
             Assert.NotNull((string)started.SelectToken("result.dateStarted"));
-            Assert.Equal((string)started.SelectToken("result.certificateCode"), (string)(await Api.Get($"api/course/{c.Course}/progress", token)).SelectToken("result.certificateCode"));
+            Assert.Equal((string)started.SelectToken("result.certificateCode"),
+                (string)(await Api.Get($"api/course/{c.Course}/progress", token)).SelectToken("result.certificateCode"));
 
             Assert.Equal(200, Code(await Track(c, c.Lesson1, c.Unit1, token)));
             JObject course = await Api.Get($"api/course/{c.Course}", token);
@@ -164,7 +165,8 @@ namespace Garmerio.Tests.Api
             JObject quiz = await Api.Get($"api/quiz/generate/{c.Lesson1}", token);
             string id = (string)quiz.SelectToken("result.id");
             Assert.Equal(member, (string)quiz.SelectToken("result.memberId"));
-            Assert.Equal(new[] { c.Choice.ToString(), c.Open.ToString() }.OrderBy(q => q), quiz.SelectToken("result.questions").Select(q => (string)q["id"]).OrderBy(q => q));
+            Assert.Equal(new[] { c.Choice.ToString(), c.Open.ToString() }.OrderBy(q => q),
+                quiz.SelectToken("result.questions").Select(q => (string)q["id"]).OrderBy(q => q));
 
             Assert.Single((await Api.Get($"api/quiz/{id}/respondmultiplechoice?question={c.Choice}&answer={c.Right}", token)).SelectToken("result.responses"));
             Assert.Equal(2, (await Api.Get($"api/quiz/{id}/respondopentext?question={c.Open}&answer=Because", token)).SelectToken("result.responses").Count());
@@ -260,7 +262,8 @@ namespace Garmerio.Tests.Api
             await Api.Get($"api/course/{course}/progress", token);
 
             string statement = "{\"verb\":{\"id\":\"http://adlnet.gov/expapi/verbs/completed\"},\"result\":{\"completion\":true,\"extensions\":{\"http://w3id.org/xapi/cmi5/result/extensions/progress\":50}}}";
-            Assert.Equal(200, (int)(await Put($"api/tincan/statements?statementId={Guid.NewGuid()}&courseId={course}", new StringContent(statement, Encoding.UTF8, "application/json"), token)).StatusCode);
+            Assert.Equal(200, (int)(await Put($"api/tincan/statements?statementId={Guid.NewGuid()}&courseId={course}",
+                new StringContent(statement, Encoding.UTF8, "application/json"), token)).StatusCode);
             JObject progress = await Api.Get($"api/course/{course}/progress", token);
             Assert.Equal(0.5, (double)progress.SelectToken("result.percentComplete"));
             Assert.True((bool)progress.SelectToken("result.completed"));
@@ -275,7 +278,8 @@ namespace Garmerio.Tests.Api
 
             // a back-office user gets 200 and nothing is stored for it
             string admin = await Api.Admin();
-            Assert.Equal(200, (int)(await Put($"api/tincan/statements?courseId={course}", new StringContent(statement, Encoding.UTF8, "application/json"), admin)).StatusCode);
+            Assert.Equal(200, (int)(await Put($"api/tincan/statements?courseId={course}",
+                new StringContent(statement, Encoding.UTF8, "application/json"), admin)).StatusCode);
             HttpResponseMessage read = await Api.Client(admin).GetAsync($"api/tincan/activities/state?stateId=bookmark&activityId=0&courseId={course}");
             Assert.Equal(200, (int)read.StatusCode);
             Assert.Equal(string.Empty, await read.Content.ReadAsStringAsync());
@@ -311,7 +315,9 @@ namespace Garmerio.Tests.Api
         {
             string role = await Id("memberrole", new MemberRole { Name = Unique("Team") });
             (string member, string _, string token) = await Api.NewMember(m => m.Roles.Add(new MemberRole { Id = Guid.Parse(role) }));
-            string course = await Published("course", new Course()), roleCourse = await Published("course", new Course()), collected = await Published("course", new Course());
+            string course = await Published("course", new Course()),
+                roleCourse = await Published("course", new Course()),
+                collected = await Published("course", new Course());
             string article = await Published("article", new Article()), memberArticle = await Published("article", new Article());
             string collection = await NewCollection(collected);
             DateTime start = DateTime.UtcNow.Date.AddDays(-1);
@@ -345,7 +351,8 @@ namespace Garmerio.Tests.Api
             await Api.Get($"api/course/{course}/progress", token);
             await Api.Get($"api/sign/{article}", token);
             Assert.Equal(course, (string)(await Api.Get($"api/assignment/{Find("courseId", course)["id"]}", admin)).SelectToken("result.progress.courseId"));
-            Assert.Equal(article, (string)(await Api.Get($"api/assignment/{Find("articleId", article)["id"]}", admin)).SelectToken("result.signature.entityId"));
+            Assert.Equal(article,
+                (string)(await Api.Get($"api/assignment/{Find("articleId", article)["id"]}", admin)).SelectToken("result.signature.entityId"));
         }
 
         [Fact]
@@ -388,7 +395,8 @@ namespace Garmerio.Tests.Api
             items.Articles.Add(new Article { Id = Guid.Parse(article) });
             await Api.Post("api/assignitems", items, await Api.Admin());
 
-            Assert.Equal(new[] { c.Course, article }.OrderBy(i => i), (await Journey("current", token)).Select(a => (string)a.SelectToken("item.id")).OrderBy(i => i));
+            Assert.Equal(new[] { c.Course, article }.OrderBy(i => i),
+                (await Journey("current", token)).Select(a => (string)a.SelectToken("item.id")).OrderBy(i => i));
             Assert.Empty(await Journey("history", token));
 
             foreach ((string lesson, Guid unit) in new[] { (c.Lesson1, c.Unit1), (c.Lesson1, c.QuizUnit), (c.Lesson2, c.Unit3) })
@@ -405,7 +413,8 @@ namespace Garmerio.Tests.Api
             Assert.True((bool)Assert.Single(history, a => (string)a.SelectToken("item.id") == c.Course).SelectToken("progress.completed"));
             Assert.NotNull((string)Assert.Single(history, a => (string)a.SelectToken("item.id") == unassigned).SelectToken("signature.dateSigned"));
             // any other type lists the finished assigned items only
-            Assert.Equal(new[] { c.Course, article }.OrderBy(i => i), (await Journey("completed", token)).Select(a => (string)a.SelectToken("item.id")).OrderBy(i => i));
+            Assert.Equal(new[] { c.Course, article }.OrderBy(i => i),
+                (await Journey("completed", token)).Select(a => (string)a.SelectToken("item.id")).OrderBy(i => i));
         }
     }
 }

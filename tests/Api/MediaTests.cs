@@ -21,7 +21,8 @@ namespace Garmerio.Tests.Api
         /// <summary>A Media item saved through api/data with its file in its folder; its id.</summary>
         private static async Task<string> SaveMedia(string filename, string mimeType, byte[] contents)
         {
-            JObject saved = await Api.Post("api/data", new Media { Name = filename, Filename = filename, MimeType = mimeType }, await Api.Admin(), unpublished: true);
+            JObject saved = await Api.Post("api/data", new Media { Name = filename, Filename = filename, MimeType = mimeType }, await Api.Admin(),
+                unpublished: true);
             string id = (string)saved.SelectToken("result.id") ?? throw new Exception("media not saved: " + saved);
             string directory = await Media.GetDirectory(Guid.Parse(id));
             Directory.CreateDirectory(directory);

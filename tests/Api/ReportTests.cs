@@ -38,7 +38,8 @@ namespace Garmerio.Tests.Api
         private static readonly string[] Usage = { "ArticleUsageReport", "CourseUsageReport", "CommunityUsageReport" };
 
         /// <summary>Saves an entity through its entity route (as the admin unless a token is given); its id.</summary>
-        private static async Task<string> Save(string type, object entity, string parentId = null, string parentProperty = null, bool publish = false, string token = null, int levels = -1)
+        private static async Task<string> Save(string type, object entity, string parentId = null, string parentProperty = null, bool publish = false,
+            string token = null, int levels = -1)
         {
             Dictionary<string, string> fields = new Dictionary<string, string> { ["Levels"] = levels.ToString(), ["Publish"] = publish.ToString() };
             if (parentId != null)
@@ -70,10 +71,26 @@ namespace Garmerio.Tests.Api
             d.UsageBefore = new JObject(await Task.WhenAll(Usage.Select(async t => new JProperty(t, (await Rows(t))[0]))));
 
             d.Role = await Save("memberrole", new MemberRole { Name = "Team " + d.Tag });
-            string manager = await Save("member", new Member { Username = "max" + d.Tag, Email = "max" + d.Tag + "@example.com", Password = "Report-Pass-1", FirstName = "Max", LastName = "Boss" });
+            string manager = await Save("member", new Member
+            {
+                Username = "max" + d.Tag,
+                Email = "max" + d.Tag + "@example.com",
+                Password = "Report-Pass-1",
+                FirstName = "Max",
+                LastName = "Boss"
+            });
             async Task<(string, string)> Learner(string first)
             {
-                Member member = new Member { Username = first + d.Tag, Email = first + d.Tag + "@example.com", Password = "Report-Pass-1", FirstName = first, LastName = "L" + d.Tag, JobTitle = "Clerk", Location = "Oslo" };
+                Member member = new Member
+                {
+                    Username = first + d.Tag,
+                    Email = first + d.Tag + "@example.com",
+                    Password = "Report-Pass-1",
+                    FirstName = first,
+                    LastName = "L" + d.Tag,
+                    JobTitle = "Clerk",
+                    Location = "Oslo"
+                };
                 member.Roles.Add(new MemberRole { Id = Guid.Parse(d.Role) });
                 member.ReportsTo.Entity = new Member { Id = Guid.Parse(manager) };
                 return (await Save("member", member), await Api.SignIn(first + d.Tag, "Report-Pass-1"));
@@ -99,7 +116,13 @@ namespace Garmerio.Tests.Api
             lesson2.Units.Add(new RichTextUnit { Id = unit2, Name = "More", Markup = "<p>More</p>" });
             string l2 = await Save("lesson", lesson2, d.Course, "Children", levels: 2);
             await Api.Get($"api/publish/{d.Course}?includeDescendants=true", admin);
-            d.Article = await Save("article", new Article { Name = "Article " + d.Tag, Slug = "article-" + d.Tag, Category = "Cat" + d.Tag, Author = "Aud" }, publish: true);
+            d.Article = await Save("article", new Article
+            {
+                Name = "Article " + d.Tag,
+                Slug = "article-" + d.Tag,
+                Category = "Cat" + d.Tag,
+                Author = "Aud"
+            }, publish: true);
             await Api.Post("api/assignitems", new AssignItems
             {
                 Members = { new Member { Id = Guid.Parse(d.A) }, new Member { Id = Guid.Parse(d.B) } },
@@ -125,16 +148,43 @@ namespace Garmerio.Tests.Api
             await Api.Get($"api/sign/{d.Article}", d.ATok);
 
             string topic = await Save("topic", new Topic { Name = "Topic " + d.Tag, Slug = "topic-" + d.Tag }, publish: true);
-            string post = await Save("post", new Post { Name = "Post " + d.Tag, Content = "Hello", Member = { Entity = new Member { Id = Guid.Parse(d.A) } } }, topic, "Posts", token: d.ATok);
-            string reply = await Save("post", new Post { Name = "Reply " + d.Tag, Content = "Hi", Member = { Entity = new Member { Id = Guid.Parse(d.B) } } }, post, "Posts", token: d.BTok);
-            foreach ((string url, string token) in new[] { ("inclikes/" + post, d.BTok), ("inclikes/" + reply, d.ATok), ("incdislikes/" + reply, d.ATok), ("inclikes/" + d.Article, d.BTok), ("inclikes/" + d.Course, d.BTok) })
+            string post = await Save("post", new Post
+            {
+                Name = "Post " + d.Tag,
+                Content = "Hello",
+                Member = { Entity = new Member { Id = Guid.Parse(d.A) } }
+            }, topic, "Posts", token: d.ATok);
+            string reply = await Save("post", new Post
+            {
+                Name = "Reply " + d.Tag,
+                Content = "Hi",
+                Member = { Entity = new Member { Id = Guid.Parse(d.B) } }
+            }, post, "Posts", token: d.BTok);
+            foreach ((string url, string token) in new[]
+            {
+                ("inclikes/" + post, d.BTok),
+                ("inclikes/" + reply, d.ATok),
+                ("incdislikes/" + reply, d.ATok),
+                ("inclikes/" + d.Article, d.BTok),
+                ("inclikes/" + d.Course, d.BTok)
+            })
             {
                 await Api.Get("api/" + url, token);
             }
 
             await Save("contentinteraction", new ContentInteraction { MemberId = Guid.Parse(d.B), ContentId = Guid.Parse(post), Liked = true }, token: d.BTok);
-            await Save("contentinteraction", new ContentInteraction { MemberId = Guid.Parse(d.A), ContentId = Guid.Parse(d.Article), Liked = false }, token: d.ATok);
-            await Save("contentinteraction", new ContentInteraction { MemberId = Guid.Parse(d.A), ContentId = Guid.Parse(d.Course), Liked = true }, token: d.ATok);
+            await Save("contentinteraction", new ContentInteraction
+            {
+                MemberId = Guid.Parse(d.A),
+                ContentId = Guid.Parse(d.Article),
+                Liked = false
+            }, token: d.ATok);
+            await Save("contentinteraction", new ContentInteraction
+            {
+                MemberId = Guid.Parse(d.A),
+                ContentId = Guid.Parse(d.Course),
+                Liked = true
+            }, token: d.ATok);
             await Api.Get($"api/activity/log?type=3&entityid={d.Article}", d.ATok);
 
             Store("UPDATE [ActivityLog] SET [ActivityDate] = @date WHERE [UserId] IN (@a, @b) AND [ActivityType] IN (5, 6)",
@@ -159,7 +209,8 @@ namespace Garmerio.Tests.Api
         /// <summary>The rows as "field=value" lists of the fields given, in order.</summary>
         private static string[] Show(IEnumerable<JToken> rows, params string[] fields)
         {
-            return rows.Select(r => string.Join(" ", fields.Select(f => f + "=" + (r[f].Type == JTokenType.Float ? ((double)r[f]).ToString("0.###") : (string)r[f])))).ToArray();
+            return rows.Select(r => string.Join(" ", fields.Select(f => f + "="
+                + (r[f].Type == JTokenType.Float ? ((double)r[f]).ToString("0.###") : (string)r[f])))).ToArray();
         }
 
         private static DateTime Time(JToken value)
@@ -174,14 +225,17 @@ namespace Garmerio.Tests.Api
             DateTime start = DateTime.UtcNow.AddSeconds(-1);
 
             Assert.Equal(new[] { "courseName=Course " + d.Tag + " instructor=Ida numLessons=2 numQuestions=2 numLikes=1 completionTime=15" },
-                Show(await Rows("CourseStatisticsReport", $"search={d.Tag}&category=Cat{d.Tag}"), "courseName", "instructor", "numLessons", "numQuestions", "numLikes", "completionTime"));
+                Show(await Rows("CourseStatisticsReport", $"search={d.Tag}&category=Cat{d.Tag}"),
+                    "courseName", "instructor", "numLessons", "numQuestions", "numLikes", "completionTime"));
             Assert.Equal(new[] { "articleName=Article " + d.Tag + " author=Aud numViews=1 numLikes=1 numDislikes=0 numComments=0" },
-                Show(await Rows("ArticleStatisticsReport", $"search={d.Tag}&category=Cat{d.Tag}"), "articleName", "author", "numViews", "numLikes", "numDislikes", "numComments"));
+                Show(await Rows("ArticleStatisticsReport", $"search={d.Tag}&category=Cat{d.Tag}"),
+                    "articleName", "author", "numViews", "numLikes", "numDislikes", "numComments"));
             Assert.Equal(new[] { "topicName=Topic " + d.Tag + " numDiscussions=1 numPosts=2 numLikes=1 numDislikes=0" },
                 Show(await Rows("TopicStatisticsReport", "search=" + d.Tag), "topicName", "numDiscussions", "numPosts", "numLikes", "numDislikes"));
             // The post's own like, and its reply's like and dislike.
             Assert.Equal(new[] { "discussionName=Post " + d.Tag + " authorFirstName=Ann numReplies=1 numHiddenReplies=0 numLikes=2 numDislikes=1" },
-                Show(await Rows("DiscussionStatisticsReport", "search=" + d.Tag), "discussionName", "authorFirstName", "numReplies", "numHiddenReplies", "numLikes", "numDislikes"));
+                Show(await Rows("DiscussionStatisticsReport", "search=" + d.Tag),
+                    "discussionName", "authorFirstName", "numReplies", "numHiddenReplies", "numLikes", "numDislikes"));
 
             JArray times = (JArray)(await Api.Get("api/reporttimes", await Api.Admin()))["result"];
             foreach (string type in new[] { "CourseStatisticsReport", "ArticleStatisticsReport", "TopicStatisticsReport", "DiscussionStatisticsReport" })
@@ -198,15 +252,19 @@ namespace Garmerio.Tests.Api
 
             JObject after = new JObject(await Task.WhenAll(Usage.Select(async t => new JProperty(t, (await Rows(t))[0]))));
             string[] Added(string type, params string[] fields) => fields.Select(f => f + "+" + ((int)after[type][f] - (int)d.UsageBefore[type][f])).ToArray();
-            Assert.Equal(new[] { "count+1", "publishedCount+1", "unpublishedCount+0" }, Added("ArticleUsageReport", "count", "publishedCount", "unpublishedCount"));
-            Assert.Equal(new[] { "count+1", "publishedCount+1", "unpublishedCount+0" }, Added("CourseUsageReport", "count", "publishedCount", "unpublishedCount"));
-            Assert.Equal(new[] { "topicCount+1", "discussionCount+1", "replyCount+1" }, Added("CommunityUsageReport", "topicCount", "discussionCount", "replyCount"));
+            Assert.Equal(new[] { "count+1", "publishedCount+1", "unpublishedCount+0" },
+                Added("ArticleUsageReport", "count", "publishedCount", "unpublishedCount"));
+            Assert.Equal(new[] { "count+1", "publishedCount+1", "unpublishedCount+0" },
+                Added("CourseUsageReport", "count", "publishedCount", "unpublishedCount"));
+            Assert.Equal(new[] { "topicCount+1", "discussionCount+1", "replyCount+1" },
+                Added("CommunityUsageReport", "topicCount", "discussionCount", "replyCount"));
 
             // Likes by the team's members only.
             Assert.Equal(new[] { "likedCount=0 dislikedCount=1" }, Show(await Rows("ArticleUsageReport", roles), "likedCount", "dislikedCount"));
             Assert.Equal(new[] { "likedCount=1" }, Show(await Rows("CourseUsageReport", roles), "likedCount"));
             Assert.Equal(new[] { "likedCount=1 dislikedCount=0" }, Show(await Rows("CommunityUsageReport", roles), "likedCount", "dislikedCount"));
-            Assert.Equal(new[] { "memberCount=2 teamCount=1 signInCount=2" }, Show(await Rows("PeopleUsageReport", roles), "memberCount", "teamCount", "signInCount"));
+            Assert.Equal(new[] { "memberCount=2 teamCount=1 signInCount=2" },
+                Show(await Rows("PeopleUsageReport", roles), "memberCount", "teamCount", "signInCount"));
         }
 
         [Fact]
@@ -230,17 +288,28 @@ namespace Garmerio.Tests.Api
             Assert.Equal(4, (int)page.SelectToken("paging.totalResults"));
             Assert.Equal(new[] { "percentComplete=1", "percentComplete=0" }, Show(page["result"], "percentComplete"));
 
-            Assert.Equal(new[] { $"memberRoleName=Team {d.Tag} courseName= articleName=Article {d.Tag} percentComplete=0.5 duration=", $"memberRoleName=Team {d.Tag} courseName=Course {d.Tag} articleName= percentComplete=0.5 duration=90" },
-                Show(await Rows("LearningReport", roles + "&group=team"), "memberRoleName", "courseName", "articleName", "percentComplete", "duration"));
+            Assert.Equal(new[]
+            {
+                $"memberRoleName=Team {d.Tag} courseName= articleName=Article {d.Tag} percentComplete=0.5 duration=",
+                $"memberRoleName=Team {d.Tag} courseName=Course {d.Tag} articleName= percentComplete=0.5 duration=90"
+            }, Show(await Rows("LearningReport", roles + "&group=team"), "memberRoleName", "courseName", "articleName", "percentComplete", "duration"));
 
-            Assert.Contains($"courseName=Course {d.Tag} percentComplete=0.5", Show(await Rows("AssignedLearningProgressReport"), "courseName", "percentComplete"));
-            Assert.Contains($"articleName=Article {d.Tag} percentComplete=0.5", Show(await Rows("AssignedLearningProgressReport", "filter=article"), "articleName", "percentComplete"));
+            Assert.Contains($"courseName=Course {d.Tag} percentComplete=0.5",
+                Show(await Rows("AssignedLearningProgressReport"), "courseName", "percentComplete"));
+            Assert.Contains($"articleName=Article {d.Tag} percentComplete=0.5",
+                Show(await Rows("AssignedLearningProgressReport", "filter=article"), "articleName", "percentComplete"));
 
             // Due in two days of ten, and Bob has done neither.
-            Assert.Equal(new[] { $"memberFirstName=Bob courseName= articleName=Article {d.Tag} numRemindersSent=0", $"memberFirstName=Bob courseName=Course {d.Tag} articleName= numRemindersSent=0" },
-                Show(await Rows("AssignedLearningDangerZoneReport", roles), "memberFirstName", "courseName", "articleName", "numRemindersSent"));
-            Assert.Equal(new[] { $"memberRoleName=Team {d.Tag} courseName= percentComplete=0", $"memberRoleName=Team {d.Tag} courseName=Course {d.Tag} percentComplete=0" },
-                Show(await Rows("AssignedLearningDangerZoneReport", roles + "&group=team"), "memberRoleName", "courseName", "percentComplete"));
+            Assert.Equal(new[]
+            {
+                $"memberFirstName=Bob courseName= articleName=Article {d.Tag} numRemindersSent=0",
+                $"memberFirstName=Bob courseName=Course {d.Tag} articleName= numRemindersSent=0"
+            }, Show(await Rows("AssignedLearningDangerZoneReport", roles), "memberFirstName", "courseName", "articleName", "numRemindersSent"));
+            Assert.Equal(new[]
+            {
+                $"memberRoleName=Team {d.Tag} courseName= percentComplete=0",
+                $"memberRoleName=Team {d.Tag} courseName=Course {d.Tag} percentComplete=0"
+            }, Show(await Rows("AssignedLearningDangerZoneReport", roles + "&group=team"), "memberRoleName", "courseName", "percentComplete"));
         }
 
         [Fact]
@@ -262,10 +331,12 @@ namespace Garmerio.Tests.Api
             foreach ((string interval, DateTime bucket) in buckets)
             {
                 JArray signIns = await Rows("MemberSignInsReport", roles + "&interval=" + interval);
-                Assert.Equal(new[] { bucket.ToString("yyyy-MM-dd") + " 2" }, signIns.Where(r => (int)r["numSignins"] > 0).Select(r => Time(r["date"]).ToString("yyyy-MM-dd") + " " + r["numSignins"]));
+                Assert.Equal(new[] { bucket.ToString("yyyy-MM-dd") + " 2" },
+                    signIns.Where(r => (int)r["numSignins"] > 0).Select(r => Time(r["date"]).ToString("yyyy-MM-dd") + " " + r["numSignins"]));
             }
             JArray signUps = await Rows("NewMemberSignupsReport", roles);
-            Assert.Equal(new[] { d.Yesterday.ToString("yyyy-MM-dd") + " 2" }, signUps.Where(r => (int)r["numSignups"] > 0).Select(r => Time(r["date"]).ToString("yyyy-MM-dd") + " " + r["numSignups"]));
+            Assert.Equal(new[] { d.Yesterday.ToString("yyyy-MM-dd") + " 2" },
+                signUps.Where(r => (int)r["numSignups"] > 0).Select(r => Time(r["date"]).ToString("yyyy-MM-dd") + " " + r["numSignups"]));
         }
 
         [Fact]
@@ -274,7 +345,8 @@ namespace Garmerio.Tests.Api
             Data d = await Made.Value;
 
             JToken row = (await Rows("QuestionEfficacyReport", "total=1000")).Single(r => (string)r["questionId"] == d.Choice.ToString());
-            Assert.Equal($"courseName=Course {d.Tag} lessonName=Lesson 1 {d.Tag} questionText=2 + 2? percentFailure=0.5", Show(new[] { row }, "courseName", "lessonName", "questionText", "percentFailure").Single());
+            Assert.Equal($"courseName=Course {d.Tag} lessonName=Lesson 1 {d.Tag} questionText=2 + 2? percentFailure=0.5",
+                Show(new[] { row }, "courseName", "lessonName", "questionText", "percentFailure").Single());
         }
 
         [Fact]
@@ -283,11 +355,13 @@ namespace Garmerio.Tests.Api
             Data d = await Made.Value;
             string roles = "roles=" + d.Role;
 
-            Assert.Equal(new[] { "memberFirstName=Ann managerFirstName=Max", "memberFirstName=Bob managerFirstName=Max" }, Show(await Rows("SignatureReport", roles), "memberFirstName", "managerFirstName"));
+            Assert.Equal(new[] { "memberFirstName=Ann managerFirstName=Max", "memberFirstName=Bob managerFirstName=Max" },
+                Show(await Rows("SignatureReport", roles), "memberFirstName", "managerFirstName"));
             JArray signed = await Rows("SignatureReport", roles + "&type=signed");
             Assert.Equal(new[] { "memberFirstName=Ann articleName=Article " + d.Tag }, Show(signed, "memberFirstName", "articleName"));
             Assert.NotNull((string)signed[0]["dateSigned"]);
-            Assert.Equal(new[] { "memberFirstName=Bob dateSigned=" }, Show(await Rows("SignatureReport", roles + "&type=unsigned"), "memberFirstName", "dateSigned"));
+            Assert.Equal(new[] { "memberFirstName=Bob dateSigned=" },
+                Show(await Rows("SignatureReport", roles + "&type=unsigned"), "memberFirstName", "dateSigned"));
         }
 
         [Fact]
@@ -295,9 +369,11 @@ namespace Garmerio.Tests.Api
         {
             Data d = await Made.Value;
 
-            Assert.Equal(new[] { $"courseName=Course {d.Tag} completionTime=15 averageDuration=90" }, Show(await Rows("CourseDurationReport", "search=" + d.Tag), "courseName", "completionTime", "averageDuration"));
+            Assert.Equal(new[] { $"courseName=Course {d.Tag} completionTime=15 averageDuration=90" },
+                Show(await Rows("CourseDurationReport", "search=" + d.Tag), "courseName", "completionTime", "averageDuration"));
             JArray trend = await Rows("CourseCompletionTrendReport", "roles=" + d.Role);
-            Assert.Equal(new[] { d.Yesterday.ToString("yyyy-MM-dd") + " 1" }, trend.Where(r => (int)r["numCompletions"] > 0).Select(r => Time(r["dateCompleted"]).ToString("yyyy-MM-dd") + " " + r["numCompletions"]));
+            Assert.Equal(new[] { d.Yesterday.ToString("yyyy-MM-dd") + " 1" },
+                trend.Where(r => (int)r["numCompletions"] > 0).Select(r => Time(r["dateCompleted"]).ToString("yyyy-MM-dd") + " " + r["numCompletions"]));
         }
 
         [Fact]
@@ -315,7 +391,8 @@ namespace Garmerio.Tests.Api
             string[] csv = await Csv("ArticleStatisticsReport", $"search={d.Tag}&utcoffset=-5");
             Assert.Equal("\"Article\",\"Author\",\"Category\",\"Views\",\"Likes\",\"Dislikes\",\"Comments\",\"Published\",\"Last Updated\"", csv[0]);
             string Local(string field) => Time(row[field]).AddHours(-5).ToString("M/d/yyyy h:mm tt");
-            Assert.Equal($"\"Article {d.Tag}\",\"Aud\",\"Cat{d.Tag}\",\"1\",\"1\",\"0\",\"0\",\"{Local("datePublished")}\",\"{Local("lastUpdated")}\"", Assert.Single(csv.Skip(1)));
+            Assert.Equal($"\"Article {d.Tag}\",\"Aud\",\"Cat{d.Tag}\",\"1\",\"1\",\"0\",\"0\",\"{Local("datePublished")}\",\"{Local("lastUpdated")}\"",
+                Assert.Single(csv.Skip(1)));
 
             // A UTC date column is not shifted.
             csv = await Csv("MemberSignInsReport", $"roles={d.Role}&utcoffset=-5");
@@ -339,7 +416,8 @@ namespace Garmerio.Tests.Api
             await Api.Get("api/refreshreport/TopicStatisticsReport", admin);
             await Api.Get("api/refreshreport/CourseStatisticsReport", admin);
             // Refreshed hourly: the topic report is not due, the course report (last refreshed two hours ago) is.
-            Store("UPDATE [ReportTime] SET [LastRefresh] = @old WHERE [ReportType] = 'CourseStatisticsReport'", ("@old", DateTime.UtcNow.AddHours(-2).ToString("yyyy-MM-dd HH:mm:ss.fffffff")));
+            Store("UPDATE [ReportTime] SET [LastRefresh] = @old WHERE [ReportType] = 'CourseStatisticsReport'",
+                ("@old", DateTime.UtcNow.AddHours(-2).ToString("yyyy-MM-dd HH:mm:ss.fffffff")));
             DateTime mark = DateTime.UtcNow;
 
             await using WebApplicationFactory<Program> enabled = Api.Instance.WithWebHostBuilder(b => b.UseSetting("Core:EnableReports", "true"));
@@ -349,7 +427,8 @@ namespace Garmerio.Tests.Api
             for (int i = 0; i < 60 && !(times?["CourseStatisticsReport"] > mark); i++)
             {
                 await Task.Delay(500);
-                times = ((JArray)(await Api.Json(await client.GetAsync("api/reporttimes")))["result"]).ToDictionary(t => (string)t["reportType"], t => Time(t["lastRefresh"]));
+                times = ((JArray)(await Api.Json(await client.GetAsync("api/reporttimes")))["result"])
+                    .ToDictionary(t => (string)t["reportType"], t => Time(t["lastRefresh"]));
             }
             Assert.True(times["CourseStatisticsReport"] > mark);
             Assert.True(times["TopicStatisticsReport"] < mark);

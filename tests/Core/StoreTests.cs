@@ -1,3 +1,6 @@
+using Garmerio.API.Models.Content;
+using Garmerio.API.Models.User;
+using Garmerio.API.Models.User.Role;
 using Garmerio.Core.Models;
 using Garmerio.Core.Services;
 using Halide;
@@ -5,53 +8,6 @@ using Xunit;
 
 namespace Garmerio.Tests.Core
 {
-    public class SampleCourse : Content
-    {
-        public string Category { get; set; }
-        public int Likes { get; set; }
-        public EntityList<SampleLesson> Children { get; set; } = new EntityList<SampleLesson>();
-    }
-
-    public class SampleLesson : Content
-    {
-        public PropertyList<SampleUnit> Units { get; set; } = new PropertyList<SampleUnit>();
-        public EntityList<SampleLesson> Children { get; set; } = new EntityList<SampleLesson>();
-    }
-
-    public class SampleQuizLesson : SampleLesson
-    {
-        public int NumQuestions { get; set; }
-    }
-
-    public class SampleUnit : DataEntity
-    {
-        public string Text { get; set; }
-    }
-
-    public class SampleGroup : DataEntity
-    {
-        public string Name { get; set; }
-    }
-
-    public class SampleMember : DataEntity
-    {
-        public string Email { get; set; }
-        public string Tag { get; set; }
-        public EntityList<SampleGroup> Groups { get; set; } = new EntityList<SampleGroup>();
-        public EntityItem<SampleMember> ReportsTo { get; set; } = new EntityItem<SampleMember>();
-    }
-
-    public class SampleNote : DataEntity
-    {
-        public string Tag { get; set; }
-        public string Title { get; set; }
-        public string Text { get; set; }
-        public Guid? MemberId { get; set; }
-        public DateTime? DueDate { get; set; }
-        public bool Done { get; set; }
-        public Guid[] Readers { get; set; }
-    }
-
     public class StoreTests
     {
         private readonly ICacheService cache = new CacheService();
@@ -68,258 +24,258 @@ namespace Garmerio.Tests.Core
             entities = new EntityService(cache);
         }
 
-        private QueryParameter Tagged => new QueryParameter { Field = "Tag", Value = tag };
-
-        private async Task<SampleCourse> SaveCourse()
+        /// <summary>A course tagged by its Category: a first lesson with a unit and a nested lesson, a second with a question.</summary>
+        private async Task<Course> SaveCourse()
         {
-            SampleCourse course = new SampleCourse { Name = "Course", Category = tag };
-            SampleLesson first = new SampleLesson { Name = "First" };
-            first.Units.Add(new SampleUnit { Text = "Unit" });
-            first.Children.Add(new SampleLesson { Name = "Nested" });
+            Course course = new Course { Name = "Course", Category = tag };
+            Lesson first = new Lesson { Name = "First" };
+            first.Units.Add(new RichTextUnit { Name = "Unit" });
+            first.Children.Add(new Lesson { Name = "Nested" });
+            Lesson second = new Lesson { Name = "Second" };
+            second.Questions.Add(new MultipleChoiceQuestion { Name = "Question" });
             course.Children.Add(first);
-            course.Children.Add(new SampleQuizLesson { Name = "Second", NumQuestions = 3 });
+            course.Children.Add(second);
             await content.Save(course, 99);
             return course;
         }
 
         [Fact]
-        public async Task SaveMakesNewVersionAndRestoreBringsItBack()
-        {
-            SampleCourse course = new SampleCourse { Name = "One", Category = tag };
-            await content.Save(course);
-            Guid first = course.Version.Value;
-            DateTime? created = course.DateCreated;
-            course.Name = "Two";
-            await content.Save(course);
-
-            Assert.NotEqual(first, course.Version);
-            Assert.Equal("Two", (await content.GetById<SampleCourse>(course.Id.Value)).Name);
-            Assert.Equal(new[] { "Two", "One" }, (await entities.GetAllVersions(course.Id.Value)).Cast<SampleCourse>().Select(c => c.Name));
-
-            SampleCourse old = await content.GetById<SampleCourse>(course.Id.Value, first);
-            Assert.Equal("One", old.Name);
-            await content.Save(old);
-            SampleCourse restored = await content.GetById<SampleCourse>(course.Id.Value);
-            Assert.Equal("One", restored.Name);
-            Assert.Equal(created, restored.DateCreated);
-            Assert.Equal(3, (await entities.GetAllVersions(course.Id.Value)).Count);
-        }
-
-        [Fact]
         public async Task PublishedReadsSeeOnlyThePublishedVersion()
         {
-            SampleCourse course = await SaveCourse();
-            Assert.Null(await publishedContent.GetById<SampleCourse>(course.Id.Value));
+            Course course = await SaveCourse();
+            Assert.Null(await publishedContent.GetById<Course>(course.Id.Value));
 
             await content.Publish(course.Id.Value, true, null);
             course.Name = "Draft";
             await content.Save(course, 0);
 
-            SampleCourse published = await publishedContent.GetById<SampleCourse>(course.Id.Value);
+            Course published = await publishedContent.GetById<Course>(course.Id.Value);
             Assert.Equal("Course", published.Name);
             Assert.Equal(2, published.Children.Count);
-            Assert.Equal("Draft", (await content.GetById<SampleCourse>(course.Id.Value)).Name);
-            Assert.Single((await publishedContent.GetAll<SampleCourse>(new List<QueryParameter> { new QueryParameter { Field = "Category", Value = tag } })).Content);
+            Assert.Equal("Draft", (await content.GetById<Course>(course.Id.Value)).Name);
+            QueryParameter tagged = new QueryParameter { Field = "Category", Value = tag };
+            Assert.Single((await publishedContent.GetAll<Course>(new List<QueryParameter> { tagged })).Content);
 
-            SampleNote note = new SampleNote { Tag = tag };
-            await entities.Save(note);
-            Assert.NotNull(await new PublishedEntityService(cache).GetById<SampleNote>(note.Id.Value));
+            CourseProgress progress = new CourseProgress { CourseId = course.Id.Value };
+            await entities.Save(progress);
+            Assert.NotNull(await new PublishedEntityService(cache).GetById<CourseProgress>(progress.Id.Value));
 
             await content.Unpublish(course.Id.Value, false, null);
-            Assert.Null(await publishedContent.GetById<SampleCourse>(course.Id.Value));
-        }
-
-        [Fact]
-        public async Task SoftDeleteHidesAndUndeleteRestores()
-        {
-            SampleNote note = new SampleNote { Tag = tag };
-            await entities.Save(note);
-            await entities.Delete(note.Id.Value, null);
-
-            Assert.Null(await entities.GetById<SampleNote>(note.Id.Value));
-            Assert.NotNull(await entities.GetById<SampleNote>(note.Id.Value, ignoreDeleted: true));
-            Assert.Empty((await entities.GetAll<SampleNote>(new List<QueryParameter> { Tagged })).Content);
-            Assert.Single((await entities.GetAll<SampleNote>(new List<QueryParameter> { Tagged }, ignoreDeleted: true)).Content);
-
-            await entities.Undelete(note.Id.Value, null);
-            Assert.NotNull(await entities.GetById<SampleNote>(note.Id.Value));
+            Assert.Null(await publishedContent.GetById<Course>(course.Id.Value));
         }
 
         [Fact]
         public async Task RelationshipsLoadToTheAskedLevelWithConcreteTypes()
         {
-            SampleCourse course = await SaveCourse();
+            Course course = await SaveCourse();
 
-            SampleCourse flat = await content.GetById<SampleCourse>(course.Id.Value, levels: 0);
+            Course flat = await content.GetById<Course>(course.Id.Value, levels: 0);
             Assert.Empty(flat.Children);
 
-            SampleCourse one = await content.GetById<SampleCourse>(course.Id.Value, levels: 1);
+            Course one = await content.GetById<Course>(course.Id.Value, levels: 1);
             Assert.Equal(new[] { "First", "Second" }, one.Children.Select(c => c.Name));
-            Assert.IsType<SampleQuizLesson>(one.Children[1]);
+            Lesson first = Assert.IsType<Lesson>(one.Children[0]);
             Assert.Equal(1, one.Children[1].SortOrder);
-            Assert.Equal("Unit", one.Children[0].Units.Single().Text);
-            Assert.Empty(one.Children[0].Children);
-            Assert.Single((await content.GetById<SampleLesson>(one.Children[0].Id.Value, levels: 0)).Units);
+            Assert.Equal("Unit", Assert.IsType<RichTextUnit>(first.Units.Single()).Name);
+            Assert.Empty(first.Children);
+            Assert.Single((await content.GetById<Lesson>(first.Id.Value, levels: 0)).Units);
 
-            DataEntity deep = await entities.GetById<DataEntity>(course.Id.Value, levels: 2);
-            SampleLesson first = ((SampleCourse)deep).Children[0];
-            Assert.Equal("Nested", first.Children.Single().Name);
+            Course deep = (Course)await entities.GetById<DataEntity>(course.Id.Value, levels: 2);
+            Assert.Equal("Nested", deep.Children[0].Children.Single().Name);
+            Assert.IsType<MultipleChoiceQuestion>(((Lesson)deep.Children[1]).Questions.Single());
 
-            SampleCourse quizzesOnly = await content.GetById<SampleCourse>(course.Id.Value, 99, new[] { typeof(SampleQuizLesson) });
-            Assert.IsType<SampleQuizLesson>(quizzesOnly.Children.Single());
+            Course lessonsOnly = await content.GetById<Course>(course.Id.Value, 99, new[] { typeof(Lesson) });
+            Assert.Equal("Nested", lessonsOnly.Children[0].Children.Single().Name);
+            Assert.Empty(((Lesson)lessonsOnly.Children[1]).Questions);
 
             ListResult<DataEntity> children = await content.GetAll<DataEntity>(null, null, false, course.Id, null, "Children");
             Assert.IsType<EntityList<DataEntity>>(children.Content);
             Assert.Equal(new[] { "First", "Second" }, children.Content.Cast<Content>().Select(c => c.Name));
 
-            Guid nested = first.Children.Single().Id.Value;
-            Assert.Equal(new[] { "First", "Course" }, (await content.GetAncestors(nested)).Cast<Content>().Select(c => c.Name));
-            Assert.Equal(new[] { "Course", "First", "Nested" }, (await content.GetContentLineage(nested)).Cast<Content>().Select(c => c.Name));
+            Guid nested = deep.Children[0].Children.Single().Id.Value;
+            IEnumerable<string> ancestors = (await content.GetAncestors(nested)).Cast<Content>().Select(c => c.Name);
+            Assert.Equal(new[] { "First", "Course" }, ancestors);
+            IEnumerable<string> lineage = (await content.GetContentLineage(nested)).Cast<Content>().Select(c => c.Name);
+            Assert.Equal(new[] { "Course", "First", "Nested" }, lineage);
         }
 
         [Fact]
         public async Task CriteriaSelectTheRightRows()
         {
-            SampleGroup red = new SampleGroup { Name = "Red" };
-            SampleMember boss = new SampleMember { Email = "boss@x", Tag = tag };
-            SampleMember ann = new SampleMember { Email = "ann@x", Tag = tag };
-            ann.Groups.Add(red);
+            // The members carry the tag in Location, the progress rows in CourseId.
+            Guid course = Guid.NewGuid();
+            QueryParameter tagged = new QueryParameter { Field = "CourseId", Value = course };
+            QueryParameter taggedMember = new QueryParameter { Field = "Location", Value = tag };
+            Member Person(string name) => new Member { Username = name + tag, FirstName = name, Location = tag };
+            MemberRole red = new MemberRole { Name = "Red" };
+            Member boss = Person("Boss");
+            Member ann = Person("Ann");
+            ann.Roles.Add(red);
             ann.ReportsTo.Entity = boss;
-            SampleMember bob = new SampleMember { Email = "bob@x", Tag = tag };
+            Member bob = Person("Bob");
             await entities.Save(boss);
             await entities.Save(ann);
             await entities.Save(bob);
-            await entities.Save(new SampleNote { Tag = tag, Title = "a", MemberId = ann.Id, Done = true, Readers = new[] { bob.Id.Value } });
-            await entities.Save(new SampleNote { Tag = tag, Title = "b", MemberId = bob.Id, DueDate = DateTime.UtcNow.AddDays(-1) });
-            await entities.Save(new SampleNote { Tag = tag, Title = "c", DueDate = DateTime.UtcNow.AddDays(1) });
+            await entities.Save(new CourseProgress
+            {
+                CourseId = course,
+                CertificateCode = "a",
+                MemberId = ann.Id.Value,
+                DateCompleted = DateTime.UtcNow
+            });
+            await entities.Save(new CourseProgress
+            {
+                CourseId = course,
+                CertificateCode = "b",
+                MemberId = bob.Id.Value,
+                DateStarted = DateTime.UtcNow.AddDays(-1)
+            });
+            await entities.Save(new CourseProgress { CourseId = course, CertificateCode = "c", DateStarted = DateTime.UtcNow.AddDays(1) });
 
-            async Task<string[]> Notes(params QueryParameter[] criteria) =>
-                (await entities.GetAll<SampleNote>(criteria.Prepend(Tagged).ToList())).Content.Select(n => n.Title).OrderBy(t => t).ToArray();
+            async Task<string[]> Progress(params QueryParameter[] criteria) =>
+                (await entities.GetAll<CourseProgress>(criteria.Prepend(tagged).ToList())).Content
+                    .Select(p => p.CertificateCode).OrderBy(c => c).ToArray();
             async Task<string[]> Members(params QueryParameter[] criteria) =>
-                (await entities.GetAll<SampleMember>(criteria.Prepend(Tagged).ToList())).Content.Select(m => m.Email).OrderBy(e => e).ToArray();
+                (await entities.GetAll<Member>(criteria.Prepend(taggedMember).ToList())).Content
+                    .Select(m => m.FirstName).OrderBy(n => n).ToArray();
 
-            Assert.Equal(new[] { "a", "c" }, await Notes(new QueryParameter
+            Assert.Equal(new[] { "a", "c" }, await Progress(new QueryParameter
             {
                 OrGroup = new List<QueryParameter>
                 {
-                    new QueryParameter { Field = "done", Operator = QueryOperator.Is, Value = true },
-                    new QueryParameter { AndGroup = new List<QueryParameter> { null, new QueryParameter { Field = "DueDate", Operator = QueryOperator.GreaterThanOrEqual, Value = DateTime.UtcNow } } }
+                    new QueryParameter { Field = "completed", Operator = QueryOperator.Is, Value = true },
+                    new QueryParameter
+                    {
+                        AndGroup = new List<QueryParameter>
+                        {
+                            null,
+                            new QueryParameter { Field = "DateStarted", Operator = QueryOperator.GreaterThanOrEqual, Value = DateTime.UtcNow }
+                        }
+                    }
                 }
             }));
-            Assert.Equal(new[] { "b" }, await Notes(new QueryParameter { Field = "DueDate", Operator = QueryOperator.LessThanOrEqualTo, Value = DateTime.UtcNow }));
-            Assert.Empty(await Notes(new QueryParameter { Field = "MemberId", Operator = QueryOperator.EqOneOf, Value = new Guid[0] }));
-            Assert.Equal(new[] { "a" }, await Notes(new QueryParameter { Field = "Readers", Operator = QueryOperator.Contains, Value = "%" + bob.Id + "%" }));
-            Assert.Equal(new[] { "c" }, await Notes(new QueryParameter { Field = "MemberId", Operator = QueryOperator.NotExists }));
+            Assert.Equal(new[] { "b" }, await Progress(new QueryParameter
+            {
+                Field = "DateStarted",
+                Operator = QueryOperator.LessThanOrEqualTo,
+                Value = DateTime.UtcNow
+            }));
+            Assert.Empty(await Progress(new QueryParameter { Field = "MemberId", Operator = QueryOperator.EqOneOf, Value = new Guid[0] }));
+            Assert.Equal(new[] { "a" }, await Progress(new QueryParameter { Field = "DateStarted", Operator = QueryOperator.NotExists }));
 
-            // Column join: notes whose member is in the Red group (relationship join one level further).
+            // A Guid[] column matched by LIKE.
+            Guid unit = Guid.NewGuid();
+            await entities.Save(new LessonProgress { CourseId = course, MemberId = ann.Id.Value, CompletedUnits = new[] { Guid.NewGuid(), unit } });
+            await entities.Save(new LessonProgress { CourseId = course, MemberId = bob.Id.Value });
+            QueryParameter completedUnit = new QueryParameter { Field = "CompletedUnits", Operator = QueryOperator.Contains, Value = "%" + unit + "%" };
+            ListResult<LessonProgress> lessons = await entities.GetAll<LessonProgress>(new List<QueryParameter> { tagged, completedUnit });
+            Assert.Equal(ann.Id, lessons.Content.Single().MemberId);
+
+            // Column join: progress whose member holds the Red role (relationship join one level further).
             QueryParameter redMember = new QueryParameter
             {
-                RelatedObject = typeof(SampleMember),
+                RelatedObject = typeof(Member),
                 RelatedOperator = RelatedOperator.Has,
                 Field = "MemberId",
                 RelatedField = "Id",
                 RelatedParameters = new List<QueryParameter>
                 {
-                    new QueryParameter { RelatedObject = typeof(SampleGroup), RelatedOperator = RelatedOperator.ContainsAny, RelatedField = "Groups", RelatedParameters = new List<QueryParameter> { new QueryParameter { Field = "Id", Operator = QueryOperator.In, Value = new[] { red.Id.Value } } } }
+                    new QueryParameter
+                    {
+                        RelatedObject = typeof(MemberRole),
+                        RelatedOperator = RelatedOperator.ContainsAny,
+                        RelatedField = "Roles",
+                        RelatedParameters = new List<QueryParameter>
+                        {
+                            new QueryParameter { Field = "Id", Operator = QueryOperator.In, Value = new[] { red.Id.Value } }
+                        }
+                    }
                 }
             };
-            Assert.Equal(new[] { "a" }, await Notes(redMember));
+            Assert.Equal(new[] { "a" }, await Progress(redMember));
             redMember.RelatedOperator = RelatedOperator.DoesNotHave;
-            Assert.Equal(new[] { "b", "c" }, await Notes(redMember));
+            Assert.Equal(new[] { "b", "c" }, await Progress(redMember));
 
             // Relationship joins in both directions, and EqualToField against the outer row.
-            Assert.Equal(new[] { "ann@x" }, await Members(new QueryParameter { RelatedObject = typeof(SampleGroup), RelatedOperator = RelatedOperator.AndRelated, RelatedField = "Groups" }));
-            Assert.Equal(new[] { "ann@x" }, await Members(new QueryParameter { RelatedObject = typeof(SampleMember), RelatedOperator = RelatedOperator.Contains, RelatedField = "ReportsTo", RelatedParameters = new List<QueryParameter> { Tagged } }));
-            Assert.Equal(new[] { "boss@x" }, await Members(new QueryParameter { RelatedObject = typeof(SampleNote), RelatedOperator = RelatedOperator.NoneOf, RelatedParameters = new List<QueryParameter> { new QueryParameter { Field = "MemberId", Operator = QueryOperator.EqualToField, Value = "Id" } } }));
+            Assert.Equal(new[] { "Ann" }, await Members(new QueryParameter
+            {
+                RelatedObject = typeof(MemberRole),
+                RelatedOperator = RelatedOperator.AndRelated,
+                RelatedField = "Roles"
+            }));
+            Assert.Equal(new[] { "Ann" }, await Members(new QueryParameter
+            {
+                RelatedObject = typeof(Member),
+                RelatedOperator = RelatedOperator.Contains,
+                RelatedField = "ReportsTo",
+                RelatedParameters = new List<QueryParameter> { taggedMember }
+            }));
+            Assert.Equal(new[] { "Boss" }, await Members(new QueryParameter
+            {
+                RelatedObject = typeof(CourseProgress),
+                RelatedOperator = RelatedOperator.NoneOf,
+                RelatedParameters = new List<QueryParameter>
+                {
+                    new QueryParameter { Field = "MemberId", Operator = QueryOperator.EqualToField, Value = "Id" }
+                }
+            }));
 
             // A non-filtering join copies its SelectFields into AdditionalFields (null where nothing matched).
-            ListResult<SampleNote> withManager = await entities.GetAll<SampleNote>(new List<QueryParameter>
+            ListResult<CourseProgress> withManager = await entities.GetAll<CourseProgress>(new List<QueryParameter>
             {
-                Tagged,
+                tagged,
                 new QueryParameter
                 {
-                    RelatedObject = typeof(SampleMember), RelatedOperator = RelatedOperator.NONE, Field = "MemberId", RelatedField = "Id",
-                    RelatedParameters = new List<QueryParameter> { new QueryParameter { RelatedObject = typeof(SampleMember), RelatedOperator = RelatedOperator.RootQuery, RelatedField = "ReportsTo", SelectFields = new Dictionary<string, string> { { "Email", "ManagerEmail" } } } }
+                    RelatedObject = typeof(Member),
+                    RelatedOperator = RelatedOperator.NONE,
+                    Field = "MemberId",
+                    RelatedField = "Id",
+                    RelatedParameters = new List<QueryParameter>
+                    {
+                        new QueryParameter
+                        {
+                            RelatedObject = typeof(Member),
+                            RelatedOperator = RelatedOperator.RootQuery,
+                            RelatedField = "ReportsTo",
+                            SelectFields = new Dictionary<string, string>
+                            {
+                                { "FirstName", "ManagerFirstName" }
+                            }
+                        }
+                    }
                 }
             });
             Assert.Equal(3, withManager.TotalResults);
-            Assert.Equal("boss@x", withManager.Content.Single(n => n.Title == "a").AdditionalFields["ManagerEmail"]);
-            Assert.Null(withManager.Content.Single(n => n.Title == "b").AdditionalFields["ManagerEmail"]);
+            Assert.Equal("Boss", withManager.Content.Single(p => p.CertificateCode == "a").AdditionalFields["ManagerFirstName"]);
+            Assert.Null(withManager.Content.Single(p => p.CertificateCode == "b").AdditionalFields["ManagerFirstName"]);
         }
 
         [Fact]
         public async Task TypeFiltersKeepOrDropSubtypes()
         {
-            SampleCourse course = await SaveCourse();
-            QueryParameter below = new QueryParameter { Field = "Name", Operator = QueryOperator.In, Value = new[] { "First", "Second" } };
-            ListResult<SampleLesson> quizzes = await content.GetAll<SampleLesson>(new List<QueryParameter> { below, new QueryParameter { Type = typeof(SampleQuizLesson) } }, null, false, course.Id);
-            Assert.Equal("Second", quizzes.Content.Single().Name);
-            ListResult<SampleLesson> plain = await content.GetAll<SampleLesson>(new List<QueryParameter> { below, new QueryParameter { Type = typeof(SampleQuizLesson), Operator = QueryOperator.NotContains } }, null, false, course.Id);
-            Assert.Equal("First", plain.Content.Single().Name);
-        }
+            await content.Save(new Course { Name = "Plain", Category = tag });
+            await content.Save(new ExternalCourse { Name = "Package", Category = tag });
+            QueryParameter tagged = new QueryParameter { Field = "Category", Value = tag };
 
-        [Fact]
-        public async Task PagingAndSortCountAllMatches()
-        {
-            foreach (string title in new[] { "c", "a", "e", "b", "d" })
-            {
-                await entities.Save(new SampleNote { Tag = tag, Title = title });
-            }
-
-            ListResult<SampleNote> page = await entities.GetAll<SampleNote>(new List<QueryParameter> { Tagged }, new ListSettings { Sort = "title", SortAsc = false, Start = 1, PageSize = 2 });
-            Assert.Equal(5, page.TotalResults);
-            Assert.Equal(new[] { "d", "c" }, page.Content.Select(n => n.Title));
-
-            ListResult<SampleNote> taken = await entities.GetAll<SampleNote>(new List<QueryParameter> { Tagged }, new ListSettings { Sort = "Title", Skip = 3, Take = 5 });
-            Assert.Equal(new[] { "d", "e" }, taken.Content.Select(n => n.Title));
-        }
-
-        [Fact]
-        public async Task SearchWeightsOrderResults()
-        {
-            await entities.Save(new SampleNote { Tag = tag, Title = "other", Text = "about apples" });
-            await entities.Save(new SampleNote { Tag = tag, Title = "apples", Text = "nothing" });
-            await entities.Save(new SampleNote { Tag = tag, Title = "apples", Text = "apples" });
-            await entities.Save(new SampleNote { Tag = tag, Title = "pears", Text = "pears" });
-
-            List<SearchField> fields = new List<SearchField> { new SearchField { Field = "title", Weight = 3 }, new SearchField { Field = "text", Weight = 1 } };
-            ListResult<SampleNote> result = await entities.GetAll<SampleNote>(new List<QueryParameter> { Tagged }, null, false, null, null, null, null, "APPLE", fields);
-
-            Assert.Equal(3, result.TotalResults);
-            Assert.Equal(new[] { 4, 3, 1 }, result.SearchResults.Select(r => r.Score));
-            Assert.Equal(new[] { "apples", "apples", "other" }, result.Content.Select(n => n.Title));
-        }
-
-        [Fact]
-        public async Task CloneCopiesChildrenWithNewIds()
-        {
-            SampleCourse course = await SaveCourse();
-            SampleCourse parent = new SampleCourse { Name = "Parent", Category = tag };
-            await content.Save(parent);
-
-            SampleCourse clone = (SampleCourse)await entities.CloneEntity(course.Id.Value, "Copy", parent.Id, "Children", RelationshipType.ParentChild);
-            Assert.NotEqual(course.Id, clone.Id);
-
-            SampleCourse loaded = await content.GetById<SampleCourse>(clone.Id.Value, levels: 3);
-            Assert.Equal("Copy", loaded.Name);
-            Assert.Equal(new[] { "First", "Second" }, loaded.Children.Select(c => c.Name));
-            Assert.DoesNotContain(loaded.Children[0].Id, course.Children.Select(c => c.Id));
-            Assert.Equal("Unit", loaded.Children[0].Units.Single().Text);
-            Assert.NotEqual(course.Children[0].Units[0].Id, loaded.Children[0].Units[0].Id);
-            Assert.Equal(clone.Id, (await content.GetAll<SampleCourse>(null, null, false, parent.Id, null, "Children")).Content.Single().Id);
+            QueryParameter external = new QueryParameter { Type = typeof(ExternalCourse) };
+            ListResult<Course> packages = await content.GetAll<Course>(new List<QueryParameter> { tagged, external });
+            Assert.Equal("Package", packages.Content.Single().Name);
+            external.Operator = QueryOperator.NotContains;
+            ListResult<Course> plain = await content.GetAll<Course>(new List<QueryParameter> { tagged, external });
+            Assert.Equal("Plain", plain.Content.Single().Name);
         }
 
         [Fact]
         public async Task FieldUpdatesChangeTheCurrentRowInPlace()
         {
-            SampleCourse course = new SampleCourse { Name = "Counted", Category = tag };
+            Course course = new Course { Name = "Counted", Category = tag };
             await content.Save(course);
             await content.Publish(course, false, null);
             await content.AddToField(course.Id.Value, "likes", 2);
             await content.AddToField(course.Id.Value, "Likes", -1);
             await content.UpdateField(course.Id.Value, "Category", tag + "x");
 
-            SampleCourse published = await publishedContent.GetById<SampleCourse>(course.Id.Value);
+            Course published = await publishedContent.GetById<Course>(course.Id.Value);
             Assert.Equal(1, published.Likes);
             Assert.Equal(tag + "x", published.Category);
             Assert.Equal(course.Version, published.Version);

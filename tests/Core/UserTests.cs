@@ -1,20 +1,19 @@
+using Garmerio.API.Models.User.Role;
 using Garmerio.Core.Data;
 using Garmerio.Core.Models;
 using Garmerio.Core.Services;
 using Halide;
 using Microsoft.Data.Sqlite;
 using Xunit;
+using BackOfficeUser = Garmerio.API.Models.User.User;
+using Member = Garmerio.API.Models.User.Member;
 
 namespace Garmerio.Tests.Core
 {
-    public class SampleLearner : User
+    /// <summary>Holds a member that is saved with it, as no program type does.</summary>
+    public class SampleMentor : DataEntity
     {
-        public string FirstName { get; set; }
-        public EntityItem<SampleLearner> ReportsTo { get; set; } = new EntityItem<SampleLearner>();
-    }
-
-    public class SampleTeam : Role
-    {
+        public EntityItem<Member> Mentee { get; set; } = new EntityItem<Member>();
     }
 
     public class UserTests
@@ -28,12 +27,12 @@ namespace Garmerio.Tests.Core
         }
 
         /// <summary>A saved learner with password "right-1", holding a saved team role.</summary>
-        private async Task<SampleLearner> SaveLearner()
+        private async Task<Member> SaveLearner()
         {
-            SampleTeam team = new SampleTeam { Name = "Team " + Guid.NewGuid().ToString("N") };
+            MemberRole team = new MemberRole { Name = "Team " + Guid.NewGuid().ToString("N") };
             await roles.Save(team);
             string name = "learner" + Guid.NewGuid().ToString("N");
-            SampleLearner learner = new SampleLearner { Username = name, Email = name + "@example.com", Password = "right-1", FirstName = "Ann" };
+            Member learner = new Member { Username = name, Email = name + "@example.com", Password = "right-1", FirstName = "Ann" };
             learner.Roles.Add(team);
             await users.Save(learner);
             return learner;
@@ -44,7 +43,7 @@ namespace Garmerio.Tests.Core
             using (SqliteConnection connection = Database.Open())
             using (SqliteCommand command = connection.CreateCommand())
             {
-                command.CommandText = "SELECT [Password] FROM [SampleLearner] WHERE [Id] = @id ORDER BY [LastUpdated] DESC LIMIT 1";
+                command.CommandText = "SELECT [Password] FROM [Member] WHERE [Id] = @id ORDER BY [LastUpdated] DESC LIMIT 1";
                 command.Parameter("@id", id);
                 return (string)command.ExecuteScalar();
             }
@@ -53,13 +52,13 @@ namespace Garmerio.Tests.Core
         [Fact]
         public async Task SignInNeedsTheRightPasswordUnlessTrusted()
         {
-            SampleLearner learner = await SaveLearner();
+            Member learner = await SaveLearner();
 
             AuthResult<User> byName = await users.Authenticate<User>(learner.Username.ToUpper(), "right-1");
-            AuthResult<SampleLearner> byEmail = await users.Authenticate<SampleLearner>(learner.Email, "right-1", false);
+            AuthResult<Member> byEmail = await users.Authenticate<Member>(learner.Email, "right-1", false);
             AuthResult<User> wrong = await users.Authenticate<User>(learner.Username, "wrong-1");
             AuthResult<User> noPassword = await users.Authenticate<User>(learner.Username, null);
-            AuthResult<SampleLearner> trusted = await users.Authenticate<SampleLearner>(learner.Username, null, true);
+            AuthResult<Member> trusted = await users.Authenticate<Member>(learner.Username, null, true);
 
             Assert.Equal(learner.Id, byName.User.Id);
             Assert.True(byName.AccessToken.Expiration > DateTime.UtcNow);
@@ -73,22 +72,22 @@ namespace Garmerio.Tests.Core
         [Fact]
         public async Task PasswordsAreStoredHashedAndKeptBySavesWithoutOne()
         {
-            SampleLearner learner = await SaveLearner();
+            Member learner = await SaveLearner();
             Assert.StartsWith("pbkdf2-sha256$", StoredPassword(learner.Id.Value));
             Assert.Equal("right-1", learner.Password);
 
-            SampleLearner loaded = await users.GetById<SampleLearner>(learner.Id.Value);
+            Member loaded = await users.GetById<Member>(learner.Id.Value);
             Assert.Null(loaded.Password);
             loaded.FirstName = "Bea";
             await users.Save(loaded);
-            await users.Save(new SampleLearner { Username = "report" + Guid.NewGuid().ToString("N"), ReportsTo = { Entity = loaded } });
+            await users.Save(new SampleMentor { Mentee = { Entity = loaded } });
             Assert.NotNull((await users.Authenticate<User>(learner.Username, "right-1")).AccessToken);
         }
 
         [Fact]
         public async Task UnknownOrExpiredTokensAreRefused()
         {
-            SampleLearner learner = await SaveLearner();
+            Member learner = await SaveLearner();
             Guid token = (await users.Authenticate<User>(learner.Username, "right-1")).AccessToken.Token;
             using (SqliteConnection connection = Database.Open())
             using (SqliteCommand command = connection.CreateCommand())
@@ -108,44 +107,40 @@ namespace Garmerio.Tests.Core
         [Fact]
         public async Task TheTokensUserComesBackAsItsConcreteTypeWithRoles()
         {
-            SampleLearner learner = await SaveLearner();
+            Member learner = await SaveLearner();
             Guid token = (await users.Authenticate<User>(learner.Username, "right-1")).AccessToken.Token;
 
             User user = await users.VerifyToken<User>(token);
 
-            SampleLearner verified = Assert.IsType<SampleLearner>(user);
+            Member verified = Assert.IsType<Member>(user);
             Assert.Equal("Ann", verified.FirstName);
             Assert.Null(verified.Password);
-            Assert.Equal(learner.Roles[0].Name, Assert.IsType<SampleTeam>(Assert.Single(verified.Roles)).Name);
+            Assert.Equal(learner.Roles[0].Name, Assert.IsType<MemberRole>(Assert.Single(verified.Roles)).Name);
         }
 
         [Fact]
         public async Task GetRolesForTokenGivesTheUsersRoles()
         {
-            SampleLearner learner = await SaveLearner();
+            Member learner = await SaveLearner();
             Guid token = (await users.Authenticate<User>(learner.Username, "right-1")).AccessToken.Token;
 
             Role role = Assert.Single(await roles.GetRolesForToken<Role>(token));
 
-            Assert.IsType<SampleTeam>(role);
+            Assert.IsType<MemberRole>(role);
             Assert.Equal(learner.Roles[0].Name, role.Name);
         }
 
         [Fact]
         public async Task EmailAndUsernameLookupsIgnoreCase()
         {
-            SampleLearner learner = await SaveLearner();
+            Member learner = await SaveLearner();
 
             Assert.True(await users.UsernameInUse(learner.Username.ToUpper()));
             Assert.False(await users.UsernameInUse("nobody" + Guid.NewGuid().ToString("N")));
-            Assert.True(await users.EmailInUse(learner.Email.ToUpper(), typeof(SampleLearner)));
-            Assert.False(await users.EmailInUse(learner.Email, typeof(SampleGuest)));
-            Assert.Equal(learner.Id, (await users.GetByEmail<SampleLearner>(learner.Email.ToUpper())).Id);
-            Assert.Null(await users.GetByEmail<SampleGuest>(learner.Email));
+            Assert.True(await users.EmailInUse(learner.Email.ToUpper(), typeof(Member)));
+            Assert.False(await users.EmailInUse(learner.Email, typeof(BackOfficeUser)));
+            Assert.Equal(learner.Id, (await users.GetByEmail<Member>(learner.Email.ToUpper())).Id);
+            Assert.Null(await users.GetByEmail<BackOfficeUser>(learner.Email));
         }
-    }
-
-    public class SampleGuest : User
-    {
     }
 }

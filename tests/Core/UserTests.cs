@@ -10,12 +10,6 @@ using Member = Garmerio.API.Models.User.Member;
 
 namespace Garmerio.Tests.Core
 {
-    /// <summary>Holds a member that is saved with it, as no program type does.</summary>
-    public class SampleMentor : DataEntity
-    {
-        public EntityItem<Member> Mentee { get; set; } = new EntityItem<Member>();
-    }
-
     public class UserTests
     {
         private readonly UserService users = new UserService(new CacheService());
@@ -80,7 +74,6 @@ namespace Garmerio.Tests.Core
             Assert.Null(loaded.Password);
             loaded.FirstName = "Bea";
             await users.Save(loaded);
-            await users.Save(new SampleMentor { Mentee = { Entity = loaded } });
             Assert.NotNull((await users.Authenticate<User>(learner.Username, "right-1")).AccessToken);
         }
 

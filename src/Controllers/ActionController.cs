@@ -158,7 +158,7 @@ namespace Garmerio.API.Controllers
             catch (Exception ex)
             {
                 result.Status.Code = 500;
-                result.Status.Message = "Houston, we have a problem (" + ex.Message + " " + ex.StackTrace + ").";
+                result.Status.Message = "Houston, we have a problem.";
             }
 
             return result;
@@ -213,7 +213,7 @@ namespace Garmerio.API.Controllers
                     catch (Exception ex)
                     {
                         result.Status.Code = 500;
-                        result.Status.Message = "Houston, we have a problem (" + ex.Message + " " + ex.StackTrace + ").";
+                        result.Status.Message = "Houston, we have a problem.";
                     }
 
                     return result;
@@ -235,7 +235,7 @@ namespace Garmerio.API.Controllers
 
             if (decryptedEmail.IsEmail())
             {
-                if (code.Length == 6 && code.IsPureNumeric())
+                if (code?.Length == 6 && code.IsPureNumeric())
                 {
                     APIResponse result = new APIResponse { Status = new Status() };
                     result.Status.Code = 400;
@@ -258,6 +258,7 @@ namespace Garmerio.API.Controllers
                             }
                             else
                             {
+                                CountWrongCode(cacheKey);
                                 result.Status.Code = 400;
                                 result.Status.Message = "Invalid confirmation code.";
                             }
@@ -271,7 +272,7 @@ namespace Garmerio.API.Controllers
                     catch (Exception ex)
                     {
                         result.Status.Code = 500;
-                        result.Status.Message = "Houston, we have a problem (" + ex.Message + " " + ex.StackTrace + ").";
+                        result.Status.Message = "Houston, we have a problem.";
                     }
 
                     return result;
@@ -325,7 +326,7 @@ namespace Garmerio.API.Controllers
                     catch (Exception ex)
                     {
                         result.Status.Code = 500;
-                        result.Status.Message = "Houston, we have a problem (" + ex.Message + " " + ex.StackTrace + ").";
+                        result.Status.Message = "Houston, we have a problem.";
                     }
 
                     return result;
@@ -377,7 +378,7 @@ namespace Garmerio.API.Controllers
                     catch (Exception ex)
                     {
                         result.Status.Code = 500;
-                        result.Status.Message = "Houston, we have a problem (" + ex.Message + " " + ex.StackTrace + ").";
+                        result.Status.Message = "Houston, we have a problem.";
                     }
 
                     return result;
@@ -396,7 +397,7 @@ namespace Garmerio.API.Controllers
 
             if (email.IsEmail() && password.IsValidPasswordFormat() && typeObj != null)
             {
-                if (code.Length == 6 && code.IsPureNumeric())
+                if (code?.Length == 6 && code.IsPureNumeric())
                 {
                     APIResponse result = new APIResponse { Status = new Status() };
                     result.Status.Code = 400;
@@ -428,6 +429,7 @@ namespace Garmerio.API.Controllers
                             }
                             else
                             {
+                                CountWrongCode(cacheKey);
                                 result.Status.Code = 400;
                                 result.Status.Message = "Invalid confirmation code.";
                             }
@@ -441,7 +443,7 @@ namespace Garmerio.API.Controllers
                     catch (Exception ex)
                     {
                         result.Status.Code = 500;
-                        result.Status.Message = "Houston, we have a problem (" + ex.Message + " " + ex.StackTrace + ").";
+                        result.Status.Message = "Houston, we have a problem.";
                     }
 
                     return result;
@@ -470,9 +472,9 @@ namespace Garmerio.API.Controllers
                 services.ContentCacheService.ClearCacheItems();
                 return await services.ResponseService.CreateResponse(HttpContext, await services.ContentService.GetById<Content>(id, levels: levels));
             }
-            catch
+            catch (Exception e)
             {
-                return await services.ResponseService.CreateErrorResponse(HttpContext, new NotFoundException());
+                return await services.ResponseService.CreateErrorResponse(HttpContext, e is KeyNotFoundException ? new NotFoundException() : e);
             }
         }
 
@@ -492,9 +494,9 @@ namespace Garmerio.API.Controllers
                 services.ContentCacheService.ClearCacheItems();
                 return await services.ResponseService.CreateResponse(HttpContext, await services.ContentService.GetById<Content>(id, levels: levels));
             }
-            catch
+            catch (Exception e)
             {
-                return await services.ResponseService.CreateErrorResponse(HttpContext, new NotFoundException());
+                return await services.ResponseService.CreateErrorResponse(HttpContext, e is KeyNotFoundException ? new NotFoundException() : e);
             }
         }
 
@@ -855,7 +857,7 @@ namespace Garmerio.API.Controllers
                 {
                     if (item is IInteractive)
                     {
-                        await services.EntityService.UpdateField(id, like ? "Likes" : "Dislikes", like ? ((IInteractive)item).Likes + inc : ((IInteractive)item).Dislikes + inc);
+                        await services.EntityService.AddToField(id, like ? "Likes" : "Dislikes", inc);
                         Post post = item as Post;
                         if (post != null && !like && inc > 0)
                         {

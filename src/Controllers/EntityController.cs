@@ -85,7 +85,7 @@ namespace Garmerio.API.Controllers
                 string skip = APIParameters.Skip(HttpContext);
                 string take = APIParameters.Take(HttpContext);
                 ListResult<T> entity = null;
-                string cacheKey = string.Concat(new string[]
+                string cacheKey = string.Join("|", new string[]
                 {
                     Request.Query["filter"].Any() ? Request.Query["filter"].First() : string.Empty,
                     Request.Query["courses"].Any() ? Request.Query["courses"].First() : string.Empty,
@@ -768,7 +768,7 @@ namespace Garmerio.API.Controllers
             {
                 if (typeof(T) == typeof(Garmerio.Core.Models.User) || typeof(T).IsSubclassOf(typeof(Garmerio.Core.Models.User)))
                 {
-                    Garmerio.Core.Models.User user = await services.UserService.GetById<Garmerio.Core.Models.User>(id);
+                    Garmerio.Core.Models.User user = await services.UserService.GetById<Garmerio.Core.Models.User>(id) ?? throw new KeyNotFoundException();
                     user.Username += "_" + Guid.NewGuid().ToString("n").Substring(0, 6);
                     await services.UserService.Save<Garmerio.Core.Models.User>(user);
                 }
@@ -793,9 +793,9 @@ namespace Garmerio.API.Controllers
                 services.ContentCacheService.ClearCacheItems();
                 return await services.ResponseService.CreateResponse();
             }
-            catch
+            catch (Exception e)
             {
-                return await services.ResponseService.CreateErrorResponse(HttpContext, new NotFoundException());
+                return await services.ResponseService.CreateErrorResponse(HttpContext, e is KeyNotFoundException ? new NotFoundException() : e);
             }
         }
 
@@ -937,7 +937,7 @@ namespace Garmerio.API.Controllers
                                     {
                                         await services.NotificationService.SendNotification(mod.Id.Value,
                                                                                             $"A new comment has been submitted for review",
-                                                                                            $"<p>{((UserBase)CurrentUser).FullName} submitted a new <a href=\"{services.ClientRoutes.ApprovePostUrl(entity.Id)}\">comment</a> that needs to be reviewed.</p>",
+                                                                                            $"<p>{System.Net.WebUtility.HtmlEncode(((UserBase)CurrentUser).FullName)} submitted a new <a href=\"{services.ClientRoutes.ApprovePostUrl(entity.Id)}\">comment</a> that needs to be reviewed.</p>",
                                                                                             entity,
                                                                                             true);
                                     }
@@ -1007,8 +1007,10 @@ namespace Garmerio.API.Controllers
         {
             Models.Settings.MediaImageSettings mediaSettings = await service.GetSetting<Models.Settings.MediaImageSettings>();
             Regex regex = new Regex(@"src=""data:image\/([^;]+);base64,([^""]+)""");
-            MatchCollection matches = regex.Matches((string)property.GetValue(entity));
-            int imageNum = 0;
+            MatchCollection matches = regex.Matches((string)property.GetValue(entity) ?? string.Empty);
+            string mediaDirectory = $@"{await MediaService.GetApplicationRoot()}{Path.DirectorySeparatorChar}{services.CoreSettings.MediaDirectory}";
+            // Numbers go on from the entity's images already in the folder, so no image is written over.
+            int imageNum = entity.Id == null || !Directory.Exists(mediaDirectory) ? 0 : Directory.GetFiles(mediaDirectory, entity.Id.ToString().Replace("-", "").ToLower() + "-*").Length;
             if (entity.Id == null)
             {
                 entity.Id = Guid.NewGuid();

@@ -16,16 +16,20 @@ using Garmerio.API.Models.User;
 namespace Garmerio.API.Controllers
 {
     [Route("ingest")]
-    public class IngestController : Controller
+    public class IngestController : RootController
     {
-        readonly IControllerServiceCollection services;
-        public IngestController(IControllerServiceCollection services)
+        public IngestController(IControllerServiceCollection services) : base(services)
         {
-            this.services = services;
         }
         [HttpPost("members")]
+        [Authorize]
         public async Task<IActionResult> IngestMembers(List<IFormFile> files)
         {
+            if (!await Authorized() || !(CurrentUser is Models.User.User))
+            {
+                return new StatusCodeResult(403);
+            }
+
             CsvConfiguration configuration = new CsvConfiguration(CultureInfo.InvariantCulture)
             {
                 IgnoreBlankLines = true,

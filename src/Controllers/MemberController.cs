@@ -32,13 +32,13 @@ namespace Garmerio.API.Controllers
         [HttpPost("signup-step-2")]
         public async Task<APIResponse> SignupStep2([FromForm] DataPost post, string code)
         {
-            if (code.Length == 6 && code.IsPureNumeric())
+            if (code?.Length == 6 && code.IsPureNumeric())
             {
                 try
                 {
                     Member item = (await GetEntityFromPost(post));
 
-                    if (await services.UserService.UsernameInUse(item.Username))
+                    if (item != null && await services.UserService.UsernameInUse(item.Username))
                     {
                         return await services.ResponseService.CreateErrorResponse(HttpContext, new AlreadyExistsException(), "That username is already in use");
                     }
@@ -55,6 +55,7 @@ namespace Garmerio.API.Controllers
                             }
                             else
                             {
+                                CountWrongCode(emailCacheKey);
                                 return await services.ResponseService.CreateErrorResponse(HttpContext, new BadRequestException(), "Code is invalid");
                             }
                         }
@@ -81,8 +82,13 @@ namespace Garmerio.API.Controllers
         }
 
         [HttpGet("getbyemail")]
+        [Authorize]
         public async Task<APIResponse> GetByEmail(string email)
         {
+            if (!await Authorized())
+            {
+                return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
+            }
             try
             {
                 var response = await services.ResponseService.CreateResponse(HttpContext, await services.UserService.GetByEmail<Member>(email));

@@ -51,7 +51,7 @@ namespace Garmerio.API.Controllers {
           var header = Request.Headers["Authorization"][0];
           if (header.ToLower().StartsWith("bearer ") && header.Length >= 8) {
             var actualHeader = header;
-            return Guid.Parse(actualHeader.Substring(7, header.Length - 7));
+            return Guid.TryParse(actualHeader.Substring(7, header.Length - 7), out Guid token) ? token : null;
           }
         }
 
@@ -121,6 +121,19 @@ namespace Garmerio.API.Controllers {
           services.CacheService.Delete($"user-{userId.ToString()}");
         }
       }
+    }
+
+    /// <summary>
+    /// Counts a wrong guess at the e-mailed code kept under the cache key; the fifth ends that code,
+    /// so a six-digit code can't be found by trying them all.
+    /// </summary>
+    protected void CountWrongCode(string cacheKey) {
+      string wrongKey = cacheKey + "/wrong/" + services.CacheService.Value<string>(cacheKey);
+      int wrong = services.CacheService.Value<int>(wrongKey) + 1;
+      if (wrong >= 5) {
+        services.CacheService.Delete(cacheKey);
+      }
+      services.CacheService.Add(wrongKey, wrong, DateTime.Now.AddDays(1));
     }
 
     protected async Task<bool> Authorized([CallerMemberName] string methodName = "") {

@@ -70,7 +70,7 @@ namespace Garmerio.API.Services
                     string username = null;
                     do
                     {
-                        username = (ingestMember.GivenName.Substring(0, 1) + ingestMember.Surname + increment.ToString("##")).ToLower();
+                        username = ((ingestMember.GivenName?.Length > 0 ? ingestMember.GivenName.Substring(0, 1) : string.Empty) + ingestMember.Surname + increment.ToString("##")).ToLower();
                         increment++;
                     }
                     while (existingUsernames.Any(u => u.ToLower() == username));

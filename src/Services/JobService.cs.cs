@@ -36,9 +36,9 @@ namespace Garmerio.API.Services
                         await services.NotificationService.SendNotifications();
                     }
                 }
-                catch
+                catch (Exception e)
                 {
-                    // ignore it and continue
+                    Console.WriteLine("Issue with sending notifications: " + e.Message);
                 }
 
                 try
@@ -52,9 +52,9 @@ namespace Garmerio.API.Services
                         await services.NotificationService.SendReminders();
                     }
                 }
-                catch
+                catch (Exception e)
                 {
-                    // ignore it and continue
+                    Console.WriteLine("Issue with sending reminders: " + e.Message);
                 }
             }
         }

@@ -37,11 +37,11 @@ namespace Garmerio.API.Services
             this.ingest = ingest;
         }
 
-        public async Task<string> GetAuthUrl(string redirect)
+        public async Task<string> GetAuthUrl(string redirect, string nonce)
         {
             var settings = await entity.GetSetting<AuthenticationOktaSettings>();
             return string.Format("{0}/authorize?response_type=code&response_mode=form_post&client_id={1}&redirect_uri={2}&scope=openid%20profile%20email%20address&state={3}&nonce={4}",
-                settings.OAuthUrl, settings.ClientId, settings.RedirectUrl, Uri.EscapeDataString(Convert.ToBase64String(Encoding.ASCII.GetBytes(redirect))), Guid.NewGuid());
+                settings.OAuthUrl, settings.ClientId, settings.RedirectUrl, Uri.EscapeDataString(Convert.ToBase64String(Encoding.ASCII.GetBytes(redirect))), Uri.EscapeDataString(nonce));
         }
 
         public async Task<OktaTokens> GetTokensFromCode(string code)
@@ -80,6 +80,11 @@ namespace Garmerio.API.Services
             var jwtSecurityToken = tokenHandler.ReadJwtToken(idToken);
 
             return (string)jwtSecurityToken.Payload["sub"];
+        }
+
+        public string GetNonceFromIdToken(string idToken)
+        {
+            return new JwtSecurityTokenHandler().ReadJwtToken(idToken).Payload.Nonce;
         }
 
         public async Task<Member> SyncUser(string accessToken, string oktaId)

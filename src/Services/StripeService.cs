@@ -131,7 +131,7 @@ namespace Garmerio.API.Services
 		{
 			var options = new ChargeCreateOptions
 			{
-				Amount = (int)(fee * 100), //Total charge in lowest denomination (cents)
+				Amount = (int)Math.Round(fee * 100), //Total charge in lowest denomination (cents)
 				Currency = currency,
 				Description = description,
 				Customer = customerID,
@@ -249,7 +249,7 @@ namespace Garmerio.API.Services
 			var options = new ChargeListOptions
 			{
 				Customer = customerID,
-				Limit = 1000
+				Limit = 100
 			};
 
 			StripeList<Charge> charges = await chargeService.ListAsync(options);
@@ -289,7 +289,7 @@ namespace Garmerio.API.Services
 			var options = new RefundCreateOptions
 			{
 				Charge = chargeID,
-				Amount = amount == null ? null : (long?)(amount.Value * 100),
+				Amount = amount == null ? null : (long?)Math.Round(amount.Value * 100),
 				Reason = reason,
 				Metadata = metaData
 			};

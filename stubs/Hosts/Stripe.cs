@@ -316,6 +316,11 @@ namespace Hosts
         static IResult List(IEnumerable<JsonObject> items, string url, HttpRequest req)
         {
             int limit = int.TryParse(req.Query["limit"], out int l) ? l : 10;
+            if (limit < 1 || limit > 100)
+            {
+                return Error(400, "invalid_request_error", "parameter_invalid_integer", "This value must be between 1 and 100.", "limit");
+            }
+
             var all = items.ToList();
             return Results.Json(new JsonObject
             {

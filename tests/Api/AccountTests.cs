@@ -156,6 +156,7 @@ namespace Garmerio.Tests.Api
             });
 
             Assert.Equal("Invalid email address format.", (string)badEmail.SelectToken("status.message"));
+            Assert.Equal("Houston, we have a problem.", (string)(await Api.Get($"api/signup-step-1?email={Encrypt(member.Email)}")).SelectToken("status.message"));
             Assert.Equal("Code is invalid", (string)wrongCode.SelectToken("status.message"));
             Assert.Equal(409, (int)usernameTaken.SelectToken("status.code"));
 
@@ -195,8 +196,9 @@ namespace Garmerio.Tests.Api
 
             Assert.Equal("Invalid confirmation code.", (string)wrong.SelectToken("status.message"));
             Assert.Equal(200, (int)submit.SelectToken("status.code"));
-            Assert.Equal(member.Id.ToString(), (string)(await Api.Get("api/member/getbyemail?email=" + newEmail)).SelectToken("result.id"));
-            Assert.Equal(JTokenType.Null, (await Api.Get("api/member/getbyemail?email=" + member.Email)).SelectToken("result").Type);
+            Assert.Equal(member.Id.ToString(), (string)(await Api.Get("api/member/getbyemail?email=" + newEmail, token)).SelectToken("result.id"));
+            Assert.Equal(JTokenType.Null, (await Api.Get("api/member/getbyemail?email=" + member.Email, token)).SelectToken("result").Type);
+            Assert.Equal(403, (int)(await Api.Get("api/member/getbyemail?email=" + newEmail)).SelectToken("status.code"));
         }
 
         [Fact]
@@ -216,10 +218,24 @@ namespace Garmerio.Tests.Api
             Member member = await NewMember();
             const string newPassword = "Other-Pass-2";
 
+            string Submit(string code) => $"api/submit-password-change?email={Encrypt(member.Email)}&password={Encrypt(newPassword)}&code={code}&type=member";
+            await Api.Get($"api/request-password-change?email={Encrypt(member.Email)}&type=member");
+            string guessed = await Code(member.Email, "Reset your password");
+            for (int i = 0; i < 5; i++)
+            {
+                Assert.Equal("Invalid confirmation code.", (string)(await Api.Get(Submit(guessed == "000000" ? "000001" : "000000"))).SelectToken("status.message"));
+            }
+            Assert.Equal("Confirmation code has expired.", (string)(await Api.Get(Submit(guessed))).SelectToken("status.message"));
+
             JObject request = await Api.Get($"api/request-password-change?email={Encrypt(member.Email)}&type=member");
             Assert.Equal(200, (int)request.SelectToken("status.code"));
-            string code = await Code(member.Email, "Reset your password");
-            JObject submit = await Api.Get($"api/submit-password-change?email={Encrypt(member.Email)}&password={Encrypt(newPassword)}&code={code}&type=member");
+            string code = guessed;
+            for (int i = 0; i < 50 && code == guessed; i++)
+            {
+                await Task.Delay(100);
+                code = await Code(member.Email, "Reset your password");
+            }
+            JObject submit = await Api.Get(Submit(code));
 
             Assert.Equal(200, (int)submit.SelectToken("status.code"));
             Assert.NotNull(await Api.SignIn(member.Username, newPassword));

@@ -94,7 +94,7 @@ namespace Garmerio.Tests.Api
             CommunityModerationSettings settings = new CommunityModerationSettings { HideNewPosts = true };
             settings.Moderators.Add(new User { Id = Guid.Parse(moderator) });
             string topic = await NewTopic();
-            (string author, string _, string authorToken) = await Api.NewMember();
+            (string author, string _, string authorToken) = await Api.NewMember(m => m.FirstName = "Ann & Bo");
             (string _, string _, string otherToken) = await Api.NewMember();
             string post = null;
 
@@ -111,6 +111,7 @@ namespace Garmerio.Tests.Api
             JToken notice = (await Api.Get("api/usernotification?levels=1&total=1000", admin)).SelectToken("result")
                 .Single(n => (string)n.SelectToken("relatedItem.entity.id") == post);
             Assert.Contains($"/community/approve/{post}\"", (string)notice.SelectToken("notification.entity.message"));
+            Assert.StartsWith("<p>Ann &amp; Bo ", (string)notice.SelectToken("notification.entity.message"));
 
             Post approved = new Post { Id = Guid.Parse(post), Name = "Approved", Content = "<p>Hello</p>" };
             approved.Member.Entity = new Member { Id = Guid.Parse(author) };

@@ -116,6 +116,7 @@ namespace Garmerio.Tests.Api
                           + $"<p><img src=\"data:image/png;base64,{Convert.ToBase64String(Picture(30, 20))}\"></p>";
             Lesson lesson = new Lesson { Name = "Lesson " + Guid.NewGuid().ToString("N") };
             lesson.Units.Add(new RichTextUnit { Name = "Pictures", Markup = markup });
+            lesson.Units.Add(new RichTextUnit { Name = "Empty" });
 
             JObject saved = await Api.Post("api/lesson", lesson, await Api.Admin(), unpublished: true);
 
@@ -132,6 +133,16 @@ namespace Garmerio.Tests.Api
             using (Image narrow = Decode(await client.GetByteArrayAsync(urls[1])))
             {
                 Assert.Equal(30, narrow.Width);
+            }
+
+            // A later save that adds an image keeps the earlier ones.
+            RichTextUnit unit = new RichTextUnit { Id = Guid.Parse((string)saved.SelectToken("result.units[0].id")), Name = "Pictures" };
+            unit.Markup = stored + $"<p><img src=\"data:image/png;base64,{Convert.ToBase64String(Picture(50, 20))}\"></p>";
+            JObject again = await Api.Post("api/data", unit, await Api.Admin(), unpublished: true);
+            Assert.EndsWith("-2.png", System.Text.RegularExpressions.Regex.Matches((string)again.SelectToken("result.markup"), "src=\"([^\"]+)\"")[2].Groups[1].Value);
+            using (Image still = Decode(await client.GetByteArrayAsync(urls[1])))
+            {
+                Assert.Equal(30, still.Width);
             }
         }
     }

@@ -41,8 +41,8 @@ namespace Garmerio.Tests.Api
             return Convert.ToBase64String(Encoding.ASCII.GetBytes(redirect));
         }
 
-        /// <summary>The whole sign-on of the stand-in's user with this e-mail; the API's final redirect.</summary>
-        private static async Task<Uri> SignOn(string email)
+        /// <summary>The whole sign-on of the stand-in's user with this e-mail; the API's final redirect. The code goes back from another browser when asked.</summary>
+        private static async Task<Uri> SignOn(string email, bool otherBrowser = false)
         {
             HttpClient api = await NoRedirects();
             Uri authorize = (await api.GetAsync("okta?redirect=" + Uri.EscapeDataString(Redirect))).Headers.Location;
@@ -52,7 +52,7 @@ namespace Garmerio.Tests.Api
             string page = await browser.GetStringAsync(authorize + "&login_hint=" + Uri.EscapeDataString(email));
             string Field(string pattern) => WebUtility.HtmlDecode(Regex.Match(page, pattern).Groups[1].Value);
             Assert.Equal("http://localhost/okta", Field("action=\"([^\"]*)\""));
-            HttpResponseMessage back = await api.PostAsync("okta", new FormUrlEncodedContent(new Dictionary<string, string>
+            HttpResponseMessage back = await (otherBrowser ? await NoRedirects() : api).PostAsync("okta", new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 ["code"] = Field("name=\"code\" value=\"([^\"]*)\""),
                 ["state"] = Field("name=\"state\" value=\"([^\"]*)\"")
@@ -64,7 +64,7 @@ namespace Garmerio.Tests.Api
         /// <summary>The member with this e-mail, read by an admin one level down (roles, manager), or null.</summary>
         private static async Task<JToken> MemberByEmail(string email)
         {
-            JToken found = (await Api.Get("api/member/getbyemail?email=" + Uri.EscapeDataString(email))).SelectToken("result");
+            JToken found = (await Api.Get("api/member/getbyemail?email=" + Uri.EscapeDataString(email), await Api.Admin())).SelectToken("result");
             if (found == null || found.Type == JTokenType.Null)
             {
                 return null;
@@ -103,6 +103,13 @@ namespace Garmerio.Tests.Api
         public async Task AFailedExchangeRedirectsWithAuthIssue()
         {
             HttpClient api = await NoRedirects();
+            Assert.Equal(Redirect + "?error=authissue", (await SignOn("mara.quill@example.com", otherBrowser: true)).ToString());
+            HttpResponseMessage elsewhere = await api.PostAsync("okta", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["code"] = "not-a-code-the-stand-in-gave",
+                ["state"] = State("http://elsewhere.example/signed-in")
+            }));
+            Assert.Equal(HttpStatusCode.BadRequest, elsewhere.StatusCode);
 
             HttpResponseMessage response = await api.PostAsync("okta", new FormUrlEncodedContent(new Dictionary<string, string>
             {
@@ -120,7 +127,7 @@ namespace Garmerio.Tests.Api
         {
             MultipartFormDataContent form = new MultipartFormDataContent();
             form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(Header + csv)), "files", "members.csv");
-            return await Api.Client().PostAsync("ingest/members", form);
+            return await Api.Client(await Api.Admin()).PostAsync("ingest/members", form);
         }
 
         [Fact]
@@ -156,18 +163,25 @@ namespace Garmerio.Tests.Api
         }
 
         [Fact]
-        public async Task ImportPassesOverARowWithoutEmail()
+        public async Task ImportTakesPartialRowsAndRefusesAnAnonymousCaller()
         {
             string s = Guid.NewGuid().ToString("N")[..8];
 
             HttpResponseMessage response = await Import(
                 $"x{s},,Nell,Noemail{s},Clerk,,,,\n" +
-                $"p{s},pia.{s}@example.com,Pia,Park{s},Clerk,,,,\n");
+                $"p{s},pia.{s}@example.com,Pia,Park{s},Clerk,,,,\n" +
+                $"g{s},gil.{s}@example.com,,Gray{s},Clerk,,,,\n");
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             JToken pia = await MemberByEmail($"pia.{s}@example.com");
             Assert.NotNull(pia);
             Assert.Equal($"ppark{s}1", (string)pia["username"]);
+            Assert.Equal($"gray{s}1", (string)(await MemberByEmail($"gil.{s}@example.com"))["username"]);
+
+            MultipartFormDataContent anonymous = new MultipartFormDataContent();
+            anonymous.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(Header + $"a{s},ann.{s}@example.com,Ann,Ash{s},,,,,\n")), "files", "members.csv");
+            Assert.Equal(HttpStatusCode.Forbidden, (await Api.Client().PostAsync("ingest/members", anonymous)).StatusCode);
+            Assert.Null(await MemberByEmail($"ann.{s}@example.com"));
         }
     }
 }

@@ -1,4 +1,7 @@
 using Garmerio.API.Models.Content;
+using Garmerio.API.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Stripe;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -80,6 +83,27 @@ namespace Garmerio.Tests.Api
             Assert.Equal((string)body.SelectToken("result.merchantCustomerId"), (string)stored.SelectToken("result.merchantCustomerId"));
             Assert.Equal((string)card["merchantCardId"], (string)stored.SelectToken("result.creditCards[0].merchantCardId"));
             Assert.Equal(course, (string)stored.SelectToken("result.purchasedCourses[0].course.entity.id"));
+        }
+
+        [Fact]
+        public async Task ChargesAndRefundsAreInWholeCentsAndListed()
+        {
+            IStripeService stripe = Api.Instance.Services.GetRequiredService<IStripeService>();
+            CardCreateNestedOptions card = new CardCreateNestedOptions { Number = "4242424242424242", ExpMonth = 12, ExpYear = DateTime.UtcNow.Year + 2, Cvc = "123" };
+            Charge charge;
+            Hosts.Billing.Paid = true;
+            try
+            {
+                charge = await stripe.ProcessPayment("Bea Buyer", "bea@example.com", card, 1.05f, "A fee");
+            }
+            finally
+            {
+                Hosts.Billing.Paid = false;
+            }
+
+            Assert.Equal(105, charge.Amount);
+            Assert.Equal(53, (await stripe.RefundCharge(charge.Id, 0.53f)).Amount);
+            Assert.Contains((await stripe.GetCharges(charge.CustomerId)).Data, c => c.Id == charge.Id);
         }
 
         [Fact]

@@ -23,6 +23,11 @@ namespace Garmerio.API.Services
         /// </summary>
         private readonly IShortCodeService ShortCodeService;
 
+        /// <summary>
+        /// Makes the check and the add of a report's refreshing flag one step.
+        /// </summary>
+        private static readonly object RefreshLock = new object();
+
         public ReportService(IShortCodeService ShortCodeService)
         {
             this.ShortCodeService = ShortCodeService;
@@ -66,10 +71,20 @@ namespace Garmerio.API.Services
 
                     // Allow only 1 report refresh at a time.
                     string cacheKey = "report-refreshing-" + reportType.Name;
-                    // This check and the add below are separate steps. Two callers at the same
-                    // moment can both pass, so the cache flag alone does not guarantee a single
-                    // refresh.
-                    if (services.CacheService.Exists(cacheKey))
+                    bool refreshing;
+                    // The check and the add are one step, so of two callers at the same moment
+                    // only one refreshes.
+                    lock (RefreshLock)
+                    {
+                        refreshing = services.CacheService.Exists(cacheKey);
+                        if (!refreshing)
+                        {
+                            // Add cache lock
+                            services.CacheService.AddPermanent(cacheKey, true);
+                        }
+                    }
+
+                    if (refreshing)
                     {
                         // We're already refreshing. Wait until we refreshed already.
                         while (services.CacheService.Exists(cacheKey))
@@ -82,9 +97,6 @@ namespace Garmerio.API.Services
                     }
                     else
                     {
-                        // Add cache lock
-                        services.CacheService.AddPermanent(cacheKey, true);
-
                         try
                         {
                             // Refresh
@@ -95,7 +107,7 @@ namespace Garmerio.API.Services
                             // Remove cache lock.
                             services.CacheService.Delete(cacheKey);
                             // The lock is removed before rethrowing, so a failed refresh does not
-                            // block later ones. The outer catch then logs the error and swallows
+                            // block later ones. The outer catch then logs the error and rethrows
                             // it.
                             throw;
                         }
@@ -106,8 +118,9 @@ namespace Garmerio.API.Services
                 }
                 catch (Exception e)
                 {
-                    // Errors are only written to the console and never reach the caller.
+                    // Errors are written to the console and passed on to the caller.
                     Console.WriteLine("Issue with report refresh for " + reportType.Name + ": " + e.Message);
+                    throw;
                 }
             }
         }

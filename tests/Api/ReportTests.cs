@@ -265,6 +265,15 @@ namespace Garmerio.Tests.Api
             Assert.Equal(new[] { "likedCount=1 dislikedCount=0" }, Show(await Rows("CommunityUsageReport", roles), "likedCount", "dislikedCount"));
             Assert.Equal(new[] { "memberCount=2 teamCount=1 signInCount=2" },
                 Show(await Rows("PeopleUsageReport", roles), "memberCount", "teamCount", "signInCount"));
+
+            // A member who joined two years ago counts for all time, not for the last 12 months.
+            string role = await Save("memberrole", new MemberRole { Name = "Old " + d.Tag });
+            Member old = new Member { Username = "old" + d.Tag, Email = "old" + d.Tag + "@example.com", Password = "Report-Pass-1", FirstName = "Old" };
+            old.Roles.Add(new MemberRole { Id = Guid.Parse(role) });
+            Store("UPDATE [Member] SET [DateCreated] = @old WHERE [Id] = @id",
+                ("@old", DateTime.UtcNow.AddYears(-2).ToString("yyyy-MM-dd HH:mm:ss.fffffff")), ("@id", await Save("member", old)));
+            Assert.Equal(new[] { "memberCount=1", "memberCount=0", "memberCount=0" },
+                await Task.WhenAll(new[] { "&period=all", "&period=12months", "" }.Select(async p => Show(await Rows("PeopleUsageReport", "roles=" + role + p), "memberCount")[0])));
         }
 
         [Fact]
@@ -371,9 +380,10 @@ namespace Garmerio.Tests.Api
 
             Assert.Equal(new[] { $"courseName=Course {d.Tag} completionTime=15 averageDuration=90" },
                 Show(await Rows("CourseDurationReport", "search=" + d.Tag), "courseName", "completionTime", "averageDuration"));
+            // Ann's completion scored 0.5, below the pass mark of 0.8: a failure.
             JArray trend = await Rows("CourseCompletionTrendReport", "roles=" + d.Role);
-            Assert.Equal(new[] { d.Yesterday.ToString("yyyy-MM-dd") + " 1" },
-                trend.Where(r => (int)r["numCompletions"] > 0).Select(r => Time(r["dateCompleted"]).ToString("yyyy-MM-dd") + " " + r["numCompletions"]));
+            Assert.Equal(new[] { d.Yesterday.ToString("yyyy-MM-dd") + " 1 1" }, trend.Where(r => (int)r["numCompletions"] > 0)
+                .Select(r => Time(r["dateCompleted"]).ToString("yyyy-MM-dd") + " " + r["numCompletions"] + " " + r["numFailures"]));
         }
 
         [Fact]

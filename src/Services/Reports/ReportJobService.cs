@@ -85,7 +85,15 @@ namespace Garmerio.API.Services.Reports
 
 								if (refreshReport)
 								{
-									await services.ReportService.RefreshReport(reportType, services);
+									// A failing report is logged and skipped, so the later report types are still refreshed.
+									try
+									{
+										await services.ReportService.RefreshReport(reportType, services);
+									}
+									catch (Exception ex)
+									{
+										Console.WriteLine($"Issue with report refresh for {reportType.Name}: {ex.Message}");
+									}
 								}
 							}
 						}

@@ -55,7 +55,8 @@ namespace Garmerio.API.Services.Reports
             if (query.ContainsKey("search"))
             {
                 var search = query["search"].First();
-                var tokens = search.Split(' ');
+                // Runs of spaces give no empty tokens; a blank search stays one empty token, which matches all.
+                var tokens = search.Split(' ', StringSplitOptions.RemoveEmptyEntries).DefaultIfEmpty(string.Empty);
 
                 var result = "AND (";
                 var first = true;
@@ -64,7 +65,7 @@ namespace Garmerio.API.Services.Reports
                     foreach (var token in tokens)
                     {
                         result += $@"
-                            {(first ? string.Empty : "OR")} {column} LIKE '%{token.Replace("%", "%%").Replace("'", "''")}%'
+                            {(first ? string.Empty : "OR")} {column} LIKE '%{token.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_").Replace("'", "''")}%' ESCAPE '\'
                             ";
 
                         first = false;

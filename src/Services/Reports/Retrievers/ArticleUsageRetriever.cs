@@ -47,7 +47,7 @@ namespace Garmerio.API.Services.Reports.Retrievers
                             INNER JOIN {services.ReportService.TableFromType(typeof(ContentInteraction))} interaction ON interaction.[ContentId] = article.[Id]
                             INNER JOIN {services.ReportService.TableFromType(typeof(Status))} interactionstatus ON interactionstatus.[EntityId] = interaction.[Id] AND interactionstatus.[Deleted] = 0
                             {GetRoleSql(services, query, "interaction.[MemberId]")}
-                            WHERE article.[Version] = articlestatus.[LatestVersion] AND interaction.[Liked] = 1
+                            WHERE article.[Version] = articlestatus.[LatestVersion] AND interaction.[Liked] = 1 AND interaction.[Version] = interactionstatus.[LatestVersion]
                             {(lastYear ? $@"
                             AND article.[LastUpdated] >= '{DateTime.UtcNow.Date.AddYears(-1).ToString("yyyy-MM-dd HH:mm:ss")}'" : string.Empty)}
                         ) [LikedCount],
@@ -58,7 +58,7 @@ namespace Garmerio.API.Services.Reports.Retrievers
                             INNER JOIN {services.ReportService.TableFromType(typeof(ContentInteraction))} interaction ON interaction.[ContentId] = article.[Id]
                             INNER JOIN {services.ReportService.TableFromType(typeof(Status))} interactionstatus ON interactionstatus.[EntityId] = interaction.[Id] AND interactionstatus.[Deleted] = 0
                             {GetRoleSql(services, query, "interaction.[MemberId]")}
-                            WHERE article.[Version] = articlestatus.[LatestVersion] AND interaction.[Liked] = 0
+                            WHERE article.[Version] = articlestatus.[LatestVersion] AND interaction.[Liked] = 0 AND interaction.[Version] = interactionstatus.[LatestVersion]
                             {(lastYear ? $@"
                             AND article.[LastUpdated] >= '{DateTime.UtcNow.Date.AddYears(-1).ToString("yyyy-MM-dd HH:mm:ss")}'" : string.Empty)}
                         ) [DislikedCount]

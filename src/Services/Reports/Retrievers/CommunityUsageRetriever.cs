@@ -54,7 +54,7 @@ namespace Garmerio.API.Services.Reports.Retrievers
                             INNER JOIN {services.ReportService.TableFromType(typeof(ContentInteraction))} interaction ON interaction.[ContentId] = post.[Id]
                             INNER JOIN {services.ReportService.TableFromType(typeof(Status))} interactionstatus ON interactionstatus.[EntityId] = interaction.[Id] AND interactionstatus.[Deleted] = 0
                             {GetRoleSql(services, query, "interaction.[MemberId]")}
-                            WHERE post.[Version] = poststatus.[LatestVersion] AND interaction.[Liked] = 1
+                            WHERE post.[Version] = poststatus.[LatestVersion] AND interaction.[Liked] = 1 AND interaction.[Version] = interactionstatus.[LatestVersion]
                             {(lastYear ? $@"
                             AND post.[LastUpdated] >= '{DateTime.UtcNow.Date.AddYears(-1).ToString("yyyy-MM-dd HH:mm:ss")}'" : string.Empty)}
                         ) [LikedCount],
@@ -65,7 +65,7 @@ namespace Garmerio.API.Services.Reports.Retrievers
                             INNER JOIN {services.ReportService.TableFromType(typeof(ContentInteraction))} interaction ON interaction.[ContentId] = post.[Id]
                             INNER JOIN {services.ReportService.TableFromType(typeof(Status))} interactionstatus ON interactionstatus.[EntityId] = interaction.[Id] AND interactionstatus.[Deleted] = 0
                             {GetRoleSql(services, query, "interaction.[MemberId]")}
-                            WHERE post.[Version] = poststatus.[LatestVersion] AND interaction.[Liked] = 0
+                            WHERE post.[Version] = poststatus.[LatestVersion] AND interaction.[Liked] = 0 AND interaction.[Version] = interactionstatus.[LatestVersion]
                             {(lastYear ? $@"
                             AND post.[LastUpdated] >= '{DateTime.UtcNow.Date.AddYears(-1).ToString("yyyy-MM-dd HH:mm:ss")}'" : string.Empty)}
                         ) [DislikedCount]

@@ -34,7 +34,7 @@ namespace Garmerio.API.Services.Reports.Retrievers
                     $@"
                             main.[DateCompleted] >= '{GetStartDate(query).ToString("yyyy-MM-dd HH:mm:ss")}' AND 
                             main.[DateCompleted] < '{DateTime.UtcNow.Date.ToString("yyyy-MM-dd HH:mm:ss")}'
-                            {(i == 1 ? "AND (main.[FinalScore] IS NULL OR main.[FinalScore] > 0.8)" : string.Empty)}
+                            {(i == 1 ? "AND main.[FinalScore] < 0.8" : string.Empty)}
                             ",
                     GetInterval(query, "main.[DateCompleted]"), //groupby
                     GetInterval(query, "main.[DateCompleted]"),

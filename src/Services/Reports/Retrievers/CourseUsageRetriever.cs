@@ -53,7 +53,7 @@ namespace Garmerio.API.Services.Reports.Retrievers
                             INNER JOIN {services.ReportService.TableFromType(typeof(ContentInteraction))} interaction ON interaction.[ContentId] = course.[Id]
                             INNER JOIN {services.ReportService.TableFromType(typeof(Status))} interactionstatus ON interactionstatus.[EntityId] = interaction.[Id] AND interactionstatus.[Deleted] = 0
                             {GetRoleSql(services, query, "interaction.[MemberId]")}
-                            WHERE course.[Version] = coursestatus.[LatestVersion] AND interaction.[Liked] = 1
+                            WHERE course.[Version] = coursestatus.[LatestVersion] AND interaction.[Liked] = 1 AND interaction.[Version] = interactionstatus.[LatestVersion]
                             {periodFilter}
                         ) [LikedCount],
                         (

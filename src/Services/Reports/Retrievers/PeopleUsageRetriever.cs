@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Http;
 namespace Garmerio.API.Services.Reports.Retrievers {
   public class PeopleUsageRetriever : ReportRetriever<PeopleUsageReport> {
     public override async Task<ListResult<PeopleUsageReport>> Retrieve(IControllerServiceCollection services, IQueryCollection query) {
-      var preFiltered = !query.ContainsKey("period") || query["period"].First() == "all";
+      var preFiltered = !query.ContainsKey("period") || query["period"].First() == "12months";
 
       var instance = services.EntityService;
       bool loadAllData = false;

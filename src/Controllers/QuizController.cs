@@ -24,6 +24,10 @@ namespace Garmerio.API.Controllers
             Quiz quiz = await services.EntityService.GetById<Quiz>(id);
             if (quiz != null)
             {
+                if (quiz.MemberId != CurrentUser?.Id)
+                {
+                    return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
+                }
                 if (quiz.Responses.Any(r => r.QuestionId == question))
                 {
                     return await services.ResponseService.CreateErrorResponse(HttpContext, new AlreadyExistsException());
@@ -50,6 +54,10 @@ namespace Garmerio.API.Controllers
         public async Task<APIResponse> RespondOpenText(Guid id, Guid question, string answer)
         {
             Quiz quiz = await services.EntityService.GetById<Quiz>(id);
+            if (quiz != null && quiz.MemberId != CurrentUser?.Id)
+            {
+                return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
+            }
             if (quiz != null && quiz.Responses.Any(r => r.QuestionId == question))
             {
                 return await services.ResponseService.CreateErrorResponse(HttpContext, new AlreadyExistsException());
@@ -79,6 +87,10 @@ namespace Garmerio.API.Controllers
             Quiz quiz = await services.EntityService.GetById<Quiz>(id);
             if (quiz != null)
             {
+                if (quiz.MemberId != CurrentUser?.Id)
+                {
+                    return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
+                }
                 try
                 {
                     var result = await services.QuizService.CompleteQuiz(quiz);

@@ -81,7 +81,7 @@ namespace Garmerio.API.Controllers {
             var completed = (bool)result.Value;
             if (completed != progress.Completed) {
               dirty = true;
-              progress.DateCompleted = DateTime.UtcNow;
+              progress.DateCompleted = completed ? DateTime.UtcNow : null;
             }
           }
 

@@ -67,6 +67,8 @@ namespace Garmerio.API.Services
 
         public async Task<bool> IsContentAccessible(Course course, Guid itemId, User user)
         {
+            // The counts below are per member, so they are set on a copy, not on the cached outline.
+            course = Objects.Clone(course);
             CourseContent previousChild = null;
             var parent = await GetParent(course, itemId);
             if (parent == null)
@@ -105,7 +107,7 @@ namespace Garmerio.API.Services
                 }
 
                 // Returns before unit counts are filled in for the target, so only the siblings
-                // before it get TotalUnits and CompletedUnits set as a side effect.
+                // before it get TotalUnits and CompletedUnits set on the copy.
                 if (child.Id.Value == itemId)
                 {
                     return child.Accessible;

@@ -128,6 +128,7 @@ namespace Garmerio.Tests.Api
         {
             Built c = await BuildCourse();
             (string _, string _, string token) = await Api.NewMember();
+            (string _, string _, string other) = await Api.NewMember();
 
             JObject outline = await Api.Get($"api/course/{c.Course}/outline?courseid={c.Course}", token);
             Assert.True((bool)outline.SelectToken("result[0].accessible"));
@@ -143,6 +144,9 @@ namespace Garmerio.Tests.Api
             Assert.True((bool)outline.SelectToken("result[1].accessible"));
             Assert.Equal(2, (int)outline.SelectToken("result[0].completedUnits"));
             Assert.True((bool)(await Api.Get($"api/lesson/{c.Lesson1}?courseid={c.Course}", token)).SelectToken("result.nextContentAccessible"));
+
+            // the counts are this member's own: another member's read of lesson 2 shows none on lesson 1
+            Assert.Equal(0, (int)(await Api.Get($"api/lesson/{c.Lesson2}?courseid={c.Course}", other)).SelectToken("result.prevContent.entity.completedUnits"));
         }
 
         [Fact]
@@ -191,6 +195,20 @@ namespace Garmerio.Tests.Api
             await Api.Get($"api/quiz/{id}/respondopentext?question={c.Open}&answer=Because", token);
             Assert.Equal(409, Code(await Api.Get($"api/quiz/{id}/respondopentext?question={c.Open}&answer=Again", token)));
             Assert.Equal(0, (double)(await Api.Get($"api/quiz/{id}/complete", token)).SelectToken("result.finalScore"));
+        }
+
+        [Fact]
+        public async Task AnotherMembersQuizIsRefused()
+        {
+            Built c = await BuildCourse();
+            (string _, string _, string owner) = await Api.NewMember();
+            (string _, string _, string other) = await Api.NewMember();
+            string id = (string)(await Api.Get($"api/quiz/generate/{c.Lesson1}", owner)).SelectToken("result.id");
+
+            Assert.Equal(403, Code(await Api.Get($"api/quiz/{id}/respondmultiplechoice?question={c.Choice}&answer={c.Right}", other)));
+            Assert.Equal(403, Code(await Api.Get($"api/quiz/{id}/respondopentext?question={c.Open}&answer=Because", other)));
+            Assert.Equal(403, Code(await Api.Get($"api/quiz/{id}/complete", other)));
+            Assert.Equal(403, Code(await Api.Get($"api/quiz/{id}/complete")));
         }
 
         [Fact]
@@ -267,6 +285,10 @@ namespace Garmerio.Tests.Api
             JObject progress = await Api.Get($"api/course/{course}/progress", token);
             Assert.Equal(0.5, (double)progress.SelectToken("result.percentComplete"));
             Assert.True((bool)progress.SelectToken("result.completed"));
+            // a later statement that reports the course unfinished takes the completion back
+            await Put($"api/tincan/statements?statementId={Guid.NewGuid()}&courseId={course}",
+                new StringContent(statement.Replace("\"completion\":true", "\"completion\":false"), Encoding.UTF8, "application/json"), token);
+            Assert.False((bool)(await Api.Get($"api/course/{course}/progress", token)).SelectToken("result.completed"));
 
             foreach ((string state, string value) in new[] { ("bookmark", "slide-7"), ("suspend_data", "{\"seen\":[1,2]}") })
             {

@@ -85,8 +85,9 @@ namespace Garmerio.API.Services
             // 25, the previous start is 0, not -15. No link is given at start 0.
             paging.PreviousPage = paging.StartIndex > 0 ? context.SetUrlParameterValue("start", ((paging.StartIndex - paging.PageSize) < 0 ? 0 : paging.StartIndex - paging.PageSize).ToString()) : null;
             // The next link is left out once start plus page size reaches totalRecords. With start
-            // 25, size 25 and total 50, there is no next page.
-            paging.NextPage = (paging.StartIndex + paging.PageSize) >= totalRecords ? null : context.SetUrlParameterValue("start", (paging.StartIndex + paging.PageSize).ToString());
+            // 25, size 25 and total 50, there is no next page. A page size of 0 or less reads every
+            // record from start on, so it has no next page either.
+            paging.NextPage = paging.PageSize <= 0 || (paging.StartIndex + paging.PageSize) >= totalRecords ? null : context.SetUrlParameterValue("start", (paging.StartIndex + paging.PageSize).ToString());
 
             var response = await Task.Run(() =>
             {
@@ -133,11 +134,11 @@ namespace Garmerio.API.Services
 
             if (type == typeof(API.Models.Community.Post))
             {
-                // Members see two kinds of post. The first is a live post: not deleted, not
-                // awaiting approval, under a topic and article that are not deleted. The second is
-                // the member's own post, even when it is pending or deleted, as long as its topic
-                // and article are not deleted. Other user types get no visibility filter here.
-                if (currentUser is API.Models.User.Member)
+                // Members and anonymous callers see live posts: not deleted, not awaiting approval,
+                // under a topic and article that are not deleted. Members also see their own
+                // posts, even when pending or deleted, as long as the topic and article are not
+                // deleted. Back-office users get no visibility filter here.
+                if (currentUser == null || currentUser is API.Models.User.Member)
                     parameters.Add(new QueryParameter()
                     {
                         OrGroup = new List<QueryParameter>() {
@@ -154,7 +155,7 @@ namespace Garmerio.API.Services
                                 new QueryParameter() { RelatedObject = typeof(API.Models.Content.Article), RelatedParameters = new List<QueryParameter>() { new QueryParameter() { Field = nameof(API.Models.Community.Post.Deleted), Operator = QueryOperator.Is, Value = true } }, RelatedOperator = RelatedOperator.IsNot, RelatedField = nameof(API.Models.Content.Article.Posts) }
                             }
                         },
-                        new QueryParameter() {
+                        currentUser == null ? null : new QueryParameter() {
                             AndGroup = new List<QueryParameter>() {
                                 new QueryParameter() { RelatedObject = typeof(API.Models.User.Member), RelatedOperator = RelatedOperator.ContainsAny, RelatedField = nameof(API.Models.Community.Post.Member), RelatedParameters = new List<QueryParameter>() { new QueryParameter() { Field = nameof(API.Models.User.Member.Id), Operator = QueryOperator.Is, Value = currentUser.Id } } },
                                 new QueryParameter() { RelatedObject = typeof(API.Models.Community.Topic), RelatedParameters = new List<QueryParameter>() { new QueryParameter() { Field = nameof(API.Models.Community.Post.Deleted), Operator = QueryOperator.Is, Value = true } }, RelatedOperator = RelatedOperator.IsNot, RelatedField = nameof(API.Models.Community.Topic.Posts) },
@@ -170,16 +171,28 @@ namespace Garmerio.API.Services
                 {
                     switch (context.Request.Query["filter"].First())
                     {
-                        // "all" adds no IsPrivate filter, so public and private posts both come
-                        // back.
+                        // "all" gives back-office users public and private posts. Other callers
+                        // get public posts, and private posts whose Members hold their id or that
+                        // they wrote, the same membership check as "private".
                         case "all":
+                            if (!(currentUser is API.Models.User.User))
+                            {
+                                parameters.Add(new QueryParameter()
+                                {
+                                    OrGroup = new List<QueryParameter>()
+                                    {
+                                        new QueryParameter() { Field = nameof(API.Models.Community.Post.IsPrivate), Value = false },
+                                        currentUser == null ? null : new QueryParameter() { Field = nameof(API.Models.Community.Topic.Members), Operator = QueryOperator.Contains, Value = $"%{currentUser.Id}%" },
+                                        currentUser == null ? null : new QueryParameter() { RelatedObject = typeof(API.Models.User.Member), RelatedOperator = RelatedOperator.ContainsAny, RelatedField = nameof(API.Models.Community.Post.Member), RelatedParameters = new List<QueryParameter>() { new QueryParameter() { Field = nameof(API.Models.User.Member.Id), Operator = QueryOperator.Is, Value = currentUser.Id } } }
+                                    }
+                                });
+                            }
                             break;
                         case "private":
-                            // Anonymous callers get no private posts. Because nothing is added,
-                            // the filter acts like "all" for them, not like the default
-                            // public-only filter.
+                            // Anonymous callers get no private posts: for them the filter is the
+                            // default public-only filter.
                             if (currentUser == null)
-                                break;
+                                goto default;
 
                             parameters.Add(new QueryParameter() { Field = nameof(API.Models.Community.Post.IsPrivate), Value = true });
                             parameters.Add(new QueryParameter() { RelatedObject = typeof(API.Models.User.UserBase), RelatedOperator = RelatedOperator.Contains, RelatedField = nameof(API.Models.Community.Topic.Posts) });
@@ -492,10 +505,9 @@ namespace Garmerio.API.Services
                 // arrive by both paths, so each role is counted once.
                 var userRoles = currentUser.Roles.Where(r => r is UserRole).SelectMany(r => ((UserRole)r).MemberRoles)
                     .Union(currentUser.Roles.Where(r => r is MemberRole).Select(r => (MemberRole)r));
-                // This branch applies only when the type implements IRoleBased and the user has at
-                // least one role. If the role set is empty, no role clause is added here, and the
-                // request falls through to the type-specific branches below.
-                if (type.GetInterfaces().Any(i => i == typeof(IRoleBased)) && userRoles.Any())
+                // This branch applies whenever the type implements IRoleBased. A user with no roles
+                // matches no role, so sees only the records the other options let through.
+                if (type.GetInterfaces().Any(i => i == typeof(IRoleBased)))
                 {
                     // The OrGroup entries that resolve to null are options that do not apply to
                     // this user or type. The group still holds null slots, so whatever evaluates

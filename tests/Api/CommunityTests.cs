@@ -4,6 +4,7 @@ using Garmerio.API.Models.Notifications;
 using Garmerio.API.Models.Settings;
 using Garmerio.API.Models.User;
 using Garmerio.API.Services;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -30,9 +31,9 @@ namespace Garmerio.Tests.Api
         }
 
         /// <summary>A post by the member under the parent's Posts; the saved post.</summary>
-        private static async Task<JToken> NewPost(string token, string memberId, string parentId)
+        private static async Task<JToken> NewPost(string token, string memberId, string parentId, bool isPrivate = false)
         {
-            Post post = new Post { Name = Unique("Post"), Content = "<p>Hello</p>" };
+            Post post = new Post { Name = Unique("Post"), Content = "<p>Hello</p>", IsPrivate = isPrivate };
             post.Member.Entity = new Member { Id = Guid.Parse(memberId) };
             JObject saved = await Api.Post("api/post", post, token, new Dictionary<string, string> { ["ParentId"] = parentId, ["ParentProperty"] = "Posts" });
             return saved.SelectToken("result") is JObject result ? result : throw new Exception("post not saved: " + saved);
@@ -42,6 +43,15 @@ namespace Garmerio.Tests.Api
         private static async Task<string[]> Posts(string topic, string token)
         {
             return (await Api.Get($"api/topic/{topic}/outline?property=Posts", token)).SelectToken("result").Select(p => (string)p["id"]).ToArray();
+        }
+
+        /// <summary>The ids of the posts the post list gives a caller with no user for the query (its criteria and store call).</summary>
+        private static async Task<string[]> AnonymousPosts(string query)
+        {
+            DefaultHttpContext context = new DefaultHttpContext();
+            context.Request.QueryString = new QueryString(query);
+            List<Garmerio.Core.Models.QueryParameter> criteria = Jobs.ResponseService.GetListCriteria(typeof(Post), context, null);
+            return (await Jobs.EntityService.GetAll<Post>(criteria, null, true)).Content.Select(p => p.Id.ToString()).ToArray();
         }
 
         /// <summary>Runs the action with these moderation settings, and the defaults again after it.</summary>
@@ -84,6 +94,28 @@ namespace Garmerio.Tests.Api
             Assert.Equal((1, 1), ((int)topicRead["numDirectPosts"], (int)topicRead["numTotalPosts"]));
             postRead = (await Api.Get($"api/post/{post}", replierToken))["result"];
             Assert.Equal((0, 0), ((int)postRead["numDirectPosts"], (int)postRead["numTotalPosts"]));
+        }
+
+        [Fact]
+        public async Task PostListsKeepRemovedAndPrivatePostsFromOthers()
+        {
+            string topic = await NewTopic();
+            (string author, string _, string authorToken) = await Api.NewMember();
+            (string _, string _, string otherToken) = await Api.NewMember();
+            string live = (string)(await NewPost(authorToken, author, topic))["id"];
+            string removed = (string)(await NewPost(authorToken, author, topic))["id"];
+            string secret = (string)(await NewPost(authorToken, author, topic, true))["id"];
+            await Api.Client(authorToken).DeleteAsync($"api/post/{removed}");
+
+            Assert.Contains(secret, (await Api.Get("api/post?filter=all", authorToken)).SelectToken("result").Select(p => (string)p["id"]));
+            Assert.DoesNotContain(secret, (await Api.Get("api/post?filter=all", otherToken)).SelectToken("result").Select(p => (string)p["id"]));
+            foreach (string query in new[] { "", "?filter=all", "?filter=private" })
+            {
+                string[] posts = await AnonymousPosts(query);
+                Assert.Contains(live, posts);
+                Assert.DoesNotContain(removed, posts);
+                Assert.DoesNotContain(secret, posts);
+            }
         }
 
         [Fact]

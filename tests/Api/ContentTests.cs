@@ -169,11 +169,14 @@ namespace Garmerio.Tests.Api
                 m => m.Roles.Add(new Garmerio.API.Models.User.Role.MemberRole { Id = Guid.Parse(allowed) }));
             (string _, string _, string outsider) = await Api.NewMember(
                 m => m.Roles.Add(new Garmerio.API.Models.User.Role.MemberRole { Id = Guid.Parse(other) }));
+            (string _, string _, string roleless) = await Api.NewMember();
 
             Assert.Equal(200, Code(await Get($"api/course/{id}", unpublished: false, token: insider)));
             Assert.Equal(404, Code(await Get($"api/course/{id}", unpublished: false, token: outsider)));
             Assert.Contains(id, (await Get("api/course?total=100000", unpublished: false, token: insider)).SelectToken("result").Select(c => (string)c["id"]));
             Assert.DoesNotContain(id, (await Get("api/course?total=100000", unpublished: false, token: outsider)).SelectToken("result")
+                .Select(c => (string)c["id"]));
+            Assert.DoesNotContain(id, (await Get("api/course?total=100000", unpublished: false, token: roleless)).SelectToken("result")
                 .Select(c => (string)c["id"]));
         }
 

@@ -316,7 +316,7 @@ namespace Garmerio.API.Controllers
                                                                        .Union(CurrentUser.Roles.Where(r => r is MemberRole).Select(r => (MemberRole)r));
                 if (entity is IRoleBased roleEntity)
                 {
-                    if (roleEntity.MemberRoles.Any() && memberRoles.Any() &&
+                    if (roleEntity.MemberRoles.Any() && (memberRoles.Any() || CurrentUser is Member) &&
                         !roleEntity.MemberRoles.Any(r => memberRoles.Any(mr => mr.Id == r.Id)))
                     {
                         return await services.ResponseService.CreateErrorResponse(HttpContext, new NotFoundException());

@@ -173,6 +173,7 @@ namespace Garmerio.Tests.Api
 
             Assert.Equal(200, Code(await Get($"api/course/{id}", unpublished: false, token: insider)));
             Assert.Equal(404, Code(await Get($"api/course/{id}", unpublished: false, token: outsider)));
+            Assert.Equal(404, Code(await Get($"api/course/{id}", unpublished: false, token: roleless)));
             Assert.Contains(id, (await Get("api/course?total=100000", unpublished: false, token: insider)).SelectToken("result").Select(c => (string)c["id"]));
             Assert.DoesNotContain(id, (await Get("api/course?total=100000", unpublished: false, token: outsider)).SelectToken("result")
                 .Select(c => (string)c["id"]));

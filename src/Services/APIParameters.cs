@@ -37,7 +37,7 @@ namespace Garmerio.API.Services
         public static Core.Models.ListSettings GetListSettings(HttpContext context)
         {
             var start = APIParameters.Start(context);
-            var _total = APIParameters.Total(context);
+            var total = APIParameters.Total(context);
             var sort = APIParameters.Sort(context);
             var sortdir = APIParameters.SortDir(context);
             var skip = APIParameters.Skip(context);
@@ -46,17 +46,15 @@ namespace Garmerio.API.Services
             // Missing or unparsable numbers fall back to defaults and negatives clamp to zero:
             // total absent gives PageSize 1000, start "-5" gives 0. Take stays null when absent so
             // callers can tell "no limit" from zero.
-            var settings = new Core.Models.ListSettings()
+            return new Core.Models.ListSettings()
             {
-                PageSize = _total.HasValue() && int.TryParse(_total, out int total) ? (total < 0 ? 0 : total) : 1000,
+                PageSize = total.HasValue() && int.TryParse(total, out int totalNum) ? (totalNum < 0 ? 0 : totalNum) : 1000,
                 Start = start.HasValue() && int.TryParse(start, out int startNum) ? (startNum < 0 ? 0 : startNum) : 0,
                 Sort = sort,
                 SortAsc = !sortdir.HasValue() || sortdir.ToLower() == "asc",
                 Skip = skip.HasValue() && int.TryParse(skip, out int skipNum) ? (skipNum < 0 ? 0 : skipNum) : 0,
                 Take = take.HasValue() && int.TryParse(take, out int takeNum) ? (takeNum < 0 ? 0 : takeNum) : (int?)null,
             };
-
-            return settings;
         }
 
 

@@ -264,9 +264,9 @@ namespace Garmerio.API.Services
             // Auto assignments limited to new members only apply
             // if the member's account was created after the record
             //
-            var findNewMembers = records.Where(a => !a.NewMembers || member.DateCreated.Value > a.DateCreated.Value);
+            var applicableAutoAssignments = records.Where(a => !a.NewMembers || member.DateCreated.Value > a.DateCreated.Value);
 
-            foreach (var autoAssignment in findNewMembers)
+            foreach (var autoAssignment in applicableAutoAssignments)
             {
                 foreach (var c in autoAssignment.Collections)
                 {
@@ -790,8 +790,8 @@ namespace Garmerio.API.Services
                 }
             }
 
-            var a2 = new EntityList<Assignment>();
-            var iterator = 0;
+            var pageAssignments = new EntityList<Assignment>();
+            var keptCount = 0;
             // Starts at MinValue, so the first item never matches by date alone and only start and
             // total decide it.
             var lastDate = new DateTime?(DateTime.MinValue);
@@ -809,42 +809,40 @@ namespace Garmerio.API.Services
                 // complete only when every member has finished progress or a signature. So a
                 // collection shows as current until all of its items are done, and then moves to
                 // history as a whole.
-                var ass = assignments.Where(a => (a.CollectionId != null && a.CollectionId == assignment.CollectionId) || a.CollectionId == null && a.Item.Id == assignment.Item.Id);
+                var groupItems = assignments.Where(a => (a.CollectionId != null && a.CollectionId == assignment.CollectionId) || a.CollectionId == null && a.Item.Id == assignment.Item.Id);
                 // A group always contains the assignment itself, so the count on the right is at
                 // least one and an empty group never counts as complete.
-                var completed = ass.Count(a => (a.Progress != null && a.Progress.Completed) || a.Signature != null) == ass.Count();
+                var completed = groupItems.Count(a => (a.Progress != null && a.Progress.Completed) || a.Signature != null) == groupItems.Count();
                 // An item counts toward the page when its position is at or past start and either
                 // no total was given, it is still below start + total, or it shares its due date
                 // with the previous counted item. For example with start 0 and total 2, due dates
                 // 1st, 2nd, 2nd, 3rd give three items, because the third ties the second's date;
                 // the 3rd is left out. TotalResults still counts every matching item, not just the
                 // page.
-                var inTotals = iterator >= start && (lastDate == assignment.DueDate || !total.HasValue || iterator < start + total);
+                var inTotals = keptCount >= start && (lastDate == assignment.DueDate || !total.HasValue || keptCount < start + total);
 
                 // The current list keeps only groups that are not complete. Any other type keeps
-                // only complete groups. iterator and lastDate move only for kept items, so paging
+                // only complete groups. keptCount and lastDate move only for kept items, so paging
                 // counts kept items and never skipped ones.
                 if (type == "current" && !completed)
                 {
-                    if (inTotals) a2.Add(assignment);
+                    if (inTotals) pageAssignments.Add(assignment);
                     lastDate = assignment.DueDate;
-                    iterator++;
+                    keptCount++;
                 }
                 else if (type != "current" && completed)
                 {
-                    if (inTotals) a2.Add(assignment);
+                    if (inTotals) pageAssignments.Add(assignment);
                     lastDate = assignment.DueDate;
-                    iterator++;
+                    keptCount++;
                 }
             }
 
-            var result = new ListResult<Assignment>()
+            return new ListResult<Assignment>()
             {
-                TotalResults = iterator,
-                Content = a2
+                TotalResults = keptCount,
+                Content = pageAssignments
             };
-
-            return result;
         }
     }
 }

@@ -49,11 +49,11 @@ namespace Garmerio.API.Services
 
             // Both fields are filtered together, and only the first match is used when several
             // rows exist for the same member and content item.
-            var checkInteraction = await entityService.GetAll<ContentInteraction>(new List<QueryParameter>() {
+            var interactions = await entityService.GetAll<ContentInteraction>(new List<QueryParameter>() {
                 new QueryParameter() { Field = "MemberId", Value = memberId },
                 new QueryParameter() { Field = "ContentId", Value = contentId },
             });
-            var interaction = checkInteraction.Content.FirstOrDefault();
+            var interaction = interactions.Content.FirstOrDefault();
             // The result is stored without expiry, so later calls for this pair skip the entity
             // lookup until SetContentInteractionCache overwrites the entry.
             CacheService.AddPermanent(cachekey, interaction);

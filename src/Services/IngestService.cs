@@ -109,11 +109,11 @@ namespace Garmerio.API.Services
                 {
                     // The manager is matched by ExternalId prefix, and the first result wins. A
                     // member is never set as their own manager.
-                    ListResult<Member> manager = await user.GetAll<Member>(new List<QueryParameter>() { new QueryParameter() { Field = nameof(Member.ExternalId), Operator = QueryOperator.StartsWith, Value = ingestMember.ManagerId } });
-                    Member managerUser = manager.Content.FirstOrDefault();
-                    if (managerUser != null && managerUser.Id != member.Id)
+                    ListResult<Member> managers = await user.GetAll<Member>(new List<QueryParameter>() { new QueryParameter() { Field = nameof(Member.ExternalId), Operator = QueryOperator.StartsWith, Value = ingestMember.ManagerId } });
+                    Member manager = managers.Content.FirstOrDefault();
+                    if (manager != null && manager.Id != member.Id)
                     {
-                        member.ReportsTo.Entity = managerUser;
+                        member.ReportsTo.Entity = manager;
                     }
                 }
 

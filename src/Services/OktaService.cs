@@ -119,11 +119,8 @@ namespace Garmerio.API.Services
             }
 
             var users = await entity.GetUniqueValues<string>(typeof(UserBase), nameof(UserBase.Username));
-            var allUsers = users.Select(u => u.Value).ToList();
-            var member2 = await ingest.AddMember(member, allUsers);
-
-
-            return member2;
+            var usernames = users.Select(u => u.Value).ToList();
+            return await ingest.AddMember(member, usernames);
         }
     }
 }

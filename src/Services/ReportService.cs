@@ -135,7 +135,7 @@ namespace Garmerio.API.Services
         {
             var names = ShortCodeService.GetContentNames(nameSettings);
             
-            StringBuilder value = new StringBuilder();
+            StringBuilder csv = new StringBuilder();
 
             // Only properties marked with Export become columns, ordered by SortOrder. The header
             // row and every data row use this same order.
@@ -145,9 +145,9 @@ namespace Garmerio.API.Services
             {
                 // Headers may hold content-name short codes, which are replaced with the
                 // configured names before encoding.
-                value.Append((i > 0 ? "," : "") + EncodeCSV(ShortCodeService.ParseContentField(columns.ElementAt(i).GetCustomAttribute<Export>().Header, names)));
+                csv.Append((i > 0 ? "," : "") + EncodeCSV(ShortCodeService.ParseContentField(columns.ElementAt(i).GetCustomAttribute<Export>().Header, names)));
             }
-            value.Append('\n');
+            csv.Append('\n');
 
             // Add all the data
             foreach (T d in data)
@@ -189,13 +189,13 @@ namespace Garmerio.API.Services
                     }
 
                     // Null values become empty cells without quotes. Every other value is quoted.
-                    value.Append($"{(i > 0 ? "," : "")}{(raw == null ? "" : EncodeCSV(raw.ToString()))}");
+                    csv.Append($"{(i > 0 ? "," : "")}{(raw == null ? "" : EncodeCSV(raw.ToString()))}");
                 }
-                value.Append('\n');
+                csv.Append('\n');
             }
 
             // Now convert the string to a byte array.
-            return Encoding.UTF8.GetBytes(value.ToString());
+            return Encoding.UTF8.GetBytes(csv.ToString());
         }
 
         private static string EncodeCSV(string text)

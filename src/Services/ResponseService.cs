@@ -19,7 +19,7 @@ namespace Garmerio.API.Services
         const int DEFAULT_PAGE_SIZE = 25;
         public async Task<APIResponse> CreateResponse()
         {
-            var context = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 return new APIResponse()
                 {
@@ -28,8 +28,6 @@ namespace Garmerio.API.Services
                     Result = null
                 };
             });
-
-            return context;
         }
 
         /// <summary>
@@ -38,7 +36,7 @@ namespace Garmerio.API.Services
         /// </summary>
         public async Task<APIResponse> CreateResponse<T>(AuthResult<T> result) where T : Core.Models.User
         {
-            var context = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 return new APIResponse()
                 {
@@ -47,13 +45,11 @@ namespace Garmerio.API.Services
                     Result = result
                 };
             });
-
-            return context;
         }
 
         public async Task<APIResponse> CreateResponse<T>(HttpContext context, T entity)
         {
-            var response = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 return new APIResponse()
                 {
@@ -62,8 +58,6 @@ namespace Garmerio.API.Services
                     Result = entity
                 };
             });
-
-            return response;
         }
 
         public async Task<APIResponse> CreateResponse<T>(HttpContext context, IEnumerable<T> entities, int totalRecords)
@@ -89,7 +83,7 @@ namespace Garmerio.API.Services
             // record from start on, so it has no next page either.
             paging.NextPage = paging.PageSize <= 0 || (paging.StartIndex + paging.PageSize) >= totalRecords ? null : context.SetUrlParameterValue("start", (paging.StartIndex + paging.PageSize).ToString());
 
-            var response = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 return new APIResponse()
                 {
@@ -98,8 +92,6 @@ namespace Garmerio.API.Services
                     Result = entities
                 };
             });
-
-            return response;
         }
 
         public async Task<APIResponse> CreateErrorResponse(HttpContext context, Exception ex, string message = null)
@@ -114,7 +106,7 @@ namespace Garmerio.API.Services
             // The HTTP status is set on the live response here, before the body is built.
             context.Response.StatusCode = status.Code;
 
-            var response = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 return new APIResponse()
                 {
@@ -123,8 +115,6 @@ namespace Garmerio.API.Services
                     Result = null
                 };
             });
-
-            return response;
         }
 
         public List<QueryParameter> GetListCriteria(Type type, HttpContext context, Core.Models.User currentUser)

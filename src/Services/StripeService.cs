@@ -89,9 +89,7 @@ namespace Garmerio.API.Services
 				customer = customerService.Create(options);
 			}
 
-			Charge charge = await ProcessPayment(customer.Id, creditCardInfo, fee, description, currency, statementDescriptor, metaData);
-
-			return charge;
+			return await ProcessPayment(customer.Id, creditCardInfo, fee, description, currency, statementDescriptor, metaData);
         }
 
 		/// <summary>
@@ -119,9 +117,7 @@ namespace Garmerio.API.Services
 				card = await cardService.CreateAsync(customerID, options);
 			}
 
-			Charge charge = await ProcessPayment(customerID, card.Id, fee, description, currency, statementDescriptor, metaData);
-
-			return charge;
+			return await ProcessPayment(customerID, card.Id, fee, description, currency, statementDescriptor, metaData);
 		}
 
 		/// <summary>
@@ -141,9 +137,7 @@ namespace Garmerio.API.Services
 			};
 
 			ChargeService chargeService = new ChargeService(Client);
-			Charge charge = await chargeService.CreateAsync(options);
-
-			return charge;
+			return await chargeService.CreateAsync(options);
 		}
 
 		/// <summary>
@@ -162,9 +156,7 @@ namespace Garmerio.API.Services
 			}
 
 			var options = new CardCreateOptions { Source = creditCardInfo };
-			Card card = await cardService.CreateAsync(customerID, options);
-
-			return card;
+			return await cardService.CreateAsync(customerID, options);
 		}
 
 		/// <summary>
@@ -187,9 +179,7 @@ namespace Garmerio.API.Services
 				AddressCountry = creditCardInfo.AddressCountry
 			};
 
-			Card card = await cardService.UpdateAsync(customerID, cardID, options);
-
-			return card;
+			return await cardService.UpdateAsync(customerID, cardID, options);
 		}
 
 		/// <summary>
@@ -204,9 +194,7 @@ namespace Garmerio.API.Services
 
 			CardService cardService = new CardService(Client);
 
-			Card card = await cardService.GetAsync(customerID, cardID);
-
-			return card;
+			return await cardService.GetAsync(customerID, cardID);
 		}
 
 		public async Task DeleteCard(string customerID, string cardID)
@@ -214,7 +202,7 @@ namespace Garmerio.API.Services
 
 			CardService cardService = new CardService(Client);
 
-			Card card = await cardService.DeleteAsync(customerID, cardID);
+			await cardService.DeleteAsync(customerID, cardID);
 		}
 
 		/// <summary>
@@ -230,13 +218,11 @@ namespace Garmerio.API.Services
 
 			CardService cardService = new CardService(Client);
 
-			StripeList<Card> cards = await cardService.ListAsync(customerID);
-
-			return cards;
+			return await cardService.ListAsync(customerID);
 		}
 
 		/// <summary>
-		/// Asks for up to 1000 charges in a single page.
+		/// Asks for up to 100 charges, the most that one page holds.
 		/// </summary>
 		public async Task<StripeList<Charge>> GetCharges(string customerID)
 		{
@@ -252,9 +238,7 @@ namespace Garmerio.API.Services
 				Limit = 100
 			};
 
-			StripeList<Charge> charges = await chargeService.ListAsync(options);
-
-			return charges;
+			return await chargeService.ListAsync(options);
 		}
 
 		public async Task<Charge> GetCharge(string customerID, string chargeID)
@@ -268,9 +252,7 @@ namespace Garmerio.API.Services
 
 			// Looks up by charge id only; customerID is checked for presence but not compared with
 			// the charge.
-			Charge charge = await chargeService.GetAsync(chargeID);
-
-			return charge;
+			return await chargeService.GetAsync(chargeID);
 		}
 
 		/// <summary>
@@ -294,9 +276,7 @@ namespace Garmerio.API.Services
 				Metadata = metaData
 			};
 
-			Refund refund = await refundService.CreateAsync(options);
-
-			return refund;
+			return await refundService.CreateAsync(options);
 		}
 	}
 }

@@ -1,4 +1,4 @@
-// Namespaces that the given code imports without using a type from them; each needs one type to exist.
+// Namespaces that the controllers and services import without using a type from them; each needs one type to exist.
 namespace Garmerio.API.Models.Lms { internal class Placeholder { } }
 namespace Garmerio.API.Models.Lxp { internal class Placeholder { } }
 namespace Garmerio.API.Models.Payment { internal class Placeholder { } }

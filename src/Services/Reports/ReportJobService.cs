@@ -52,12 +52,12 @@ namespace Garmerio.API.Services.Reports
 						{
 							Type reportType = reportTypes[i];
 							Report reportAttribute = reportType.GetCustomAttribute<Report>();
-							TimeSpan refreshTime = new TimeSpan(reportAttribute.RefreshDays, reportAttribute.RefreshHours, reportAttribute.RefreshMinutes, 0);
+							TimeSpan refreshInterval = new TimeSpan(reportAttribute.RefreshDays, reportAttribute.RefreshHours, reportAttribute.RefreshMinutes, 0);
 							bool refreshReport = true;
 
 							// A report with no nightly flag and a zero interval is never refreshed
 							// here.
-							if (reportAttribute.RefreshNightly || refreshTime.TotalSeconds > 0)
+							if (reportAttribute.RefreshNightly || refreshInterval.TotalSeconds > 0)
 							{
 								ReportTime prevReportTime = reportTimes.FirstOrDefault(t => t.ReportType == reportType.Name);
 
@@ -78,7 +78,7 @@ namespace Garmerio.API.Services.Reports
 										{
 											// Interval reports compare in UTC; e.g. a 6-hour
 											// interval last run at 01:00 is due from 07:00.
-											refreshReport = (DateTime.UtcNow - prevReportTime.LastRefresh.Value) >= refreshTime;
+											refreshReport = (DateTime.UtcNow - prevReportTime.LastRefresh.Value) >= refreshInterval;
 										}
 									}
 								}

@@ -17,7 +17,7 @@ namespace Garmerio.API.Services.Reports.Retrievers
             var category = query.ContainsKey("category") ? query["category"].First() : null;
             var lastYear = !query.ContainsKey("period") || query["period"].First() == "12months";
 
-            var results = await services.EntityService.GetData<ArticleStatisticsReport>(true, $@"
+            return await services.EntityService.GetData<ArticleStatisticsReport>(true, $@"
                     main.[ArticleId],
                     article.[Name] [ArticleName],
                     article.[Author],
@@ -41,8 +41,6 @@ namespace Garmerio.API.Services.Reports.Retrievers
                             AND main.[LastUpdated] >= '{DateTime.UtcNow.Date.AddYears(-1).ToString("yyyy-MM-dd HH:mm:ss")}'
                             " : string.Empty)}
                         ", null, null, SortField(query).HasValue() ? SortField(query) + " " + SortDir(query) : "article.[Name]", Start(query), Total(query));
-
-            return results;
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Garmerio.API.Services.Reports.Retrievers
         {
             var lastYear = !query.ContainsKey("period") || query["period"].First() == "12months";
 
-            var results = await services.EntityService.GetData<ArticleUsageReport>(false, $@"
+            return await services.EntityService.GetData<ArticleUsageReport>(false, $@"
                         (
                             SELECT COUNT(*)
                             FROM {services.ReportService.TableFromType(typeof(Article))} article
@@ -63,8 +63,6 @@ namespace Garmerio.API.Services.Reports.Retrievers
                             AND article.[LastUpdated] >= '{DateTime.UtcNow.Date.AddYears(-1).ToString("yyyy-MM-dd HH:mm:ss")}'" : string.Empty)}
                         ) [DislikedCount]
                         ");
-
-            return results;
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Garmerio.API.Services.Reports.Retrievers
         {
             var lastYear = !query.ContainsKey("period") || query["period"].First() == "12months";
 
-            var results = await services.EntityService.GetData<CommunityUsageReport>(false, $@"
+            return await services.EntityService.GetData<CommunityUsageReport>(false, $@"
                         (
                             SELECT COUNT(*)
                             FROM {services.ReportService.TableFromType(typeof(Topic))} topic
@@ -70,8 +70,6 @@ namespace Garmerio.API.Services.Reports.Retrievers
                             AND post.[LastUpdated] >= '{DateTime.UtcNow.Date.AddYears(-1).ToString("yyyy-MM-dd HH:mm:ss")}'" : string.Empty)}
                         ) [DislikedCount]
                         ");
-
-            return results;
         }
     }
 }

@@ -11,7 +11,6 @@ using Microsoft.AspNetCore.Http;
 namespace Garmerio.API.Services.Reports.Retrievers {
   public class NewMemberSignupsRetriever : ReportRetriever<NewMemberSignupsReport> {
     public override async Task<ListResult<NewMemberSignupsReport>> Retrieve(IControllerServiceCollection services, IQueryCollection query) {
-      var instance = services.EntityService;
       bool loadAllData = false;
       var fields = $@"
                         COUNT(*) [NumSignups], 
@@ -31,14 +30,13 @@ namespace Garmerio.API.Services.Reports.Retrievers {
                         usertype.[EntityClass] = 'Member'
                         ";
 
-      var data = await instance.GetData<NewMemberSignupsReport>(loadAllData, fields, joins, string.Format(filters, GetStartDate(query).ToString("yyyy-MM-dd HH:mm:ss"), DateTime.UtcNow.Date.ToString("yyyy-MM-dd HH:mm:ss")), GetInterval(query, "activity.[ActivityDate]"), GetInterval(query, "activity.[ActivityDate]"), GetInterval(query, "activity.[ActivityDate]"));
-      var dataResult = data;
+      var data = await services.EntityService.GetData<NewMemberSignupsReport>(loadAllData, fields, joins, string.Format(filters, GetStartDate(query).ToString("yyyy-MM-dd HH:mm:ss"), DateTime.UtcNow.Date.ToString("yyyy-MM-dd HH:mm:ss")), GetInterval(query, "activity.[ActivityDate]"), GetInterval(query, "activity.[ActivityDate]"), GetInterval(query, "activity.[ActivityDate]"));
 
       var currentDate = GetStartDate(query);
 
       while (currentDate <= GetEndDate(query)) {
-        if (!dataResult.Content.Any(d => d.Date == currentDate)) {
-          ((List<NewMemberSignupsReport>)dataResult.Content).Add(new NewMemberSignupsReport() {
+        if (!data.Content.Any(d => d.Date == currentDate)) {
+          ((List<NewMemberSignupsReport>)data.Content).Add(new NewMemberSignupsReport() {
             Date = currentDate
           });
         }
@@ -61,10 +59,10 @@ namespace Garmerio.API.Services.Reports.Retrievers {
         }
       }
 
-      dataResult.TotalResults = dataResult.Content.Count();
-      dataResult.Content = dataResult.Content.OrderBy(s => s.Date).ToList();
+      data.TotalResults = data.Content.Count();
+      data.Content = data.Content.OrderBy(s => s.Date).ToList();
 
-      return dataResult;
+      return data;
     }
 
   }

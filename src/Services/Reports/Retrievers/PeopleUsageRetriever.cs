@@ -10,9 +10,8 @@ using Microsoft.AspNetCore.Http;
 namespace Garmerio.API.Services.Reports.Retrievers {
   public class PeopleUsageRetriever : ReportRetriever<PeopleUsageReport> {
     public override async Task<ListResult<PeopleUsageReport>> Retrieve(IControllerServiceCollection services, IQueryCollection query) {
-      var preFiltered = !query.ContainsKey("period") || query["period"].First() == "12months";
+      var lastYear = !query.ContainsKey("period") || query["period"].First() == "12months";
 
-      var instance = services.EntityService;
       bool loadAllData = false;
       const string fields = @"
                         (
@@ -51,10 +50,8 @@ namespace Garmerio.API.Services.Reports.Retrievers {
                             WHERE activity.[ActivityType] = 6 AND usertype.[EntityClass] = 'Member' {7}
                         ) [SignInCount]
                         ";
-      var fieldsString = string.Format(fields, services.ReportService.TableFromType(typeof(UserBase)), services.ReportService.TableFromType(typeof(Status)), services.ReportService.TableFromType(typeof(EntityType)), preFiltered ? string.Format("AND userbase.[DateCreated] >= '{0}'", DateTime.UtcNow.Date.AddYears(-1).ToString("yyyy-MM-dd HH:mm:ss")) : string.Empty, services.ReportService.TableFromType(typeof(Relationship)), GetRoleSql(services, query, "userstatus.[EntityId]"), services.ReportService.TableFromType(typeof(ActivityLog)), preFiltered ? string.Format("AND activity.[ActivityDate] >= '{0}'", DateTime.UtcNow.Date.AddYears(-1).ToString("yyyy-MM-dd HH:mm:ss")) : string.Empty);
-      var data = await instance.GetData<PeopleUsageReport>(loadAllData, fieldsString);
-
-      return data;
+      var fieldsString = string.Format(fields, services.ReportService.TableFromType(typeof(UserBase)), services.ReportService.TableFromType(typeof(Status)), services.ReportService.TableFromType(typeof(EntityType)), lastYear ? string.Format("AND userbase.[DateCreated] >= '{0}'", DateTime.UtcNow.Date.AddYears(-1).ToString("yyyy-MM-dd HH:mm:ss")) : string.Empty, services.ReportService.TableFromType(typeof(Relationship)), GetRoleSql(services, query, "userstatus.[EntityId]"), services.ReportService.TableFromType(typeof(ActivityLog)), lastYear ? string.Format("AND activity.[ActivityDate] >= '{0}'", DateTime.UtcNow.Date.AddYears(-1).ToString("yyyy-MM-dd HH:mm:ss")) : string.Empty);
+      return await services.EntityService.GetData<PeopleUsageReport>(loadAllData, fieldsString);
     }
   }
 }

@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Http;
 namespace Garmerio.API.Services.Reports.Retrievers {
   public class QuestionEfficacyRetriever : ReportRetriever<QuestionEfficacyReport> {
     public override async Task<ListResult<QuestionEfficacyReport>> Retrieve(IControllerServiceCollection services, IQueryCollection query) {
-      var instance = services.EntityService;
       bool loadAllData = true;
       var fields = string.Format(
                     @"
@@ -38,7 +37,7 @@ namespace Garmerio.API.Services.Reports.Retrievers {
 
       const string activeFilters = null;
 
-      var data = await instance.GetData<QuestionEfficacyReport>(
+      return await services.EntityService.GetData<QuestionEfficacyReport>(
           loadAllData,
           fields,
           joins,
@@ -53,8 +52,6 @@ namespace Garmerio.API.Services.Reports.Retrievers {
           Start(query),
           Total(query)
       );
-
-      return data;
     }
   }
 }

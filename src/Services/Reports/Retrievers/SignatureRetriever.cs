@@ -14,9 +14,8 @@ namespace Garmerio.API.Services.Reports.Retrievers {
     public override async Task<ListResult<SignatureReport>> Retrieve(IControllerServiceCollection services, IQueryCollection query) {
       var type = query.ContainsKey("type") ? query["type"].First() : "all";
 
-      var preFiltered = !query.ContainsKey("period") || query["period"].First() == "12months";
+      var lastYear = !query.ContainsKey("period") || query["period"].First() == "12months";
 
-      var instance = services.EntityService;
       bool loadAllData = true;
       const string fields = @"
 	                member.[Id] [MemberId],
@@ -56,7 +55,7 @@ namespace Garmerio.API.Services.Reports.Retrievers {
         );
       }
 
-      if (preFiltered) {
+      if (lastYear) {
         activeFilters += string.Format(
           @"
                             AND main.[DueDate] >= '{0}'
@@ -64,13 +63,11 @@ namespace Garmerio.API.Services.Reports.Retrievers {
         );
       }
 
-      var data = await instance.GetData<SignatureReport>(loadAllData, fields, joins, activeFilters, null, null, (SortField(query).HasValue() ? SortField(query) + " " + SortDir(query) : @"
+      return await services.EntityService.GetData<SignatureReport>(loadAllData, fields, joins, activeFilters, null, null, (SortField(query).HasValue() ? SortField(query) + " " + SortDir(query) : @"
                         article.[Name],
                         member.[LastName],
                         member.[FirstName]
                         "), Start(query), Total(query));
-
-      return data;
     }
   }
 }

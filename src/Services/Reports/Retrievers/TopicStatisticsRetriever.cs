@@ -11,9 +11,8 @@ using Microsoft.AspNetCore.Http;
 namespace Garmerio.API.Services.Reports.Retrievers {
   public class TopicStatisticsRetriever : ReportRetriever<TopicStatisticsReport> {
     public override async Task<ListResult<TopicStatisticsReport>> Retrieve(IControllerServiceCollection services, IQueryCollection query) {
-      var preFiltered = !query.ContainsKey("period") || query["period"].First() == "12months";
+      var lastYear = !query.ContainsKey("period") || query["period"].First() == "12months";
       
-      var instance = services.EntityService;
       bool loadAllData = true;
       const string fields = @"
                     main.[TopicId],
@@ -37,7 +36,7 @@ namespace Garmerio.API.Services.Reports.Retrievers {
       string activeFilters = "1=1";
       string searchFilter = SearchFilter(query, "topic.[Name]");
 
-      if (preFiltered) {        
+      if (lastYear) {        
         activeFilters += string.Format(
           @"
                             AND main.[LastUpdated] >= '{0}'
@@ -45,9 +44,7 @@ namespace Garmerio.API.Services.Reports.Retrievers {
         );
       }
 
-      var data = await instance.GetData<TopicStatisticsReport>(loadAllData, fields, joins, activeFilters + searchFilter, null, null, (SortField(query).HasValue() ? SortField(query) + " " + SortDir(query) : @"topic.[Name]"), Start(query), Total(query));
-
-      return data;
+      return await services.EntityService.GetData<TopicStatisticsReport>(loadAllData, fields, joins, activeFilters + searchFilter, null, null, (SortField(query).HasValue() ? SortField(query) + " " + SortDir(query) : @"topic.[Name]"), Start(query), Total(query));
     }
   }
 }

@@ -226,7 +226,7 @@ namespace Garmerio.Core.Data
 
         private static readonly object typesLock = new object();
         private static Type[] dataTypes;
-        private static Dictionary<string, Type> named;
+        private static Dictionary<string, Type> typesByName;
 
         /// <summary>The system tables: Status, Relationship, EntityType, ActivityLog, ReportTime, AccessToken.</summary>
         public static readonly Type[] SystemTypes =
@@ -252,19 +252,19 @@ namespace Garmerio.Core.Data
         public static Type TypeByName(string shortName)
         {
             Load();
-            return shortName != null && named.TryGetValue(shortName.ToLower(), out Type type) ? type : null;
+            return shortName != null && typesByName.TryGetValue(shortName.ToLower(), out Type type) ? type : null;
         }
 
         private static void Load()
         {
-            if (named != null)
+            if (typesByName != null)
             {
                 return;
             }
 
             lock (typesLock)
             {
-                if (named != null)
+                if (typesByName != null)
                 {
                     return;
                 }
@@ -285,7 +285,7 @@ namespace Garmerio.Core.Data
                     }
                 }
                 dataTypes = types;
-                named = byName;
+                typesByName = byName;
             }
         }
 

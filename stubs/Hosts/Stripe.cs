@@ -327,7 +327,7 @@ namespace Hosts
                 ["object"] = "list",
                 ["url"] = url,
                 ["has_more"] = all.Count > limit,
-                ["data"] = new JsonArray(all.Take(limit).Select(i => (JsonNode)i.DeepClone()).ToArray())
+                ["data"] = new JsonArray(all.Take(limit).Select(i => i.DeepClone()).ToArray())
             });
         }
 

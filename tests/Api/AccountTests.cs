@@ -113,7 +113,7 @@ namespace Garmerio.Tests.Api
             Assert.Equal(403, (int)wrong.SelectToken("status.code"));
             Assert.Equal(member.Email, (string)signedIn.SelectToken("result.user.email"));
             Assert.Equal(token, (string)again.SelectToken("result.accessToken.token"));
-            Assert.Equal(2, Activities(member.Id.ToString(), 6));
+            Assert.Equal(2, Activities(member.Id.ToString(), (int)Garmerio.Core.Models.System.ActivityLogType.UserLogin));
             Assert.Equal(member.Email, (string)(await Api.Get("api/verifytoken", token)).SelectToken("result.email"));
             Assert.Equal(member.Email, (string)(await Api.Get("api/user/me", token)).SelectToken("result.email"));
             Assert.Equal(403, (int)(await Api.Get("api/verifytoken", Guid.NewGuid().ToString())).SelectToken("status.code"));

@@ -17,8 +17,8 @@ namespace Garmerio.Tests.Api
     /// </summary>
     public class CommunityTests
     {
-        /// <summary>The services the JobService calls.</summary>
-        private static IControllerServiceCollection Jobs => Api.Instance.Services.GetRequiredService<IControllerServiceCollection>();
+        /// <summary>The API's services, as JobService and the controllers get them.</summary>
+        private static IControllerServiceCollection Services => Api.Instance.Services.GetRequiredService<IControllerServiceCollection>();
 
         private static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N");
 
@@ -50,8 +50,8 @@ namespace Garmerio.Tests.Api
         {
             DefaultHttpContext context = new DefaultHttpContext();
             context.Request.QueryString = new QueryString(query);
-            List<Garmerio.Core.Models.QueryParameter> criteria = Jobs.ResponseService.GetListCriteria(typeof(Post), context, null);
-            return (await Jobs.EntityService.GetAll<Post>(criteria, null, true)).Content.Select(p => p.Id.ToString()).ToArray();
+            List<Garmerio.Core.Models.QueryParameter> criteria = Services.ResponseService.GetListCriteria(typeof(Post), context, null);
+            return (await Services.EntityService.GetAll<Post>(criteria, null, true)).Content.Select(p => p.Id.ToString()).ToArray();
         }
 
         /// <summary>Runs the action with these moderation settings, and the defaults again after it.</summary>
@@ -219,8 +219,8 @@ namespace Garmerio.Tests.Api
             notification.Members.AddRange(new[] { new Member { Id = Guid.Parse(mailed) }, new Member { Id = Guid.Parse(quiet) } });
             Assert.Equal(200, (int)(await Api.Post("api/notification", notification, await Api.Admin())).SelectToken("status.code"));
 
-            Jobs.ContentCacheService.UpdateLastJobRun("notifications"); // as JobService does
-            await Jobs.NotificationService.SendNotifications();
+            Services.ContentCacheService.UpdateLastJobRun("notifications"); // as JobService does
+            await Services.NotificationService.SendNotifications();
 
             Assert.Single(Api.Mails(mailedEmail, notification.Title));
             Assert.Empty(Api.Mails(quietEmail, notification.Title));
@@ -269,8 +269,8 @@ namespace Garmerio.Tests.Api
 
             for (int run = 0; run < 2; run++)
             {
-                Jobs.ContentCacheService.UpdateLastJobRun("reminders"); // as JobService does, once a day
-                await Jobs.NotificationService.SendReminders();
+                Services.ContentCacheService.UpdateLastJobRun("reminders"); // as JobService does, once a day
+                await Services.NotificationService.SendReminders();
             }
 
             Assert.Contains("<p>Please start your course.</p>", Assert.Single(Api.Mails(memberEmail, reminder.Title)));

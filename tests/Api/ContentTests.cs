@@ -14,7 +14,7 @@ using Xunit;
 namespace Garmerio.Tests.Api
 {
     /// <summary>
-    /// The content and data jobs (JOBS.md 10-24): the entity controllers' list, get, outline, save, sort and delete, and
+    /// Content and data: the entity controllers' list, get, outline, save, sort and delete, and
     /// the actions of ActionController on content, as a back-office user and, where the code branches on it, as a member.
     /// </summary>
     public class ContentTests
@@ -140,7 +140,7 @@ namespace Garmerio.Tests.Api
                 Assert.True(Code(list) == 200, type + ": " + list);
                 if (entity == null)
                 {
-                    continue; // these controllers' own posts are other jobs
+                    continue; // these controllers' own posts are tested elsewhere
                 }
 
                 JObject saved = await Save(type, entity);

@@ -11,7 +11,7 @@ using Xunit;
 namespace Garmerio.Tests.Api
 {
     /// <summary>
-    /// The learning jobs as a member on a course the admin saved and published: course progress, quizzes, sessions,
+    /// Learning as a member on a course the admin saved and published: course progress, quizzes, sessions,
     /// signatures, TinCan/SCORM, assignments and the learning journey.
     /// </summary>
     public class LearningTests
@@ -33,7 +33,7 @@ namespace Garmerio.Tests.Api
         }
 
         /// <summary>Saves an entity as the admin through its entity route (as the back office does: reading back what it saved); its id.</summary>
-        private static async Task<string> Id(string type, object entity, string parentId = null, int levels = -1, bool publish = false)
+        private static async Task<string> Save(string type, object entity, string parentId = null, int levels = -1, bool publish = false)
         {
             Dictionary<string, string> fields = new Dictionary<string, string> { ["Levels"] = levels.ToString(), ["Publish"] = publish.ToString() };
             if (parentId != null)
@@ -49,7 +49,7 @@ namespace Garmerio.Tests.Api
         {
             Built c = new Built();
             string name = Unique("Course");
-            c.Course = await Id("course", new Course { Name = name, Slug = name.Replace(' ', '-'), Gated = true, MustCompleteLessons = true });
+            c.Course = await Save("course", new Course { Name = name, Slug = name.Replace(' ', '-'), Gated = true, MustCompleteLessons = true });
             MultipleChoiceQuestion choice = new MultipleChoiceQuestion { Id = c.Choice, Name = "Sum", QuestionText = "2 + 2?" };
             choice.Answers.Add(new MultipleChoiceAnswer { Id = c.Right, Name = "4", IsCorrect = true });
             choice.Answers.Add(new MultipleChoiceAnswer { Id = c.Wrong, Name = "5" });
@@ -58,10 +58,10 @@ namespace Garmerio.Tests.Api
             lesson1.Units.Add(new QuizUnit { Id = c.QuizUnit, Name = "Quiz", NumQuizQuestions = 2, PassingPercentage = 0.5 });
             lesson1.Questions.Add(choice);
             lesson1.Questions.Add(new Question { Id = c.Open, Name = "Why", QuestionText = "Why?" });
-            c.Lesson1 = await Id("lesson", lesson1, c.Course, 2);
+            c.Lesson1 = await Save("lesson", lesson1, c.Course, 2);
             Lesson lesson2 = new Lesson { Name = "Lesson 2", CompletionTime = 5 };
             lesson2.Units.Add(new RichTextUnit { Id = c.Unit3, Name = "More", Markup = "<p>More</p>" });
-            c.Lesson2 = await Id("lesson", lesson2, c.Course, 2);
+            c.Lesson2 = await Save("lesson", lesson2, c.Course, 2);
             Assert.Equal(200, Code(await Api.Get($"api/publish/{c.Course}?includeDescendants=true", await Api.Admin())));
             return c;
         }
@@ -246,14 +246,14 @@ namespace Garmerio.Tests.Api
         /// <summary>A published external course whose package (a media item's folder) holds the given file; its id.</summary>
         private static async Task<string> ExternalCourse(string packageFile)
         {
-            string media = await Id("data", new Media { Name = "Package", Filename = "package.zip", MimeType = "application/zip" });
+            string media = await Save("data", new Media { Name = "Package", Filename = "package.zip", MimeType = "application/zip" });
             string folder = Path.Combine(Directory.GetCurrentDirectory(), "media", media);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, packageFile), "<manifest/>");
             string name = Unique("External");
             ExternalCourse course = new ExternalCourse { Name = name, Slug = name.Replace(' ', '-') };
             course.File.Entity = new Media { Id = Guid.Parse(media) };
-            return await Id("course", course, publish: true);
+            return await Save("course", course, publish: true);
         }
 
         private static async Task<HttpResponseMessage> Put(string url, HttpContent body, string token)
@@ -311,7 +311,7 @@ namespace Garmerio.Tests.Api
         {
             content.Name = Unique(type);
             content.Slug = content.Name.Replace(' ', '-');
-            return await Id(type, content, publish: true);
+            return await Save(type, content, publish: true);
         }
 
         /// <summary>A collection of the given courses and articles; its id.</summary>
@@ -319,7 +319,7 @@ namespace Garmerio.Tests.Api
         {
             Collection collection = new Collection { Name = Unique("Collection"), Title = "Starter" };
             collection.Items.AddRange(courses.Select(c => new Course { Id = Guid.Parse(c) }));
-            return await Id("collection", collection);
+            return await Save("collection", collection);
         }
 
         private static async Task<JArray> Assignments(string member)
@@ -335,7 +335,7 @@ namespace Garmerio.Tests.Api
         [Fact]
         public async Task AssignmentsAreMadeForMembersRolesAndCollections()
         {
-            string role = await Id("memberrole", new MemberRole { Name = Unique("Team") });
+            string role = await Save("memberrole", new MemberRole { Name = Unique("Team") });
             (string member, string _, string token) = await Api.NewMember(m => m.Roles.Add(new MemberRole { Id = Guid.Parse(role) }));
             string course = await Published("course", new Course()),
                 roleCourse = await Published("course", new Course()),
@@ -380,20 +380,20 @@ namespace Garmerio.Tests.Api
         [Fact]
         public async Task AutoAssignmentsRunWhenAMemberIsSaved()
         {
-            string role = await Id("memberrole", new MemberRole { Name = Unique("Team") });
+            string role = await Save("memberrole", new MemberRole { Name = Unique("Team") });
             string course = await Published("course", new Course());
             string collection = await NewCollection(course);
             AutoAssignment auto = new AutoAssignment { DaysToComplete = 3 };
             auto.MemberRoles.Add(new MemberRole { Id = Guid.Parse(role) });
             auto.Collections.Add(new Collection { Id = Guid.Parse(collection) });
-            await Id("autoassignment", auto);
+            await Save("autoassignment", auto);
 
             string name = "learner" + Guid.NewGuid().ToString("N")[..10];
             Member saved = new Member { Username = name, Email = name + "@example.com", Password = "Learn-Pass-1" };
             saved.Roles.Add(new MemberRole { Id = Guid.Parse(role) });
-            string member = await Id("member", saved);
+            string member = await Save("member", saved);
             saved.Id = Guid.Parse(member);
-            await Id("member", saved); // saved again: the collection is assigned already
+            await Save("member", saved); // saved again: the collection is assigned already
             string token = await Api.SignIn(name, "Learn-Pass-1");
 
             JToken assignment = Assert.Single(await Assignments(member));

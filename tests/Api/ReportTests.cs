@@ -14,7 +14,7 @@ using Xunit;
 namespace Garmerio.Tests.Api
 {
     /// <summary>
-    /// The report and activity jobs (JOBS.md 34-35) on data made once through the other jobs' routes: a team of two
+    /// Reports and activity on data made once through the other routes: a team of two
     /// members (Ann, Bob) under a manager, both signed up and signed in, Ann's record edited since; a published course
     /// (two lessons, 15 minutes, a quiz of a multiple-choice and an open question) that both are assigned with an
     /// article; Ann completed the course (score 0.5, the choice right; re-saved as started and completed yesterday, 90
@@ -27,7 +27,7 @@ namespace Garmerio.Tests.Api
         private class Data
         {
             public string Tag = Guid.NewGuid().ToString("N")[..12];
-            public string Role, A, B, ATok, BTok, Course, Article;
+            public string Role, Ann, Bob, AnnToken, BobToken, Course, Article;
             public Guid Choice = Guid.NewGuid();
             public DateTime Yesterday = DateTime.UtcNow.Date.AddDays(-1);
             public JObject UsageBefore;
@@ -95,9 +95,9 @@ namespace Garmerio.Tests.Api
                 member.ReportsTo.Entity = new Member { Id = Guid.Parse(manager) };
                 return (await Save("member", member), await Api.SignIn(first + d.Tag, "Report-Pass-1"));
             }
-            (d.A, d.ATok) = await Learner("Ann");
-            (d.B, d.BTok) = await Learner("Bob");
-            Member ann = (await Api.Get($"api/member/{d.A}", admin))["result"].ToObject<Member>();
+            (d.Ann, d.AnnToken) = await Learner("Ann");
+            (d.Bob, d.BobToken) = await Learner("Bob");
+            Member ann = (await Api.Get($"api/member/{d.Ann}", admin))["result"].ToObject<Member>();
             ann.JobTitle = "Chief clerk";
             await Save("member", ann);
 
@@ -125,70 +125,70 @@ namespace Garmerio.Tests.Api
             }, publish: true);
             await Api.Post("api/assignitems", new AssignItems
             {
-                Members = { new Member { Id = Guid.Parse(d.A) }, new Member { Id = Guid.Parse(d.B) } },
+                Members = { new Member { Id = Guid.Parse(d.Ann) }, new Member { Id = Guid.Parse(d.Bob) } },
                 Courses = { new Course { Id = Guid.Parse(d.Course) } },
                 Articles = { new Article { Id = Guid.Parse(d.Article) } },
                 StartDate = DateTime.UtcNow.AddDays(-8),
                 DaysToComplete = 10
             }, admin);
 
-            await Api.Get($"api/course/{d.Course}/trackprogress/{l1}/{unit1}", d.ATok);
-            foreach ((string token, Guid answer) in new[] { (d.ATok, right), (d.BTok, wrong) })
+            await Api.Get($"api/course/{d.Course}/trackprogress/{l1}/{unit1}", d.AnnToken);
+            foreach ((string token, Guid answer) in new[] { (d.AnnToken, right), (d.BobToken, wrong) })
             {
                 string quiz = (string)(await Api.Get($"api/quiz/generate/{l1}", token)).SelectToken("result.id");
                 await Api.Get($"api/quiz/{quiz}/respondmultiplechoice?question={d.Choice}&answer={answer}", token);
                 await Api.Get($"api/quiz/{quiz}/complete", token);
             }
-            await Api.Get($"api/course/{d.Course}/trackprogress/{l1}/{quizUnit}", d.ATok);
-            await Api.Get($"api/course/{d.Course}/trackprogress/{l2}/{unit2}", d.ATok);
-            CourseProgress progress = (await Api.Get($"api/course/{d.Course}/progress", d.ATok))["result"].ToObject<CourseProgress>();
+            await Api.Get($"api/course/{d.Course}/trackprogress/{l1}/{quizUnit}", d.AnnToken);
+            await Api.Get($"api/course/{d.Course}/trackprogress/{l2}/{unit2}", d.AnnToken);
+            CourseProgress progress = (await Api.Get($"api/course/{d.Course}/progress", d.AnnToken))["result"].ToObject<CourseProgress>();
             progress.DateStarted = d.Yesterday.AddHours(10);
             progress.DateCompleted = d.Yesterday.AddHours(11.5);
             await Save("courseprogress", progress);
-            await Api.Get($"api/sign/{d.Article}", d.ATok);
+            await Api.Get($"api/sign/{d.Article}", d.AnnToken);
 
             string topic = await Save("topic", new Topic { Name = "Topic " + d.Tag, Slug = "topic-" + d.Tag }, publish: true);
             string post = await Save("post", new Post
             {
                 Name = "Post " + d.Tag,
                 Content = "Hello",
-                Member = { Entity = new Member { Id = Guid.Parse(d.A) } }
-            }, topic, "Posts", token: d.ATok);
+                Member = { Entity = new Member { Id = Guid.Parse(d.Ann) } }
+            }, topic, "Posts", token: d.AnnToken);
             string reply = await Save("post", new Post
             {
                 Name = "Reply " + d.Tag,
                 Content = "Hi",
-                Member = { Entity = new Member { Id = Guid.Parse(d.B) } }
-            }, post, "Posts", token: d.BTok);
+                Member = { Entity = new Member { Id = Guid.Parse(d.Bob) } }
+            }, post, "Posts", token: d.BobToken);
             foreach ((string url, string token) in new[]
             {
-                ("inclikes/" + post, d.BTok),
-                ("inclikes/" + reply, d.ATok),
-                ("incdislikes/" + reply, d.ATok),
-                ("inclikes/" + d.Article, d.BTok),
-                ("inclikes/" + d.Course, d.BTok)
+                ("inclikes/" + post, d.BobToken),
+                ("inclikes/" + reply, d.AnnToken),
+                ("incdislikes/" + reply, d.AnnToken),
+                ("inclikes/" + d.Article, d.BobToken),
+                ("inclikes/" + d.Course, d.BobToken)
             })
             {
                 await Api.Get("api/" + url, token);
             }
 
-            await Save("contentinteraction", new ContentInteraction { MemberId = Guid.Parse(d.B), ContentId = Guid.Parse(post), Liked = true }, token: d.BTok);
+            await Save("contentinteraction", new ContentInteraction { MemberId = Guid.Parse(d.Bob), ContentId = Guid.Parse(post), Liked = true }, token: d.BobToken);
             await Save("contentinteraction", new ContentInteraction
             {
-                MemberId = Guid.Parse(d.A),
+                MemberId = Guid.Parse(d.Ann),
                 ContentId = Guid.Parse(d.Article),
                 Liked = false
-            }, token: d.ATok);
+            }, token: d.AnnToken);
             await Save("contentinteraction", new ContentInteraction
             {
-                MemberId = Guid.Parse(d.A),
+                MemberId = Guid.Parse(d.Ann),
                 ContentId = Guid.Parse(d.Course),
                 Liked = true
-            }, token: d.ATok);
-            await Api.Get($"api/activity/log?type=3&entityid={d.Article}", d.ATok);
+            }, token: d.AnnToken);
+            await Api.Get($"api/activity/log?type=3&entityid={d.Article}", d.AnnToken);
 
             Store("UPDATE [ActivityLog] SET [ActivityDate] = @date WHERE [UserId] IN (@a, @b) AND [ActivityType] IN (5, 6)",
-                ("@date", d.Yesterday.AddHours(12).ToString("yyyy-MM-dd HH:mm:ss.fffffff")), ("@a", d.A), ("@b", d.B));
+                ("@date", d.Yesterday.AddHours(12).ToString(Database.DateFormat)), ("@a", d.Ann), ("@b", d.Bob));
             return d;
         }
 
@@ -271,7 +271,7 @@ namespace Garmerio.Tests.Api
             Member old = new Member { Username = "old" + d.Tag, Email = "old" + d.Tag + "@example.com", Password = "Report-Pass-1", FirstName = "Old" };
             old.Roles.Add(new MemberRole { Id = Guid.Parse(role) });
             Store("UPDATE [Member] SET [DateCreated] = @old WHERE [Id] = @id",
-                ("@old", DateTime.UtcNow.AddYears(-2).ToString("yyyy-MM-dd HH:mm:ss.fffffff")), ("@id", await Save("member", old)));
+                ("@old", DateTime.UtcNow.AddYears(-2).ToString(Database.DateFormat)), ("@id", await Save("member", old)));
             Assert.Equal(new[] { "memberCount=1", "memberCount=0", "memberCount=0" },
                 await Task.WhenAll(new[] { "&period=all", "&period=12months", "" }.Select(async p => Show(await Rows("PeopleUsageReport", "roles=" + role + p), "memberCount")[0])));
         }
@@ -427,7 +427,7 @@ namespace Garmerio.Tests.Api
             await Api.Get("api/refreshreport/CourseStatisticsReport", admin);
             // Refreshed hourly: the topic report is not due, the course report (last refreshed two hours ago) is.
             Store("UPDATE [ReportTime] SET [LastRefresh] = @old WHERE [ReportType] = 'CourseStatisticsReport'",
-                ("@old", DateTime.UtcNow.AddHours(-2).ToString("yyyy-MM-dd HH:mm:ss.fffffff")));
+                ("@old", DateTime.UtcNow.AddHours(-2).ToString(Database.DateFormat)));
             DateTime mark = DateTime.UtcNow;
 
             await using WebApplicationFactory<Program> enabled = Api.Instance.WithWebHostBuilder(b => b.UseSetting("Core:EnableReports", "true"));
@@ -451,14 +451,14 @@ namespace Garmerio.Tests.Api
             string admin = await Api.Admin();
             foreach (string entity in new[] { d.Article, d.Article, d.Course })
             {
-                Assert.Equal(200, (int)(await Api.Get($"api/activity/log?type=7&entityid={entity}", d.BTok)).SelectToken("status.code"));
+                Assert.Equal(200, (int)(await Api.Get($"api/activity/log?type=7&entityid={entity}", d.BobToken)).SelectToken("status.code"));
             }
 
-            await Api.Get($"api/activity/log?type=3&entityid={d.Course}", d.BTok);
+            await Api.Get($"api/activity/log?type=3&entityid={d.Course}", d.BobToken);
             DateTime today = DateTime.UtcNow.Date;
             async Task<string[]> Counts(string query)
             {
-                JObject result = await Api.Get($"api/activity?userid={d.B}&{query}", admin);
+                JObject result = await Api.Get($"api/activity?userid={d.Bob}&{query}", admin);
                 return result.SelectToken("result.counts").Select(c => $"{Time(c["date"]):yyyy-MM-dd} {c["activityType"]}x{c["count"]}").ToArray();
             }
 

@@ -77,7 +77,7 @@ namespace Garmerio.API.Controllers
                     return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
                 }
 
-                await services.EntityService.SaveActivity(6, result.User.Id, result.User.Id);
+                await services.EntityService.SaveActivity((int)Core.Models.System.ActivityLogType.UserLogin, result.User.Id, result.User.Id);
                 return await services.ResponseService.CreateResponse(result);
             }
             catch (Exception ex)
@@ -98,7 +98,7 @@ namespace Garmerio.API.Controllers
                     return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
                 }
 
-                await services.EntityService.SaveActivity(6, result.User.Id, result.User.Id);
+                await services.EntityService.SaveActivity((int)Core.Models.System.ActivityLogType.UserLogin, result.User.Id, result.User.Id);
                 return await services.ResponseService.CreateResponse(result);
             }
             catch (Exception ex)
@@ -134,7 +134,7 @@ namespace Garmerio.API.Controllers
                         if (!services.CacheService.Exists(cacheKey))
                         {
                             string code = RandomNumberGenerator.GetInt32(999999).ToString("000000");
-                            NotificationsEmailSettings notificationsEmailSettings = (NotificationsEmailSettings)await services.EntityService.GetSetting<NotificationsEmailSettings>();
+                            NotificationsEmailSettings notificationsEmailSettings = await services.EntityService.GetSetting<NotificationsEmailSettings>();
                             services.CacheService.Add(cacheKey, code, (await services.EntityService.GetSetting<AdvancedTimeoutSettings>()).SignUpCodeExpiration);
                             await services.EmailService.SendEmail("SignUpCode.html", email, null,
                                 new Dictionary<string, object> { { "code", code } });
@@ -196,7 +196,7 @@ namespace Garmerio.API.Controllers
                         if (!services.CacheService.Exists(cacheKey))
                         {
                             string code = RandomNumberGenerator.GetInt32(999999).ToString("000000");
-                            NotificationsEmailSettings notificationsEmailSettings = (NotificationsEmailSettings)await services.EntityService.GetSetting<NotificationsEmailSettings>();
+                            NotificationsEmailSettings notificationsEmailSettings = await services.EntityService.GetSetting<NotificationsEmailSettings>();
                             services.CacheService.Add(cacheKey, code, (await services.EntityService.GetSetting<AdvancedTimeoutSettings>()).SignUpCodeExpiration);
                             await services.EmailService.SendEmail("ChangeEmail.html", email, null,
                                 new Dictionary<string, object> { { "code", code } });
@@ -310,7 +310,7 @@ namespace Garmerio.API.Controllers
                         if (!services.CacheService.Exists(cacheKey))
                         {
                             string code = RandomNumberGenerator.GetInt32(999999).ToString("000000");
-                            NotificationsEmailSettings notificationsEmailSettings = (NotificationsEmailSettings)await services.EntityService.GetSetting<NotificationsEmailSettings>();
+                            NotificationsEmailSettings notificationsEmailSettings = await services.EntityService.GetSetting<NotificationsEmailSettings>();
                             services.CacheService.Add(cacheKey, code, (await services.EntityService.GetSetting<AdvancedTimeoutSettings>()).SignUpCodeExpiration);
                             await services.EmailService.SendEmail("RequestUsername.html", email, null, null, user);
 
@@ -361,7 +361,7 @@ namespace Garmerio.API.Controllers
                         if (!services.CacheService.Exists(cacheKey))
                         {
                             string code = RandomNumberGenerator.GetInt32(999999).ToString("000000");
-                            NotificationsEmailSettings notificationsEmailSettings = (NotificationsEmailSettings)await services.EntityService.GetSetting<NotificationsEmailSettings>();
+                            NotificationsEmailSettings notificationsEmailSettings = await services.EntityService.GetSetting<NotificationsEmailSettings>();
                             services.CacheService.Add(cacheKey, code, (await services.EntityService.GetSetting<AdvancedTimeoutSettings>()).SignUpCodeExpiration);
                             await services.EmailService.SendEmail("PasswordReset.html", email, null,
                                 new Dictionary<string, object> { { "code", code } });
@@ -861,7 +861,7 @@ namespace Garmerio.API.Controllers
                         Post post = item as Post;
                         if (post != null && !like && inc > 0)
                         {
-                            CommunityModerationSettings commSettings = (CommunityModerationSettings)await services.EntityService.GetSetting<CommunityModerationSettings>();
+                            CommunityModerationSettings commSettings = await services.EntityService.GetSetting<CommunityModerationSettings>();
 
                             if (((IInteractive)item).Dislikes + inc >= commSettings.DislikeHideCount)
                             {
@@ -998,7 +998,7 @@ namespace Garmerio.API.Controllers
                     session = new Session
                     {
                         Id = sessionid,
-                        MemberId = ((Member)user).Id.Value,
+                        MemberId = user.Id.Value,
                         EntityId = id,
                         RootEntityId = rootId ?? id,
                         StartDate = DateTime.UtcNow
@@ -1190,7 +1190,7 @@ namespace Garmerio.API.Controllers
 
             if (response.Status.Code == 200)
             {
-                ContentNameSettings contentNameSettings = (ContentNameSettings)await services.EntityService.GetSetting<ContentNameSettings>();
+                ContentNameSettings contentNameSettings = await services.EntityService.GetSetting<ContentNameSettings>();
 
                 Type genArg = response.Result.GetType().GetGenericArguments()[0];
                 MethodInfo method = services.ReportService.GetType().GetMethod("DownloadReport").MakeGenericMethod(genArg);

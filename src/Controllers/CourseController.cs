@@ -25,18 +25,18 @@ namespace Garmerio.API.Controllers
         {
             if (!await Authorized("Purchase")) return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
 
-            CMS.User User = this.CurrentUser;
+            CMS.User currentUser = this.CurrentUser;
 
             // Only a published course can be bought, so an unpublished or unknown id ends up as a
             // bad request.
             var course = await this.publishedService.GetById<Course>(id);
 
             // Only members can purchase; other user types and missing users get a bad request.
-            if (course != null && User != null && User is Member)
+            if (course != null && currentUser != null && currentUser is Member)
             {
                 try
                 {
-                    return await services.ResponseService.CreateResponse<Member>(HttpContext, await services.PurchaseService.PurchaseCourse((Member)User, course, purchaseInfo));                    
+                    return await services.ResponseService.CreateResponse<Member>(HttpContext, await services.PurchaseService.PurchaseCourse((Member)currentUser, course, purchaseInfo));                    
                 }
                 catch (Exception ex) 
                 {
@@ -52,11 +52,11 @@ namespace Garmerio.API.Controllers
         {
             if (!await Authorized("Bookmark")) return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
 
-            CMS.User User = this.CurrentUser;
+            CMS.User currentUser = this.CurrentUser;
 
             // Non-members receive an empty success rather than an error, so callers must not treat
             // success as "bookmark found".
-            if (User is Member member)
+            if (currentUser is Member member)
             {
                 try
                 {
@@ -86,9 +86,9 @@ namespace Garmerio.API.Controllers
         {
             if (!await Authorized("Bookmark")) return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
 
-            CMS.User User = this.CurrentUser;
+            CMS.User currentUser = this.CurrentUser;
 
-            if (User is Member member)
+            if (currentUser is Member member)
             {
                 try
                 {
@@ -121,9 +121,9 @@ namespace Garmerio.API.Controllers
         {
             if (!await Authorized("Progress")) return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
 
-            CMS.User User = this.CurrentUser;
+            CMS.User currentUser = this.CurrentUser;
 
-            if (User is Member member)
+            if (currentUser is Member member)
             {
                 var progress = await services.CourseStatusService.GetCourseProgress(member.Id.Value, id);
                 // The first call to progress starts the course and issues its certificate code;
@@ -155,9 +155,9 @@ namespace Garmerio.API.Controllers
         {
             if (!await Authorized("TrackProgress")) return await services.ResponseService.CreateErrorResponse(HttpContext, new AccessDeniedException());
 
-            CMS.User User = this.CurrentUser;
+            CMS.User currentUser = this.CurrentUser;
 
-            if (User is Member member)
+            if (currentUser is Member member)
             {
                 var progress = await services.CourseStatusService.GetLessonProgress(member.Id.Value, lessonid);
                 // A unit already recorded for this lesson is rejected as already existing, so

@@ -138,11 +138,11 @@ namespace Garmerio.API.Controllers
                 string publishCount = APIParameters.PublishCount(HttpContext);
                 if (publishCount != null && int.TryParse(publishCount, out int count) && count == entity.TotalResults)
                 {
-                    return await services.ResponseService.CreateErrorResponse(HttpContext, new ContentUnchagedException());
+                    return await services.ResponseService.CreateErrorResponse(HttpContext, new ContentUnchangedException());
                 }
                 if (publishDates != null && publishDates.Length == 0 && !entity.Content.Any())
                 {
-                    return await services.ResponseService.CreateErrorResponse(HttpContext, new ContentUnchagedException());
+                    return await services.ResponseService.CreateErrorResponse(HttpContext, new ContentUnchangedException());
                 }
                 else if (Strings.HasValue(publishDates))
                 {
@@ -163,7 +163,7 @@ namespace Garmerio.API.Controllers
                         }
                         if (!hasChanges)
                         {
-                            return await services.ResponseService.CreateErrorResponse(HttpContext, new ContentUnchagedException());
+                            return await services.ResponseService.CreateErrorResponse(HttpContext, new ContentUnchangedException());
                         }
                     }
                 }
@@ -328,7 +328,7 @@ namespace Garmerio.API.Controllers
                     DateTime date = DateTime.Parse(publishDates);
                     if (date >= entity.LastUpdated)
                     {
-                        return await services.ResponseService.CreateErrorResponse(HttpContext, new ContentUnchagedException());
+                        return await services.ResponseService.CreateErrorResponse(HttpContext, new ContentUnchangedException());
                     }
                 }
                 if (entity is CourseContent courseContent)
@@ -479,8 +479,7 @@ namespace Garmerio.API.Controllers
                         }
                     }
                 }
-                APIResponse response = await services.ResponseService.CreateResponse(HttpContext, entity);
-                return response;
+                return await services.ResponseService.CreateResponse(HttpContext, entity);
             }
             catch (Exception e)
             {
@@ -632,7 +631,7 @@ namespace Garmerio.API.Controllers
                     string publishDates = APIParameters.PublishDates(HttpContext);
                     if (publishDates != null && publishDates.Length == 0 && !children.Content.Any())
                     {
-                        return await services.ResponseService.CreateErrorResponse(HttpContext, new ContentUnchagedException());
+                        return await services.ResponseService.CreateErrorResponse(HttpContext, new ContentUnchangedException());
                     }
                     else if (Strings.HasValue(publishDates))
                     {
@@ -653,7 +652,7 @@ namespace Garmerio.API.Controllers
                             }
                             if (!hasChanges)
                             {
-                                return await services.ResponseService.CreateErrorResponse(HttpContext, new ContentUnchagedException());
+                                return await services.ResponseService.CreateErrorResponse(HttpContext, new ContentUnchangedException());
                             }
                         }
                     }

@@ -25,8 +25,7 @@ namespace Garmerio.API.Controllers
         public override async Task<APIResponse> Post([FromForm] DataPost post)
         {
             ClearUserCache(false);
-            var objReturned = await base.Post(post);
-            return objReturned;
+            return await base.Post(post);
         }
 
         [HttpPost("signup-step-2")]
@@ -91,8 +90,7 @@ namespace Garmerio.API.Controllers
             }
             try
             {
-                var response = await services.ResponseService.CreateResponse(HttpContext, await services.UserService.GetByEmail<Member>(email));
-                return response;
+                return await services.ResponseService.CreateResponse(HttpContext, await services.UserService.GetByEmail<Member>(email));
             }
             catch (Exception e)
             {

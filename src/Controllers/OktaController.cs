@@ -63,7 +63,7 @@ namespace Garmerio.API.Controllers
 
                     if (result.AccessToken != null)
                     {
-                        await this.entity.SaveActivity(6, result.User.Id, result.User.Id);
+                        await this.entity.SaveActivity((int)Core.Models.System.ActivityLogType.UserLogin, result.User.Id, result.User.Id);
                         return Redirect(redirect + "?token=" + result.AccessToken.Token.ToString() + "&expires=" + result.AccessToken.Expiration.ToString("yyyy-MM-dd HH:mm:ss"));
                     }
                     else

@@ -50,8 +50,7 @@ namespace Garmerio.API.Controllers {
         if (Request.Headers.ContainsKey("Authorization")) {
           var header = Request.Headers["Authorization"][0];
           if (header.ToLower().StartsWith("bearer ") && header.Length >= 8) {
-            var actualHeader = header;
-            return Guid.TryParse(actualHeader.Substring(7, header.Length - 7), out Guid token) ? token : null;
+            return Guid.TryParse(header.Substring(7, header.Length - 7), out Guid token) ? token : null;
           }
         }
 
@@ -93,7 +92,7 @@ namespace Garmerio.API.Controllers {
     protected bool IsAdmin {
       get {
         if (CurrentUser != null) {
-          if (CurrentUser as User is User user) {
+          if (CurrentUser is User user) {
             if (user.SuperAdmin) {
               return true;
             }
@@ -138,7 +137,7 @@ namespace Garmerio.API.Controllers {
 
     protected async Task<bool> Authorized([CallerMemberName] string methodName = "") {
       if (CurrentUser != null) {
-        if (CurrentUser as User is User user && user.SuperAdmin) {
+        if (CurrentUser is User user && user.SuperAdmin) {
           return true;
         }
       }

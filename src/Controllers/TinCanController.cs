@@ -32,8 +32,7 @@ namespace Garmerio.API.Controllers {
       if(services.CacheService.Exists(cacheKey)) {
         progress = services.CacheService.Value<CourseProgress>(cacheKey);
       } else {
-        var p = await services.CourseStatusService.GetCourseProgress(CurrentUser.Id.Value, courseId);
-        progress = p;
+        progress = await services.CourseStatusService.GetCourseProgress(CurrentUser.Id.Value, courseId);
         services.CacheService.AddPermanent(cacheKey, progress);
       }
       return progress;
@@ -56,7 +55,7 @@ namespace Garmerio.API.Controllers {
       }
 
       // Super users/admins will not be able to use the scorm file.
-      if (CurrentUser as User is Models.User.User) {
+      if (CurrentUser is Models.User.User) {
         return new StatusCodeResult(200);
       }
 
@@ -75,7 +74,7 @@ namespace Garmerio.API.Controllers {
       // This tells us if the module had been "existed normally", (completed) or was
       // "exited early" (unfinished).
       if (result.Value != null) {
-        if (result.Value as ExpandoObject is ExpandoObject resultVals) {
+        if (result.Value is ExpandoObject resultVals) {
           if (resultVals.Any(p => p.Key == "completion")) {
             result = resultVals.FirstOrDefault(p => p.Key == "completion");
             var completed = (bool)result.Value;
@@ -90,13 +89,13 @@ namespace Garmerio.API.Controllers {
           // This is how we can track what percentage the person has gotten to 
           // in the scorm. We only score by progress (there's no assessment scoring in scorm 2004)
           if (result.Value != null) {
-            if (result.Value as ExpandoObject is ExpandoObject extension) {
+            if (result.Value is ExpandoObject extension) {
               if (extension.Any(p => p.Key == PROGRESS_EXTENSION)) {
-                var prog = extension.FirstOrDefault(p => p.Key == PROGRESS_EXTENSION);
-                var prog2 = int.Parse(prog.Value.ToString()) / 100f;
-                if (prog2 != progress.PercentComplete) {
+                var progressEntry = extension.FirstOrDefault(p => p.Key == PROGRESS_EXTENSION);
+                var percentComplete = int.Parse(progressEntry.Value.ToString()) / 100f;
+                if (percentComplete != progress.PercentComplete) {
                   dirty = true;
-                  progress.PercentComplete = prog2;
+                  progress.PercentComplete = percentComplete;
                 }
               }
             }
@@ -129,7 +128,7 @@ namespace Garmerio.API.Controllers {
       if (!authorized) {
         return new StatusCodeResult(403);
       }
-      if (CurrentUser as User is Models.User.User) {
+      if (CurrentUser is Models.User.User) {
         return new StatusCodeResult(200);
       }
       var progress = await GetProgress(courseId);
@@ -160,7 +159,7 @@ namespace Garmerio.API.Controllers {
       if (!authorized) {
         return new StatusCodeResult(403);
       }
-      if (CurrentUser as User is Models.User.User) {
+      if (CurrentUser is Models.User.User) {
         return new StatusCodeResult(200);
       }
       var progress = await GetProgress(courseId);

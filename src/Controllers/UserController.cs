@@ -41,8 +41,7 @@ namespace Garmerio.API.Controllers
                         Value = true
                     },
                 });
-            User user = users.Content.FirstOrDefault();
-            return user != null;
+            return users.Content.FirstOrDefault() != null;
         }
 
         [HttpGet("hassuperuser")]

@@ -80,9 +80,9 @@ namespace Garmerio.API.Models.Response.Exceptions
     /// The client's copy is current (its publishdates or publishcount header matches). Not 304, as
     /// that answer may not carry the body.
     /// </summary>
-    public class ContentUnchagedException : APIException
+    public class ContentUnchangedException : APIException
     {
-        public ContentUnchagedException() : base(412, "The content has not changed.") { }
+        public ContentUnchangedException() : base(412, "The content has not changed.") { }
     }
 
     /// <summary>

@@ -76,6 +76,24 @@ namespace Garmerio.Tests.Api
             return await Json(await Client(token, unpublished).PostAsync(url, form));
         }
 
+        /// <summary>Saves an entity through its entity route (as the admin unless a token is given); its id.</summary>
+        public static async Task<string> Save(string type, object entity, string parentId = null, string parentProperty = null, bool publish = false,
+            string token = null, int levels = -1)
+        {
+            Dictionary<string, string> fields = new Dictionary<string, string> { ["Levels"] = levels.ToString(), ["Publish"] = publish.ToString() };
+            if (parentId != null)
+            {
+                fields["ParentId"] = parentId;
+            }
+            if (parentProperty != null)
+            {
+                fields["ParentProperty"] = parentProperty;
+            }
+
+            JObject saved = await Post("api/" + type, entity, token ?? await Admin(), fields, true);
+            return (string)saved.SelectToken("result.id") ?? throw new Exception(type + " not saved: " + saved);
+        }
+
         /// <summary>Signs in and returns the access token, or null.</summary>
         public static async Task<string> SignIn(string username, string password)
         {

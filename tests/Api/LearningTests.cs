@@ -32,24 +32,11 @@ namespace Garmerio.Tests.Api
             return name + " " + Guid.NewGuid().ToString("N");
         }
 
-        /// <summary>Saves an entity as the admin through its entity route (as the back office does: reading back what it saved); its id.</summary>
-        private static async Task<string> Save(string type, object entity, string parentId = null, int levels = -1, bool publish = false)
-        {
-            Dictionary<string, string> fields = new Dictionary<string, string> { ["Levels"] = levels.ToString(), ["Publish"] = publish.ToString() };
-            if (parentId != null)
-            {
-                fields["ParentId"] = parentId;
-            }
-
-            JObject saved = await Api.Post("api/" + type, entity, await Api.Admin(), fields, true);
-            return (string)saved.SelectToken("result.id") ?? throw new Exception(type + " not saved: " + saved);
-        }
-
         private static async Task<Built> BuildCourse()
         {
             Built c = new Built();
             string name = Unique("Course");
-            c.Course = await Save("course", new Course { Name = name, Slug = name.Replace(' ', '-'), Gated = true, MustCompleteLessons = true });
+            c.Course = await Api.Save("course", new Course { Name = name, Slug = name.Replace(' ', '-'), Gated = true, MustCompleteLessons = true });
             MultipleChoiceQuestion choice = new MultipleChoiceQuestion { Id = c.Choice, Name = "Sum", QuestionText = "2 + 2?" };
             choice.Answers.Add(new MultipleChoiceAnswer { Id = c.Right, Name = "4", IsCorrect = true });
             choice.Answers.Add(new MultipleChoiceAnswer { Id = c.Wrong, Name = "5" });
@@ -58,10 +45,10 @@ namespace Garmerio.Tests.Api
             lesson1.Units.Add(new QuizUnit { Id = c.QuizUnit, Name = "Quiz", NumQuizQuestions = 2, PassingPercentage = 0.5 });
             lesson1.Questions.Add(choice);
             lesson1.Questions.Add(new Question { Id = c.Open, Name = "Why", QuestionText = "Why?" });
-            c.Lesson1 = await Save("lesson", lesson1, c.Course, 2);
+            c.Lesson1 = await Api.Save("lesson", lesson1, c.Course, levels: 2);
             Lesson lesson2 = new Lesson { Name = "Lesson 2", CompletionTime = 5 };
             lesson2.Units.Add(new RichTextUnit { Id = c.Unit3, Name = "More", Markup = "<p>More</p>" });
-            c.Lesson2 = await Save("lesson", lesson2, c.Course, 2);
+            c.Lesson2 = await Api.Save("lesson", lesson2, c.Course, levels: 2);
             Assert.Equal(200, Code(await Api.Get($"api/publish/{c.Course}?includeDescendants=true", await Api.Admin())));
             return c;
         }
@@ -246,14 +233,14 @@ namespace Garmerio.Tests.Api
         /// <summary>A published external course whose package (a media item's folder) holds the given file; its id.</summary>
         private static async Task<string> ExternalCourse(string packageFile)
         {
-            string media = await Save("data", new Media { Name = "Package", Filename = "package.zip", MimeType = "application/zip" });
+            string media = await Api.Save("data", new Media { Name = "Package", Filename = "package.zip", MimeType = "application/zip" });
             string folder = Path.Combine(Directory.GetCurrentDirectory(), "media", media);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, packageFile), "<manifest/>");
             string name = Unique("External");
             ExternalCourse course = new ExternalCourse { Name = name, Slug = name.Replace(' ', '-') };
             course.File.Entity = new Media { Id = Guid.Parse(media) };
-            return await Save("course", course, publish: true);
+            return await Api.Save("course", course, publish: true);
         }
 
         private static async Task<HttpResponseMessage> Put(string url, HttpContent body, string token)
@@ -311,7 +298,7 @@ namespace Garmerio.Tests.Api
         {
             content.Name = Unique(type);
             content.Slug = content.Name.Replace(' ', '-');
-            return await Save(type, content, publish: true);
+            return await Api.Save(type, content, publish: true);
         }
 
         /// <summary>A collection of the given courses and articles; its id.</summary>
@@ -319,7 +306,7 @@ namespace Garmerio.Tests.Api
         {
             Collection collection = new Collection { Name = Unique("Collection"), Title = "Starter" };
             collection.Items.AddRange(courses.Select(c => new Course { Id = Guid.Parse(c) }));
-            return await Save("collection", collection);
+            return await Api.Save("collection", collection);
         }
 
         private static async Task<JArray> Assignments(string member)
@@ -335,7 +322,7 @@ namespace Garmerio.Tests.Api
         [Fact]
         public async Task AssignmentsAreMadeForMembersRolesAndCollections()
         {
-            string role = await Save("memberrole", new MemberRole { Name = Unique("Team") });
+            string role = await Api.Save("memberrole", new MemberRole { Name = Unique("Team") });
             (string member, string _, string token) = await Api.NewMember(m => m.Roles.Add(new MemberRole { Id = Guid.Parse(role) }));
             string course = await Published("course", new Course()),
                 roleCourse = await Published("course", new Course()),
@@ -380,20 +367,20 @@ namespace Garmerio.Tests.Api
         [Fact]
         public async Task AutoAssignmentsRunWhenAMemberIsSaved()
         {
-            string role = await Save("memberrole", new MemberRole { Name = Unique("Team") });
+            string role = await Api.Save("memberrole", new MemberRole { Name = Unique("Team") });
             string course = await Published("course", new Course());
             string collection = await NewCollection(course);
             AutoAssignment auto = new AutoAssignment { DaysToComplete = 3 };
             auto.MemberRoles.Add(new MemberRole { Id = Guid.Parse(role) });
             auto.Collections.Add(new Collection { Id = Guid.Parse(collection) });
-            await Save("autoassignment", auto);
+            await Api.Save("autoassignment", auto);
 
             string name = "learner" + Guid.NewGuid().ToString("N")[..10];
             Member saved = new Member { Username = name, Email = name + "@example.com", Password = "Learn-Pass-1" };
             saved.Roles.Add(new MemberRole { Id = Guid.Parse(role) });
-            string member = await Save("member", saved);
+            string member = await Api.Save("member", saved);
             saved.Id = Guid.Parse(member);
-            await Save("member", saved); // saved again: the collection is assigned already
+            await Api.Save("member", saved); // saved again: the collection is assigned already
             string token = await Api.SignIn(name, "Learn-Pass-1");
 
             JToken assignment = Assert.Single(await Assignments(member));

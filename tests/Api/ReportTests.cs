@@ -37,20 +37,6 @@ namespace Garmerio.Tests.Api
 
         private static readonly string[] Usage = { "ArticleUsageReport", "CourseUsageReport", "CommunityUsageReport" };
 
-        /// <summary>Saves an entity through its entity route (as the admin unless a token is given); its id.</summary>
-        private static async Task<string> Save(string type, object entity, string parentId = null, string parentProperty = null, bool publish = false,
-            string token = null, int levels = -1)
-        {
-            Dictionary<string, string> fields = new Dictionary<string, string> { ["Levels"] = levels.ToString(), ["Publish"] = publish.ToString() };
-            if (parentId != null)
-            {
-                fields["ParentId"] = parentId;
-                fields["ParentProperty"] = parentProperty;
-            }
-            JObject saved = await Api.Post("api/" + type, entity, token ?? await Api.Admin(), fields, true);
-            return (string)saved.SelectToken("result.id") ?? throw new Exception(type + " not saved: " + saved);
-        }
-
         private static void Store(string sql, params (string Name, object Value)[] parameters)
         {
             using SqliteConnection connection = Database.Open();
@@ -70,8 +56,8 @@ namespace Garmerio.Tests.Api
             string admin = await Api.Admin();
             d.UsageBefore = new JObject(await Task.WhenAll(Usage.Select(async t => new JProperty(t, (await Rows(t))[0]))));
 
-            d.Role = await Save("memberrole", new MemberRole { Name = "Team " + d.Tag });
-            string manager = await Save("member", new Member
+            d.Role = await Api.Save("memberrole", new MemberRole { Name = "Team " + d.Tag });
+            string manager = await Api.Save("member", new Member
             {
                 Username = "max" + d.Tag,
                 Email = "max" + d.Tag + "@example.com",
@@ -93,15 +79,15 @@ namespace Garmerio.Tests.Api
                 };
                 member.Roles.Add(new MemberRole { Id = Guid.Parse(d.Role) });
                 member.ReportsTo.Entity = new Member { Id = Guid.Parse(manager) };
-                return (await Save("member", member), await Api.SignIn(first + d.Tag, "Report-Pass-1"));
+                return (await Api.Save("member", member), await Api.SignIn(first + d.Tag, "Report-Pass-1"));
             }
             (d.Ann, d.AnnToken) = await Learner("Ann");
             (d.Bob, d.BobToken) = await Learner("Bob");
             Member ann = (await Api.Get($"api/member/{d.Ann}", admin))["result"].ToObject<Member>();
             ann.JobTitle = "Chief clerk";
-            await Save("member", ann);
+            await Api.Save("member", ann);
 
-            d.Course = await Save("course", new Course { Name = "Course " + d.Tag, Slug = "course-" + d.Tag, Category = "Cat" + d.Tag, Instructor = "Ida" });
+            d.Course = await Api.Save("course", new Course { Name = "Course " + d.Tag, Slug = "course-" + d.Tag, Category = "Cat" + d.Tag, Instructor = "Ida" });
             MultipleChoiceQuestion choice = new MultipleChoiceQuestion { Id = d.Choice, Name = "Sum", QuestionText = "2 + 2?" };
             Guid right = Guid.NewGuid(), wrong = Guid.NewGuid(), unit1 = Guid.NewGuid(), quizUnit = Guid.NewGuid(), unit2 = Guid.NewGuid();
             choice.Answers.Add(new MultipleChoiceAnswer { Id = right, Name = "4", IsCorrect = true });
@@ -111,12 +97,12 @@ namespace Garmerio.Tests.Api
             lesson1.Units.Add(new QuizUnit { Id = quizUnit, Name = "Quiz", NumQuizQuestions = 2, PassingPercentage = 0.5 });
             lesson1.Questions.Add(choice);
             lesson1.Questions.Add(new Question { Name = "Why", QuestionText = "Why?" });
-            string l1 = await Save("lesson", lesson1, d.Course, "Children", levels: 2);
+            string l1 = await Api.Save("lesson", lesson1, d.Course, "Children", levels: 2);
             Lesson lesson2 = new Lesson { Name = "Lesson 2 " + d.Tag, CompletionTime = 5 };
             lesson2.Units.Add(new RichTextUnit { Id = unit2, Name = "More", Markup = "<p>More</p>" });
-            string l2 = await Save("lesson", lesson2, d.Course, "Children", levels: 2);
+            string l2 = await Api.Save("lesson", lesson2, d.Course, "Children", levels: 2);
             await Api.Get($"api/publish/{d.Course}?includeDescendants=true", admin);
-            d.Article = await Save("article", new Article
+            d.Article = await Api.Save("article", new Article
             {
                 Name = "Article " + d.Tag,
                 Slug = "article-" + d.Tag,
@@ -144,17 +130,17 @@ namespace Garmerio.Tests.Api
             CourseProgress progress = (await Api.Get($"api/course/{d.Course}/progress", d.AnnToken))["result"].ToObject<CourseProgress>();
             progress.DateStarted = d.Yesterday.AddHours(10);
             progress.DateCompleted = d.Yesterday.AddHours(11.5);
-            await Save("courseprogress", progress);
+            await Api.Save("courseprogress", progress);
             await Api.Get($"api/sign/{d.Article}", d.AnnToken);
 
-            string topic = await Save("topic", new Topic { Name = "Topic " + d.Tag, Slug = "topic-" + d.Tag }, publish: true);
-            string post = await Save("post", new Post
+            string topic = await Api.Save("topic", new Topic { Name = "Topic " + d.Tag, Slug = "topic-" + d.Tag }, publish: true);
+            string post = await Api.Save("post", new Post
             {
                 Name = "Post " + d.Tag,
                 Content = "Hello",
                 Member = { Entity = new Member { Id = Guid.Parse(d.Ann) } }
             }, topic, "Posts", token: d.AnnToken);
-            string reply = await Save("post", new Post
+            string reply = await Api.Save("post", new Post
             {
                 Name = "Reply " + d.Tag,
                 Content = "Hi",
@@ -172,14 +158,14 @@ namespace Garmerio.Tests.Api
                 await Api.Get("api/" + url, token);
             }
 
-            await Save("contentinteraction", new ContentInteraction { MemberId = Guid.Parse(d.Bob), ContentId = Guid.Parse(post), Liked = true }, token: d.BobToken);
-            await Save("contentinteraction", new ContentInteraction
+            await Api.Save("contentinteraction", new ContentInteraction { MemberId = Guid.Parse(d.Bob), ContentId = Guid.Parse(post), Liked = true }, token: d.BobToken);
+            await Api.Save("contentinteraction", new ContentInteraction
             {
                 MemberId = Guid.Parse(d.Ann),
                 ContentId = Guid.Parse(d.Article),
                 Liked = false
             }, token: d.AnnToken);
-            await Save("contentinteraction", new ContentInteraction
+            await Api.Save("contentinteraction", new ContentInteraction
             {
                 MemberId = Guid.Parse(d.Ann),
                 ContentId = Guid.Parse(d.Course),
@@ -267,11 +253,11 @@ namespace Garmerio.Tests.Api
                 Show(await Rows("PeopleUsageReport", roles), "memberCount", "teamCount", "signInCount"));
 
             // A member who joined two years ago counts for all time, not for the last 12 months.
-            string role = await Save("memberrole", new MemberRole { Name = "Old " + d.Tag });
+            string role = await Api.Save("memberrole", new MemberRole { Name = "Old " + d.Tag });
             Member old = new Member { Username = "old" + d.Tag, Email = "old" + d.Tag + "@example.com", Password = "Report-Pass-1", FirstName = "Old" };
             old.Roles.Add(new MemberRole { Id = Guid.Parse(role) });
             Store("UPDATE [Member] SET [DateCreated] = @old WHERE [Id] = @id",
-                ("@old", DateTime.UtcNow.AddYears(-2).ToString(Database.DateFormat)), ("@id", await Save("member", old)));
+                ("@old", DateTime.UtcNow.AddYears(-2).ToString(Database.DateFormat)), ("@id", await Api.Save("member", old)));
             Assert.Equal(new[] { "memberCount=1", "memberCount=0", "memberCount=0" },
                 await Task.WhenAll(new[] { "&period=all", "&period=12months", "" }.Select(async p => Show(await Rows("PeopleUsageReport", "roles=" + role + p), "memberCount")[0])));
         }
